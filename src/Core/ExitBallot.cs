@@ -1,0 +1,22 @@
+/*
+ * Holds at most one exit ballot per player slot 0–7 and decides when the group leaves and whose
+ * ballot wins. The first accepted ballot starts a countdown of the given wait. Tick drops ballots
+ * from slots outside the eligible bitmask or whose actor is no longer current, then picks the
+ * destination with the most ballots. It advances the timer faster for each extra backer and
+ * returns that ballot's actor once time runs out or every eligible slot has voted. Removing the
+ * last ballot resets the timer.
+ */
+namespace Cyrorix.Silksong.Core{internal sealed class ExitBallot{private readonly IActorLifetime lifetime;private long sequence;private double elapsed,duration;internal int Count{get;private set;}private readonly ActorHandle[]actors=new ActorHandle[8];private readonly string[]destinations=new string[8];private readonly long[]order=new long[8],destinationOrder=new long[8];internal ExitBallot(IActorLifetime lifetime){this.lifetime=lifetime;}
+/// <summary>
+/// The uint cast rejects negative slots in the same test as slots above 7; waits must be finite and
+/// within 0–45 seconds, and an exhausted sequence counter refuses further ballots.
+/// </summary>
+internal double Remaining{get{return System.Math.Max(0,duration-elapsed);}}internal double Progress{get{return duration>0?PartyMath.Clamp(elapsed/duration,0,1):0;}}internal bool Contains(ActorHandle actor){return (uint)actor.Slot<8u&&destinations[actor.Slot]!=null&&actors[actor.Slot]==actor&&lifetime.IsCurrent(actor);}internal bool Add(ActorHandle actor,string destination,double wait){if(!lifetime.IsCurrent(actor)||(uint)actor.Slot>=8u||string.IsNullOrEmpty(destination)||double.IsNaN(wait)||double.IsInfinity(wait)||wait<0||wait>45||sequence==long.MaxValue)return false;
+// Retired actors are dropped first so a slot they held can take the new ballot.
+PruneRetired();
+// A ballot for a destination already chosen inherits that destination's group number, so a tie
+// between destinations goes to whichever was picked first.
+if(destinations[actor.Slot]!=null)return false;if(Count==0){elapsed=0;duration=wait;}long value=++sequence,group=value;for(int i=0;i<8;i++)if(destinations[i]==destination){group=destinationOrder[i];break;}actors[actor.Slot]=actor;destinations[actor.Slot]=destination;order[actor.Slot]=value;destinationOrder[actor.Slot]=group;Count++;return true;}internal void Remove(ActorHandle actor){if((uint)actor.Slot<8u&&actors[actor.Slot]==actor)Remove(actor.Slot);}private void Remove(int i){if(destinations[i]==null)return;destinations[i]=null;actors[i]=default(ActorHandle);order[i]=destinationOrder[i]=0;Count--;if(Count==0)elapsed=duration=0;}private void PruneRetired(){for(int i=0;i<8;i++)if(destinations[i]!=null&&!lifetime.IsCurrent(actors[i]))Remove(i);}internal bool Tick(byte eligible,double delta,bool advance,out ActorHandle winner,double speedPerCompanion=0){winner=default(ActorHandle);
+// Example: speedPerCompanion 0.5 with three backers makes each second of delta count as 2; ties in
+// support go to the lower group number, then to the earlier arrival.
+for(int i=0;i<8;i++)if(destinations[i]!=null&&((eligible&1<<i)==0||!lifetime.IsCurrent(actors[i])))Remove(i);if(Count==0||!advance)return false;int best=-1,support=0;for(int i=0;i<8;i++)if(destinations[i]!=null){int votes=0;for(int j=0;j<8;j++)if(destinations[j]==destinations[i])votes++;if(votes>support||(votes==support&&(best<0||destinationOrder[i]<destinationOrder[best]||(destinationOrder[i]==destinationOrder[best]&&order[i]<order[best])))){best=i;support=votes;}}if(best<0)return false;if(delta>=0&&PartyMath.Finite(delta)){double speed=PartyMath.Finite(speedPerCompanion)?PartyMath.Clamp(speedPerCompanion,0,3):0;elapsed=System.Math.Min(duration,elapsed+delta*(1+speed*(support-1)));}int timedEligible=0;for(int i=0;i<8;i++)if((eligible&1<<i)!=0)timedEligible++;if(elapsed<duration&&Count<timedEligible)return false;winner=actors[best];return true;}internal void Clear(){System.Array.Clear(actors,0,8);System.Array.Clear(destinations,0,8);System.Array.Clear(order,0,8);System.Array.Clear(destinationOrder,0,8);Count=0;elapsed=duration=0;}internal object Snapshot(){object[] ballots=new object[Count];int o=0;for(int i=0;i<8;i++)if(destinations[i]!=null)ballots[o++]=new{player=actors[i].Slot+1,generation=actors[i].Generation,destination=destinations[i],firstChoice=destinationOrder[i],arrival=order[i]};return new{count=Count,remaining=Remaining,votes=ballots};}}}

@@ -1,0 +1,1 @@
+namespace Cyrorix.Silksong.Core{internal static class HazardBlink{internal static float Opacity(double elapsed,double duration)=>PartyMath.Finite(elapsed)&&PartyMath.Finite(duration)&&elapsed>=0&&duration>0&&elapsed<duration&&((int)(elapsed/0.12)%2==0)?0.2f:1f;}}

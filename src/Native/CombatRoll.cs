@@ -1,0 +1,14 @@
+using GlobalSettings;
+using HutongGames.PlayMaker;
+using HutongGames.PlayMaker.Actions;
+using InControl;
+using UnityEngine;
+using UnityEngine.UI;
+using TeamCherry.NestedFadeGroup;
+using UnityEngine.SceneManagement;
+using TMProOld;
+using Cyrorix.Silksong.Core;
+
+namespace Cyrorix.Silksong.Native
+{
+}
