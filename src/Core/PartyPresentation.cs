@@ -54,8 +54,8 @@ internal sealed class PartyNotices
     }
 
     /// <summary>
-    /// Slot 0 never gets a Joined or Left notice, but once announced it still gets Connected and
-    /// Offline notices through the last branch.
+    /// Slot 0 never gets a Joined or Left notice, but once announced it still gets Reconnected and
+    /// Disconnected notices through the last branch.
     /// </summary>
     internal void Observe(int slot, bool occupied, bool ready, bool attached)
     {
@@ -80,14 +80,14 @@ internal sealed class PartyNotices
             connected[slot] = attached;
             if (slot != 0)
             {
-                Queue(slot, attached ? PartyNoticeKind.Joined : PartyNoticeKind.Offline);
+                Queue(slot, attached ? PartyNoticeKind.Joined : PartyNoticeKind.Disconnected);
                 return;
             }
         }
         else if (announced[slot] && attached != connected[slot])
         {
             connected[slot] = attached;
-            Queue(slot, attached ? PartyNoticeKind.Connected : PartyNoticeKind.Offline);
+            Queue(slot, attached ? PartyNoticeKind.Reconnected : PartyNoticeKind.Disconnected);
         }
     }
 
@@ -98,7 +98,7 @@ internal sealed class PartyNotices
         if (active && current.Slot == slot) { active = false; elapsed = 0.0; }
         kinds[slot] = kind;
         // Only the first queued notice takes a new sequence number. If slot 3 queues Joined at
-        // sequence 5 and then Offline, it still sorts at 5 but shows Offline.
+        // sequence 5 and then Disconnected, it still sorts at 5 but shows Disconnected.
         if (!pending[slot]) order[slot] = ++sequence;
         pending[slot] = true;
     }
