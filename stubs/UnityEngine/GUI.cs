@@ -204,7 +204,7 @@ namespace UnityEngine
         /// <summary>Host script: the next button whose text or tooltip equals this returns true once.</summary>
         public static void Click(string label) => clicks.Add(label);
         public static IReadOnlyList<string> PendingClicks => clicks;
-        static string focusName = "", nextName = "";
+        static string focusName = "";
         public static GUISkin skin { get; set; } = new GUISkin();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
@@ -257,7 +257,7 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) => scroll;
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view, bool h, bool v) => scroll;
         public static void EndScrollView() { }
-        public static void SetNextControlName(string name) { nextName = name ?? ""; }
+        public static void SetNextControlName(string name) { }
         public static void FocusControl(string name) { focusName = name ?? ""; }
         public static string GetNameOfFocusedControl() => focusName;
     }
