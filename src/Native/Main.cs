@@ -24,7 +24,6 @@ using HutongGames.PlayMaker;
 using GlobalEnums;
 using Cyrorix.Silksong.Core;
 
-using Node = Cyrorix.Silksong.Core.SaveJson;
 
 namespace Cyrorix.Silksong.Native {
 internal sealed class PartyCoal {

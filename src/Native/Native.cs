@@ -18,13 +18,7 @@ using Newtonsoft.Json.Linq;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using GlobalEnums;
-using Cyrorix.Silksong.Silk;
 using Cyrorix.Silksong.Core;
-using Cyrorix.Silksong.Style;
-using Cyrorix.Silksong.Economy;
-using Cyrorix.Silksong.Cutscene;
-using Cyrorix.Silksong.Enemy;
-using Cyrorix.Silksong.Session;
 using TeamCherry.Cinematics;
 
 namespace Cyrorix.Silksong.Native

@@ -16,8 +16,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using Cyrorix.Silksong.Core;
-using Cyrorix.Silksong.Input;
-using Cyrorix.Silksong.Services;
 using HarmonyLib;
 using UnityEngine;
 

@@ -19,10 +19,6 @@ using UnityEngine;
 using UnityEngine.Audio;
 using System.Reflection;
 using Cyrorix.Silksong.Core;
-using Cyrorix.Silksong.Animation;
-using Cyrorix.Silksong.Meters;
-using Cyrorix.Silksong.Persistence;
-using Cyrorix.Silksong.Input;
 
 namespace Cyrorix.Silksong.Native
 {

@@ -17,7 +17,6 @@ using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using InControl;
-using Cyrorix.Silksong.Bindings;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Profiling;

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Cyrorix.Silksong.Core;
-using Cyrorix.Silksong.Runtime;
 using BepInEx;
 using HarmonyLib;
 using HutongGames.PlayMaker;

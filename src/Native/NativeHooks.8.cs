@@ -17,7 +17,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
-using Cyrorix.Silksong.Input;
 using TeamCherry.NestedFadeGroup;
 using UnityEngine;
 using Component = UnityEngine.Component;

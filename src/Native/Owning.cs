@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Cyrorix.Silksong;
-using Cyrorix.Silksong.Harness;
 using UnityEngine;
 using Cyrorix.Silksong.Diagnostics;
 

@@ -9,7 +9,6 @@
  * Register, Retire and Reset restore everything before the backend lists change, and an exception
  * restores all renderers and stops new hiding until Reset.
  */
-using Cyrorix.Silksong.Util;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

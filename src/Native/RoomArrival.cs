@@ -12,7 +12,6 @@ using System;
 using BepInEx.Logging;
 using HutongGames.PlayMaker;
 using Cyrorix.Silksong.Core;
-using Cyrorix.Silksong.Replay;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
