@@ -6,6 +6,192 @@ namespace InControl
     {
         public static readonly InputDevice Null = new InputDevice("None");
         public InputDevice(string name) { Name = name; }
+        public InputDevice() : this("") { }
         public string Name { get; protected set; }
+            public global::InControl.InputControl GetControl(object p0) { return default; }
+        public void StopVibration() { }
+        public void Vibrate(object p0, object p1) { }
+        public bool HasControl(object p0) { return default; }
+        public bool IsAttached;
+        public bool Passive;
+        public bool AnyButtonIsPressed;
+        public string DeviceStyle;
+        public global::UnityEngine.GameObject LeftStickX;
+        public global::UnityEngine.GameObject LeftStickY;
+        public global::UnityEngine.GameObject RightStickDown;
+        public global::UnityEngine.GameObject RightStickUp;
+        public object LeftStick;
+        public object RightStick;
+        public bool AnyButtonWasPressed;
     }
 }
+namespace InControl { public class PlayerAction { 
+        public void ListenForBindingReplacing(global::InControl.BindingSource p0) { }
+        public void StopListeningForBinding() { }
+        public void ClearBindings() { }
+        public void AddBinding(object p0) { }
+        public void AddDefaultBinding(object p0) { }
+        public global::InControl.BindingSource[] UnfilteredBindings;
+        public object Owner;
+        public global::InControl.InputDevice ActiveDevice;
+        public bool IsPressed;
+        public object Name;
+        public bool WasPressed;
+        public bool WasReleased;
+        public void RemoveBinding(global::InControl.BindingSource p0) { }
+} }
+namespace InControl { public abstract class PlayerActionSet { 
+        public void ClearInputState() { }
+        public global::InControl.InputDevice Device;
+} }
+namespace InControl { public class BindingSource { 
+        public bool GetState(global::InControl.InputDevice p0) { return default; }
+        public object Name;
+} }
+namespace InControl { public enum InputDeviceStyle { 
+        Unknown,
+        PlayStation2,
+        PlayStationMove,
+        NintendoSwitch,
+        PlayStation4,
+        PlayStation5,
+        AppleMFi,
+} }
+namespace InControl { public class HollowKnightInputModule : global::UnityEngine.EventSystems.StandaloneInputModule { 
+        public global::InControl.PlayerAction SubmitAction;
+        public global::InControl.PlayerAction CancelAction;
+        public global::InControl.PlayerAction JumpAction;
+        public global::InControl.PlayerAction CastAction;
+        public global::InControl.PlayerAction AttackAction;
+        public global::InControl.PlayerTwoAxisAction MoveAction;
+} }
+namespace InControl { public enum InputControlType { 
+        DPadLeft,
+        DPadRight,
+        LeftStickLeft,
+        LeftStickRight,
+        DPadUp,
+        DPadDown,
+        LeftStickUp,
+        LeftStickDown,
+        Action1,
+        Action2,
+        LeftBumper,
+        RightBumper,
+        Action3,
+        Action4,
+        LeftTrigger,
+        RightTrigger,
+        LeftStickButton,
+        RightStickButton,
+        RightStickUp,
+        RightStickDown,
+        RightStickLeft,
+        RightStickRight,
+        Start,
+        Back,
+        Select,
+        Options,
+        Share,
+        TouchPadButton,
+        Plus,
+        Minus,
+        Menu,
+        RightCommand,
+        None,
+} }
+namespace InControl { public class UnityInputDeviceManager : global::UnityEngine.MonoBehaviour { } }
+namespace InControl { public class InputControl { 
+        public bool IsPressed;
+        public string Target;
+        public string Handle;
+        public object WasPressed;
+        public float Value;
+} }
+namespace InControl { public enum Key { 
+        None,
+        Control,
+        LeftControl,
+        RightControl,
+        Shift,
+        LeftShift,
+        RightShift,
+        Alt,
+        LeftAlt,
+        RightAlt,
+        Command,
+        LeftCommand,
+        RightCommand,
+        Escape,
+        Backspace,
+        PadMultiply,
+        L,
+        Space,
+        Comma,
+        Period,
+        Semicolon,
+        Slash,
+        Minus,
+} }
+namespace InControl { public class PlayerTwoAxisAction : global::InControl.OneAxisInputControl { 
+        public object Value;
+} }
+namespace InControl { public class NewUnityInputDevice : global::InControl.InputDevice { } }
+namespace InControl { public struct InputDeviceInfo { 
+        public object vendorID;
+        public object productID;
+        public object serialNumber;
+        public object location;
+        public object name;
+} }
+namespace InControl { public class InputManager { 
+        public static void DetachDevice(global::InControl.InputDevice p0) { }
+        public static global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.InputDevice> Devices;
+        public static bool IsSetup;
+} }
+namespace InControl { public class KeyBindingSource : global::InControl.BindingSource { 
+        public KeyBindingSource(object p0) { }
+        public KeyBindingSource(global::InControl.Key p0) { }
+        public global::InControl.KeyCombo Control;
+} }
+namespace InControl { public class BindingListenOptions { 
+        public bool IncludeKeys;
+        public bool IncludeMouseButtons;
+        public bool IncludeControllers;
+        public bool IncludeNonStandardControls;
+        public bool IncludeModifiersAsFirstClassKeys;
+        public uint MaxAllowedBindings;
+        public bool AllowDuplicateBindingsPerSet;
+        public bool RejectRedundantBindings;
+        public object OnBindingFound;
+        public object OnBindingAdded;
+        public object OnBindingRejected;
+} }
+namespace InControl { public class DeviceBindingSource : global::InControl.BindingSource { 
+        public DeviceBindingSource(object p0) { }
+        public global::InControl.InputControlType Control;
+} }
+namespace InControl { public class MouseBindingSource : global::InControl.BindingSource { 
+        public MouseBindingSource(object p0) { }
+        public object Control;
+} }
+namespace InControl { public class NativeInputDevice : global::InControl.InputDevice { 
+        public object Info;
+} }
+namespace InControl { public class XInputDevice : global::InControl.InputDevice { 
+        public object DeviceIndex;
+} }
+namespace InControl { public class UnityInputDevice : global::InControl.InputDevice { 
+        public int JoystickId;
+} }
+namespace InControl { public class OneAxisInputControl { 
+        public void IsPressed() { }
+} }
+namespace InControl { public struct KeyCombo { 
+        public global::InControl.Key GetInclude(int p0) { return default; }
+        public int IncludeCount;
+} }
+namespace InControl { public enum InputDeviceClass { 
+        Keyboard,
+        Mouse,
+} }

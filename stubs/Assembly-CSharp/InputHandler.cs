@@ -9,4 +9,11 @@ public class InputHandler : MonoBehaviour
         Cursor.visible = isEnabled;
         Cursor.lockState = isEnabled ? CursorLockMode.None : CursorLockMode.Locked;
     }
+        public void StartAcceptingInput() { }
+        public void SetSkipMode(object p0) { }
+        public bool acceptingInput;
+        public global::HeroActions inputActions;
+        public global::InControl.InputDevice gameController;
+        public bool ForceDreamNailRePress;
+        public void ActionButtonToPlayerAction() { }
 }

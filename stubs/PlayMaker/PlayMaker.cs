@@ -5,5 +5,45 @@ namespace HutongGames.PlayMaker
     public class Fsm
     {
         public string Name { get; set; } = "FSM";
+            public void Event(object p0) { }
+        public void Event(object p0, object p1) { }
+        public void SetState(string p0) { }
+        public global::HutongGames.PlayMaker.FsmState GetState(string p0) { return default; }
+        public global::UnityEngine.GameObject GetOwnerDefaultTarget(object p0) { return default; }
+        public global::HutongGames.PlayMaker.Fsm CreateSubFsm(object p0) { return default; }
+        public void Init(object p0) { }
+        public void Start() { }
+        public void Update() { }
+        public void FixedUpdate() { }
+        public void OnDisable() { }
+        public void OnDestroy() { }
+        public void OnTriggerStay2D(object p0) { }
+        public bool Owner;
+        public global::UnityEngine.GameObject GameObject;
+        public global::HutongGames.PlayMaker.Fsm Host;
+        public string GameObjectName;
+        public string ActiveStateName;
+        public object TriggerCollider2D;
+        public global::HutongGames.PlayMaker.FsmState ActiveState;
+        public global::HutongGames.PlayMaker.FsmTransition[] GlobalTransitions;
+        public bool Finished;
+        public bool Initialized;
+        public object States;
+        public void ProcessEvent() { }
+        public void EnterState() { }
+        public void ChangeState() { }
+        public void OnTriggerEnter() { }
+        public void OnTriggerStay() { }
+        public void OnTriggerExit() { }
+        public void OnCollisionEnter() { }
+        public void OnCollisionStay() { }
+        public void OnCollisionExit() { }
+        public void DoTransition() { }
+        public global::HutongGames.PlayMaker.FsmVariables Variables;
+        public bool ManualUpdate;
+        public bool RestartOnEnable;
+        public object StartState;
+        public object Events;
+        public void SwitchState() { }
     }
 }

@@ -15,7 +15,10 @@ namespace UnityEngine
     }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 ,
+        R8,
+        BC4,
+}
 
     public class Texture2D : Texture
     {
@@ -33,6 +36,11 @@ namespace UnityEngine
         public void Apply() { }
         public void Apply(bool mips, bool noLongerReadable = false) { }
         public bool LoadImage(byte[] data) => data != null && data.Length > 0;
+            public Texture2D(int p0, int p1, object p2, bool p3, bool p4) { }
+        public global::UnityEngine.Color[] GetPixels(int p0, int p1, int p2, int p3) { return default; }
+        public void ReadPixels(global::UnityEngine.Rect p0, int p1, int p2, bool p3) { }
+        public global::UnityEngine.Color32[] GetPixels32() { return default; }
+        public void LoadRawTextureData(byte[] p0) { }
     }
 
     public class Font : Object
@@ -157,6 +165,7 @@ namespace UnityEngine
         public GUIStyle verticalScrollbarDownButton { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle scrollView { get; set; } = new GUIStyle();
+            public object settings;
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
@@ -310,6 +319,8 @@ namespace UnityEngine
     {
         public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
         public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
+            public static global::UnityEngine.Rect GetRect(global::UnityEngine.GUIContent p0, global::UnityEngine.GUIStyle p1, global::UnityEngine.GUILayoutOption p2, global::UnityEngine.GUILayoutOption p3) { return default; }
+        public static global::UnityEngine.Rect GetRect(int p0, int p1, global::UnityEngine.GUILayoutOption p2) { return default; }
     }
 }
 

@@ -150,6 +150,8 @@ namespace UnityEngine
         public Vector3 MultiplyPoint3x4(Vector3 p) => MultiplyPoint(p);
         public Matrix4x4 inverse => new Matrix4x4 { m00 = 1 / m00, m11 = 1 / m11, m22 = 1 / m22, m03 = -m03 / m00, m13 = -m13 / m11, m23 = -m23 / m22 };
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m00 = a.m00 * b.m00, m11 = a.m11 * b.m11, m22 = a.m22 * b.m22, m03 = a.m00 * b.m03 + a.m03, m13 = a.m11 * b.m13 + a.m13, m23 = a.m22 * b.m23 + a.m23 };
+            public float m01;
+        public double m10;
     }
 
     public struct Color : IEquatable<Color>
@@ -211,6 +213,7 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Rect r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
         public override string ToString() => $"(x:{x:0.00}, y:{y:0.00}, width:{width:0.00}, height:{height:0.00})";
+            public global::UnityEngine.Vector3 extents;
     }
 
     public struct Bounds
@@ -222,5 +225,8 @@ namespace UnityEngine
         public Vector3 max => center + extents;
         public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y;
         public void Encapsulate(Vector3 p) { Vector3 lo = new Vector3(Mathf.Min(min.x, p.x), Mathf.Min(min.y, p.y), Mathf.Min(min.z, p.z)), hi = new Vector3(Mathf.Max(max.x, p.x), Mathf.Max(max.y, p.y), Mathf.Max(max.z, p.z)); center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
+            public void SetMinMax(global::UnityEngine.Vector3 p0, global::UnityEngine.Vector3 p1) { }
+            public bool Intersects(global::UnityEngine.Bounds p0) { return default; }
+        public void Expand(float p0) { }
     }
 }

@@ -8,7 +8,9 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 ,
+        NotEditable,
+}
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
 
@@ -67,6 +69,7 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         static bool Active(Object o) => o is GameObject g ? g.activeInHierarchy : o is Component c ? c.gameObject.activeInHierarchy : true;
+            public static global::UnityEngine.GameObject Instantiate(global::UnityEngine.GameObject p0, global::UnityEngine.Vector3 p1, global::UnityEngine.Quaternion p2, global::UnityEngine.Transform p3) { return default; }
     }
 
     public class GameObject : Object
@@ -144,6 +147,9 @@ namespace UnityEngine
             foreach (Transform child in transform.Children) child.gameObject.Copy(copy.transform).name = child.name;
             return copy;
         }
+            public void Recycle() { }
+            public decimal Value;
+        public object OwnerOption;
     }
 
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
@@ -172,6 +178,7 @@ namespace UnityEngine
             if (!destroyed && this is MonoBehaviour b) { if (b.enabled && owner.activeInHierarchy) b.Invoke("OnDisable"); b.Invoke("OnDestroy"); }
             destroyed = true; owner?.Remove(this);
         }
+            public global::System.Array GetComponents(global::System.Type p0) { return default; }
     }
 
     public class Transform : Component, IEnumerable
@@ -231,6 +238,11 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null); }
+            public object GetComponents(global::System.Type p0) { return default; }
+        public void GetComponentsInChildren(bool p0, object p1) { }
+            public global::UnityEngine.Vector3 forward;
+        public global::UnityEngine.Matrix4x4 localToWorldMatrix;
+        public global::UnityEngine.Matrix4x4 worldToLocalMatrix;
     }
 
     public class Behaviour : Component

@@ -1,0 +1,106 @@
+// Stand-in for the game (Assembly-CSharp): only the members the plug-in calls; no rendering, physics or game logic.
+#pragma warning disable
+namespace GlobalEnums { [System.Flags] public enum HeroLockStates { 
+        InputBlocked,
+        HeroNoControl,
+        PositionBlocked,
+        ControlLocked,
+        Any,
+        NoLock,
+        ControlLock,
+        Hazard,
+        GravityLocked,
+        NoInput,
+        ResetToIdle,
+        MovementHold,
+        Event,
+        Transition,
+        All,
+        AnimationLocked,
+        Movement,
+        Attacks,
+        ProxyCompletion,
+        None,
+        NonPause,
+        Dead,
+        ClampPosition,
+        ControlInputDirection,
+        NoGravity,
+        DisableGravity,
+        AnimationControl,
+        Nail,
+        Dazed,
+} }
+namespace GlobalEnums { public enum CurrencyType { } }
+namespace GlobalEnums { public enum GameState { 
+        MAIN_MENU,
+        PAUSED,
+        PLAYING,
+        CUTSCENE,
+        ENTERING_LEVEL,
+        LOADING,
+        EXITING_LEVEL,
+} }
+namespace GlobalEnums { public enum HazardType { 
+        ACID,
+        STEAM,
+        SPIKES,
+        COAL,
+        LAVA,
+        PIT,
+        ZAP,
+        SINK,
+        COAL_SPIKES,
+        RESPAWN_PIT,
+        ENEMY,
+        EXPLOSION,
+        NON_HAZARD,
+} }
+namespace GlobalEnums { public enum GatePosition { 
+        door,
+        left,
+        right,
+        top,
+        bottom,
+} }
+namespace GlobalEnums { public enum ScreenFaderState { 
+        Alpha,
+} }
+namespace GlobalEnums { public enum ActorStates { 
+        no_input,
+        grounded,
+        airborne,
+} }
+namespace GlobalEnums { public enum InteractPriority { 
+        High,
+        Default,
+} }
+namespace GlobalEnums { public enum AttackTypes { } }
+namespace GlobalEnums { public enum UIState { 
+        MAIN_MENU,
+        PAUSED,
+        PLAYING,
+} }
+namespace GlobalEnums { public enum DamageMode { 
+        FULL_DAMAGE,
+} }
+namespace GlobalEnums { public enum CollisionSide { 
+        right,
+        left,
+        bottom,
+} }
+namespace GlobalEnums { [System.Flags] public enum DamagePropertyFlags { 
+        None,
+} }
+namespace GlobalEnums { public enum Platform { } }
+namespace GlobalEnums { public enum MapZone { } }
+namespace GlobalEnums { public enum MainMenuState { 
+        MAIN_MENU,
+        PAUSE_MENU,
+} }
+namespace GlobalEnums { public enum SkipPromptMode { 
+        SKIP_PROMPT,
+        NOT_SKIPPABLE_DUE_TO_LOADING,
+} }
+namespace GlobalEnums { public enum FastTravelLocations { } }
+namespace GlobalEnums { public enum TubeTravelLocations { } }

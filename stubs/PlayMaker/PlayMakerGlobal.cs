@@ -1,0 +1,33 @@
+// Stand-in for PlayMaker (HutongGames.PlayMaker): only the members the plug-in calls; no rendering, physics or game logic.
+#pragma warning disable
+public class PlayMakerFSM : global::UnityEngine.MonoBehaviour { 
+        public void SendEvent(string p0) { }
+        public bool GetFsmBoolIfExists(string p0) { return default; }
+        public string FsmName;
+        public global::HutongGames.PlayMaker.Fsm Fsm;
+        public object FsmVariables;
+        public void Update() { }
+        public void FixedUpdate() { }
+        public void LateUpdate() { }
+        public void OnTriggerEnter2D() { }
+        public void OnTriggerStay2D() { }
+        public void OnTriggerExit2D() { }
+        public void Start() { }
+        public void OnParticleCollision() { }
+        public void OnCollisionEnter2D() { }
+        public void OnCollisionStay2D() { }
+        public void OnCollisionExit2D() { }
+        public int Length;
+}
+public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour { }
+public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 
+        public enum Trigger2DType { 
+        OnTriggerEnter2D,
+        OnTriggerStay2D,
+}
+}
+public class PlayMakerGlobals : global::UnityEngine.ScriptableObject { 
+        public static global::PlayMakerGlobals Instance;
+        public global::HutongGames.PlayMaker.FsmVariables Variables;
+}
+public class PlayMakerTriggerStay2D : global::UnityEngine.MonoBehaviour { }

@@ -1,0 +1,5 @@
+// Stand-in for the engine (UnityEngine): only the members the plug-in calls; no rendering, physics or game logic.
+#pragma warning disable
+namespace UnityEngine.Experimental.Rendering { public enum GraphicsFormat { 
+        R8G8B8A8_SRGB,
+} }
