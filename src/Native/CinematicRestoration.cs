@@ -14,7 +14,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Platform = GlobalEnums.Platform;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

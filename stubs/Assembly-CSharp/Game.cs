@@ -1412,11 +1412,8 @@ public class Wait : global::UnityEngine.MonoBehaviour {
 public class InteractEvents : global::UnityEngine.MonoBehaviour { 
         public void EndInteraction() { }
 }
-public class FastTravelLocations : global::UnityEngine.MonoBehaviour { 
-        public static global::FastTravelLocations None;
-}
 public class FastTravelScenes : global::UnityEngine.MonoBehaviour { 
-        public static string GetSceneName(global::FastTravelLocations p0) { return default; }
+        public static string GetSceneName(global::GlobalEnums.FastTravelLocations p0) { return default; }
 }
 public class ManagerSingleton<T> : global::UnityEngine.MonoBehaviour { 
         public static bool UnsafeInstance;

@@ -92,7 +92,6 @@ namespace GlobalEnums { public enum CollisionSide {
 namespace GlobalEnums { [System.Flags] public enum DamagePropertyFlags { 
         None,
 } }
-namespace GlobalEnums { public enum Platform { } }
 namespace GlobalEnums { public enum MapZone { } }
 namespace GlobalEnums { public enum MainMenuState { 
         MAIN_MENU,
@@ -102,5 +101,5 @@ namespace GlobalEnums { public enum SkipPromptMode {
         SKIP_PROMPT,
         NOT_SKIPPABLE_DUE_TO_LOADING,
 } }
-namespace GlobalEnums { public enum FastTravelLocations { } }
+namespace GlobalEnums { public enum FastTravelLocations { None } }
 namespace GlobalEnums { public enum TubeTravelLocations { } }

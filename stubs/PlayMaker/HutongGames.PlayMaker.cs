@@ -98,19 +98,19 @@ namespace HutongGames.PlayMaker { public class FsmObject : global::HutongGames.P
         public global::UnityEngine.Object Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmEnum : global::HutongGames.PlayMaker.NamedVariable { 
-        public bool Value;
+        public global::System.Enum Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmInt : global::HutongGames.PlayMaker.NamedVariable { 
-        public object Value;
+        public int Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmBool : global::HutongGames.PlayMaker.NamedVariable { 
         public bool Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmString : global::HutongGames.PlayMaker.NamedVariable { 
-        public object Value;
+        public string Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmVector2 : global::HutongGames.PlayMaker.NamedVariable { 
-        public object Value;
+        public global::UnityEngine.Vector2 Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmVector3 : global::HutongGames.PlayMaker.NamedVariable { 
         public bool IsNone;
