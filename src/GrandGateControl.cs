@@ -12,7 +12,6 @@ using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Cyrorix.Silksong.Core;
 using Cyrorix.Silksong.Native;
-using tk2dRuntime.TileMap;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

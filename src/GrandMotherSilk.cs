@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Cyrorix.Silksong.Native;
-using TeamCherry.PlayMaker;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -210,7 +210,7 @@ internal sealed class GameplayTrace : IDisposable{
  /// Matches only while the session is bound: the director graph in one named room, or, in sequence
  /// rooms, the listed machines plus the game's screen fader.
  /// </summary>
- static bool NeedolinFsm(Cyrorix.Silksong.Native.LocalSession session,Fsm fsm){if(!session.Bound)return false;if(session.RoomName=="Coral_Judge_Arena"&&Cyrorix.Silksong.Native.GrandGateControl.DirectorGraph(session.RoomName,fsm.GameObjectName,fsm.Name))return true;if(Cyrorix.Silksong.Native.NeedolinRevealRecovery.SequenceRoom(session.RoomName))return Cyrorix.Silksong.Native.NeedolinRevealRecovery.SequenceFsm(session.RoomName,fsm.GameObjectName,fsm.Name)||ReferenceEquals(session.Manager.screenFader_fsm?.Fsm,fsm);return false;}
+ static bool NeedolinFsm(Cyrorix.Silksong.Native.LocalSession session,Fsm fsm){if(!session.Bound)return false;if(session.RoomName=="Coral_Judge_Arena"&&Cyrorix.Silksong.GrandGateControl.DirectorGraph(session.RoomName,fsm.GameObjectName,fsm.Name))return true;if(Cyrorix.Silksong.Native.NeedolinRevealRecovery.SequenceRoom(session.RoomName))return Cyrorix.Silksong.Native.NeedolinRevealRecovery.SequenceFsm(session.RoomName,fsm.GameObjectName,fsm.Name)||ReferenceEquals(session.Manager.screenFader_fsm?.Fsm,fsm);return false;}
  /// <summary>
  /// Shares the state-change map with FsmState but reports through the session's flow reporting
  /// rather than Record. The context prints P0 when no player is current.

@@ -17,7 +17,6 @@ using HutongGames.PlayMaker;
 using HarmonyLib;
 using UnityEngine;
 using InControl;
-using Language;
 using Cyrorix.Silksong.Core;
 using UnityObject = UnityEngine.Object;
 static class ActorReferences

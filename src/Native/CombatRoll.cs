@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using TeamCherry.NestedFadeGroup;
 using UnityEngine.SceneManagement;
-using TMProOld;
 using Cyrorix.Silksong.Core;
 
 namespace Cyrorix.Silksong.Native

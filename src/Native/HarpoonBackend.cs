@@ -14,7 +14,6 @@ using Newtonsoft.Json.Serialization;
 using System;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -15,8 +15,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using BepInEx;
-using Silksong.UnityHelper.Extensions;
-using Silksong.UnityHelper.Util;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

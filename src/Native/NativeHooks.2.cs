@@ -19,9 +19,7 @@ using HutongGames.PlayMaker.Actions;
 using InControl;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using UnityEngine.Profiling;
 using System.Collections;
-using Unity.Profiling;
 
 namespace Cyrorix.Silksong.Native
 {

@@ -11,6 +11,7 @@
 using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using HarmonyLib;using HutongGames.PlayMaker;using HutongGames.PlayMaker.Actions;using UnityEngine;using static Cyrorix.Silksong.Native.FieldAccess;
 namespace Cyrorix.Silksong.Native;
 sealed partial class NativeHooks:IDisposable{
+#if REPEATED_IN_NATIVEHOOKS // these repeat NativeHooks.cs (s) and NativeHooks.26.cs (the shop fields), which are built
 readonly LocalSession s;
 /// <summary>
 /// Reflection accessors for private game fields, found by name; the generic arguments give owner
@@ -21,6 +22,7 @@ static readonly StaticField<ShopMenuStock> ExistingShop=new("existingShop");
 static readonly InstanceField<ShopMenuStock,List<ShopItemStats>> AvailableStock=new("availableStock");
 static readonly InstanceField<ShopSubItemSelection,PlayMakerFSM> StockList=new("stockList");
 static readonly InstanceField<ShopSubItemSelection,float> StockCloseTimer=new("stockCloseTimer");
+#endif
 void InstallSequenceLocks(){
 // One prefix serves all three writers, so every native lock write on a hero is recorded before it
 // happens.

@@ -20,8 +20,6 @@ using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using BepInEx.Logging;
-using SharedUtils;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;

@@ -19,7 +19,6 @@ using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using Newtonsoft.Json;
-using StateMachineBehaviours;
 using TeamCherry.Localization;
 using UnityEngine;
 

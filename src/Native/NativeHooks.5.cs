@@ -9,12 +9,10 @@
  */
 using BepInEx;
 using BepInEx.Bootstrap;
-using Dialogue;
 using GlobalEnums;
 using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
-using HutongGames.Utility;
 using System.Diagnostics;
 using System;
 using System.Linq;

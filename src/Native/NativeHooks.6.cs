@@ -17,7 +17,6 @@ using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
-using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
 using InputLib = UnityEngine.InputSystem.InputSystem;
 using PD = PlayerData;

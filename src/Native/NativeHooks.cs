@@ -23,7 +23,6 @@ using HutongGames.PlayMaker.Actions;
 using RuntimeMachine = HutongGames.PlayMaker.Fsm;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using tk2dRuntime;
 
 namespace Cyrorix.Silksong.Native
 {

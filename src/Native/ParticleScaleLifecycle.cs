@@ -6,7 +6,6 @@
  * liveness and hierarchy lookups so the logic can run against substitutes.
  */
 using System.Reflection;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 
 namespace Cyrorix.Silksong.Native;

@@ -19,7 +19,6 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 using UnityEngine.Rendering;
 

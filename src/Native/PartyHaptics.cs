@@ -17,7 +17,6 @@ using System;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,6 +1,6 @@
 using System; using System.Collections; using System.Collections.Generic; using System.Linq;
 using InControl; using UnityEngine; using UnityEngine.UI;
-using TeamCherry.NestedFadeGroup; using TMProOld; using Cyrorix.Silksong.Core;
+using TeamCherry.NestedFadeGroup; using Cyrorix.Silksong.Core;
 
 namespace Cyrorix.Silksong.Native
 {

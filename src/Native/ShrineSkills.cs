@@ -18,7 +18,6 @@ using UnityEngine;
 using TeamCherry.Cinematics;
 using TeamCherry.Localization;
 using TMPro;
-using UnityEngine.Playables;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 

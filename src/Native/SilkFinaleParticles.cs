@@ -9,7 +9,6 @@ using System;
 using GlobalEnums;
 using HutongGames.PlayMaker;
 using Cyrorix.Silksong.Core;
-using TeamCherry.SharedUtils;
 using UnityEngine;
 using ParticleMains = UnityEngine.ParticleSystem.MainModule;
 

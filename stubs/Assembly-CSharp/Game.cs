@@ -69,16 +69,6 @@ public class PlayerData {
         public object CurrentSilkRegenMax;
         public bool HasWhiteFlower;
 }
-public class GlobalSettings { 
-        public static object Gameplay;
-}
-public class Framework : global::UnityEngine.MonoBehaviour { }
-public class GameplayData { }
-public class GenericVariableExtension : global::UnityEngine.MonoBehaviour { }
-public class Generic : global::UnityEngine.MonoBehaviour { 
-        public class Audio { }
-}
-public class Dialogue : global::UnityEngine.MonoBehaviour { }
 public class HeroController : global::UnityEngine.Object { 
         public event global::System.Action heroInPosition;
         public T GetComponent<T>() { return default; }
@@ -197,9 +187,6 @@ public class HeroController : global::UnityEngine.Object {
         public float TimeLeft;
 }
 }
-public class Language : global::UnityEngine.MonoBehaviour { 
-        public static global::TeamCherry.Localization.LanguageCode CurrentLanguage() { return default; }
-}
 public class ReportCapture : global::UnityEngine.MonoBehaviour { 
         public ReportCapture(object p0, string p1, object p2, object p3, object p4, object p5, global::HeroController[] p6) { }
         public static string HashAssembly(global::System.Reflection.Assembly p0) { return default; }
@@ -275,7 +262,7 @@ public class HeroAnimationController : global::UnityEngine.MonoBehaviour {
         public object GetClip(string p0) { return default; }
         public bool controlEnabled;
 }
-public class tk2dSprite : global::UnityEngine.MonoBehaviour { 
+public class tk2dSprite : tk2dBaseSprite { 
         public void SetSprite(object p0, object p1) { }
         public object FlipX;
         public object color;
@@ -283,7 +270,7 @@ public class tk2dSprite : global::UnityEngine.MonoBehaviour {
         public bool Collection;
         public object spriteId;
 }
-public class HeroActions : global::UnityEngine.MonoBehaviour { 
+public class HeroActions : global::InControl.PlayerActionSet { 
         public string Save() { return default; }
         public void Load(string p0) { }
         public object Destroy() { return default; }
@@ -326,7 +313,7 @@ public class HeroActions : global::UnityEngine.MonoBehaviour {
         public global::InControl.InputDeviceClass LastDeviceClass;
 }
 public class HeroAudioController : global::UnityEngine.MonoBehaviour { }
-public class ToolItemSkill : global::UnityEngine.MonoBehaviour { 
+public class ToolItemSkill : ToolItem { 
         public bool IsUnlocked;
         public bool IsUnlockedNotHidden;
 }
@@ -401,10 +388,6 @@ public enum ToolItemType {
         Skill,
         Blue,
         Yellow,
-}
-public class NestedFadeGroupBase : global::UnityEngine.MonoBehaviour { 
-        public void FadeTo(float p0, float p1, object p2, bool p3, object p4) { }
-        public float AlphaSelf;
 }
 public class DamageHero : global::UnityEngine.MonoBehaviour { 
         public void SetCooldown(float p0) { }
@@ -570,7 +553,7 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         MrMushroom,
 }
 }
-public class TransitionPoint : global::UnityEngine.MonoBehaviour { 
+public class TransitionPoint : InteractableBase { 
         public global::GlobalEnums.GatePosition GetGatePosition() { return default; }
         public void Interact() { }
         public bool customFade;
@@ -592,7 +575,6 @@ public class TransitionPoint : global::UnityEngine.MonoBehaviour {
 }
 public class ToolItemStatesLiquidReportBottleBroken : global::UnityEngine.MonoBehaviour { }
 public class ToolItemStatesLiquidRefillRefills : global::UnityEngine.MonoBehaviour { }
-public class TryReplenishTools : global::UnityEngine.MonoBehaviour { }
 public class FloatingCrestSlotsData { 
         public global::System.Collections.Generic.KeyValuePair<string, global::ToolCrestsData.SlotData>[] Enumerate() { return default; }
         public global::ToolCrestsData.SlotData GetData(string p0) { return default; }
@@ -658,7 +640,7 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public bool IsInside;
         public void insideGameObjects() { }
 }
-public class GamepadVibrationMixer : global::UnityEngine.MonoBehaviour { 
+public class GamepadVibrationMixer : VibrationMixer { 
         public GamepadVibrationMixer(object p0) { }
         public void Update(float p0) { }
         public void StopAllEmissions() { }
@@ -730,7 +712,7 @@ public class CameraTarget : global::UnityEngine.MonoBehaviour {
 public class CameraTargetMethods : global::UnityEngine.MonoBehaviour { 
         public void SendMethod() { }
 }
-public class Remasker : global::UnityEngine.MonoBehaviour { }
+public class Remasker : MaskerBase { }
 public class TransitionPointDoorAnim : global::UnityEngine.MonoBehaviour { 
         public void DoorEnterAnimRoutine() { }
 }
@@ -754,12 +736,6 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public enum ReplenishMethod { 
         Bench,
 }
-}
-public class GetPlayerDataInt : global::UnityEngine.MonoBehaviour { 
-        public object intName;
-        public global::UnityEngine.GameObject storeValue;
-        public object Fsm;
-        public void OnEnter() { }
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -811,21 +787,13 @@ public class GameCameras : global::UnityEngine.MonoBehaviour {
 public class BounceBalloon : global::UnityEngine.MonoBehaviour { 
         public void CancelBounce() { }
 }
-public class SendEventByName : global::UnityEngine.MonoBehaviour { 
-        public void Finish() { }
-        public void OnEnter() { }
-        public object sendEvent;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object delay;
-        public object eventTarget;
-}
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
         public void CloseAndEnd() { }
         public void Close() { }
         public void StartConversation() { }
 }
-public class NPCControlBase : global::UnityEngine.MonoBehaviour { 
+public class NPCControlBase : InteractableBase { 
         public void EndDialogue() { }
         public string IsQueued;
         public void MovePlayer() { }
@@ -834,7 +802,7 @@ public class NPCControlBase : global::UnityEngine.MonoBehaviour {
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
 }
-public class PlayMakerNPC : global::UnityEngine.MonoBehaviour { 
+public class PlayMakerNPC : NPCControlBase { 
         public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { }
         public void ForceEndDialogue() { }
         public string IsQueued;
@@ -856,38 +824,8 @@ public class TimeManager : global::UnityEngine.MonoBehaviour {
         public static object Type;
 }
 }
-public class HeroControllerMethods : global::UnityEngine.MonoBehaviour { 
-        public static object Method;
-        public string method;
-        public void OnEnter() { }
-        public void OnUpdate() { }
-        public void SendMethod() { }
-        public object Fsm;
-}
-public class EndDialogue : global::UnityEngine.MonoBehaviour { 
-        public bool Finished;
-        public object ReturnControl;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public global::HutongGames.PlayMaker.FsmState State;
-}
-public class CreateObject : global::UnityEngine.MonoBehaviour { 
-        public object storeObject;
-        public bool Enabled;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object spawnPoint;
-        public global::HutongGames.PlayMaker.FsmVector3 position;
-        public global::HutongGames.PlayMaker.FsmVector3 rotation;
-}
-public class OpenFastTravelUI : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
-        public global::HutongGames.PlayMaker.FsmState State;
-        public global::HutongGames.PlayMaker.FsmGameObject SpawnedUI;
-        public global::HutongGames.PlayMaker.FsmEvent ClosedEvent;
-        public global::HutongGames.PlayMaker.FsmObject StoreDestinationTune;
-}
 public class FastTravelMap : global::UnityEngine.MonoBehaviour { }
-public class InspectDoor : global::UnityEngine.MonoBehaviour { 
+public class InspectDoor : InteractableBase { 
         public void Interact() { }
 }
 public class ParticleDamageHero : global::UnityEngine.MonoBehaviour { 
@@ -901,7 +839,7 @@ public class UniqueList<T> : global::UnityEngine.MonoBehaviour {
 public interface ICancellable { 
         void DoCancellation();
 }
-public class InventoryPaneStandalone : global::UnityEngine.Component { 
+public class InventoryPaneStandalone : InventoryPaneBase { 
         public void PaneEnd() { }
 }
 public class MaggotRegion : global::UnityEngine.MonoBehaviour { }
@@ -944,12 +882,7 @@ public class FastTravelCutscene : global::UnityEngine.MonoBehaviour {
         public void Start() { }
 }
 public class UIMsgProxy : global::UnityEngine.MonoBehaviour { }
-public class ItemReceptacle : global::UnityEngine.MonoBehaviour { }
-public class AccelerateToY : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object State;
-        public global::HutongGames.PlayMaker.FsmFloat targetSpeed;
-}
+public class ItemReceptacle : NPCControlBase { }
 public class HeroTalkAnimation : global::UnityEngine.MonoBehaviour { 
         public static void ExitConversation(global::System.Action p0) { }
 }
@@ -977,12 +910,6 @@ public class StatusVignette : global::UnityEngine.MonoBehaviour {
         public static void AddStatus(object p0) { }
         public static void RemoveStatus(object p0) { }
         public static object StatusTypes;
-}
-public class FindGameObject : global::UnityEngine.MonoBehaviour { 
-        public void Find() { }
-        public global::UnityEngine.GameObject withTag;
-        public global::UnityEngine.GameObject store;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
 }
 public class EventRegister : global::UnityEngine.MonoBehaviour { 
         public static void SendEvent(object p0, global::UnityEngine.GameObject p1) { }
@@ -1022,22 +949,14 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public void ProcessList() { }
         public void Activate() { }
 }
-public class ActivateGameObject : global::UnityEngine.MonoBehaviour { 
-        public global::UnityEngine.GameObject activate;
-}
 public class hz : global::UnityEngine.MonoBehaviour { 
         public object session;
         public global::HutongGames.PlayMaker.Fsm source;
         public object state;
         public object action;
 }
-public class OpenTubeTravelMap : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
-        public object State;
-        public object Fsm;
-}
 public class TubeTravelMap : global::UnityEngine.MonoBehaviour { }
-public class StagTravel : global::UnityEngine.MonoBehaviour { }
+public class StagTravel : FastTravelCutscene { }
 public class tk2dCamera : global::UnityEngine.MonoBehaviour { 
         public void UpdateCameraMatrix() { }
         public float ZoomFactor;
@@ -1055,14 +974,6 @@ public class tk2dBaseSprite : global::UnityEngine.MonoBehaviour {
         public void UpdateMaterial() { }
         public bool Collection;
 }
-public class WaitForHeroInPosition : global::UnityEngine.MonoBehaviour { 
-        public void Finish() { }
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public global::HutongGames.PlayMaker.FsmState State;
-        public global::HutongGames.PlayMaker.FsmEvent sendEvent;
-        public bool Entered;
-        public bool Finished;
-}
 public class UIManager : global::UnityEngine.MonoBehaviour { 
         public void UIGoToControllerMenu() { }
         public void UIGoToKeyboardMenu() { }
@@ -1076,10 +987,6 @@ public class UIManager : global::UnityEngine.MonoBehaviour {
         public bool inputModule;
 }
 public class MaskerBase : global::UnityEngine.MonoBehaviour { }
-public class WaitForSceneAudioSnapshotsApplied : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.FsmEvent SendEvent;
-        public bool Enabled;
-}
 public class HeroControllerStates : global::UnityEngine.MonoBehaviour { 
         public bool dead;
         public bool recoiling;
@@ -1124,17 +1031,10 @@ public class HazardRespawnMarker : global::UnityEngine.MonoBehaviour {
 }
 }
 public class SlideSurface : global::UnityEngine.MonoBehaviour { }
-public class DistanceFly : global::UnityEngine.MonoBehaviour { }
 public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour { 
         public static bool IsActive;
         public void OkButtonClicked() { }
         public void Hide() { }
-}
-public class SendEventToRegister : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public global::HutongGames.PlayMaker.FsmState State;
-        public object Finished;
-        public void OnEnter() { }
 }
 public class HeroLockState : global::UnityEngine.MonoBehaviour { 
         public global::HutongGames.PlayMaker.FsmState State;
@@ -1145,11 +1045,6 @@ public class CollectableItem : global::UnityEngine.MonoBehaviour {
 }
 public class SimpleShopMenu : global::UnityEngine.MonoBehaviour { 
         public void SetStock() { }
-}
-public class GetShopObject : global::UnityEngine.MonoBehaviour { 
-        public void DoAction() { }
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object StoreObject;
 }
 public class ShopMenuStock : global::UnityEngine.MonoBehaviour { 
         public global::System.Action HideCurrencyCounters;
@@ -1172,19 +1067,9 @@ public class DeliveryQuestItem : global::UnityEngine.MonoBehaviour {
         public int MaxCount;
 }
 }
-public class AutoEquipTool : global::UnityEngine.MonoBehaviour { }
 public class CinematicSkipPopup : global::UnityEngine.MonoBehaviour { }
 public class UnlockablePropBase : global::UnityEngine.MonoBehaviour { 
         public void Opened() { }
-}
-public class AddTempStatusVignette : global::UnityEngine.MonoBehaviour { 
-        public void Finish() { }
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-}
-public class SetPosition : global::UnityEngine.MonoBehaviour { 
-        public object x;
-        public object vector;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
 }
 public class Breakable : global::UnityEngine.MonoBehaviour { }
 public interface IHitResponder { 
@@ -1196,14 +1081,6 @@ public interface IHitResponder {
 }
 public class RangeAttacker : global::UnityEngine.MonoBehaviour { }
 public class RangeAttackGroup : global::UnityEngine.MonoBehaviour { }
-public class DamageHeroDirectly : global::UnityEngine.MonoBehaviour { 
-        public object damager;
-        public object damageAmount;
-        public bool spikeHazard;
-        public bool sinkHazard;
-        public object Fsm;
-        public bool Enabled;
-}
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
         public static bool IsPerforming;
         public void Start() { }
@@ -1230,12 +1107,7 @@ public class CustomSceneManager : global::UnityEngine.MonoBehaviour {
         public bool IsAudioSnapshotsApplied;
         public object darknessLevel;
 }
-public class GetHero : global::UnityEngine.MonoBehaviour { 
-        public void OnEnter() { }
-        public object storeResult;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-}
-public class FrostRegion : global::UnityEngine.MonoBehaviour { 
+public class FrostRegion : TrackTriggerObjects { 
         public static global::System.Collections.Generic.IEnumerable<global::FrostRegion> FrostRegions;
         public void OnInsideStateChanged() { }
         public void OnDisable() { }
@@ -1289,11 +1161,9 @@ public class Downspike : global::UnityEngine.MonoBehaviour {
         public void TryDownBounce() { }
         public void OnAnimationEventTriggered() { }
 }
-public class Trigger2dEventLayer : global::UnityEngine.MonoBehaviour { }
 public interface ISimpleShopItem { 
         int GetCost();
 }
-public class TMP_FontAsset : global::UnityEngine.MonoBehaviour { }
 public class AttackToolBinding : global::UnityEngine.MonoBehaviour { 
         public static object Up;
         public static object Down;
@@ -1321,58 +1191,13 @@ public class PowerUpGetMsg : global::UnityEngine.MonoBehaviour { }
 public class ToolCrestUIMsg : global::UnityEngine.MonoBehaviour { }
 public class ExtraToolSlotUIMsg : global::UnityEngine.MonoBehaviour { }
 public class UIMsgBase<T> : global::UnityEngine.MonoBehaviour { }
-public class Tk2dPlayAnimation : global::UnityEngine.MonoBehaviour { 
-        public object clipName;
-}
-public class Tk2dPlayAnimationV2 : global::UnityEngine.MonoBehaviour { 
-        public object clipName;
-}
 public class WorldRumbleManager : global::UnityEngine.MonoBehaviour { 
         public void AddPreventer(global::UIMsgProxy p0) { }
         public void RemovePreventer(global::UIMsgProxy p0) { }
 }
-public class AudioPlayerOneShotSingle : global::UnityEngine.MonoBehaviour { 
-        public object audioClip;
-        public global::UnityEngine.GameObject audioPlayer;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlayerOneShotSingleV2 : global::UnityEngine.MonoBehaviour { 
-        public object audioClip;
-        public global::UnityEngine.GameObject audioPlayer;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlay : global::UnityEngine.MonoBehaviour { 
-        public object oneShotClip;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlaySimple : global::UnityEngine.MonoBehaviour { 
-        public object oneShotClip;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlaySimpleV2 : global::UnityEngine.MonoBehaviour { 
-        public object oneShotClip;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlayV2 : global::UnityEngine.MonoBehaviour { 
-        public object oneShotClip;
-        public global::HutongGames.PlayMaker.FsmFloat volume;
-}
-public class AudioPlayRandomSingle : global::UnityEngine.MonoBehaviour { 
-        public object audioClip;
-}
 public class FastTravelMapButton : global::UnityEngine.MonoBehaviour { }
 public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { }
 public class TubeTravelMapButton : global::UnityEngine.MonoBehaviour { }
-public class CallMethodProper : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object behaviour;
-        public object methodName;
-        public object[] parameters;
-}
-public class SendMessage : global::UnityEngine.MonoBehaviour { 
-        public global::FunctionCall functionCall;
-}
-public class SetPlayerDataBool : global::UnityEngine.MonoBehaviour { }
 public class ObjectPool : global::UnityEngine.MonoBehaviour { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public void Spawn() { }
@@ -1396,20 +1221,8 @@ public class PoisonPouchEventCaller : global::UnityEngine.MonoBehaviour { }
 public class PoisonTintBase : global::UnityEngine.MonoBehaviour { }
 public class HeroNailImbuement : global::UnityEngine.Component { }
 public class ScreenFlashLifeblood : global::UnityEngine.MonoBehaviour { }
-public class CheckIfToolEquipped : global::UnityEngine.MonoBehaviour { }
 public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { }
-public class Tk2dPlayAnimationWithEvents : global::UnityEngine.MonoBehaviour { 
-        public object clipName;
-        public object animationCompleteEvent;
-}
-public class SetVelocity2d : global::UnityEngine.MonoBehaviour { 
-        public bool everyFrame;
-}
-public class Wait : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.FsmFloat time;
-        public object finishEvent;
-}
-public class InteractEvents : global::UnityEngine.MonoBehaviour { 
+public class InteractEvents : InteractableBase { 
         public void EndInteraction() { }
 }
 public class FastTravelScenes : global::UnityEngine.MonoBehaviour { 
@@ -1421,25 +1234,9 @@ public class ManagerSingleton<T> : global::UnityEngine.MonoBehaviour {
 public class CameraLockArea : global::UnityEngine.MonoBehaviour { 
         public void OnInsideStateChanged() { }
 }
-public class BeginSceneTransition : global::UnityEngine.MonoBehaviour { 
-        public object sceneName;
-        public object entryGateName;
-}
-public class Trigger2dEvent : global::UnityEngine.MonoBehaviour { }
 public class Helper : global::UnityEngine.MonoBehaviour { 
         public static bool IsRayHittingNoTriggers(global::UnityEngine.Vector3 p0, global::UnityEngine.Vector2 p1, float p2, int p3, ref global::UnityEngine.RaycastHit2D p4) { return default; }
 }
-public class Tk2dPlayAnimationWithEventsV2 : global::UnityEngine.MonoBehaviour { 
-        public object clipName;
-        public object animationCompleteEvent;
-}
-public class Tk2dPlayAnimationWithEventsV3 : global::UnityEngine.MonoBehaviour { 
-        public object clipName;
-        public object animationCompleteEvent;
-}
-public class Tk2dWatchAnimationEvents : global::UnityEngine.MonoBehaviour { }
-public class Tk2dWatchAnimationEventsV2 : global::UnityEngine.MonoBehaviour { }
-public class Tk2dWatchAnimationEventsV3 : global::UnityEngine.MonoBehaviour { }
 public static class ScreenFaderUtils { 
         public static object GetColour() { return default; }
         public static void Fade(object p0, global::UnityEngine.Color p1, float p2) { }
@@ -1447,22 +1244,11 @@ public static class ScreenFaderUtils {
 public static class FSMUtility { 
         public static void SendEventToGameObject(global::UnityEngine.GameObject p0, string p1, bool p2) { }
 }
-public class Tk2dPlayAnimationWait : global::UnityEngine.MonoBehaviour { 
-        public object ClipName;
-        public object AnimationCompleteEvent;
-}
-public class Tk2dPlayAnimationWaitV2 : global::UnityEngine.MonoBehaviour { 
-        public object ClipName;
-        public object AnimationCompleteEvent;
-}
 public class AudioManager : global::UnityEngine.MonoBehaviour { 
         public void ApplyMusicCue() { }
 }
 public class YesNoAction : global::UnityEngine.MonoBehaviour { }
 public class QuestYesNoBox : global::UnityEngine.Component { }
-public class ScreenFader : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.FsmFloat duration;
-}
 public static class HeroUtility { 
         public static void CancelCancellables() { }
 }
@@ -1482,11 +1268,6 @@ public class HudGlobalHide : global::UnityEngine.MonoBehaviour {
 }
 public class SaveGameData { }
 public class SceneData { }
-public class QueueMemoryFullHeal : global::UnityEngine.MonoBehaviour { 
-        public void OnEnter() { }
-}
-public class ListenForInventory : global::UnityEngine.MonoBehaviour { }
-public class ListenForInventoryShortcut : global::UnityEngine.MonoBehaviour { }
 public class InventoryItemToolManager : global::UnityEngine.MonoBehaviour { 
         public void CanChangeEquips() { }
 }
@@ -1525,23 +1306,6 @@ public class CameraOffsetArea : global::UnityEngine.MonoBehaviour {
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
 }
-public class CreateObjectV2 : global::UnityEngine.MonoBehaviour { 
-        public void OnEnter() { }
-}
-public class RunFSM : global::UnityEngine.MonoBehaviour { }
-public class ArrayForEach : global::UnityEngine.MonoBehaviour { }
-public class HeroRelinquishControlDynamic : global::UnityEngine.MonoBehaviour { 
-        public void OnEnter() { }
-        public void OnUpdate() { }
-        public void OnExit() { }
-}
-public class SetHeroStunned : global::UnityEngine.MonoBehaviour { 
-        public void OnEnter() { }
-        public void OnExit() { }
-}
-public class AddHeroInputBlocker : global::UnityEngine.MonoBehaviour { }
-public class RemoveHeroInputBlocker : global::UnityEngine.MonoBehaviour { }
-public class DamageHeroDirectlyV2 : global::UnityEngine.MonoBehaviour { }
 public class NailSlash : global::UnityEngine.MonoBehaviour { 
         public void QueueBounce() { }
         public void DownBounce() { }
@@ -1568,7 +1332,6 @@ public class tk2dSpriteAnimationFrame : global::UnityEngine.MonoBehaviour {
 }
 public class BounceShared : global::UnityEngine.MonoBehaviour { }
 public class BattleSceneEnemy : global::UnityEngine.MonoBehaviour { }
-public class FinishFSM : global::UnityEngine.MonoBehaviour { }
 public class NoWaterInteractionRegion : global::UnityEngine.MonoBehaviour { 
         public static bool HeroInside;
 }
@@ -1581,30 +1344,11 @@ public class EventRegisterEvents : global::UnityEngine.MonoBehaviour {
         public static object HealthUpdate;
         public static int CinematicSkipped;
 }
-public class ListenForLeft : global::UnityEngine.MonoBehaviour { 
-        public object isPressed;
-}
-public class ListenForRight : global::UnityEngine.MonoBehaviour { 
-        public object isPressed;
-}
-public class ListenForJump : global::UnityEngine.MonoBehaviour { }
-public class ListenForAttack : global::UnityEngine.MonoBehaviour { }
-public class SetVelocityByScale : global::UnityEngine.MonoBehaviour { }
-public class GetVelocity2d : global::UnityEngine.MonoBehaviour { }
-public class FloatCompare : global::UnityEngine.MonoBehaviour { }
-public class SendEventByScale : global::UnityEngine.MonoBehaviour { }
-public class UmbrellaMotionX : global::UnityEngine.MonoBehaviour { }
-public class CheckIsCharacterGrounded : global::UnityEngine.MonoBehaviour { }
-public class Tk2dPlayFrame : global::UnityEngine.MonoBehaviour { }
-public class ListenForPromptContinue : global::UnityEngine.MonoBehaviour { }
 public class FunctionCall : global::UnityEngine.MonoBehaviour { 
         public string ParameterType;
         public object FloatParameter;
         public string FunctionName;
         public global::HutongGames.PlayMaker.FsmObject ObjectParameter;
-}
-public class CheckTrackTriggerCount : global::UnityEngine.MonoBehaviour { 
-        public global::HutongGames.PlayMaker.FsmOwnerDefault target;
 }
 public class MenuSelectable : global::UnityEngine.MonoBehaviour { }
 public class MenuAudioController : global::UnityEngine.MonoBehaviour { 
@@ -1631,12 +1375,10 @@ public class PlayerDataTest : global::UnityEngine.MonoBehaviour {
         public bool IsFulfilled;
 }
 public class CurrencyCounterTyped<T> : global::UnityEngine.MonoBehaviour { }
-public class ListenForAttackV2 : global::UnityEngine.MonoBehaviour { }
 public class ArrayForEnumAttribute : global::UnityEngine.MonoBehaviour { 
         public static int GetArrayLength(global::System.Type p0) { return default; }
 }
 public class SerializableNamedList<T0, T1> : global::UnityEngine.MonoBehaviour { }
-public class CanHeroTakeDamage : global::UnityEngine.MonoBehaviour { }
 public class SimpleShopItemDisplay : global::UnityEngine.MonoBehaviour { }
 public class SimpleShopMenuOwner : global::UnityEngine.MonoBehaviour { }
 public class BreakableHolder : global::UnityEngine.MonoBehaviour { }
@@ -1655,4 +1397,21 @@ public class HeroSlabCapture : global::UnityEngine.MonoBehaviour {
 public static class Collision2DUtils { 
         public static global::UnityEngine.FontStyle GetSafeContact(global::UnityEngine.Collision2D p0) { return default; }
 }
-public class SetMeshRenderer : global::UnityEngine.MonoBehaviour { }
+
+public enum CurrencyType { Money, Shard }
+public enum AttackTypes { }
+/// <summary>The screen fader: its sprite's alpha is how far the screen has faded out.</summary>
+public class ScreenFaderState : global::UnityEngine.MonoBehaviour {
+        private static ScreenFaderState instance;
+        private global::UnityEngine.SpriteRenderer spriteRenderer;
+        public static float Alpha => instance != null && instance.spriteRenderer != null ? instance.spriteRenderer.color.a : 0f;
+}
+namespace GlobalSettings {
+        public static class Gameplay {
+                public static float MaggotCharmEnterWaterAddTime;
+                public static global::ToolItem MaggotCharm;
+                public static global::ToolCrest SpellCrest;
+                public static int[] CurrencyCaps = { int.MaxValue, int.MaxValue };
+                public static int GetCurrencyCap(global::CurrencyType type) => CurrencyCaps[(int)type];
+        }
+}

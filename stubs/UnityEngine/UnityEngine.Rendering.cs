@@ -1,7 +1,8 @@
 // Stand-in for the engine (UnityEngine): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
 namespace UnityEngine.Rendering { public struct AsyncGPUReadbackRequest { 
-        public T GetData<T>() { return default; }
+        internal global::System.Array data;
+        public global::Unity.Collections.NativeArray<T> GetData<T>() where T : struct => new global::Unity.Collections.NativeArray<T>((T[])data);
         public bool hasError;
         public int width;
         public int height;
@@ -12,4 +13,10 @@ namespace UnityEngine.Rendering { public class AsyncGPUReadback {
 namespace UnityEngine.Rendering { public class GraphicsSettings : global::UnityEngine.MonoBehaviour { 
         public static object transparencySortMode;
         public static object transparencySortAxis;
+} }
+namespace Unity.Collections { public struct NativeArray<T> where T : struct {
+        readonly T[] items;
+        public NativeArray(T[] items) { this.items = items ?? new T[0]; }
+        public int Length => items?.Length ?? 0;
+        public T[] ToArray() => (T[])(items ?? new T[0]).Clone();
 } }
