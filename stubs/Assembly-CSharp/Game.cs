@@ -1,7 +1,7 @@
 // Stand-in for the game (Assembly-CSharp): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
 public class PlayerData { 
-        public object GetToolData(string p0) { return default; }
+        public global::ToolItemsData.Data GetToolData(string p0) { return default; }
         public void SetHazardRespawn(object p0) { }
         public void CaptureToolAmountsOverride() { }
         public void TakeSilk(int p0) { }
@@ -66,22 +66,19 @@ public class PlayerData {
         public void AddShards() { }
         public void TakeShards() { }
         public string hazardRespawnFacing;
-        public object CurrentSilkRegenMax;
+        public int CurrentSilkRegenMax;
         public bool HasWhiteFlower;
 }
-public class HeroController : global::UnityEngine.Object { 
+public class HeroController : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action heroInPosition;
-        public T GetComponent<T>() { return default; }
         public bool IsBlocked(object p0) { return default; }
         public void StartAnimationControl(int p0) { }
         public void RegainControl() { }
-        public T GetComponentsInChildren<T>(bool p0) { return default; }
         public void AddToMaggotCharmTimer(float p0) { }
         public void SetSilkRegenBlocked(bool p0) { }
         public void SetIsMaggoted(bool p0) { }
         public void TakeSilk(int p0) { }
         public bool IsInputBlocked() { return default; }
-        public void StopAllCoroutines() { }
         public void AddHealth(int p0) { }
         public void AddInputBlocker(object p0) { }
         public void RemoveInputBlocker(object p0) { }
@@ -92,7 +89,6 @@ public class HeroController : global::UnityEngine.Object {
         public void RecoilDown() { }
         public float GetMaxFallVelocity() { return default; }
         public void RemoveLockStates(global::GlobalEnums.HeroLockStates p0) { }
-        public T GetComponents<T>() { return default; }
         public void CancelAttack() { }
         public void CancelDamageRecoil() { }
         public void ResetAllCrestState() { }
@@ -107,7 +103,6 @@ public class HeroController : global::UnityEngine.Object {
         public void RefillAll() { }
         public void CharmUpdate() { }
         public void ResetVelocity() { }
-        public global::HeroChargeEffects GetComponentInChildren<T>(bool p0) { return default; }
         public void RelinquishControl() { }
         public void StopAnimationControlVersioned() { }
         public void SceneInit() { }
@@ -126,11 +121,9 @@ public class HeroController : global::UnityEngine.Object {
         public void IgnoreInput() { }
         public void ExitUpdraft() { }
         public void EnterUpdraft(float p0) { }
-        public object GetComponent(global::System.Type p0) { return default; }
         public void CriticalDamage() { }
         public bool CanOpenInventory() { return default; }
         public bool CanNailArt() { return default; }
-        public void StartCoroutine(global::System.Collections.IEnumerator p0) { }
         public global::System.Collections.IEnumerator EnterScene(global::TransitionPoint p0, float p1, bool p2, global::System.Action p3, bool p4) { return default; }
         public void SuppressRefillSound(int p0) { }
         public void ClearEffectsInstant() { }
@@ -145,18 +138,16 @@ public class HeroController : global::UnityEngine.Object {
         public int AnimationControlVersion;
         public global::HeroControllerStates cState;
         public global::UnityEngine.Rigidbody2D Body;
-        public global::UnityEngine.Transform transform;
-        public string hero_state;
+        public global::GlobalEnums.ActorStates hero_state;
         public bool acceptingInput;
         public bool IsStunned;
         public global::GlobalEnums.DamageMode damageMode;
-        public object HasAnimationControl;
+        public bool HasAnimationControl;
         public bool ForceWalkingSound;
         public global::GlobalEnums.HeroLockStates HeroLockState;
         public global::PlayerData playerData;
         public bool isHeroInPosition;
         public byte PoisonHealthCount;
-        public global::UnityEngine.GameObject gameObject;
         public void GetCanAirDashCancel() { }
         public void CanDash() { }
         public void CanDoubleJump() { }
@@ -169,10 +160,10 @@ public class HeroController : global::UnityEngine.Object {
         public void CanWallScramble() { }
         public void TakeQuickDamage() { }
         public bool IsGravityApplied;
-        public bool vignette;
+        public global::UnityEngine.SpriteRenderer vignette;
         public static global::HeroController instance;
-        public object spellControl;
-        public bool heroLight;
+        public global::PlayMakerFSM spellControl;
+        public global::HeroLight heroLight;
         public void CocoonBroken() { }
         public void SetupDeliveryItems() { }
         public void TickDeliveryItems() { }
@@ -240,6 +231,10 @@ public class ToolCrest : global::UnityEngine.MonoBehaviour {
         public object AttackBinding;
         public bool IsLocked;
 }
+        public bool IsEquipped;
+}
+public class tk2dSpriteAnimation : global::UnityEngine.MonoBehaviour {
+        public global::tk2dSpriteAnimationClip[] clips;
 }
 public class tk2dSpriteAnimator : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action<global::tk2dSpriteAnimator, global::tk2dSpriteAnimationClip> AnimationCompleted;
@@ -247,19 +242,19 @@ public class tk2dSpriteAnimator : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteAnimationClip GetClipByName(string p0) { return default; }
         public void Play(object p0) { }
         public global::tk2dSpriteAnimationClip CurrentClip;
-        public bool Library;
+        public global::tk2dSpriteAnimation Library;
         public int CurrentFrame;
 }
 public class tk2dSpriteAnimationClip : global::UnityEngine.MonoBehaviour { 
-        public static object WrapMode;
+        public enum WrapMode { Loop, LoopSection, Once }
         public float fps;
         public object[] frames;
-        public object wrapMode;
+        public global::tk2dSpriteAnimationClip.WrapMode wrapMode;
         public int loopStart;
 }
 public class HeroAnimationController : global::UnityEngine.MonoBehaviour { 
         public void PlayClip(string p0) { }
-        public object GetClip(string p0) { return default; }
+        public global::tk2dSpriteAnimationClip GetClip(string p0) { return default; }
         public bool controlEnabled;
 }
 public class tk2dSprite : tk2dBaseSprite { 
@@ -267,17 +262,14 @@ public class tk2dSprite : tk2dBaseSprite {
         public object FlipX;
         public object color;
         public bool HasKeywordsDefined;
-        public bool Collection;
         public object spriteId;
 }
 public class HeroActions : global::InControl.PlayerActionSet { 
         public string Save() { return default; }
         public void Load(string p0) { }
         public object Destroy() { return default; }
-        public object ClearInputState() { return default; }
         public global::InControl.PlayerAction Jump;
         public global::InControl.PlayerAction Attack;
-        public global::InControl.InputDevice Device;
         public global::InControl.BindingListenOptions ListenOptions;
         public bool Enabled;
         public global::InControl.PlayerAction Left;
@@ -302,7 +294,7 @@ public class HeroActions : global::InControl.PlayerActionSet {
         public object RsRight;
         public object RsUp;
         public object RsDown;
-        public object ExcludeDevices;
+        public global::System.Collections.Generic.List<global::InControl.InputDevice> ExcludeDevices;
         public global::InControl.PlayerAction MenuSubmit;
         public global::InControl.PlayerAction MenuCancel;
         public global::InControl.PlayerAction MenuSuper;
@@ -315,12 +307,8 @@ public class HeroActions : global::InControl.PlayerActionSet {
 public class HeroAudioController : global::UnityEngine.MonoBehaviour { }
 public class ToolItemSkill : ToolItem { 
         public bool IsUnlocked;
-        public bool IsUnlockedNotHidden;
 }
-public class ToolCrestsData { 
-        public global::System.Collections.Generic.KeyValuePair<string, global::ToolCrestsData.Data>[] Enumerate() { return default; }
-        public global::ToolCrestsData.Data GetData(string p0) { return default; }
-        public void SetData(string p0, object p1) { }
+public class ToolCrestsData : global::SerializableNamedList<global::ToolCrestsData.Data, global::ToolCrestsData.NamedData> { 
         public class SlotData { 
         public string EquippedTool;
         public bool IsUnlocked;
@@ -334,10 +322,13 @@ public class ToolCrestsData {
 }
 public class SceneLoad : global::UnityEngine.MonoBehaviour { 
         public string TargetSceneName;
-        public object SceneLoadInfo;
+        public global::GameManager.SceneLoadInfo SceneLoadInfo;
         public bool WaitForFade;
 }
 public class ToolItem : global::UnityEngine.MonoBehaviour { 
+        public struct UsageOptions {
+        public int SilkRequired;
+}
         public bool HudSpriteModified;
         public global::UnityEngine.Sprite InventorySpriteModified;
         public global::ToolItemType Type;
@@ -345,12 +336,13 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         public bool UsableWhenEmpty;
         public bool IsUnlockedNotHidden;
         public bool DisplayAmountText;
-        public object Usage;
+        public global::ToolItem.UsageOptions Usage;
         public object Description;
         public void Unlock() { }
         public void SetUnlockedTestsComplete() { }
         public object DisplayName;
         [System.Flags] public enum PopupFlags { }
+        public bool IsEquipped;
 }
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater() { }
@@ -401,7 +393,7 @@ public class DamageHero : global::UnityEngine.MonoBehaviour {
 public class InteractableBase : global::UnityEngine.MonoBehaviour { 
         public void CanInteract() { }
         public void QueueInteraction() { }
-        public void Interact() { }
+        public virtual void Interact() { }
         public object InteractLabelDisplay;
         public bool IsQueued;
         public bool IsDisabled;
@@ -411,7 +403,7 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         public void LocalAddInside() { }
         public void RemoveInside() { }
         public void LocalRemoveInside() { }
-        public void OnDisable() { }
+        public virtual void OnDisable() { }
         public void EnableInteraction() { }
         public bool EnterDetector;
         public bool IsBlocked;
@@ -438,7 +430,7 @@ public class PromptMarker : global::UnityEngine.MonoBehaviour {
 }
 public class TagDamageTaker : global::UnityEngine.MonoBehaviour { 
         public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
-        public object TaggedDamage;
+        public global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> TaggedDamage;
 }
 public class DamageTag : global::UnityEngine.MonoBehaviour { 
         public void OnHit(global::ITagDamageTakerOwner p0) { }
@@ -451,7 +443,7 @@ public class DamageTagInfo : global::UnityEngine.MonoBehaviour {
         public void StopLoopEffect() { }
 }
 public class Platform : global::UnityEngine.MonoBehaviour { 
-        public static object Current;
+        public static global::Platform Current;
         public void GetMenuAction() { }
         public enum MenuActions { 
         Submit,
@@ -461,6 +453,9 @@ public class Platform : global::UnityEngine.MonoBehaviour {
         None,
 }
         public enum ResolutionModes { }
+        public void RestoreFrameRate() { }
+        public global::Platform.ResolutionModes ResolutionMode;
+        public void RefreshGraphicsTier() { }
 }
 public class InventoryPaneInput : global::UnityEngine.Component { 
         public static int GetInventoryInputPressed(global::HeroActions p0) { return default; }
@@ -469,7 +464,7 @@ public struct HitInstance {
         public bool IsManualTrigger;
         public global::UnityEngine.GameObject Source;
         public bool IsHeroDamage;
-        public object AttackType;
+        public global::AttackTypes AttackType;
         public global::EnemyHitEffectsProfile.EffectsTypes HitEffectsType;
         public int DamageDealt;
         public float Multiplier;
@@ -486,14 +481,14 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public void SetState(global::GlobalEnums.GameState p0) { }
         public void FadeSceneIn() { }
         public static string GetFormattedMapZoneStringV2(object p0) { return default; }
-        public object LoadHeroPrefab() { return default; }
+        public global::UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<global::UnityEngine.GameObject> LoadHeroPrefab() { return default; }
         public void SetTimeScale(float p0) { }
         public string GetEntryGateName() { return default; }
         public void SetIsInventoryOpen(bool p0) { }
         public void DeregisterSkippable(object p0) { }
         public bool isPaused;
         public static global::GameManager UnsafeInstance;
-        public bool inputHandler;
+        public global::InputHandler inputHandler;
         public global::GlobalEnums.GameState GameState;
         public bool IsInSceneTransition;
         public bool HasFinishedEnteringScene;
@@ -516,11 +511,12 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public void IncreaseGameTimer() { }
         public void FreezeMoment() { }
         public bool IsLoadingSceneTransition;
-        public object inventoryFSM;
+        public global::PlayMakerFSM inventoryFSM;
         public interface ISkippable { }
         public class SceneLoadInfo { 
         public string SceneName;
         public string EntryGateName;
+        public bool PreventCameraFadeOut;
 }
         public delegate void EnterSceneEvent();
 }
@@ -555,41 +551,41 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
 }
 public class TransitionPoint : InteractableBase { 
         public global::GlobalEnums.GatePosition GetGatePosition() { return default; }
-        public void Interact() { }
+        public override void Interact() { }
         public bool customFade;
         public bool isADoor;
         public bool nonHazardGate;
-        public bool respawnMarker;
+        public global::HazardRespawnMarker respawnMarker;
         public void EnterDoorSequence() { }
-        public void OnDisable() { }
+        public override void OnDisable() { }
         public void DoSceneTransition() { }
-        public static object TransitionPoints;
+        public static global::System.Collections.Generic.List<global::TransitionPoint> TransitionPoints;
         public string targetScene;
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
         public void TryDoTransition() { }
-        public bool IsDisabled;
-        public bool IsBlocked;
         public static bool IsTransitionBlocked;
         public bool isInactive;
 }
 public class ToolItemStatesLiquidReportBottleBroken : global::UnityEngine.MonoBehaviour { }
 public class ToolItemStatesLiquidRefillRefills : global::UnityEngine.MonoBehaviour { }
-public class FloatingCrestSlotsData { 
-        public global::System.Collections.Generic.KeyValuePair<string, global::ToolCrestsData.SlotData>[] Enumerate() { return default; }
-        public global::ToolCrestsData.SlotData GetData(string p0) { return default; }
-        public void SetData(string p0, object p1) { }
+public class FloatingCrestSlotsData : global::SerializableNamedList<global::ToolCrestsData.SlotData, global::FloatingCrestSlotsData.NamedData> { 
         public class NamedData { }
 }
 public class ToolItemStatesLiquid : global::UnityEngine.MonoBehaviour { }
 public class ToolItemsData { 
-        public object Enumerate() { return default; }
-        public object GetData(object p0) { return default; }
+        public global::System.Collections.Generic.List<object> Enumerate() { return default; }
+        public global::ToolItemsData.Data GetData(object p0) { return default; }
         public void SetData(object p0, object p1) { }
+        public class Data {
+        public int AmountLeft;
+        public bool IsUnlocked;
+        public bool IsHidden;
+}
 }
 public class RestBench : global::UnityEngine.MonoBehaviour { }
 public class ToolItemLiquidsData { 
-        public object Enumerate() { return default; }
+        public global::System.Collections.Generic.List<object> Enumerate() { return default; }
         public void SetData(object p0, object p1) { }
 }
 public class PressurePlateBase : global::UnityEngine.MonoBehaviour { 
@@ -602,7 +598,7 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
         public void OnTriggerEntered() { }
         public void OnTriggerExited() { }
         public bool IsDepressed;
-        public object DepressedChange;
+        public global::System.Action<bool> DepressedChange;
 }
 public class BouncePod : global::UnityEngine.MonoBehaviour { 
         public void WillRespond() { }
@@ -621,7 +617,7 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         public void PositionToHero() { }
         public void PositionToHeroInstant() { }
         public void DoPositionToHeroInstant() { }
-        public bool camTarget;
+        public global::CameraTarget camTarget;
         public global::UnityEngine.Camera cam;
         public double xLockMin;
         public double xLockMax;
@@ -645,7 +641,7 @@ public class GamepadVibrationMixer : VibrationMixer {
         public void Update(float p0) { }
         public void StopAllEmissions() { }
         public void StopAllEmissionsWithTag(string p0) { }
-        public static object PlatformAdjustments;
+        public enum PlatformAdjustments { NONE }
         public bool IsPaused;
         public global::GamepadVibrationMixer.GamepadVibrationEmission.Values CurrentValues;
         public class GamepadVibrationEmission { 
@@ -678,7 +674,7 @@ public class CurrencyCounterBase : global::UnityEngine.MonoBehaviour {
 public class CurrencyCounterIcon : global::UnityEngine.MonoBehaviour { }
 public class SilkSpool : global::UnityEngine.MonoBehaviour { 
         public void DrawSpool() { }
-        public static object SilkUsingFlags;
+        public enum SilkUsingFlags { MaggotCharm }
         public static float BindCost;
         public void RefreshSilk() { }
         public void ChangeSilk() { }
@@ -686,8 +682,11 @@ public class SilkSpool : global::UnityEngine.MonoBehaviour {
         public void SetMossState() { }
         public void AddUsing() { }
         public void RemoveUsing() { }
-        public static object SilkAddSource;
-        public static object SilkTakeSource;
+        public enum SilkAddSource { First }
+        public enum SilkTakeSource { First }
+        public void AddUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
+        public void RemoveUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
+        public void RefreshSilk(global::SilkSpool.SilkAddSource p0, global::SilkSpool.SilkTakeSource p1) { }
 }
 public class HeroWaterController : global::UnityEngine.MonoBehaviour { 
         public void ExitWaterRegion() { }
@@ -707,7 +706,9 @@ public class CameraTarget : global::UnityEngine.MonoBehaviour {
         public void SetSprint() { }
         public void SetWallSprint() { }
         public void ShorterDetach() { }
-        public static object TargetMode;
+        public enum TargetMode { FREE }
+        public global::CameraTarget.TargetMode mode;
+        public global::UnityEngine.Vector2 GetCameraOffset() { return default; }
 }
 public class CameraTargetMethods : global::UnityEngine.MonoBehaviour { 
         public void SendMethod() { }
@@ -776,10 +777,10 @@ public class GameCameras : global::UnityEngine.MonoBehaviour {
         public global::SilkSpool silkSpool;
         public bool IsInCinematic;
         public object cameraController;
-        public bool hudCamera;
+        public global::UnityEngine.Camera hudCamera;
         public global::UnityEngine.Camera mainCamera;
-        public bool hudCanvasSlideOut;
-        public object cameraFadeFSM;
+        public global::UnityEngine.GameObject hudCanvasSlideOut;
+        public global::PlayMakerFSM cameraFadeFSM;
         public void HUDIn() { }
         public object worldRumbleManager;
         public global::tk2dCamera tk2dCam;
@@ -795,7 +796,6 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
 }
 public class NPCControlBase : InteractableBase { 
         public void EndDialogue() { }
-        public string IsQueued;
         public void MovePlayer() { }
         public void StartDialogue() { }
 }
@@ -805,9 +805,6 @@ public class CameraFade : global::UnityEngine.MonoBehaviour {
 public class PlayMakerNPC : NPCControlBase { 
         public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { }
         public void ForceEndDialogue() { }
-        public string IsQueued;
-        public object IsDisabled;
-        public object IsBlocked;
         public bool IsRunningDialogue;
         public global::PlayMakerFSM CustomEventTarget;
         public void GetNewTemp() { }
@@ -818,15 +815,15 @@ public class RunDialogueBase : global::UnityEngine.MonoBehaviour {
         public global::HutongGames.PlayMaker.Fsm Fsm;
 }
 public class TimeManager : global::UnityEngine.MonoBehaviour { 
-        public static object CreateTimeControl(int p0, object p1) { return default; }
+        public static global::TimeManager.TimeControlInstance CreateTimeControl(int p0, object p1) { return default; }
         public class TimeControlInstance { 
         public object Release() { return default; }
-        public static object Type;
+        public enum Type { Full, NoPause }
 }
 }
 public class FastTravelMap : global::UnityEngine.MonoBehaviour { }
 public class InspectDoor : InteractableBase { 
-        public void Interact() { }
+        public override void Interact() { }
 }
 public class ParticleDamageHero : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
@@ -834,13 +831,13 @@ public class ParticleDamageHero : global::UnityEngine.MonoBehaviour {
 }
 public class UniqueList<T> : global::UnityEngine.MonoBehaviour { 
         public void Add(global::SurfaceWaterRegion p0) { }
-        public global::System.Collections.Generic.List<global::ICancellable> List;
+        public global::System.Collections.Generic.List<T> List;
 }
 public interface ICancellable { 
         void DoCancellation();
 }
 public class InventoryPaneStandalone : InventoryPaneBase { 
-        public void PaneEnd() { }
+        public override void PaneEnd() { }
 }
 public class MaggotRegion : global::UnityEngine.MonoBehaviour { }
 public class FastTravelMapBase<T> : global::UnityEngine.MonoBehaviour { 
@@ -893,7 +890,9 @@ public class ControlReminder : global::UnityEngine.MonoBehaviour {
 public class DarknessRegion : global::UnityEngine.MonoBehaviour { }
 public class HeroChargeEffects : global::UnityEngine.MonoBehaviour { }
 public class RandomAudioClipTable : global::UnityEngine.MonoBehaviour { }
-public class HeroLight : global::UnityEngine.MonoBehaviour { }
+public class HeroLight : global::UnityEngine.MonoBehaviour {
+        public void Reattach() { }
+}
 public class CharacterLightDust : global::UnityEngine.MonoBehaviour { }
 public enum ToolsActiveStates { 
         Active,
@@ -909,7 +908,7 @@ public class LiftControl : global::UnityEngine.MonoBehaviour {
 public class StatusVignette : global::UnityEngine.MonoBehaviour { 
         public static void AddStatus(object p0) { }
         public static void RemoveStatus(object p0) { }
-        public static object StatusTypes;
+        public enum StatusTypes { Maggots }
 }
 public class EventRegister : global::UnityEngine.MonoBehaviour { 
         public static void SendEvent(object p0, global::UnityEngine.GameObject p1) { }
@@ -921,7 +920,7 @@ public class MaskerBlackout : global::UnityEngine.MonoBehaviour { }
 public class CollectableItemPickup : global::UnityEngine.MonoBehaviour { 
         public void DoPickupInstant() { }
         public void Update() { }
-        public bool Item;
+        public global::CollectableItem Item;
 }
 public class AlertRange : global::UnityEngine.Component { 
         public void FixedUpdate() { }
@@ -968,11 +967,14 @@ public class DamageEffectTicker : global::UnityEngine.MonoBehaviour {
 public class SpellFluke : global::UnityEngine.MonoBehaviour { 
         public void DoDamage() { }
 }
-public class tk2dSpriteCollectionData : global::UnityEngine.MonoBehaviour { }
+public class tk2dSpriteCollectionData : global::UnityEngine.MonoBehaviour {
+        public global::tk2dSpriteCollectionData inst;
+        public global::tk2dSpriteDefinition[] spriteDefinitions;
+}
 public class tk2dBaseSprite : global::UnityEngine.MonoBehaviour { 
         public global::tk2dSpriteDefinition GetCurrentSpriteDef() { return default; }
         public void UpdateMaterial() { }
-        public bool Collection;
+        public global::tk2dSpriteCollectionData Collection;
 }
 public class UIManager : global::UnityEngine.MonoBehaviour { 
         public void UIGoToControllerMenu() { }
@@ -984,7 +986,7 @@ public class UIManager : global::UnityEngine.MonoBehaviour {
         public bool IsFadingMenu;
         public static global::UIManager instance;
         public global::MenuAudioController uiAudioPlayer;
-        public bool inputModule;
+        public global::UnityEngine.EventSystems.StandaloneInputModule inputModule;
 }
 public class MaskerBase : global::UnityEngine.MonoBehaviour { }
 public class HeroControllerStates : global::UnityEngine.MonoBehaviour { 
@@ -1042,6 +1044,7 @@ public class HeroLockState : global::UnityEngine.MonoBehaviour {
 }
 public class CollectableItem : global::UnityEngine.MonoBehaviour { 
         public int CollectedAmount;
+        public bool CanGetMore() { return default; }
 }
 public class SimpleShopMenu : global::UnityEngine.MonoBehaviour { 
         public void SetStock() { }
@@ -1052,7 +1055,7 @@ public class ShopMenuStock : global::UnityEngine.MonoBehaviour {
 public class ShopSubItemSelection : global::UnityEngine.MonoBehaviour { }
 public class ShopItemStats : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneBase : global::UnityEngine.Component { 
-        public void PaneEnd() { }
+        public virtual void PaneEnd() { }
 }
 public class DeliveryQuestItem : global::UnityEngine.MonoBehaviour { 
         public void OnCollected() { }
@@ -1094,9 +1097,10 @@ public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour {
 }
 }
 public class SceneTeleportMap : global::UnityEngine.MonoBehaviour { 
-        public static object GetTeleportMap() { return default; }
+        public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() { return default; }
         public class SceneInfo { 
         public object TransitionGates;
+        public global::GlobalEnums.MapZone MapZone;
 }
 }
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
@@ -1105,7 +1109,7 @@ public class SpawnStagMenu : global::UnityEngine.MonoBehaviour {
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour { 
         public bool IsAudioSnapshotsApplied;
-        public object darknessLevel;
+        public int darknessLevel;
 }
 public class FrostRegion : TrackTriggerObjects { 
         public static global::System.Collections.Generic.IEnumerable<global::FrostRegion> FrostRegions;
@@ -1229,7 +1233,7 @@ public class FastTravelScenes : global::UnityEngine.MonoBehaviour {
         public static string GetSceneName(global::GlobalEnums.FastTravelLocations p0) { return default; }
 }
 public class ManagerSingleton<T> : global::UnityEngine.MonoBehaviour { 
-        public static bool UnsafeInstance;
+        public static T UnsafeInstance;
 }
 public class CameraLockArea : global::UnityEngine.MonoBehaviour { 
         public void OnInsideStateChanged() { }
@@ -1291,8 +1295,8 @@ public class BellBench : global::UnityEngine.MonoBehaviour {
         public void Start() { }
 }
 public class VibrationManager : global::UnityEngine.MonoBehaviour { 
-        public static object VibrationSetting;
-        public static object VibrationSettings;
+        public static global::VibrationManager.VibrationSettings VibrationSetting;
+        public enum VibrationSettings { NoVibration, Off }
         public void GetMixer() { }
         public void StopAllVibration() { }
         public void StopAllVibrationsWithTag() { }
@@ -1327,7 +1331,7 @@ public class KillOnContact : global::UnityEngine.MonoBehaviour { }
 public class BlueHealth : global::UnityEngine.MonoBehaviour { }
 public class HealthSpecialHealIndicator : global::UnityEngine.MonoBehaviour { }
 public class tk2dSpriteAnimationFrame : global::UnityEngine.MonoBehaviour { 
-        public bool spriteCollection;
+        public global::tk2dSpriteCollectionData spriteCollection;
         public int spriteId;
 }
 public class BounceShared : global::UnityEngine.MonoBehaviour { }
@@ -1378,7 +1382,13 @@ public class CurrencyCounterTyped<T> : global::UnityEngine.MonoBehaviour { }
 public class ArrayForEnumAttribute : global::UnityEngine.MonoBehaviour { 
         public static int GetArrayLength(global::System.Type p0) { return default; }
 }
-public class SerializableNamedList<T0, T1> : global::UnityEngine.MonoBehaviour { }
+/// <summary>Named save entries: a data value under each name.</summary>
+public class SerializableNamedList<TData, TNamed> {
+        readonly global::System.Collections.Generic.Dictionary<string, TData> items = new global::System.Collections.Generic.Dictionary<string, TData>();
+        public TData GetData(string name) => name != null && items.TryGetValue(name, out var data) ? data : default;
+        public void SetData(string name, TData data) { items[name] = data; }
+        public global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<string, TData>> Enumerate() => items;
+}
 public class SimpleShopItemDisplay : global::UnityEngine.MonoBehaviour { }
 public class SimpleShopMenuOwner : global::UnityEngine.MonoBehaviour { }
 public class BreakableHolder : global::UnityEngine.MonoBehaviour { }

@@ -20,8 +20,8 @@ namespace InControl
         public global::UnityEngine.GameObject LeftStickY;
         public global::UnityEngine.GameObject RightStickDown;
         public global::UnityEngine.GameObject RightStickUp;
-        public object LeftStick;
-        public object RightStick;
+        public global::InControl.TwoAxisInputControl LeftStick;
+        public global::InControl.TwoAxisInputControl RightStick;
         public bool AnyButtonWasPressed;
     }
 }
@@ -31,8 +31,8 @@ namespace InControl { public class PlayerAction {
         public void ClearBindings() { }
         public void AddBinding(object p0) { }
         public void AddDefaultBinding(object p0) { }
-        public global::InControl.BindingSource[] UnfilteredBindings;
-        public object Owner;
+        public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.BindingSource> UnfilteredBindings;
+        public global::InControl.PlayerActionSet Owner;
         public global::InControl.InputDevice ActiveDevice;
         public bool IsPressed;
         public object Name;
@@ -108,6 +108,9 @@ namespace InControl { public class InputControl {
         public object WasPressed;
         public float Value;
 } }
+namespace InControl { public class TwoAxisInputControl {
+        public global::UnityEngine.Vector2 Vector;
+} }
 namespace InControl { public enum Key { 
         None,
         Control,
@@ -134,14 +137,14 @@ namespace InControl { public enum Key {
         Minus,
 } }
 namespace InControl { public class PlayerTwoAxisAction : global::InControl.OneAxisInputControl { 
-        public object Value;
+        public global::UnityEngine.Vector2 Value;
 } }
 namespace InControl { public class NewUnityInputDevice : global::InControl.InputDevice { } }
 namespace InControl { public struct InputDeviceInfo { 
-        public object vendorID;
-        public object productID;
-        public object serialNumber;
-        public object location;
+        public int vendorID;
+        public int productID;
+        public string serialNumber;
+        public string location;
         public object name;
 } }
 namespace InControl { public class InputManager { 
@@ -176,7 +179,7 @@ namespace InControl { public class MouseBindingSource : global::InControl.Bindin
         public object Control;
 } }
 namespace InControl { public class NativeInputDevice : global::InControl.InputDevice { 
-        public object Info;
+        public global::InControl.InputDeviceInfo Info;
 } }
 namespace InControl { public class XInputDevice : global::InControl.InputDevice { 
         public object DeviceIndex;

@@ -8,5 +8,10 @@ public class NestedFadeGroupBase : global::UnityEngine.MonoBehaviour {
 public class NestedFadeGroup : NestedFadeGroupBase { }
 }
 namespace TeamCherry.Cinematics {
-public class CinematicVideoPlayer { }
+public class CinematicVideoPlayer {
+        public bool IsLoading;
+        public bool IsPlaying;
+        public bool IsLooping;
+        public float CurrentTime;
+}
 }

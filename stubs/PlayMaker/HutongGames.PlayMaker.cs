@@ -11,7 +11,7 @@ namespace HutongGames.PlayMaker { public class FsmState {
         public string Name;
         public global::HutongGames.PlayMaker.FsmTransition[] Transitions;
         public global::HutongGames.PlayMaker.FsmStateAction[] Actions;
-        public object ActiveAction;
+        public global::HutongGames.PlayMaker.FsmStateAction ActiveAction;
         public bool Active;
         public void OnExit() { }
         public void OnEnter() { }
@@ -22,20 +22,20 @@ namespace HutongGames.PlayMaker { public class FsmState {
 } }
 namespace HutongGames.PlayMaker { public abstract class FsmStateAction { 
         public void Finish() { }
-        public void OnEnter() { }
+        public virtual void OnEnter() { }
         public global::HutongGames.PlayMaker.FsmState State;
         public global::HutongGames.PlayMaker.Fsm Fsm;
         public bool Enabled;
         public bool Entered;
         public bool Active;
         public bool Finished;
-        public void OnUpdate() { }
+        public virtual void OnUpdate() { }
         public void Awake() { }
 } }
 namespace HutongGames.PlayMaker { public class FsmTransition { 
         public global::HutongGames.PlayMaker.FsmEvent FsmEvent;
         public string ToState;
-        public object ToFsmState;
+        public global::HutongGames.PlayMaker.FsmState ToFsmState;
 } }
 namespace HutongGames.PlayMaker { public class FsmEventData { } }
 namespace HutongGames.PlayMaker { public class FsmGameObject : global::HutongGames.PlayMaker.NamedVariable { 
@@ -73,9 +73,11 @@ namespace HutongGames.PlayMaker { public class FsmVariables {
         public global::HutongGames.PlayMaker.FsmVector2[] Vector2Variables;
         public global::HutongGames.PlayMaker.FsmVector3[] Vector3Variables;
         public global::HutongGames.PlayMaker.FsmGameObject FindFsmGameObject(string p0) { return default; }
-        public object FindFsmBool(string p0) { return default; }
-        public object FindFsmString(string p0) { return default; }
-        public object FindFsmFloat(string p0) { return default; }
+        public global::HutongGames.PlayMaker.FsmBool FindFsmBool(string p0) { return default; }
+        public global::HutongGames.PlayMaker.FsmString FindFsmString(string p0) { return default; }
+        public global::HutongGames.PlayMaker.FsmFloat FindFsmFloat(string p0) { return default; }
+        public global::HutongGames.PlayMaker.FsmColor FindFsmColor(string p0) { return default; }
+        public object FindFsmInt(string p0) { return default; }
 } }
 namespace HutongGames.PlayMaker { public enum OwnerDefaultOption { 
         UseOwner,
@@ -88,8 +90,9 @@ namespace HutongGames.PlayMaker { public class FsmExecutionStack {
         public static global::HutongGames.PlayMaker.FsmStateAction ExecutingAction;
 } }
 namespace HutongGames.PlayMaker { public class FsmEventTarget { 
-        public object target;
-        public static object EventTarget;
+        public global::HutongGames.PlayMaker.FsmEventTarget.EventTarget target;
+        public enum EventTarget { Self }
+        public object gameObject;
 } }
 namespace HutongGames.PlayMaker { public class FsmColor : global::HutongGames.PlayMaker.NamedVariable { 
         public global::UnityEngine.Color Value;

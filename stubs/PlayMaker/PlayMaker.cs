@@ -18,17 +18,17 @@ namespace HutongGames.PlayMaker
         public void OnDisable() { }
         public void OnDestroy() { }
         public void OnTriggerStay2D(object p0) { }
-        public bool Owner;
+        public global::UnityEngine.MonoBehaviour Owner;
         public global::UnityEngine.GameObject GameObject;
         public global::HutongGames.PlayMaker.Fsm Host;
         public string GameObjectName;
         public string ActiveStateName;
-        public object TriggerCollider2D;
+        public global::UnityEngine.Collider2D TriggerCollider2D;
         public global::HutongGames.PlayMaker.FsmState ActiveState;
         public global::HutongGames.PlayMaker.FsmTransition[] GlobalTransitions;
         public bool Finished;
         public bool Initialized;
-        public object States;
+        public global::HutongGames.PlayMaker.FsmState[] States;
         public void ProcessEvent() { }
         public void EnterState() { }
         public void ChangeState() { }

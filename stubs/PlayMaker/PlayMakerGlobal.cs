@@ -5,7 +5,7 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         public bool GetFsmBoolIfExists(string p0) { return default; }
         public string FsmName;
         public global::HutongGames.PlayMaker.Fsm Fsm;
-        public object FsmVariables;
+        public global::HutongGames.PlayMaker.FsmVariables FsmVariables;
         public void Update() { }
         public void FixedUpdate() { }
         public void LateUpdate() { }
@@ -18,6 +18,7 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         public void OnCollisionStay2D() { }
         public void OnCollisionExit2D() { }
         public int Length;
+        public global::System.Collections.Generic.List<object> FsmStates;
 }
 public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour { }
 public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 

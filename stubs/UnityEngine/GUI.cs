@@ -165,7 +165,7 @@ namespace UnityEngine
         public GUIStyle verticalScrollbarDownButton { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle scrollView { get; set; } = new GUIStyle();
-            public object settings;
+            public global::UnityEngine.GUISettings settings;
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }
@@ -336,7 +336,9 @@ namespace UnityEngine.EventSystems
     {
         public int Processed;
         public override void Process() { Processed++; }
-    }
+
+        public bool allowMouseInput;
+}
     public class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }

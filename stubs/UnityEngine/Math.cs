@@ -152,7 +152,9 @@ namespace UnityEngine
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m00 = a.m00 * b.m00, m11 = a.m11 * b.m11, m22 = a.m22 * b.m22, m03 = a.m00 * b.m03 + a.m03, m13 = a.m11 * b.m13 + a.m13, m23 = a.m22 * b.m23 + a.m23 };
             public float m01;
         public double m10;
-    }
+
+        public global::UnityEngine.Vector3 MultiplyVector(global::UnityEngine.Vector3 p0) { return default; }
+}
 
     public struct Color : IEquatable<Color>
     {

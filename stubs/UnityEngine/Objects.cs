@@ -238,7 +238,7 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null); }
-            public object GetComponents(global::System.Type p0) { return default; }
+            public global::UnityEngine.Component[] GetComponents(global::System.Type p0) { return default; }
         public void GetComponentsInChildren(bool p0, object p1) { }
             public global::UnityEngine.Vector3 forward;
         public global::UnityEngine.Matrix4x4 localToWorldMatrix;

@@ -3,3 +3,4 @@
 namespace UnityEngine.Audio { public class AudioMixerSnapshot : global::UnityEngine.Object { 
         public void TransitionTo(float p0) { }
 } }
+namespace UnityEngine.Audio { public class AudioMixerGroup : global::UnityEngine.Object { } }

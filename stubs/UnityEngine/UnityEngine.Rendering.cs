@@ -11,7 +11,7 @@ namespace UnityEngine.Rendering { public class AsyncGPUReadback {
         public static void Request(global::UnityEngine.Texture2D p0, int p1, object p2, global::System.Action<object> p3) { }
 } }
 namespace UnityEngine.Rendering { public class GraphicsSettings : global::UnityEngine.MonoBehaviour { 
-        public static object transparencySortMode;
+        public static global::UnityEngine.TransparencySortMode transparencySortMode;
         public static object transparencySortAxis;
 } }
 namespace Unity.Collections { public struct NativeArray<T> where T : struct {

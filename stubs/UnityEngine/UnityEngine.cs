@@ -1,14 +1,14 @@
 // Stand-in for the engine (UnityEngine): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
 namespace UnityEngine { public class ParticleSystem : global::UnityEngine.Component { 
-        public object GetTriggerParticles(object p0, object p1, out object p2) { p2 = default; return default; }
+        public int GetTriggerParticles(object p0, object p1, out object p2) { p2 = default; return default; }
         public void Stop(bool p0, object p1) { }
         public void Play(bool p0) { }
         public int GetParticles(object p0) { return default; }
         public void SetParticles(object p0, int p1) { }
         public void Emit(object p0, int p1) { }
         public void Pause(bool p0) { }
-        public object trigger;
+        public global::UnityEngine.ParticleSystem.TriggerModule trigger;
         public global::UnityEngine.ParticleSystem.MainModule main;
         public global::UnityEngine.ParticleSystem.EmissionModule emission;
         public global::UnityEngine.ParticleSystem.VelocityOverLifetimeModule velocityOverLifetime;
@@ -28,6 +28,10 @@ namespace UnityEngine { public class ParticleSystem : global::UnityEngine.Compon
         public object GetCollider(int p0) { return default; }
         public void RemoveCollider(object p0) { }
         public int colliderCount;
+        public bool enabled;
+        public global::UnityEngine.ParticleSystemOverlapAction enter;
+        public void AddCollider(global::UnityEngine.Collider2D p0) { }
+        public global::UnityEngine.ParticleSystemColliderQueryMode colliderQueryMode;
 }
         public struct Particle { 
         public object velocity;
@@ -83,7 +87,7 @@ namespace UnityEngine { public class AudioSource : global::UnityEngine.Component
         public global::UnityEngine.AudioClip clip;
         public bool playOnAwake;
         public bool loop;
-        public bool outputAudioMixerGroup;
+        public global::UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup;
         public float spatialBlend;
         public float pitch;
         public bool mute;
@@ -109,17 +113,17 @@ namespace UnityEngine { public class Camera : global::UnityEngine.Component {
         public static event global::System.Action<global::UnityEngine.Camera> onPreCull;
         public static event global::System.Action<global::UnityEngine.Camera> onPostRender;
         public global::UnityEngine.Vector3 WorldToViewportPoint(global::UnityEngine.Vector3 p0) { return default; }
-        public object transparencySortMode;
+        public global::UnityEngine.TransparencySortMode transparencySortMode;
         public bool orthographic;
         public object transparencySortAxis;
         public int cullingMask;
         public float orthographicSize;
         public float fieldOfView;
-        public object projectionMatrix;
-        public object ScreenPointToRay(global::UnityEngine.Vector3 p0) { return default; }
-        public object WorldToScreenPoint(global::UnityEngine.Vector3 p0) { return default; }
-        public object ViewportToWorldPoint(global::UnityEngine.Vector3 p0) { return default; }
-        public object pixelRect;
+        public global::UnityEngine.Matrix4x4 projectionMatrix;
+        public global::UnityEngine.Ray ScreenPointToRay(global::UnityEngine.Vector3 p0) { return default; }
+        public global::UnityEngine.Vector3 WorldToScreenPoint(global::UnityEngine.Vector3 p0) { return default; }
+        public global::UnityEngine.Vector3 ViewportToWorldPoint(global::UnityEngine.Vector3 p0) { return default; }
+        public global::UnityEngine.Rect pixelRect;
 } }
 namespace UnityEngine { public class Renderer : global::UnityEngine.Component { 
         public void GetSharedMaterials(global::System.Collections.Generic.List<global::UnityEngine.Material> p0) { }
@@ -128,16 +132,16 @@ namespace UnityEngine { public class Renderer : global::UnityEngine.Component {
         public object sortingLayerID;
         public int sortingOrder;
         public bool forceRenderingOff;
-        public object localBounds;
-        public object localToWorldMatrix;
+        public global::UnityEngine.Bounds localBounds;
+        public global::UnityEngine.Matrix4x4 localToWorldMatrix;
         public bool enabled;
         public global::UnityEngine.Bounds bounds;
-        public object sharedMaterial;
+        public global::UnityEngine.Material sharedMaterial;
 } }
 namespace UnityEngine { public class MeshRenderer : global::UnityEngine.Renderer { 
         public void ResetBounds() { }
-        public global::UnityEngine.Rect bounds;
-        public object sharedMaterial;
+        public global::UnityEngine.Bounds bounds;
+        public global::UnityEngine.Material sharedMaterial;
         public object sortingLayerID;
         public object sortingOrder;
         public bool enabled;
@@ -152,7 +156,7 @@ namespace UnityEngine { public class CanvasRenderer : global::UnityEngine.Compon
         public bool cull;
 } }
 namespace UnityEngine { public class SpriteRenderer : global::UnityEngine.Renderer { 
-        public bool sprite;
+        public global::UnityEngine.Sprite sprite;
         public global::UnityEngine.Color color;
         public bool enabled;
         public bool forceRenderingOff;
@@ -167,14 +171,14 @@ namespace UnityEngine { public class BoxCollider2D : global::UnityEngine.Collide
         public object compositeOperation;
 } }
 namespace UnityEngine { public class PolygonCollider2D : global::UnityEngine.Collider2D { 
-        public object Distance(object p0) { return default; }
+        public global::UnityEngine.ColliderDistance2D Distance(object p0) { return default; }
         public int GetTotalPointCount() { return default; }
         public global::UnityEngine.Vector2[] GetPath(int p0) { return default; }
         public int GetPath(int p0, global::System.Collections.Generic.List<global::UnityEngine.Vector2> p1) { return default; }
         public bool enabled;
         public global::System.Func<global::UnityEngine.Vector2, bool> OverlapPoint;
         public int pathCount;
-        public object offset;
+        public global::UnityEngine.Vector2 offset;
         public bool isActiveAndEnabled;
 } }
 namespace UnityEngine { public enum RigidbodyConstraints2D { 
@@ -188,7 +192,7 @@ namespace UnityEngine { public class Canvas : global::UnityEngine.Component {
 namespace UnityEngine { public class Animator : global::UnityEngine.Component { } }
 namespace UnityEngine { public struct RaycastHit2D { 
         public global::UnityEngine.Vector2 point;
-        public bool collider;
+        public global::UnityEngine.Collider2D collider;
         public global::UnityEngine.Vector2 normal;
 } }
 namespace UnityEngine { public class Material : global::UnityEngine.Object { 
@@ -201,6 +205,7 @@ namespace UnityEngine { public class Material : global::UnityEngine.Object {
         public void SetFloat(int p0, float p1) { }
         public global::UnityEngine.Texture mainTexture;
         public global::UnityEngine.Shader shader;
+        public int renderQueue;
 } }
 namespace UnityEngine { public class Shader : global::UnityEngine.Object { 
         public int FindPropertyIndex(string p0) { return default; }
@@ -298,8 +303,17 @@ namespace UnityEngine { public enum ParticleSystemSimulationSpace {
 } }
 namespace UnityEngine { public class AssetBundle : global::UnityEngine.Object { 
         public static global::UnityEngine.AssetBundle LoadFromMemory(byte[] p0) { return default; }
-        public object LoadAllAssets<T>() { return default; }
+        public global::UnityEngine.Object[] LoadAllAssets<T>() { return default; }
         public void Unload(bool p0) { }
 } }
 namespace UnityEngine { public class MissingReferenceException { } }
 namespace UnityEngine { public class Touches { } }
+namespace UnityEngine { public struct Ray {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float distance) => origin + direction * distance;
+} }
+namespace UnityEngine { public sealed class GUISettings {
+        public global::UnityEngine.Color cursorColor;
+        public global::UnityEngine.Color selectionColor;
+} }
