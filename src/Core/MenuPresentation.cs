@@ -30,7 +30,9 @@ namespace Cyrorix.Silksong.Core
         Settings = 18,
         Reports = 19,
         RemotePlay = 20,
-        Debug = 21
+        Debug = 21,
+        YesOn = 22,
+        NoOff = 23
     }
 
     internal enum MenuControlKind { Button, Slider, Text }

@@ -559,7 +559,7 @@ internal static class CinematicStartupRecovery
         Waiting.Set(source, false);
         NativePlaying.Set(source, false);
         IEnumerator skip = CreateFinish(source);
-        Action immediate = () => CinematicBackend.SkipWithoutInput(entry.Session.Input);
+        Action immediate = () => CinematicBackend.SkipWithoutInput(entry.Session.Input, GlobalEnums.SkipPromptMode.NOT_SKIPPABLE);
         entry.Queue(CinematicRestoration.Part.Skip, immediate);
         Coroutine? scheduled = start(skip);
         if (scheduled is not null || entry.Completed)

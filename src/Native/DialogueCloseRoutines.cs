@@ -236,7 +236,7 @@ namespace Cyrorix.Silksong.Native {
             // If disposing the previous routine throws, the new Close is disposed too and the
             // error propagates.
             try { if (previous != null) previous.Routine?.Dispose(); } catch { routine.Dispose(); throw; }
-            try { routine.Routine = new OwnedRoutine(s, player, routine, requireCurrentAtFirstStep: false, allowAlreadyRunningNativeChild: true); return routine.Routine; }
+            try { routine.Routine = new OwnedRoutine(s, player, routine); return routine.Routine; }
             catch { routine.Dispose(); throw; }
         }
         internal IEnumerator Child(DialogueBox box, IEnumerator native) {
@@ -244,7 +244,7 @@ namespace Cyrorix.Silksong.Native {
             // Only a routine started during an admitted step of this manager's Close for the same
             // box is taken over; any other passes through.
             if (running == null || running.manager != this || !ReferenceEquals(running.box, box) || !running.Admitted) return native;
-            IEnumerator owned = new OwnedRoutine(s, running.player, native, requireCurrentAtFirstStep: false, allowAlreadyRunningNativeChild: true);
+            IEnumerator owned = new OwnedRoutine(s, running.player, native);
             return owned;
         }
         /// <summary>

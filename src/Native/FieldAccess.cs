@@ -16,7 +16,7 @@ internal static class FieldAccess{
     /// The parameter types must match exactly, and T must have the same signature, or
     /// Delegate.CreateDelegate throws.
     /// </summary>
-    internal static T StaticMethod<T>(Type owner,string name,params Type[] parameters)where T:Delegate{var method=owner.GetMethod(name,BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic,null,parameters,null)??throw new MissingMethodException(owner.FullName,name);if(!method.IsStatic||method.IsAbstract||method.ContainsGenericParameters)throw new InvalidOperationException("Changed native static method contract: "+method);return(T)(object)Delegate.CreateDelegate(typeof(T),method);}
+    internal static T StaticMethod<T>(this Type owner,string name,params Type[] parameters)where T:Delegate{var method=owner.GetMethod(name,BindingFlags.Static|BindingFlags.Public|BindingFlags.NonPublic,null,parameters,null)??throw new MissingMethodException(owner.FullName,name);if(!method.IsStatic||method.IsAbstract||method.ContainsGenericParameters)throw new InvalidOperationException("Changed native static method contract: "+method);return(T)(object)Delegate.CreateDelegate(typeof(T),method);}
     /// <summary>
     /// Builds an open-instance delegate, so T takes the target object as its first parameter,
     /// followed by the method's parameters.
@@ -104,7 +104,7 @@ internal static class FieldAccess{
         }
     }
 
-    internal static StaticField<F> Static<F>(Type type,string name){
+    internal static StaticField<F> Static<F>(this Type type,string name){
         var f=Field(type,name);Check<F>(f,true);
         try{
             var get=new DynamicMethod("Cyrorix_get_"+name,typeof(F),Type.EmptyTypes,f.Module,true);

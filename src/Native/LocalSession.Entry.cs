@@ -60,7 +60,7 @@ namespace Cyrorix.Silksong.Native
         internal float[] Queue = new float[ButtonQueueLength];
         internal Core.ActorHandle NailArtReleaseOwner;
         internal int NailArtReleaseFrame;
-        internal (Core.ActorHandle owner, PlayerAction action, BindingSource source, InputDevice device, int frame) NailArtHold;
+        internal (Core.ActorHandle Owner, PlayerAction Action, BindingSource Binding, InputDevice Device, int Frame) NailArtHold;
         internal UniqueList<ICancellable> Cancellables = new UniqueList<ICancellable>();
         internal ToolRuntime Tools = new ToolRuntime();
         internal readonly Core.RescueHold Rescue = new Core.RescueHold();

@@ -53,7 +53,7 @@ namespace Cyrorix.Silksong.Native
             if (fsm.ActiveState != g.CollisionState || !TrySpikeBody(s, fsm, collider, out PlayerSlot p)) return;
             // The lease enters the slot without claiming it and is disposed when the block ends,
             // so the previous context returns after the event has been handled.
-            using (NativeContext.Lease __ = s.Context.Enter(p, claim: false))
+            using (NativeContext.Lease __ = s.Context.Enter(p, false))
             {
                 // Both the hazard context and the active state are checked again under the entered
                 // slot. A mismatch logs a rejection with the 1-based player number and drops the
@@ -87,7 +87,7 @@ namespace Cyrorix.Silksong.Native
             if (!SpikeContacts.TryGetValue(fsm, out DelayedSpikeContact owner) || !owner.Current(s, fsm)) return false;
             DelayedSpikeGraph g = SpikeGraph(fsm);
             if (fsm.ActiveState != g.HitState && fsm.ActiveState != g.DamageState) return false;
-            scope = s.Context.Enter(owner.Player, claim: false);
+            scope = s.Context.Enter(owner.Player, false);
             return true;
         }
         internal static bool OrdinarySpikeWound(string signal) =>
@@ -126,7 +126,7 @@ namespace Cyrorix.Silksong.Native
             if (SpikeContacts.TryGetValue(fsm, out DelayedSpikeContact owner) && !owner.UsedOrdinarySpike && owner.Current(s, fsm) &&
                 SceneManager.GetActiveScene().handle == owner.Room)
             {
-                using (NativeContext.Lease __ = s.Context.Enter(owner.Player, claim: false))
+                using (NativeContext.Lease __ = s.Context.Enter(owner.Player, false))
                 {
                     // Consume the hazard event inside this slot scope.
                     if (owner.Current(s, fsm) && s.Context.Current == owner.Player && s.Context.CurrentIdentity &&
@@ -198,7 +198,7 @@ namespace Cyrorix.Silksong.Native
             {
                 // On success this lease moves to the caller through scope. If the rechecks fail it
                 // is disposed here, so no context stays entered.
-                NativeContext.Lease entered = s.Context.Enter(owner.Player, claim: false);
+                NativeContext.Lease entered = s.Context.Enter(owner.Player, false);
                 if (owner.Current(s, source) && s.Context.Current == owner.Player && s.Context.CurrentIdentity && !s.Context.IsTargetSelection &&
                     source.ActiveState == action.State)
                 { owner.Hit = true; scope = entered; run = true; s.TryReportFlow("trap", "delayed spike hit from " + source.GameObjectName + " generation=" + owner.Player.Handle.Generation, owner.Player.Index + 1); return true; }
@@ -366,7 +366,7 @@ namespace Cyrorix.Silksong.Native
                 try
                 {
                     using (NativeContext.Lease __ = session.Context.Enter(
-                        frame.EventAllowed ? player : session.Primary, claim: false))
+                        frame.EventAllowed ? player : session.Primary, false))
                         completed();
                 }
                 finally { npcEndAction = outer; }

@@ -423,7 +423,7 @@ namespace Cyrorix.Silksong.Native {
                     // The winner callback re-checks eligibility at commit time and tries to
                     // reserve. `reserved` is captured by the lambda so the `finally` block can see
                     // the outcome.
-                    s.Recovery.Begin(p, noCooldown: true, afterControlChange: true, availableToWinner: () => {
+                    s.Recovery.Begin(p, hazard: true, steamOrphan: true, reserveSteam: () => {
                         bool precommit = s.Context.CurrentIdentity && !s.Context.IsTargetSelection
                             && ReferenceEquals(s.Context.Current, p) && s.NativeStateCurrent
                             && SteamOrphanEligible(s, p, claim, live);

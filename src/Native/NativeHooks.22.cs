@@ -199,7 +199,7 @@ internal sealed partial class NativeHooks : IDisposable {
       NativeContext.Lease slashedIdentity =
           session.Context.Enter(slashed, false);
       __state = new(slashedIdentity);
-      _ = session.TryReportFlow("silk-boss",
+      session.TryReportFlow("silk-boss",
                                 "web slash applied to the captured body",
                                 slashed.Index + 1);
       return true;
@@ -234,7 +234,7 @@ internal sealed partial class NativeHooks : IDisposable {
         return false;
       }
       __state = new(identity);
-      _ = session.TryReportFlow("pollen",
+      session.TryReportFlow("pollen",
                                 "delayed damage uses this player's wound",
                                 pollenVictim.Index + 1);
       return true;
@@ -441,7 +441,7 @@ internal sealed partial class NativeHooks : IDisposable {
       return false;
     }
     if (session.Resolve(receiver) is { } slot) {
-      _ = session.TryReportFlow("steam",
+      session.TryReportFlow("steam",
                                 "ignored native wound notification; physical impact owns recovery",
                                 slot.Index + 1);
     }

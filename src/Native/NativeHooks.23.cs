@@ -157,7 +157,7 @@ namespace Cyrorix.Silksong.Native {
         return false;
       // Entering can change session state, so every condition is checked again afterwards; only an
       // admitted lease leaves through state, otherwise finally disposes it.
-      var lease=session.Context.Enter(owner,transactionOwner:false);
+      var lease=session.Context.Enter(owner,false);
       bool admitted=false;
       try {
         admitted=session.AcceptsNewWork && ReferenceEquals(LocalSession.Active,session) &&
@@ -249,7 +249,7 @@ namespace Cyrorix.Silksong.Native {
           !s.IsCurrent(owner) || s.Context.Current != null &&
           !s.Context.CurrentIdentity)
         return false;
-      var lease=s.Context.Enter(owner,transactionOwner:false);
+      var lease=s.Context.Enter(owner,false);
       var admitted=false;
       try {
         admitted=ReferenceEquals(LocalSession.Active,s) && s.IsCurrent(owner) &&

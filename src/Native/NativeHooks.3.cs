@@ -549,7 +549,7 @@ internal sealed partial class NativeHooks : IDisposable
         Collider2D steam = steamBox ? steamBox.GetComponent<Collider2D>() : null;
         foreach (Collider2D sensor in sensors)
             if (sensor && sensor.isActiveAndEnabled && sensor.isTrigger &&
-                (Touches(sensor, body) || Touches(sensor, steam))) return true;
+                (ColliderReaches(sensor, body) || ColliderReaches(sensor, steam))) return true;
         return false;
     }
 
@@ -586,7 +586,7 @@ internal sealed partial class NativeHooks : IDisposable
             {
                 if (!Current()) return false;
                 if (!player.Alive || !player.Connected || !ContactAllowed(session, player) || !CoalTouches(sensors, player)) continue;
-                using var gate = new ActorPreparation(session, player);
+                var gate = new ActorPreparation(session, player);
                 using NativeContext.Lease identity = session.Context.Enter(player, false);
                 // Entering the preparation gate and context can change the game state, so every
                 // condition, contact included, is checked again before the hit.

@@ -23,7 +23,7 @@ namespace Cyrorix.Silksong.Native {
       if (origin!=null && afterTutorialMsg!=null)
         afterTutorialMsg=origin.Bind(afterTutorialMsg);
       var previous=toolUnlockOrigin;
-      var world=s?.Context.Enter(s.Primary,transactionOwner:false)??default;
+      var world=s?.Context.Enter(s.Primary,false)??default;
       __state=new ToolUnlockScope(previous,world);
       toolUnlockOrigin=origin;
     }
@@ -43,7 +43,7 @@ namespace Cyrorix.Silksong.Native {
       // A stale origin drops the tutorial and its completion entirely.
       if (!origin.Current) return;
       var session=origin.Session;
-      using var world=session.Context.Enter(origin.Buyer,transactionOwner:false);
+      using var world=session.Context.Enter(origin.Buyer,false);
       var completed=false;
       // The spawn runs as the buyer, but the completion runs at most once, as the primary player,
       // and is ignored after the origin goes stale.
@@ -51,7 +51,7 @@ namespace Cyrorix.Silksong.Native {
         if (completed || !origin.Current) return;
         completed=true;
         using var primary=session.Context.Enter(session.Primary,
-          transactionOwner:false);
+          false);
         completion();
       }));
     }

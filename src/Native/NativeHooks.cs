@@ -354,14 +354,14 @@ namespace Cyrorix.Silksong.Native
                     constructor.DeclaringType == typeof(Action<
                         tk2dSpriteAnimator, tk2dSpriteAnimationClip, int>))
                 {
-                    method = nameof(OwnEvent);
+                    method = nameof(AnimationCallbacks.OwnEvent);
                     events++;
                 }
                 if (pending?.Name == "AnimationCompleteDelegate" &&
                     constructor.DeclaringType == typeof(Action<
                         tk2dSpriteAnimator, tk2dSpriteAnimationClip>))
                 {
-                    method = nameof(OwnComplete);
+                    method = nameof(AnimationCallbacks.OwnComplete);
                     completes++;
                 }
                 // Any constructor clears the pending method, so an ldftn pairs only with the

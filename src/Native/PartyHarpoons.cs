@@ -303,7 +303,7 @@ internal sealed class PartyHarpoons
                         frame.Riders[i] = null;
                 PlayerSlot primary = s.Primary;
                 ActorPreparation prepared = new(s, primary);
-                using NativeContext.Lease lease = s.Context.Enter(primary, preempt: false);
+                using NativeContext.Lease lease = s.Context.Enter(primary, false);
                 // These checks run after the primary's native context has been entered, because
                 // entering it can change what they test.
                 if (!prepared.Current || s.Context.Current != primary || !s.Context.CurrentIdentity
@@ -378,7 +378,7 @@ internal sealed class PartyHarpoons
             || !Current(row, p.Index) || !s.AcceptsNewWork)
             return;
         ActorPreparation prepared = new(s, p);
-        using NativeContext.Lease lease = s.Context.Enter(p, preempt: false);
+        using NativeContext.Lease lease = s.Context.Enter(p, false);
         if (!prepared.Current || s.Context.Current != p || !s.Context.CurrentIdentity
             || s.Context.IsTargetSelection || !Live(ring, row)
             || move is { Current: false } || p.Handle != handle
@@ -439,7 +439,7 @@ internal sealed class PartyHarpoons
         {
             PlayerSlot primary = s.Primary;
             ActorPreparation prepared = new(s, primary);
-            using NativeContext.Lease lease = s.Context.Enter(primary, preempt: false);
+            using NativeContext.Lease lease = s.Context.Enter(primary, false);
             if (!prepared.Current || s.Context.Current != primary || !s.Context.CurrentIdentity || s.Context.IsTargetSelection
                 || !Live(ring, row) || Count(row) != 0 || !backend.Occupied(ring)) return;
             object previous = nativeRing;

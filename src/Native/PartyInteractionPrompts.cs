@@ -61,19 +61,19 @@ internal override InteractableBase Select(PlayerSlot p){using(s.Context.Enter(p)
 /// Returns null when the manager, prefab or spawned marker is missing. If setup throws, it releases
 /// or recycles the marker, then rethrows the error or wraps both errors together.
 /// </summary>
-internal override InteractionPromptView Create(PlayerSlot player,InteractableBase src){var manager=ManagerSingleton<InteractManager>.UnsafeInstance;if(!manager)return null;var prefab=Prefab.Get(manager);if(!prefab)return null;using(s.Context.Enter(s.Primary,commit:true)){var marker=ObjectPoolExtensions.Spawn(prefab);if(!marker)return null;NativeView v=null;try{var tag=marker.gameObject.GetComponent<InteractionPromptTag>()??marker.gameObject.AddComponent<InteractionPromptTag>();v=new NativeView(s,marker,tag);tag.Token=v;marker.SetLabel(src.InteractLabelDisplay);marker.SetOwner(player.Hero.gameObject);marker.SetFollowing(player.Hero.transform,Vector3.up*2);return v;}catch(System.Exception x){try{if(v is not null)v.Release();else ObjectPoolExtensions.Recycle(marker.gameObject);}catch(System.Exception y){throw new System.AggregateException("Guest interaction prompt creation cleanup",x,y);}throw;}}}}
+internal override InteractionPromptView Create(PlayerSlot player,InteractableBase src){var manager=ManagerSingleton<InteractManager>.UnsafeInstance;if(!manager)return null;var prefab=Prefab.Get(manager);if(!prefab)return null;using(s.Context.Enter(s.Primary,true)){var marker=ObjectPoolExtensions.Spawn(prefab);if(!marker)return null;NativeView v=null;try{var tag=marker.gameObject.GetComponent<InteractionPromptTag>()??marker.gameObject.AddComponent<InteractionPromptTag>();v=new NativeView(s,marker,tag);tag.Token=v;marker.SetLabel(src.InteractLabelDisplay);marker.SetOwner(player.Hero.gameObject);marker.SetFollowing(player.Hero.transform,Vector3.up*2);return v;}catch(System.Exception x){try{if(v is not null)v.Release();else ObjectPoolExtensions.Recycle(marker.gameObject);}catch(System.Exception y){throw new System.AggregateException("Guest interaction prompt creation cleanup",x,y);}throw;}}}}
 sealed class NativeView:InteractionPromptView{readonly LocalSession s;readonly PromptMarker marker;readonly InteractionPromptTag tag;bool shown;internal NativeView(LocalSession s,PromptMarker marker,InteractionPromptTag tag){this.s=s;this.marker=marker;this.tag=tag;}
 /// <summary>
 /// Becomes false once the marker or tag is destroyed, the token points elsewhere, or a shown marker
 /// turns invisible.
 /// </summary>
 internal override bool Current=>marker&&tag&&ReferenceEquals(tag.Token,this)&&(!shown||marker.IsVisible);
-internal override void Show(){if(!Current)return;using(s.Context.Enter(s.Primary,commit:true)){marker.Show();shown=true;}}
+internal override void Show(){if(!Current)return;using(s.Context.Enter(s.Primary,true)){marker.Show();shown=true;}}
 /// <summary>
 /// Only the token owner proceeds, and it clears the token first. A marker that was never shown is
 /// recycled. A visible marker is hidden, with recycling as the fallback if hiding fails.
 /// </summary>
-internal override void Release(){if(!marker||!tag||!ReferenceEquals(tag.Token,this))return;tag.Token=null;using(s.Context.Enter(s.Primary,commit:true)){if(!shown){ObjectPoolExtensions.Recycle(marker.gameObject);return;}if(marker.IsVisible){try{marker.Hide();return;}catch(System.Exception x){try{ObjectPoolExtensions.Recycle(marker.gameObject);}catch(System.Exception y){throw new System.AggregateException("Guest interaction prompt release cleanup",x,y);}throw;}}}}}}
+internal override void Release(){if(!marker||!tag||!ReferenceEquals(tag.Token,this))return;tag.Token=null;using(s.Context.Enter(s.Primary,true)){if(!shown){ObjectPoolExtensions.Recycle(marker.gameObject);return;}if(marker.IsVisible){try{marker.Hide();return;}catch(System.Exception x){try{ObjectPoolExtensions.Recycle(marker.gameObject);}catch(System.Exception y){throw new System.AggregateException("Guest interaction prompt release cleanup",x,y);}throw;}}}}}}
 /// <summary>
 /// Clearing the token on disable invalidates a view whose pooled marker was deactivated.
 /// </summary>

@@ -660,7 +660,7 @@ internal sealed class PartyLobby : IDisposable
 				}
 			}
 		float time = backend.InputTime;
-		bool valid = disconnectedSeat >= 0 && attachedControllers == 1 && candidate is not null && time.Finite()
+		bool valid = disconnectedSeat >= 0 && attachedControllers == 1 && candidate is not null && Core.PartyMath.Finite(time)
 			&& SeatController(disconnectedSeat).CanConfirm(ControllerIdentity.Of(candidate));
 		if (!valid) reconnectCandidate = null;
 		else if (reconnectCandidate == candidate && disconnectedSeat == reconnectSeat) {

@@ -282,6 +282,28 @@ internal sealed class PartyTestTools
         finally { readingBaseCapacity = old; }
     }
 
+    /// <summary>
+    /// Moves the group's mask or silk trial by step within its limit. Each requested slot's stock
+    /// follows its new maximum, and the amount the trial added is recorded so it can be taken back.
+    /// </summary>
+    internal void ChangeCapacity(bool masks, int step)
+    {
+        if (!Available) return;
+        int limit = masks ? MaskLimit : SilkLimit, previous = masks ? maskOffset : silkOffset;
+        int next = NextCapacityOffset(BaseCapacity(s.Primary, masks), previous, step, limit);
+        if (next == previous || !CapacityAllowed(s.Primary.Data, masks)) return;
+        if (masks) maskOffset = next; else silkOffset = next;
+        foreach (var p in s.Slots) if (p.Requested && p.Data is { } data && (p.Index == 0 || !ReferenceEquals(data, s.Primary.Data)))
+        {
+            trialStock.TryGetValue(data, out var trial);
+            int normal = BaseCapacity(p, masks), maximum = EffectiveCapacity(normal, next, limit);
+            if (masks && data.health > 0) { int health = data.health; trial.health = AdjustStock(ref health, trial.health, normal, maximum, 1); data.health = health; }
+            else if (!masks) { int silk = data.silk; trial.silk = AdjustStock(ref silk, trial.silk, normal, maximum, 0); data.silk = silk; }
+            trialStock[data] = trial;
+        }
+        s.TryReportFlow("test", (masks ? "mask" : "silk") + " capacity offset " + next);
+    }
+
     private void ClearCapacity()
     {
         if (maskOffset == 0 && silkOffset == 0 && trialStock.Count == 0) return;

@@ -125,7 +125,7 @@ internal sealed class PartyTransitions
     {
         internal PlayerSlot Player = null!;
         internal ActorHandle Handle;
-        internal ActorPreparation Identity = null!;
+        internal ActorPreparation Identity;
         internal TransitionPoint Gate = null!;
         internal string Destination = "";
         internal TransitionWaitLease? Body;

@@ -74,7 +74,7 @@ internal static class ReceptacleUnlocks
 		/// </summary>
 		internal Func<ItemReceptacle, bool> CanPay = o => Required.Get(o) && Required.Get(o).CollectedAmount >= RequiredCount.Get(o);
 		internal Func<HeroController, bool> Animated = h => h.HasAnimationControl;
-		internal Func<HeroController, bool> Locked = h => h.HeroLockState != HeroLockStates.None;
+		internal Func<HeroController, bool> Locked = h => h.HeroLockState != GlobalEnums.HeroLockStates.None;
 		internal Action<tk2dSpriteAnimator, tk2dSpriteAnimationClip> Play = (a,c) => a.Play(c);
 		internal Action<HeroController> Stop = h => h.StopAnimationControl();
 		internal Action<HeroController, int> Start = (h,v) => h.StartAnimationControl(v);

@@ -44,7 +44,7 @@ namespace Cyrorix.Silksong.Native {
 		internal RoomArrivalWorld(LocalSession session) {
 			s = session;
 		}
-		internal virtual (int Handle, string Name) Scene {
+		internal virtual (int number, string name) Scene {
 			get {
 				Scene scene = SceneManager.GetActiveScene();
 				return (scene.handle, scene.name);

@@ -512,7 +512,7 @@ internal sealed class SilkHeartWake
         // The last argument is true only when both the wake and the fader machines currently have
         // an active state.
         var action = entry.Policy.Advance(delta, alpha, progressed, wakeState != null && fadeState != null);
-        if (action == SilkHeartReveal.Action.Wait) return false;
+        if (action == SilkHeartReveal.Action.None) return false;
         string observed = "scene=" + scene.name + " alpha=" + alpha.ToString("F3")
             + " wake=" + wakeState?.Name + " fader=" + fadeState?.Name;
         // Revealed and Exhausted are only reported; the tick returns false without further action.
@@ -592,7 +592,7 @@ internal sealed class SilkHeartWake
             // exists to reposition.
             var result = entry.AudioWait.Advance(
                 delta, audioScene.IsAudioSnapshotsApplied, positioningCamera != null);
-            if (result == NeedolinWakeAudio.Action.Wait) return false;
+            if (result == NeedolinWakeAudio.Action.None) return false;
             if (result == NeedolinWakeAudio.Action.PositionCamera)
             {
                 s.TryReportFlow("scene-audio",

@@ -231,7 +231,7 @@ namespace Cyrorix.Silksong.UI {
             int width = Mathf.Clamp(Mathf.CeilToInt(r.width), 2, 2048);
             if(!threads.TryGetValue(width, out Texture2D thread)) {
                 // At 32 entries every cached rule is destroyed rather than only the oldest.
-                if(threads.Count>=32){foreach(Texture2D old in threads.Values)UnityEngine.Object.Destroy(old);threads.Clear();}
+                if(threads.Count>=32){foreach(Texture2D stale in threads.Values)UnityEngine.Object.Destroy(stale);threads.Clear();}
                 thread=new Texture2D(width,1,TextureFormat.RGBA32,false);
                 thread.name="Cyrorix.MenuThread";thread.filterMode=FilterMode.Bilinear;thread.wrapMode=TextureWrapMode.Clamp;
                 thread.hideFlags=HideFlags.HideAndDontSave;
@@ -291,7 +291,7 @@ namespace Cyrorix.Silksong.UI {
             // the same pass.
             bool clicked=answered||(nav?.Activate(stable)??false);
             // The close button plays the back sound; every other click plays submit.
-            if(clicked)NativeMenuAudio.Play(stable=="panel:close"?MenuSound.Back:MenuSound.Submit); return clicked;
+            if(clicked)NativeMenuAudio.Play(stable=="panel:close"?MenuSound.Close:MenuSound.Submit); return clicked;
         }
         internal static void Surface(Rect r, bool hover, bool selected) {
             // The fill is inset 2 units so the frame line drawn next stays visible around it.

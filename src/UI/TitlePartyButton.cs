@@ -64,7 +64,7 @@ sealed class TitlePartyButton
         bool contains = r.Contains(Event.current.mousePosition);
         if (contains && !hovered) NativeMenuAudio.Play(MenuSound.Select);
         hovered = contains;
-        MenuArt.Surface(r, contains);
+        MenuArt.Surface(r, contains, false);
         MenuArt.Ornament(new Rect(r.center.x - 62f * scale, r.y + 3f * scale, 124f * scale, 16f * scale));
         // An invisible, unstyled button takes the click and carries only a tooltip; the visible
         // labels are drawn over it afterwards.

@@ -20,16 +20,16 @@ public class PlayerData {
         public global::UnityEngine.Vector3 hazardRespawnLocation;
         public string CurrentCrestID;
         public bool atBench;
-        public object hasDash;
-        public object hasWalljump;
+        public bool hasDash;
+        public bool hasWalljump;
         public bool hasDoubleJump;
-        public object hasHarpoonDash;
-        public object hasSuperJump;
-        public object hasBrolly;
+        public bool hasHarpoonDash;
+        public bool hasSuperJump;
+        public bool hasBrolly;
         public int MaggotCharmHits;
         public bool isInvincible;
         public int prevHealth;
-        public string hasNeedolin;
+        public bool hasNeedolin;
         public int healthBlue;
         public int ShellShards;
         public global::ToolCrestsData ToolEquips;
@@ -46,7 +46,7 @@ public class PlayerData {
         public object silkSpoolParts;
         public object silkRegenMax;
         public object silkParts;
-        public object nextScene;
+        public string nextScene;
         public int TempShellShardStore;
         public global::ToolItemsData Tools;
         public global::ToolItemLiquidsData ToolLiquids;
@@ -65,12 +65,14 @@ public class PlayerData {
         public void TakeGeo() { }
         public void AddShards() { }
         public void TakeShards() { }
-        public string hazardRespawnFacing;
+        public global::HazardRespawnMarker.FacingDirection hazardRespawnFacing;
         public int CurrentSilkRegenMax;
         public bool HasWhiteFlower;
+        public bool hasNeedolinMemoryPowerup;
+        public bool blackThreadWorld;
 }
 public class HeroController : global::UnityEngine.MonoBehaviour { 
-        public event global::System.Action heroInPosition;
+        public event global::HeroController.HeroInPosition heroInPosition;
         public bool IsBlocked(object p0) { return default; }
         public void StartAnimationControl(int p0) { }
         public void RegainControl() { }
@@ -147,7 +149,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public global::GlobalEnums.HeroLockStates HeroLockState;
         public global::PlayerData playerData;
         public bool isHeroInPosition;
-        public byte PoisonHealthCount;
+        public int PoisonHealthCount;
         public void GetCanAirDashCancel() { }
         public void CanDash() { }
         public void CanDoubleJump() { }
@@ -228,7 +230,7 @@ public class ToolCrest : global::UnityEngine.MonoBehaviour {
         public object DisplayName;
         public class SlotInfo { 
         public global::ToolItemType Type;
-        public object AttackBinding;
+        public global::AttackToolBinding AttackBinding;
         public bool IsLocked;
 }
         public bool IsEquipped;
@@ -248,7 +250,7 @@ public class tk2dSpriteAnimator : global::UnityEngine.MonoBehaviour {
 public class tk2dSpriteAnimationClip : global::UnityEngine.MonoBehaviour { 
         public enum WrapMode { Loop, LoopSection, Once }
         public float fps;
-        public object[] frames;
+        public global::tk2dSpriteAnimationFrame[] frames;
         public global::tk2dSpriteAnimationClip.WrapMode wrapMode;
         public int loopStart;
 }
@@ -267,7 +269,7 @@ public class tk2dSprite : tk2dBaseSprite {
 public class HeroActions : global::InControl.PlayerActionSet { 
         public string Save() { return default; }
         public void Load(string p0) { }
-        public object Destroy() { return default; }
+        public void Destroy() { }
         public global::InControl.PlayerAction Jump;
         public global::InControl.PlayerAction Attack;
         public global::InControl.BindingListenOptions ListenOptions;
@@ -284,16 +286,16 @@ public class HeroActions : global::InControl.PlayerActionSet {
         public global::InControl.PlayerAction PaneRight;
         public global::InControl.PlayerAction OpenInventory;
         public global::InControl.PlayerAction OpenInventoryTools;
-        public object OpenInventoryMap;
-        public object OpenInventoryJournal;
-        public object OpenInventoryQuests;
+        public global::InControl.PlayerAction OpenInventoryMap;
+        public global::InControl.PlayerAction OpenInventoryJournal;
+        public global::InControl.PlayerAction OpenInventoryQuests;
         public global::InControl.PlayerAction PaneLeft;
         public global::InControl.InputDevice ActiveDevice;
-        public global::InControl.PlayerAction[] Actions;
-        public object RsLeft;
-        public object RsRight;
-        public object RsUp;
-        public object RsDown;
+        public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.PlayerAction> Actions;
+        public global::InControl.PlayerAction RsLeft;
+        public global::InControl.PlayerAction RsRight;
+        public global::InControl.PlayerAction RsUp;
+        public global::InControl.PlayerAction RsDown;
         public global::System.Collections.Generic.List<global::InControl.InputDevice> ExcludeDevices;
         public global::InControl.PlayerAction MenuSubmit;
         public global::InControl.PlayerAction MenuCancel;
@@ -329,7 +331,7 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         public struct UsageOptions {
         public int SilkRequired;
 }
-        public bool HudSpriteModified;
+        public global::UnityEngine.Sprite HudSpriteModified;
         public global::UnityEngine.Sprite InventorySpriteModified;
         public global::ToolItemType Type;
         public bool IsEmpty;
@@ -384,7 +386,7 @@ public enum ToolItemType {
 public class DamageHero : global::UnityEngine.MonoBehaviour { 
         public void SetCooldown(float p0) { }
         public bool CanCauseDamage;
-        public string hazardType;
+        public global::GlobalEnums.HazardType hazardType;
         public bool InvertCollisionSide;
         public bool OverrideCollisionSide;
         public global::GlobalEnums.CollisionSide CollisionSide;
@@ -397,7 +399,7 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         public object InteractLabelDisplay;
         public bool IsQueued;
         public bool IsDisabled;
-        public bool PromptMarker;
+        public global::UnityEngine.Transform PromptMarker;
         public void Deactivate() { }
         public void AddInside() { }
         public void LocalAddInside() { }
@@ -427,6 +429,9 @@ public class PromptMarker : global::UnityEngine.MonoBehaviour {
         public void Show() { }
         public void Hide() { }
         public bool IsVisible;
+        public void SetLabel(object p0) { }
+        public void SetOwner(global::UnityEngine.GameObject p0) { }
+        public void SetFollowing(global::UnityEngine.Transform p0, global::UnityEngine.Vector3 p1) { }
 }
 public class TagDamageTaker : global::UnityEngine.MonoBehaviour { 
         public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
@@ -458,7 +463,7 @@ public class Platform : global::UnityEngine.MonoBehaviour {
         public void RefreshGraphicsTier() { }
 }
 public class InventoryPaneInput : global::UnityEngine.Component { 
-        public static int GetInventoryInputPressed(global::HeroActions p0) { return default; }
+        public static global::InventoryPaneList.PaneTypes GetInventoryInputPressed(global::HeroActions p0) { return default; }
 }
 public struct HitInstance { 
         public bool IsManualTrigger;
@@ -474,7 +479,7 @@ public struct HitInstance {
 public class GameManager : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action UnloadingLevel;
         public event global::System.Action<global::GlobalEnums.GameState> GameStateChange;
-        public event global::System.Action OnFinishedEnteringScene;
+        public event global::GameManager.EnterSceneEvent OnFinishedEnteringScene;
         public float GetImplicitCinematicVolume() { return default; }
         public void BeginSceneTransition(object p0) { }
         public bool IsGameplayScene() { return default; }
@@ -532,9 +537,7 @@ public class DamageEnemies : global::UnityEngine.MonoBehaviour {
         public float GetDirection() { return default; }
         public bool CircleDirection;
         public void PoisonDamageTicks() { }
-        public enum HitResponse { 
-        Target,
-}
+        public struct HitResponse { public global::UnityEngine.GameObject Target; }
 }
 public class TagDamager : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -567,26 +570,24 @@ public class TransitionPoint : InteractableBase {
         public static bool IsTransitionBlocked;
         public bool isInactive;
 }
-public class ToolItemStatesLiquidReportBottleBroken : global::UnityEngine.MonoBehaviour { }
-public class ToolItemStatesLiquidRefillRefills : global::UnityEngine.MonoBehaviour { }
+public class ToolItemStatesLiquidReportBottleBroken : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ToolItemStatesLiquidRefillRefills : global::HutongGames.PlayMaker.FsmStateAction { }
 public class FloatingCrestSlotsData : global::SerializableNamedList<global::ToolCrestsData.SlotData, global::FloatingCrestSlotsData.NamedData> { 
         public class NamedData { }
 }
 public class ToolItemStatesLiquid : global::UnityEngine.MonoBehaviour { }
-public class ToolItemsData { 
-        public global::System.Collections.Generic.List<object> Enumerate() { return default; }
-        public global::ToolItemsData.Data GetData(object p0) { return default; }
-        public void SetData(object p0, object p1) { }
-        public class Data {
+public class ToolItemsData : global::SerializableNamedList<global::ToolItemsData.Data, global::ToolItemsData.NamedData> { 
+        public class NamedData { }
+        public struct Data {
         public int AmountLeft;
         public bool IsUnlocked;
         public bool IsHidden;
 }
 }
 public class RestBench : global::UnityEngine.MonoBehaviour { }
-public class ToolItemLiquidsData { 
-        public global::System.Collections.Generic.List<object> Enumerate() { return default; }
-        public void SetData(object p0, object p1) { }
+public class ToolItemLiquidsData : global::SerializableNamedList<global::ToolItemLiquidsData.Data, global::ToolItemLiquidsData.NamedData> { 
+        public class NamedData { }
+        public struct Data { public int RefillsLeft; }
 }
 public class PressurePlateBase : global::UnityEngine.MonoBehaviour { 
         public void OnCollisionEnter2D() { }
@@ -616,6 +617,7 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         public void LateUpdate() { }
         public void PositionToHero() { }
         public void PositionToHeroInstant() { }
+        public void PositionToHeroInstant(bool forceDirect) { }
         public void DoPositionToHeroInstant() { }
         public global::CameraTarget camTarget;
         public global::UnityEngine.Camera cam;
@@ -652,9 +654,9 @@ public class GamepadVibrationMixer : VibrationMixer {
 }
 }
 public class tk2dSpriteDefinition : global::UnityEngine.MonoBehaviour { 
-        public bool materialInst;
+        public global::UnityEngine.Material materialInst;
         public global::UnityEngine.Material material;
-        public object[] positions;
+        public global::UnityEngine.Vector3[] positions;
         public global::UnityEngine.Vector2[] uvs;
         public int[] indices;
 }
@@ -663,8 +665,8 @@ public class PlatformVibrationHelper : global::UnityEngine.MonoBehaviour {
         public void Destroy() { }
 }
 public class BindOrbHudFrame : global::UnityEngine.MonoBehaviour { }
-public class CurrencyCounter : global::UnityEngine.MonoBehaviour { 
-        public static void RefreshStartCount(object p0) { }
+public class CurrencyCounter : global::CurrencyCounterBase { 
+        public static void RefreshStartCount(global::CurrencyType p0) { }
         public static void Add(int p0, object p1) { }
         public static void Take(int p0, object p1) { }
 }
@@ -710,7 +712,7 @@ public class CameraTarget : global::UnityEngine.MonoBehaviour {
         public global::CameraTarget.TargetMode mode;
         public global::UnityEngine.Vector2 GetCameraOffset() { return default; }
 }
-public class CameraTargetMethods : global::UnityEngine.MonoBehaviour { 
+public class CameraTargetMethods : global::HutongGames.PlayMaker.FsmStateAction { 
         public void SendMethod() { }
 }
 public class Remasker : MaskerBase { }
@@ -721,13 +723,13 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static global::ToolCrest GetCrestByName(string p0) { return default; }
         public static global::ToolItem GetToolByName(string p0) { return default; }
         public static void AutoEquip(object p0) { }
-        public static byte GetToolStorageAmount(global::ToolItem p0) { return default; }
+        public static int GetToolStorageAmount(global::ToolItem p0) { return default; }
         public static void TryReplenishTools(bool p0, object p1) { }
         public static void SetEquippedCrest(string p0) { }
         public static void SendEquippedChangedEvent(bool p0) { }
         public static void SetEquippedTools(object p0, global::System.Collections.Generic.List<string> p1) { }
         public static global::ToolCrest[] GetAllCrests() { return default; }
-        public static object GetUnlockedTools() { return default; }
+        public static global::System.Collections.Generic.List<global::ToolItem> GetUnlockedTools() { return new global::System.Collections.Generic.List<global::ToolItem>(); }
         public static void AutoEquip(global::ToolCrest p0, bool p1, bool p2) { }
         public static void IncrementVersion() { }
         public static void RefreshEquippedState() { }
@@ -749,10 +751,10 @@ public class Walker : global::UnityEngine.Component {
 }
 public class BattleWave : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneList : global::UnityEngine.MonoBehaviour { 
+        public enum PaneTypes { None, Tools }
         public object GetPane(object p0) { return default; }
         public void OnClosingInventory() { }
         public void BeginPane() { }
-        public static global::PlayerData PaneTypes;
 }
 public class WalkerV2 : global::UnityEngine.Component { 
         public void StartWalking() { }
@@ -776,7 +778,7 @@ public class GameCameras : global::UnityEngine.MonoBehaviour {
         public static global::GameCameras SilentInstance;
         public global::SilkSpool silkSpool;
         public bool IsInCinematic;
-        public object cameraController;
+        public global::CameraController cameraController;
         public global::UnityEngine.Camera hudCamera;
         public global::UnityEngine.Camera mainCamera;
         public global::UnityEngine.GameObject hudCanvasSlideOut;
@@ -793,6 +795,7 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
         public void CloseAndEnd() { }
         public void Close() { }
         public void StartConversation() { }
+        public static void HideInstant() { }
 }
 public class NPCControlBase : InteractableBase { 
         public void EndDialogue() { }
@@ -815,13 +818,13 @@ public class RunDialogueBase : global::UnityEngine.MonoBehaviour {
         public global::HutongGames.PlayMaker.Fsm Fsm;
 }
 public class TimeManager : global::UnityEngine.MonoBehaviour { 
-        public static global::TimeManager.TimeControlInstance CreateTimeControl(int p0, object p1) { return default; }
+        public static global::TimeManager.TimeControlInstance CreateTimeControl(float p0, global::TimeManager.TimeControlInstance.Type p1) { return default; }
         public class TimeControlInstance { 
         public object Release() { return default; }
         public enum Type { Full, NoPause }
 }
 }
-public class FastTravelMap : global::UnityEngine.MonoBehaviour { }
+public class FastTravelMap : global::FastTravelMapBase<global::GlobalEnums.FastTravelLocations> { }
 public class InspectDoor : InteractableBase { 
         public override void Interact() { }
 }
@@ -829,9 +832,10 @@ public class ParticleDamageHero : global::UnityEngine.MonoBehaviour {
         public void Start() { }
         public void OnParticleTrigger() { }
 }
-public class UniqueList<T> : global::UnityEngine.MonoBehaviour { 
-        public void Add(global::SurfaceWaterRegion p0) { }
-        public global::System.Collections.Generic.List<T> List;
+public class UniqueList<T> { 
+        public void Add(T item) { if (!List.Contains(item)) List.Add(item); }
+        public void Remove(T item) { List.Remove(item); }
+        public global::System.Collections.Generic.List<T> List = new global::System.Collections.Generic.List<T>();
 }
 public interface ICancellable { 
         void DoCancellation();
@@ -845,8 +849,8 @@ public class FastTravelMapBase<T> : global::UnityEngine.MonoBehaviour {
         public event global::System.Action PaneClosed;
 }
 public class UnMaggotRegion : global::UnityEngine.MonoBehaviour { }
-public class QuestBoardInteractable : global::UnityEngine.MonoBehaviour { }
-public class QuestItemBoard : global::UnityEngine.MonoBehaviour { 
+public class QuestBoardInteractable : global::InteractableBase { }
+public class QuestItemBoard : global::InventoryItemManager { 
         public event global::System.Action<global::System.Collections.Generic.List<global::BasicQuestBase>> BoardClosed;
 }
 public class BasicQuestBase : global::UnityEngine.MonoBehaviour { }
@@ -933,12 +937,7 @@ public class QuestManager : global::UnityEngine.MonoBehaviour { }
 public class EventBase : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action ReceivedEvent;
 }
-public class HeroActionButton : global::UnityEngine.MonoBehaviour { 
-        public static object MENU_SUBMIT;
-        public static object MENU_CANCEL;
-        public static object MENU_EXTRA;
-        public static object MENU_SUPER;
-}
+public enum HeroActionButton { MENU_SUBMIT, MENU_CANCEL, MENU_EXTRA, MENU_SUPER }
 public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour { 
         public bool DelayUpdateGrounded;
         public void OnTriggerEnter2D() { }
@@ -954,7 +953,7 @@ public class hz : global::UnityEngine.MonoBehaviour {
         public object state;
         public object action;
 }
-public class TubeTravelMap : global::UnityEngine.MonoBehaviour { }
+public class TubeTravelMap : global::FastTravelMapBase<global::GlobalEnums.TubeTravelLocations> { }
 public class StagTravel : FastTravelCutscene { }
 public class tk2dCamera : global::UnityEngine.MonoBehaviour { 
         public void UpdateCameraMatrix() { }
@@ -986,7 +985,7 @@ public class UIManager : global::UnityEngine.MonoBehaviour {
         public bool IsFadingMenu;
         public static global::UIManager instance;
         public global::MenuAudioController uiAudioPlayer;
-        public global::UnityEngine.EventSystems.StandaloneInputModule inputModule;
+        public global::InControl.HollowKnightInputModule inputModule;
 }
 public class MaskerBase : global::UnityEngine.MonoBehaviour { }
 public class HeroControllerStates : global::UnityEngine.MonoBehaviour { 
@@ -1038,7 +1037,7 @@ public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour {
         public void OkButtonClicked() { }
         public void Hide() { }
 }
-public class HeroLockState : global::UnityEngine.MonoBehaviour { 
+public class HeroLockState : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmState State;
         public global::HutongGames.PlayMaker.Fsm Fsm;
 }
@@ -1057,7 +1056,7 @@ public class ShopItemStats : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneBase : global::UnityEngine.Component { 
         public virtual void PaneEnd() { }
 }
-public class DeliveryQuestItem : global::UnityEngine.MonoBehaviour { 
+public class DeliveryQuestItem : global::CollectableItem { 
         public void OnCollected() { }
         public void OnTaken() { }
         public void TakeHit() { }
@@ -1077,7 +1076,7 @@ public class UnlockablePropBase : global::UnityEngine.MonoBehaviour {
 public class Breakable : global::UnityEngine.MonoBehaviour { }
 public interface IHitResponder { 
         global::IHitResponder.HitResponse Hit(global::HitInstance p0);
-        public enum HitResponse { }
+        public struct HitResponse { public global::IHitResponder.Response Response; public static implicit operator HitResponse(global::IHitResponder.Response response) => new HitResponse { Response = response }; public static explicit operator global::IHitResponder.Response(HitResponse response) => response.Response; }
         public enum Response { 
         None,
 }
@@ -1099,7 +1098,7 @@ public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour {
 public class SceneTeleportMap : global::UnityEngine.MonoBehaviour { 
         public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() { return default; }
         public class SceneInfo { 
-        public object TransitionGates;
+        public global::System.Collections.Generic.List<string> TransitionGates;
         public global::GlobalEnums.MapZone MapZone;
 }
 }
@@ -1168,11 +1167,7 @@ public class Downspike : global::UnityEngine.MonoBehaviour {
 public interface ISimpleShopItem { 
         int GetCost();
 }
-public class AttackToolBinding : global::UnityEngine.MonoBehaviour { 
-        public static object Up;
-        public static object Down;
-        public static object Neutral;
-}
+public enum AttackToolBinding { Neutral, Up, Down }
 public class CurrencyManager : global::UnityEngine.MonoBehaviour { 
         public static void AddGeo(int p0) { }
         public void ChangeCurrency() { }
@@ -1180,6 +1175,7 @@ public class CurrencyManager : global::UnityEngine.MonoBehaviour {
         public void LateUpdate() { }
         public void ProcessTakeCurrency() { }
         public void ProcessAddCurrency() { }
+        public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
 }
 public class BossSequenceController : global::UnityEngine.MonoBehaviour { 
         public static bool BoundShell;
@@ -1199,17 +1195,20 @@ public class WorldRumbleManager : global::UnityEngine.MonoBehaviour {
         public void AddPreventer(global::UIMsgProxy p0) { }
         public void RemovePreventer(global::UIMsgProxy p0) { }
 }
-public class FastTravelMapButton : global::UnityEngine.MonoBehaviour { }
+public class FastTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.FastTravelLocations> { }
 public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { }
-public class TubeTravelMapButton : global::UnityEngine.MonoBehaviour { }
+public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.TubeTravelLocations> { }
 public class ObjectPool : global::UnityEngine.MonoBehaviour { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public void Spawn() { }
         public void RecycleProcess() { }
 }
-public enum HeroInvincibilitySource { 
-        IsActive,
-        Add,
+/// <summary>The hero's invincibility sources: invincible while any is held.</summary>
+public static class HeroInvincibilitySource {
+        static readonly global::System.Collections.Generic.HashSet<object> sources = new global::System.Collections.Generic.HashSet<object>();
+        public static bool IsActive => sources.Count > 0;
+        public static void Add(object source) { sources.Add(source); }
+        public static void Remove(object source) { sources.Remove(source); }
 }
 public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour { }
 public class ShopOwnerBase : global::UnityEngine.MonoBehaviour { 
@@ -1251,14 +1250,14 @@ public static class FSMUtility {
 public class AudioManager : global::UnityEngine.MonoBehaviour { 
         public void ApplyMusicCue() { }
 }
-public class YesNoAction : global::UnityEngine.MonoBehaviour { }
+public class YesNoAction : global::HutongGames.PlayMaker.FsmStateAction { }
 public class QuestYesNoBox : global::UnityEngine.Component { }
 public static class HeroUtility { 
         public static void CancelCancellables() { }
 }
 public static class ObjectPoolExtensions { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
-        public static object Spawn(global::PromptMarker p0) { return default; }
+        public static T Spawn<T>(this T prefab) where T : global::UnityEngine.Component => global::UnityEngine.Object.Instantiate(prefab);
 }
 public class SilkChunk : global::UnityEngine.MonoBehaviour { }
 public class PlayParticleEffects : global::UnityEngine.MonoBehaviour { }
@@ -1405,7 +1404,8 @@ public class HeroSlabCapture : global::UnityEngine.MonoBehaviour {
         public void ApplyCaptured() { }
 }
 public static class Collision2DUtils { 
-        public static global::UnityEngine.FontStyle GetSafeContact(global::UnityEngine.Collision2D p0) { return default; }
+        public static global::Collision2DUtils.Collision2DSafeContact GetSafeContact(global::UnityEngine.Collision2D p0) { return default; }
+        public struct Collision2DSafeContact { public global::UnityEngine.Vector2 Point; public global::UnityEngine.Vector2 Normal; public bool IsLegitimate; }
 }
 
 public enum CurrencyType { Money, Shard }
@@ -1424,4 +1424,10 @@ namespace GlobalSettings {
                 public static int[] CurrencyCaps = { int.MaxValue, int.MaxValue };
                 public static int GetCurrencyCap(global::CurrencyType type) => CurrencyCaps[(int)type];
         }
+}
+
+public class QuestYesNo : global::HutongGames.PlayMaker.FsmStateAction { }
+public class QuestYesNoV2 : global::HutongGames.PlayMaker.FsmStateAction { }
+public static class Extensions {
+        public static void SetLocalPosition2D(this global::UnityEngine.Transform transform, global::UnityEngine.Vector2 position) { var p = transform.localPosition; transform.localPosition = new global::UnityEngine.Vector3(position.x, position.y, p.z); }
 }

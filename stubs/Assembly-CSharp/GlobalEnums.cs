@@ -100,6 +100,7 @@ namespace GlobalEnums { public enum MainMenuState {
 namespace GlobalEnums { public enum SkipPromptMode { 
         SKIP_PROMPT,
         NOT_SKIPPABLE_DUE_TO_LOADING,
+        NOT_SKIPPABLE,
 } }
 namespace GlobalEnums { public enum FastTravelLocations { None } }
 namespace GlobalEnums { public enum TubeTravelLocations { } }

@@ -15,11 +15,11 @@ namespace InControl
         public bool IsAttached;
         public bool Passive;
         public bool AnyButtonIsPressed;
-        public string DeviceStyle;
+        public global::InControl.InputDeviceStyle DeviceStyle;
         public global::UnityEngine.GameObject LeftStickX;
         public global::UnityEngine.GameObject LeftStickY;
-        public global::UnityEngine.GameObject RightStickDown;
-        public global::UnityEngine.GameObject RightStickUp;
+        public global::InControl.InputControl RightStickDown;
+        public global::InControl.InputControl RightStickUp;
         public global::InControl.TwoAxisInputControl LeftStick;
         public global::InControl.TwoAxisInputControl RightStick;
         public bool AnyButtonWasPressed;
@@ -46,7 +46,7 @@ namespace InControl { public abstract class PlayerActionSet {
 } }
 namespace InControl { public class BindingSource { 
         public bool GetState(global::InControl.InputDevice p0) { return default; }
-        public object Name;
+        public string Name;
 } }
 namespace InControl { public enum InputDeviceStyle { 
         Unknown,
@@ -103,9 +103,9 @@ namespace InControl { public enum InputControlType {
 namespace InControl { public class UnityInputDeviceManager : global::UnityEngine.MonoBehaviour { } }
 namespace InControl { public class InputControl { 
         public bool IsPressed;
-        public string Target;
+        public global::InControl.InputControlType Target;
         public string Handle;
-        public object WasPressed;
+        public bool WasPressed;
         public float Value;
 } }
 namespace InControl { public class TwoAxisInputControl {
@@ -113,6 +113,7 @@ namespace InControl { public class TwoAxisInputControl {
 } }
 namespace InControl { public enum Key { 
         None,
+        Equals,
         Control,
         LeftControl,
         RightControl,
@@ -138,6 +139,7 @@ namespace InControl { public enum Key {
 } }
 namespace InControl { public class PlayerTwoAxisAction : global::InControl.OneAxisInputControl { 
         public global::UnityEngine.Vector2 Value;
+        public static explicit operator global::UnityEngine.Vector2(global::InControl.PlayerTwoAxisAction action) => action.Value;
 } }
 namespace InControl { public class NewUnityInputDevice : global::InControl.InputDevice { } }
 namespace InControl { public struct InputDeviceInfo { 
@@ -166,23 +168,24 @@ namespace InControl { public class BindingListenOptions {
         public uint MaxAllowedBindings;
         public bool AllowDuplicateBindingsPerSet;
         public bool RejectRedundantBindings;
-        public object OnBindingFound;
-        public object OnBindingAdded;
-        public object OnBindingRejected;
+        public global::System.Func<global::InControl.PlayerAction, global::InControl.BindingSource, bool> OnBindingFound;
+        public global::System.Action<global::InControl.PlayerAction, global::InControl.BindingSource> OnBindingAdded;
+        public global::System.Action<global::InControl.PlayerAction, global::InControl.BindingSource, global::InControl.BindingSourceRejectionType> OnBindingRejected;
 } }
 namespace InControl { public class DeviceBindingSource : global::InControl.BindingSource { 
         public DeviceBindingSource(object p0) { }
         public global::InControl.InputControlType Control;
 } }
 namespace InControl { public class MouseBindingSource : global::InControl.BindingSource { 
-        public MouseBindingSource(object p0) { }
-        public object Control;
+        public MouseBindingSource(global::InControl.Mouse control) { Control = control; }
+        public global::InControl.Mouse Control;
 } }
+namespace InControl { public enum Mouse { None, NegativeX, LeftButton, RightButton, MiddleButton, Button4, Button5 } }
 namespace InControl { public class NativeInputDevice : global::InControl.InputDevice { 
         public global::InControl.InputDeviceInfo Info;
 } }
 namespace InControl { public class XInputDevice : global::InControl.InputDevice { 
-        public object DeviceIndex;
+        public int DeviceIndex;
 } }
 namespace InControl { public class UnityInputDevice : global::InControl.InputDevice { 
         public int JoystickId;
@@ -198,3 +201,16 @@ namespace InControl { public enum InputDeviceClass {
         Keyboard,
         Mouse,
 } }
+namespace InControl { public enum BindingSourceRejectionType { None, DuplicateBindingOnAction, DuplicateBindingOnActionSet } }
+// RightCommandControl is called without a using of InControl, so its extension class is global.
+public static class InputDeviceStyleExtensions {
+        /// <summary>The right-hand menu button of a controller style.</summary>
+        public static global::InControl.InputControlType RightCommandControl(this global::InControl.InputDeviceStyle style) {
+                switch (style) {
+                        case global::InControl.InputDeviceStyle.PlayStation4: case global::InControl.InputDeviceStyle.PlayStation5: return global::InControl.InputControlType.Options;
+                        case global::InControl.InputDeviceStyle.NintendoSwitch: return global::InControl.InputControlType.Plus;
+                        case global::InControl.InputDeviceStyle.AppleMFi: return global::InControl.InputControlType.Menu;
+                        default: return global::InControl.InputControlType.Start;
+                }
+        }
+}

@@ -29,6 +29,7 @@ public class CreateObject : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmGameObject spawnPoint;
         public global::HutongGames.PlayMaker.FsmVector3 position;
         public global::HutongGames.PlayMaker.FsmVector3 rotation;
+        public global::HutongGames.PlayMaker.FsmGameObject gameObject;
 }
 public class OpenFastTravelUI : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
@@ -43,7 +44,7 @@ public class FindGameObject : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmString objectName;
 }
 public class ActivateGameObject : global::HutongGames.PlayMaker.FsmStateAction { 
-        public global::UnityEngine.GameObject activate;
+        public global::HutongGames.PlayMaker.FsmBool activate;
 }
 public class OpenTubeTravelMap : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
@@ -56,6 +57,7 @@ public class WaitForSceneAudioSnapshotsApplied : global::HutongGames.PlayMaker.F
 }
 public class SendEventToRegister : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
+        public global::HutongGames.PlayMaker.FsmString eventName;
 }
 public class GetShopObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public void DoAction() { }
@@ -88,12 +90,12 @@ public class Tk2dPlayAnimationV2 : global::HutongGames.PlayMaker.FsmStateAction 
 }
 public class AudioPlayerOneShotSingle : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmObject audioClip;
-        public global::UnityEngine.GameObject audioPlayer;
+        public global::HutongGames.PlayMaker.FsmGameObject audioPlayer;
         public global::HutongGames.PlayMaker.FsmFloat volume;
 }
 public class AudioPlayerOneShotSingleV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmObject audioClip;
-        public global::UnityEngine.GameObject audioPlayer;
+        public global::HutongGames.PlayMaker.FsmGameObject audioPlayer;
         public global::HutongGames.PlayMaker.FsmFloat volume;
 }
 public class AudioPlay : global::HutongGames.PlayMaker.FsmStateAction { 
@@ -148,15 +150,17 @@ public class BeginSceneTransition : global::HutongGames.PlayMaker.FsmStateAction
         public global::HutongGames.PlayMaker.FsmString sceneName;
         public global::HutongGames.PlayMaker.FsmString entryGateName;
 }
-public class Trigger2dEvent : global::HutongGames.PlayMaker.FsmStateAction { }
+public class Trigger2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
+        public global::HutongGames.PlayMaker.FsmEvent sendEvent;
+}
 public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
-        public object animationCompleteEvent;
+        public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
 }
 public class Tk2dPlayAnimationWithEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
-        public object animationCompleteEvent;
+        public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
 }
 public class Tk2dWatchAnimationEvents : global::HutongGames.PlayMaker.FsmStateAction { }
@@ -164,11 +168,11 @@ public class Tk2dWatchAnimationEventsV2 : global::HutongGames.PlayMaker.FsmState
 public class Tk2dWatchAnimationEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { }
 public class Tk2dPlayAnimationWait : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
-        public object AnimationCompleteEvent;
+        public global::HutongGames.PlayMaker.FsmEvent AnimationCompleteEvent;
 }
 public class Tk2dPlayAnimationWaitV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
-        public object AnimationCompleteEvent;
+        public global::HutongGames.PlayMaker.FsmEvent AnimationCompleteEvent;
 }
 public class ScreenFader : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmFloat duration;
@@ -194,7 +198,10 @@ public class SetHeroStunned : global::HutongGames.PlayMaker.FsmStateAction {
 }
 public class AddHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction { }
 public class RemoveHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction { }
-public class DamageHeroDirectlyV2 : global::HutongGames.PlayMaker.FsmStateAction { }
+public class DamageHeroDirectlyV2 : global::HutongGames.PlayMaker.FsmStateAction {
+        public global::HutongGames.PlayMaker.FsmInt damageAmount;
+        public global::HutongGames.PlayMaker.FsmEnum hazardType;
+}
 public class FinishFSM : global::HutongGames.PlayMaker.FsmStateAction { }
 public class ListenForLeft : global::HutongGames.PlayMaker.FsmStateAction { 
         public object isPressed;
@@ -228,9 +235,17 @@ public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { }
 public class Trigger2dEventLayer : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
         public global::PlayMakerUnity2d.Trigger2DType trigger;
+        public global::HutongGames.PlayMaker.FsmInt collideLayer;
+        public global::HutongGames.PlayMaker.FsmString collideTag;
 }
 public class Collision2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
 }
 public class StartCinematic : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuActions : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuActionsV2 : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuActionsContinuous : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuButton : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuCancel : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForMenuSubmit : global::HutongGames.PlayMaker.FsmStateAction { }
 }

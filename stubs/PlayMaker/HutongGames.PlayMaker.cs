@@ -51,7 +51,6 @@ namespace HutongGames.PlayMaker { public class FsmVar {
         public global::HutongGames.PlayMaker.VariableType Type;
 } }
 namespace HutongGames.PlayMaker { public class FsmFloat : global::HutongGames.PlayMaker.NamedVariable { 
-        public bool IsNone;
         public float Value;
         public string Name;
         public bool UseVariable;
@@ -60,6 +59,7 @@ namespace HutongGames.PlayMaker { public abstract class NamedVariable {
         public global::HutongGames.PlayMaker.NamedVariable Copy() { return default; }
         public string Name;
         public object RawValue;
+        public bool IsNone;
 } }
 namespace HutongGames.PlayMaker { public class FsmOwnerDefault { 
         public global::HutongGames.PlayMaker.FsmGameObject GameObject;
@@ -77,7 +77,7 @@ namespace HutongGames.PlayMaker { public class FsmVariables {
         public global::HutongGames.PlayMaker.FsmString FindFsmString(string p0) { return default; }
         public global::HutongGames.PlayMaker.FsmFloat FindFsmFloat(string p0) { return default; }
         public global::HutongGames.PlayMaker.FsmColor FindFsmColor(string p0) { return default; }
-        public object FindFsmInt(string p0) { return default; }
+        public global::HutongGames.PlayMaker.FsmInt FindFsmInt(string p0) { return default; }
 } }
 namespace HutongGames.PlayMaker { public enum OwnerDefaultOption { 
         UseOwner,
@@ -116,7 +116,6 @@ namespace HutongGames.PlayMaker { public class FsmVector2 : global::HutongGames.
         public global::UnityEngine.Vector2 Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmVector3 : global::HutongGames.PlayMaker.NamedVariable { 
-        public bool IsNone;
         public global::UnityEngine.Vector3 Value;
 } }
 namespace HutongGames.PlayMaker { public enum VariableType { 

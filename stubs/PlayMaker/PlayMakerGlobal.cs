@@ -18,7 +18,7 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         public void OnCollisionStay2D() { }
         public void OnCollisionExit2D() { }
         public int Length;
-        public global::System.Collections.Generic.List<object> FsmStates;
+        public global::HutongGames.PlayMaker.FsmState[] FsmStates;
 }
 public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour { }
 public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 

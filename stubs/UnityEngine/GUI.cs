@@ -50,6 +50,7 @@ namespace UnityEngine
         public string[] fontNames => new[] { name };
         public bool HasCharacter(char c) => true;
         public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font(name);
+        public static Font CreateDynamicFontFromOSFont(string[] names, int size) => new Font(names != null && names.Length > 0 ? names[0] : null);
         public static string[] GetOSInstalledFontNames() => new string[0];
     }
 
@@ -242,6 +243,7 @@ namespace UnityEngine
         public static void Label(Rect r, string text) => Record("label", new GUIContent(text));
         public static void Label(Rect r, string text, GUIStyle style) => Record("label", new GUIContent(text));
         public static void Label(Rect r, GUIContent content) => Record("label", content);
+        public static void Label(Rect r, Texture image, GUIStyle style) => Record("label", new GUIContent { image = image });
         public static void Label(Rect r, GUIContent content, GUIStyle style) => Record("label", content);
         public static void Box(Rect r, string text) => Record("box", new GUIContent(text));
         public static void Box(Rect r, string text, GUIStyle style) => Record("box", new GUIContent(text));
@@ -320,7 +322,7 @@ namespace UnityEngine
         public static Rect GetLastRect() => new Rect(0, 0, 1, 1);
         public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
             public static global::UnityEngine.Rect GetRect(global::UnityEngine.GUIContent p0, global::UnityEngine.GUIStyle p1, global::UnityEngine.GUILayoutOption p2, global::UnityEngine.GUILayoutOption p3) { return default; }
-        public static global::UnityEngine.Rect GetRect(int p0, int p1, global::UnityEngine.GUILayoutOption p2) { return default; }
+        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
     }
 }
 

@@ -151,7 +151,7 @@ namespace UnityEngine
         public Matrix4x4 inverse => new Matrix4x4 { m00 = 1 / m00, m11 = 1 / m11, m22 = 1 / m22, m03 = -m03 / m00, m13 = -m13 / m11, m23 = -m23 / m22 };
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) => new Matrix4x4 { m00 = a.m00 * b.m00, m11 = a.m11 * b.m11, m22 = a.m22 * b.m22, m03 = a.m00 * b.m03 + a.m03, m13 = a.m11 * b.m13 + a.m13, m23 = a.m22 * b.m23 + a.m23 };
             public float m01;
-        public double m10;
+        public float m10;
 
         public global::UnityEngine.Vector3 MultiplyVector(global::UnityEngine.Vector3 p0) { return default; }
 }
@@ -160,6 +160,7 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, double a) : this(r, g, b, (float)a) { }
         public static Color white => new Color(1, 1, 1, 1);
         public static Color black => new Color(0, 0, 0, 1);
         public static Color clear => new Color(0, 0, 0, 0);
@@ -194,6 +195,7 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(double x, double y, double width, double height) : this((float)x, (float)y, (float)width, (float)height) { }
         public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
         public float xMin { get => x; set { width += x - value; x = value; } }
         public float yMin { get => y; set { height += y - value; y = value; } }

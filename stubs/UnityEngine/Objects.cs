@@ -166,6 +166,7 @@ namespace UnityEngine
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(owner.GetComponents<T>()); }
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);

@@ -8,11 +8,11 @@ namespace UnityEngine.Rendering { public struct AsyncGPUReadbackRequest {
         public int height;
 } }
 namespace UnityEngine.Rendering { public class AsyncGPUReadback { 
-        public static void Request(global::UnityEngine.Texture2D p0, int p1, object p2, global::System.Action<object> p3) { }
+        public static void Request(global::UnityEngine.Texture2D p0, int p1, global::UnityEngine.Experimental.Rendering.GraphicsFormat p2, global::System.Action<global::UnityEngine.Rendering.AsyncGPUReadbackRequest> p3) { }
 } }
 namespace UnityEngine.Rendering { public class GraphicsSettings : global::UnityEngine.MonoBehaviour { 
         public static global::UnityEngine.TransparencySortMode transparencySortMode;
-        public static object transparencySortAxis;
+        public static global::UnityEngine.Vector3 transparencySortAxis;
 } }
 namespace Unity.Collections { public struct NativeArray<T> where T : struct {
         readonly T[] items;

@@ -1,7 +1,9 @@
 // Stand-in for the engine (UnityEngine): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
 namespace UnityEngine.Video { public class VideoPlayer : global::UnityEngine.Behaviour { 
-        public event global::System.Action frameReady;
+        public event global::UnityEngine.Video.VideoPlayer.FrameReadyEventHandler frameReady;
+        public bool isLooping;
+        public bool isPrepared;
         public long frame;
         public ulong frameCount;
         public bool sendFrameReadyEvents;

@@ -1,7 +1,8 @@
 // Stand-in for the engine (UnityEngine): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
 namespace UnityEngine { public class ParticleSystem : global::UnityEngine.Component { 
-        public int GetTriggerParticles(object p0, object p1, out object p2) { p2 = default; return default; }
+        public int GetTriggerParticles(global::UnityEngine.ParticleSystemTriggerEventType type, global::System.Collections.Generic.List<global::UnityEngine.ParticleSystem.Particle> particles, out global::UnityEngine.ParticleSystem.ColliderData colliderData) { colliderData = new ColliderData(); return 0; }
+        public class ColliderData { public int GetColliderCount(int particleIndex) => 0; public global::UnityEngine.Component GetCollider(int particleIndex, int colliderIndex) => null; }
         public void Stop(bool p0, object p1) { }
         public void Play(bool p0) { }
         public int GetParticles(object p0) { return default; }
@@ -71,8 +72,8 @@ namespace UnityEngine { public class Collider2D : global::UnityEngine.Component 
         public global::UnityEngine.Bounds bounds;
         public bool enabled;
         public global::UnityEngine.Vector3 offset;
-        public object compositeOperation;
-        public static global::UnityEngine.HideFlags CompositeOperation;
+        public global::UnityEngine.Collider2D.CompositeOperation compositeOperation;
+        public enum CompositeOperation { None, Merge }
 } }
 namespace UnityEngine { public class AudioClip : global::UnityEngine.Object { 
         public static global::UnityEngine.AudioClip Create(string p0, int p1, int p2, int p3, bool p4) { return default; }
@@ -115,7 +116,7 @@ namespace UnityEngine { public class Camera : global::UnityEngine.Component {
         public global::UnityEngine.Vector3 WorldToViewportPoint(global::UnityEngine.Vector3 p0) { return default; }
         public global::UnityEngine.TransparencySortMode transparencySortMode;
         public bool orthographic;
-        public object transparencySortAxis;
+        public global::UnityEngine.Vector3 transparencySortAxis;
         public int cullingMask;
         public float orthographicSize;
         public float fieldOfView;
@@ -168,7 +169,7 @@ namespace UnityEngine { public class BoxCollider2D : global::UnityEngine.Collide
         public global::UnityEngine.Vector2 size;
         public global::UnityEngine.Vector2 offset;
         public bool enabled;
-        public object compositeOperation;
+        public global::UnityEngine.Collider2D.CompositeOperation compositeOperation;
 } }
 namespace UnityEngine { public class PolygonCollider2D : global::UnityEngine.Collider2D { 
         public global::UnityEngine.ColliderDistance2D Distance(object p0) { return default; }
@@ -228,7 +229,7 @@ namespace UnityEngine { public class MaterialPropertyBlock {
         public float GetFloat(int p0) { return default; }
 } }
 namespace UnityEngine { public class Resources { 
-        public static T FindObjectsOfTypeAll<T>() { return default; }
+        public static T[] FindObjectsOfTypeAll<T>() where T : global::UnityEngine.Object => global::UnityEngine.Object.FindObjectsByType<T>(global::UnityEngine.FindObjectsInactive.Include, global::UnityEngine.FindObjectsSortMode.None);
 } }
 namespace UnityEngine { public class ImageConversion { 
         public static bool LoadImage(global::UnityEngine.Texture2D p0, byte[] p1, bool p2) { return default; }
@@ -303,7 +304,7 @@ namespace UnityEngine { public enum ParticleSystemSimulationSpace {
 } }
 namespace UnityEngine { public class AssetBundle : global::UnityEngine.Object { 
         public static global::UnityEngine.AssetBundle LoadFromMemory(byte[] p0) { return default; }
-        public global::UnityEngine.Object[] LoadAllAssets<T>() { return default; }
+        public T[] LoadAllAssets<T>() where T : global::UnityEngine.Object { return new T[0]; }
         public void Unload(bool p0) { }
 } }
 namespace UnityEngine { public class MissingReferenceException { } }
