@@ -180,16 +180,6 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public float TimeLeft;
 }
 }
-public class ReportCapture : global::UnityEngine.MonoBehaviour { 
-        public ReportCapture(object p0, string p1, object p2, object p3, object p4, object p5, global::HeroController[] p6) { }
-        public static string HashAssembly(global::System.Reflection.Assembly p0) { return default; }
-        public static string HashFile(string p0) { return default; }
-        public void Tick() { }
-        public object Dispose() { return default; }
-        public bool Finished;
-        public string Status;
-        public object Failure;
-}
 public class WitchBindEffects : global::UnityEngine.Component { }
 public class SpriteFlash : global::UnityEngine.MonoBehaviour { 
         public void FlashCoal() { }
@@ -358,7 +348,6 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         public void TryReentry() { }
         public void InsideCount() { }
 }
-public interface ITransportRoutine { }
 public class SetParticleScale : global::UnityEngine.MonoBehaviour { 
         public void OnEnable() { }
         public void OnUpdate() { }
@@ -947,19 +936,12 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public void ProcessList() { }
         public void Activate() { }
 }
-public class hz : global::UnityEngine.MonoBehaviour { 
-        public object session;
-        public global::HutongGames.PlayMaker.Fsm source;
-        public object state;
-        public object action;
-}
 public class TubeTravelMap : global::FastTravelMapBase<global::GlobalEnums.TubeTravelLocations> { }
 public class StagTravel : FastTravelCutscene { }
 public class tk2dCamera : global::UnityEngine.MonoBehaviour { 
         public void UpdateCameraMatrix() { }
         public float ZoomFactor;
 }
-public interface INativeDeathRoutine { }
 public class DamageEffectTicker : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
 }
@@ -1363,9 +1345,6 @@ public class MenuAudioController : global::UnityEngine.MonoBehaviour {
         public void PlayUnpause() { }
 }
 public class ComponentSingleton<T> : global::UnityEngine.MonoBehaviour { }
-public class PartyPresence : global::UnityEngine.MonoBehaviour { 
-        public static object Leash(float p0, float p1, float p2, float p3) { return default; }
-}
 public class CollectableItemManager : global::UnityEngine.MonoBehaviour { }
 public class OpeningSequence : global::UnityEngine.MonoBehaviour { 
         public void StartAsync() { }
