@@ -70,6 +70,9 @@ public class PlayerData {
         public bool HasWhiteFlower;
         public bool hasNeedolinMemoryPowerup;
         public bool blackThreadWorld;
+        private static global::PlayerData _instance;
+        public virtual void SetHazardRespawn(global::HazardRespawnMarker p0) { }
+        private object toolAmountsOverride;
 }
 public class HeroController : global::UnityEngine.MonoBehaviour { 
         public event global::HeroController.HeroInPosition heroInPosition;
@@ -136,7 +139,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void RefreshSilk() { }
         public static global::HeroController UnsafeInstance;
         public bool controlReqlinquished;
-        public static int ControlVersion;
+        
         public int AnimationControlVersion;
         public global::HeroControllerStates cState;
         public global::UnityEngine.Rigidbody2D Body;
@@ -179,30 +182,92 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public global::DeliveryQuestItem.ActiveItem Item;
         public float TimeLeft;
 }
+        private bool isSilkRegenBlocked;
+        private global::System.Collections.Generic.HashSet<object> inputBlockers;
+        private global::HeroBox heroBox;
+        private global::UnityEngine.Coroutine hazardInvulnRoutine;
+        private global::UnityEngine.Coroutine recoilRoutine;
+        private float recoilTimer;
+        private global::InvulnerablePulse invPulse;
+        private float INVUL_TIME;
+        private bool takeNoDamage;
+        public virtual void CanNailCharge() { }
+        private double recoilAllowTime;
+        private global::UnityEngine.Rigidbody2D rb2d;
+        private global::PlayMakerFSM fsm_brollyControl;
+        private int updraftsEntered;
+        public global::TransitionPoint sceneEntryGate { get; set; }
+        private float frostAmount;
+        public virtual void CocoonBroken(bool p0, bool p1) { }
+        private global::HeroAnimationController animCtrl;
+        private bool exitedSuperDashing;
+        private bool exitedQuake;
+        private bool enterWithoutInput;
+        public virtual void SetState(global::GlobalEnums.ActorStates p0) { }
+        private global::GlobalEnums.HeroLockStates unlockRequests;
+        private object hasSilkSpoolAppeared;
+        private static global::HeroController _instance;
+        public static int ControlVersion { get; set; }
+        public virtual void ResetSilkRegen() { }
+        private global::PlayMakerFSM vignetteFSM;
+        private global::PlayMakerFSM sprintFSM;
+        private global::PlayMakerFSM harpoonDashFSM;
+        private global::PlayMakerFSM umbrellaFSM;
+        private global::PlayMakerFSM mantleFSM;
+        private global::PlayMakerFSM superJumpFSM;
+        public class DeathTypes { }
+        public virtual void Die() { }
+        private global::UnityEngine.Collider2D col2d;
+        public virtual void SendHeroInPosition() { }
+        public virtual void FinishedEnteringScene() { }
+        public virtual bool CheckTouchingGround(bool p0) { return default; }
+        public virtual void BackOnGround(bool p0) { }
+        public virtual void ResetMotion(bool p0) { }
+        public virtual void SpawnDeliveryItemEffect(global::DeliveryQuestItem p0) { }
+        public virtual void RemoveDeliveryItemEffect(global::DeliveryQuestItem p0) { }
+        public virtual void GetTotalFrostSpeed() { }
+        private float FIND_GROUND_POINT_DISTANCE_EXT;
+        private int jump_steps;
+        private int jumped_steps;
+        private int JUMP_STEPS;
+        private int downspike_rebound_steps;
 }
-public class WitchBindEffects : global::UnityEngine.Component { }
+public class WitchBindEffects : global::UnityEngine.Component { 
+        private global::HeroController heroController;
+        private global::SpriteFlash heroSpriteFlash;
+}
 public class SpriteFlash : global::UnityEngine.MonoBehaviour { 
         public void FlashCoal() { }
         public global::SpriteFlash.FlashHandle Flash(global::UnityEngine.Color p0, float p1, float p2, float p3, float p4, float p5, bool p6, int p7, int p8, bool p9) { return default; }
         public void CancelRepeatingFlash(object p0) { }
         public void CancelSingleFlash() { }
         public class FlashHandle { }
+        private global::UnityEngine.Coroutine singleFlashRoutine;
+        private global::System.Collections.Generic.List<global::SpriteFlash> children;
+        public virtual void OnUpdate() { }
 }
 public class WalkArea : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
         public void OnTriggerStay2D() { }
         public void OnTriggerExit2D() { }
+        public virtual void OnDisable() { }
+        private bool activated;
 }
 public class HazardRespawnTrigger : global::UnityEngine.MonoBehaviour { 
         public static bool IsSuppressed;
         public bool respawnMarker;
         public bool fireOnce;
         public void OnTriggerEnter2D() { }
+        private bool inactive;
 }
 public class WaterfallRegion : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
         public void FixedUpdate() { }
+        private float downVelocity;
+        private float heroDropletFlingDelay;
+        private global::FlingUtils.Config heroDropletFling;
+        private global::UnityEngine.Vector3 heroDropletFlingOffset;
 }
 public class InventoryFloatingToolSlots : global::UnityEngine.MonoBehaviour { }
 public static class FlingUtils { 
@@ -224,6 +289,8 @@ public class ToolCrest : global::UnityEngine.MonoBehaviour {
         public bool IsLocked;
 }
         public bool IsEquipped;
+        private global::ToolCrest previousVersion;
+        private global::ToolCrest upgradedVersion;
 }
 public class tk2dSpriteAnimation : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteAnimationClip[] clips;
@@ -236,6 +303,7 @@ public class tk2dSpriteAnimator : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteAnimationClip CurrentClip;
         public global::tk2dSpriteAnimation Library;
         public int CurrentFrame;
+        public virtual void Play(global::tk2dSpriteAnimationClip p0) { }
 }
 public class tk2dSpriteAnimationClip : global::UnityEngine.MonoBehaviour { 
         public enum WrapMode { Loop, LoopSection, Once }
@@ -248,6 +316,7 @@ public class HeroAnimationController : global::UnityEngine.MonoBehaviour {
         public void PlayClip(string p0) { }
         public global::tk2dSpriteAnimationClip GetClip(string p0) { return default; }
         public bool controlEnabled;
+        private global::tk2dSpriteAnimator animator;
 }
 public class tk2dSprite : tk2dBaseSprite { 
         public void SetSprite(object p0, object p1) { }
@@ -255,6 +324,7 @@ public class tk2dSprite : tk2dBaseSprite {
         public object color;
         public bool HasKeywordsDefined;
         public object spriteId;
+        private global::System.Collections.Generic.List<string> materialKeywords;
 }
 public class HeroActions : global::InControl.PlayerActionSet { 
         public string Save() { return default; }
@@ -296,7 +366,9 @@ public class HeroActions : global::InControl.PlayerActionSet {
         public global::InControl.PlayerTwoAxisAction MoveVector;
         public global::InControl.InputDeviceClass LastDeviceClass;
 }
-public class HeroAudioController : global::UnityEngine.MonoBehaviour { }
+public class HeroAudioController : global::UnityEngine.MonoBehaviour { 
+        private global::UnityEngine.AudioSource dashSilk;
+}
 public class ToolItemSkill : ToolItem { 
         public bool IsUnlocked;
 }
@@ -311,6 +383,7 @@ public class ToolCrestsData : global::SerializableNamedList<global::ToolCrestsDa
         public bool DisplayNewIndicator;
 }
         public class NamedData { }
+        private global::System.Collections.Generic.Dictionary<string, global::ToolCrestsData.Data> RuntimeData;
 }
 public class SceneLoad : global::UnityEngine.MonoBehaviour { 
         public string TargetSceneName;
@@ -335,11 +408,16 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         public object DisplayName;
         [System.Flags] public enum PopupFlags { }
         public bool IsEquipped;
+        public virtual void CanReload() { }
+        public virtual void Unlock(global::System.Action p0, global::ToolItem.PopupFlags p1) { }
 }
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater() { }
         public void OnHeroExitedWater() { }
         public void EffectFollowHero() { }
+        private object insideHero;
+        private global::UnityEngine.GameObject effectPrefab;
+        private global::SurfaceWaterRegion surfaceWater;
 }
 public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -347,10 +425,28 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         public void OnDisable() { }
         public void TryReentry() { }
         public void InsideCount() { }
+        private global::UnityEngine.Collider2D heroColliderInside;
+        private bool isHeroInside;
+        private static global::UniqueList<global::SurfaceWaterRegion> _insideRegions;
+        public virtual void DoTriggerEnterFinishedEnterScene(global::HeroController p0) { }
+        public virtual void DoSplashHeroOut() { }
+        public virtual void TryReentryInternal() { }
+        public virtual void SetSpawnedGameObjectColorsTemp(global::System.Collections.Generic.List<global::UnityEngine.GameObject> p0) { }
+        public virtual void DoHeroExit() { }
+        public virtual void DoSplashOut() { }
+        public virtual void DoSplashOut(global::UnityEngine.Transform p0, global::UnityEngine.Vector2 p1, bool p2) { }
 }
 public class SetParticleScale : global::UnityEngine.MonoBehaviour { 
         public void OnEnable() { }
         public void OnUpdate() { }
+        private global::UnityEngine.Transform parent;
+        private global::UnityEngine.Rigidbody2D parentBody;
+        private bool hasParent;
+        private bool hasParentBody;
+        private bool started;
+        private bool unparented;
+        private bool grandParent;
+        private bool greatGrandParent;
 }
 public class SetParticleScaleCallbackHooks : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action OnUpdate;
@@ -365,6 +461,15 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void Teleport() { }
         public void TeleportRoutine() { }
         public void ChargeUp() { }
+        private object _isTeleportingLift;
+        private object teleportRoutine;
+        public virtual void ChargeUpStopped() { }
+        private float teleportWait;
+        private float teleportDuration;
+        private float arriveWait;
+        private global::UnityEngine.GameObject heroTeleportObject;
+        private global::UnityEngine.GameObject preTeleportActivate;
+        private global::UnityEngine.GameObject chargeActivate;
 }
 public enum ToolItemType { 
         Red,
@@ -380,14 +485,16 @@ public class DamageHero : global::UnityEngine.MonoBehaviour {
         public bool OverrideCollisionSide;
         public global::GlobalEnums.CollisionSide CollisionSide;
         public object damagePropertyFlags;
+        private global::UnityEngine.Coroutine nailClashRoutine;
+        private bool cancelAttack;
 }
 public class InteractableBase : global::UnityEngine.MonoBehaviour { 
         public void CanInteract() { }
         public void QueueInteraction() { }
         public virtual void Interact() { }
         public object InteractLabelDisplay;
-        public bool IsQueued;
-        public bool IsDisabled;
+        
+        
         public global::UnityEngine.Transform PromptMarker;
         public void Deactivate() { }
         public void AddInside() { }
@@ -399,12 +506,21 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         public bool EnterDetector;
         public bool IsBlocked;
         public global::GlobalEnums.InteractPriority Priority;
+        public bool IsQueued { get; set; }
+        public virtual void DisableInteraction() { }
+        public virtual void ShowInteraction() { }
+        private bool checkControlVersion;
+        private int expectedControlVersion;
+        private bool isQueueing;
+        public virtual void Deactivate(bool p0) { }
+        public bool IsDisabled { get; set; }
 }
 public class HeroBox : global::UnityEngine.MonoBehaviour { 
         public void CheckForDamage(global::UnityEngine.GameObject p0) { }
         public static bool Inactive;
         public void TakeDamageFromDamager() { }
         public void ApplyBufferedHit() { }
+        private global::HeroController heroCtrl;
 }
 public class InteractManager : global::UnityEngine.MonoBehaviour { 
         public static void RemoveInteractible(global::InteractableBase p0) { }
@@ -413,6 +529,11 @@ public class InteractManager : global::UnityEngine.MonoBehaviour {
         public static bool CanInteract;
         public static bool IsDisabled;
         public void OnHeroInterrupted() { }
+        private object player;
+        private object inputHandler;
+        private object currentInteractable;
+        private object allInteractables;
+        private global::PromptMarker interactPromptPrefab;
 }
 public class PromptMarker : global::UnityEngine.MonoBehaviour { 
         public void Show() { }
@@ -425,6 +546,11 @@ public class PromptMarker : global::UnityEngine.MonoBehaviour {
 public class TagDamageTaker : global::UnityEngine.MonoBehaviour { 
         public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
         public global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> TaggedDamage;
+        private object owner;
+        public virtual void Tick() { }
+        public virtual void ClearTagDamage() { }
+        private global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> taggedDamage;
+        private global::System.Collections.Generic.Queue<global::DamageTag> taggedDamageRemove;
 }
 public class DamageTag : global::UnityEngine.MonoBehaviour { 
         public void OnHit(global::ITagDamageTakerOwner p0) { }
@@ -450,9 +576,16 @@ public class Platform : global::UnityEngine.MonoBehaviour {
         public void RestoreFrameRate() { }
         public global::Platform.ResolutionModes ResolutionMode;
         public void RefreshGraphicsTier() { }
+        public virtual void GetMenuAction(global::HeroActions p0, bool p1, bool p2) { }
 }
 public class InventoryPaneInput : global::UnityEngine.Component { 
         public static global::InventoryPaneList.PaneTypes GetInventoryInputPressed(global::HeroActions p0) { return default; }
+        private global::InputHandler ih;
+        private bool wasSubmitPressed;
+        private bool wasExtraPressed;
+        private bool isRepeatingSubmit;
+        private bool isRepeatingDirection;
+        public static bool IsInputBlocked { get; set; }
 }
 public struct HitInstance { 
         public bool IsManualTrigger;
@@ -513,6 +646,17 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public bool PreventCameraFadeOut;
 }
         public delegate void EnterSceneEvent();
+        private global::System.Collections.Generic.List<global::GameManager.ISkippable> skippables;
+        public virtual void SetPausedState() { }
+        public virtual void FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action p4) { }
+        public static object instance { get; set; }
+        public virtual void DoQueuedSaveGame() { }
+        public global::HeroController hero_ctrl { get; set; }
+        private int queuedBlueHealth;
+        private static object _inventoryInputBlocker;
+        public virtual void EnterHero() { }
+        public static global::TransitionPoint FindTransitionPoint(string p0, global::UnityEngine.SceneManagement.Scene p1, bool p2) { return default; }
+        public virtual void DeregisterSkippable(global::GameManager.ISkippable p0) { }
 }
 public class HealthManager : global::UnityEngine.MonoBehaviour { 
         public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
@@ -521,12 +665,26 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         public void TakeDamage() { }
         public void ApplyTagDamage() { }
         public void Hit() { }
+        public virtual void ApplyExtraDamage(int p0) { }
+        public virtual void ApplyExtraDamage(global::HitInstance p0) { }
+        public virtual void TakeDamage(global::HitInstance p0) { }
+        private global::HealthManager sendDamageTo;
+        private bool invincible;
+        private bool isDead;
+        private bool damageOverride;
+        private float evasionByHitRemaining;
+        private global::TagDamageTaker tagDamageTaker;
 }
 public class DamageEnemies : global::UnityEngine.MonoBehaviour { 
         public float GetDirection() { return default; }
         public bool CircleDirection;
         public void PoisonDamageTicks() { }
         public struct HitResponse { public global::UnityEngine.GameObject Target; }
+        private global::System.Collections.Generic.List<global::IHitResponder> tempHitsResponded;
+        private bool isNailAttack;
+        public virtual void ProcessDamageBuffer() { }
+        public virtual void DoEnemyDamageNailImbuement() { }
+        private object onlyDamageEnemies;
 }
 public class TagDamager : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -540,6 +698,28 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         Credits,
         MrMushroom,
 }
+        private global::TeamCherry.Cinematics.CinematicVideoPlayer cinematicVideoPlayer;
+        private bool videoTriggered;
+        private bool isSkipped;
+        private bool isWaitingToPlay;
+        private bool videoIsPlaying;
+        private global::UnityEngine.Coroutine finishRoutine;
+        private bool loadingLevel;
+        private global::GameManager gm;
+        private global::PlayerData pd;
+        public virtual bool IsInGameVideo() { return default; }
+        public virtual global::System.Collections.IEnumerator FinishInGameVideo() { return default; }
+        public virtual void FinishVideo() { }
+        private global::Platform.ResolutionModes previousResMode;
+        private bool appliedVsync;
+        public virtual void TriggerStartVideo() { }
+        public virtual void Update() { }
+        public virtual void OnVideoBecameNull() { }
+        public virtual void TestFinish() { }
+        public virtual void OnDestroy() { }
+        private int playTrigger;
+        public virtual void RestoreScreen() { }
+        public virtual void RestoreVsync() { }
 }
 public class TransitionPoint : InteractableBase { 
         public global::GlobalEnums.GatePosition GetGatePosition() { return default; }
@@ -558,13 +738,21 @@ public class TransitionPoint : InteractableBase {
         public void TryDoTransition() { }
         public static bool IsTransitionBlocked;
         public bool isInactive;
+        private global::PlayMakerFSM customEntryFSM;
+        private bool activated;
+        private bool ignoredInput;
+        private global::UnityEngine.Collider2D collider;
 }
 public class ToolItemStatesLiquidReportBottleBroken : global::HutongGames.PlayMaker.FsmStateAction { }
 public class ToolItemStatesLiquidRefillRefills : global::HutongGames.PlayMaker.FsmStateAction { }
 public class FloatingCrestSlotsData : global::SerializableNamedList<global::ToolCrestsData.SlotData, global::FloatingCrestSlotsData.NamedData> { 
         public class NamedData { }
+        private global::System.Collections.Generic.Dictionary<string, global::ToolCrestsData.SlotData> RuntimeData;
 }
-public class ToolItemStatesLiquid : global::UnityEngine.MonoBehaviour { }
+public class ToolItemStatesLiquid : global::UnityEngine.MonoBehaviour { 
+        public virtual void RefillRefills(bool p0) { }
+        private static global::ToolItemStatesLiquid _waitingForBottleBreak;
+}
 public class ToolItemsData : global::SerializableNamedList<global::ToolItemsData.Data, global::ToolItemsData.NamedData> { 
         public class NamedData { }
         public struct Data {
@@ -583,25 +771,41 @@ public class PressurePlateBase : global::UnityEngine.MonoBehaviour {
         public void OnCollisionExit2D() { }
         public void OnTouchStart() { }
         public void OnTouchEnd() { }
+        private global::UnityEngine.GameObject player;
 }
 public class SimpleButton : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEntered() { }
         public void OnTriggerExited() { }
         public bool IsDepressed;
         public global::System.Action<bool> DepressedChange;
+        public virtual void SetDepressed() { }
+        private global::TriggerEnterEvent trigger;
+        private bool isDepressed;
+        private bool isLocked;
+        private global::UnityEngine.Coroutine animatePosRoutine;
+        private global::UnityEngine.Transform art;
+        private global::UnityEngine.Vector2 initialArtPos;
+        private global::UnityEngine.Vector2 artOffset;
 }
 public class BouncePod : global::UnityEngine.MonoBehaviour { 
         public void WillRespond() { }
         public void CancelBouncePull() { }
         public void LateUpdate() { }
         public void DoBounce() { }
+        public virtual void OnDisable() { }
+        private static int _lastAttackCount;
+        private static global::BouncePod _currentBouncer;
+        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedBounceHits;
+        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedInertHits;
+        private bool doingBouncePull;
+        private global::System.Collections.Generic.Stack<global::UnityEngine.Coroutine> bouncePullRoutines;
 }
 public class VibrationMixer : global::UnityEngine.MonoBehaviour { }
 public class CameraController : global::UnityEngine.MonoBehaviour { 
         public void SetMode(object p0) { }
         public void ResetStartTimer() { }
         public global::CameraController.CameraMode mode;
-        public static bool IsPositioningCamera;
+        
         public object CurrentLockArea;
         public void LateUpdate() { }
         public void PositionToHero() { }
@@ -619,6 +823,12 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         INACTIVE,
         LOCKED,
 }
+        public static bool IsPositioningCamera { get; set; }
+        private static global::CameraController lastPositioner;
+        private global::UnityEngine.Coroutine positionToHeroCoroutine;
+        private global::HeroController hero_ctrl;
+        private global::System.Action PositionedAtHero;
+        public virtual void SetMode(global::CameraController.CameraMode p0) { }
 }
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
@@ -626,6 +836,16 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public void OnTriggerExit2D() { }
         public bool IsInside;
         public void insideGameObjects() { }
+        private static global::UnityEngine.Collider2D[] _tempResults;
+        public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
+        public virtual void GetOverlappedColliders() { }
+        private int layerMask;
+        private global::System.Collections.Generic.List<string> tagIncludeList;
+        private global::System.Collections.Generic.List<string> tagExcludeList;
+        public virtual bool IsIgnored(global::UnityEngine.GameObject p0) { return default; }
+        public virtual bool IsCounted(global::UnityEngine.GameObject p0) { return default; }
+        public virtual void OnHeroInPosition() { }
+        public virtual void OnExit() { }
 }
 public class GamepadVibrationMixer : VibrationMixer { 
         public GamepadVibrationMixer(object p0) { }
@@ -652,15 +872,21 @@ public class tk2dSpriteDefinition : global::UnityEngine.MonoBehaviour {
 public class PlatformVibrationHelper : global::UnityEngine.MonoBehaviour { 
         public global::VibrationMixer GetMixer() { return default; }
         public void Destroy() { }
+        public virtual void UpdateVibration() { }
 }
-public class BindOrbHudFrame : global::UnityEngine.MonoBehaviour { }
+public class BindOrbHudFrame : global::UnityEngine.MonoBehaviour { 
+        private object warriorMeterAnims;
+        public class MeterAnims { }
+}
 public class CurrencyCounter : global::CurrencyCounterBase { 
         public static void RefreshStartCount(global::CurrencyType p0) { }
         public static void Add(int p0, object p1) { }
         public static void Take(int p0, object p1) { }
+        private global::CurrencyType currencyType;
 }
 public class CurrencyCounterBase : global::UnityEngine.MonoBehaviour { 
         public class StateEvents { }
+        private global::CurrencyCounterIcon icon;
 }
 public class CurrencyCounterIcon : global::UnityEngine.MonoBehaviour { }
 public class SilkSpool : global::UnityEngine.MonoBehaviour { 
@@ -678,6 +904,13 @@ public class SilkSpool : global::UnityEngine.MonoBehaviour {
         public void AddUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
         public void RemoveUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
         public void RefreshSilk(global::SilkSpool.SilkAddSource p0, global::SilkSpool.SilkTakeSource p1) { }
+        private object spoolParent;
+        private object bindOrb;
+        private object activeParent;
+        private object brokenParent;
+        private object cursedParent;
+        private object hasDrawnSpool;
+        private object silkChunks;
 }
 public class HeroWaterController : global::UnityEngine.MonoBehaviour { 
         public void ExitWaterRegion() { }
@@ -690,6 +923,9 @@ public class ConveyorZone : global::UnityEngine.MonoBehaviour {
         public void SetSpeed() { }
         public bool vertical;
         public object speed;
+        private bool activated;
+        private bool hasEntered;
+        private global::HeroController hc;
 }
 public class CameraTarget : global::UnityEngine.MonoBehaviour { 
         public void SetUpdraft() { }
@@ -700,13 +936,24 @@ public class CameraTarget : global::UnityEngine.MonoBehaviour {
         public enum TargetMode { FREE }
         public global::CameraTarget.TargetMode mode;
         public global::UnityEngine.Vector2 GetCameraOffset() { return default; }
+        private global::HeroController hero_ctrl;
 }
 public class CameraTargetMethods : global::HutongGames.PlayMaker.FsmStateAction { 
         public void SendMethod() { }
 }
-public class Remasker : MaskerBase { }
+public class Remasker : MaskerBase { 
+        public virtual void OnTriggerEnter2D() { }
+        public virtual void OnTriggerExit2D() { }
+        private bool isInside;
+        private bool hazardDisabled;
+        private bool hazardEndIsInside;
+        private global::HeroController hc;
+        public virtual void Entered() { }
+        public virtual void Exited(bool p0) { }
+}
 public class TransitionPointDoorAnim : global::UnityEngine.MonoBehaviour { 
         public void DoorEnterAnimRoutine() { }
+        private global::TransitionPoint transitionPoint;
 }
 public class ToolItemManager : global::UnityEngine.MonoBehaviour { 
         public static global::ToolCrest GetCrestByName(string p0) { return default; }
@@ -724,19 +971,47 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static void RefreshEquippedState() { }
         public void ReportBoundAttackToolUsed() { }
         public static global::ToolsActiveStates ActiveState;
-        public static bool IsCursed;
+        
         public enum ReplenishMethod { 
         Bench,
 }
+        public virtual void TryReplenishTools(bool p0, global::ToolItemManager.ReplenishMethod p1) { }
+        private bool queueEquipsChanged;
+        private static global::System.Action OnEquippedStateChanged;
+        private static float[] _startingCurrencyAmounts;
+        private static float[] _endingCurrencyAmounts;
+        private static global::System.Collections.Generic.Dictionary<global::ToolItemStatesLiquid, int> _liquidCostsTemp;
+        private global::ToolItem[] boundAttackTools;
+        private bool queueAttackToolsChanged;
+        private string previousEquippedCrest;
+        private global::ToolItem customToolOverride;
+        private global::ToolItem lastEquippedAttackTool;
+        private int customToolAmount;
+        private global::ControlReminder.ConfigBase queuedReminder;
+        public static bool IsCursed { get; set; }
+        private static int _activeState;
+        public static void ClearToolCache() { }
+        public virtual void AutoEquip(global::ToolItem p0) { }
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
         public void DoStartBattle() { }
         public void LockInBattle() { }
+        private global::UnityEngine.BoxCollider2D boxCollider2D;
+        private global::UnityEngine.PolygonCollider2D polygonCollider2D;
+        private global::UnityEngine.GameObject camLocks;
+        private global::UnityEngine.GameObject gates;
+        private global::System.Collections.Generic.List<global::BattleWave> waves;
+        private bool started;
+        private bool completed;
 }
 public class Walker : global::UnityEngine.Component { 
         public void UpdateWaitingForConditions() { }
         public void UpdateWalking() { }
+        private global::LineOfSightDetector lineOfSightDetector;
+        private bool waitForHeroX;
+        private float waitHeroX;
+        private global::HeroController hero;
 }
 public class BattleWave : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneList : global::UnityEngine.MonoBehaviour { 
@@ -744,9 +1019,11 @@ public class InventoryPaneList : global::UnityEngine.MonoBehaviour {
         public object GetPane(object p0) { return default; }
         public void OnClosingInventory() { }
         public void BeginPane() { }
+        private static global::InventoryPaneList _instance;
 }
 public class WalkerV2 : global::UnityEngine.Component { 
         public void StartWalking() { }
+        private global::UnityEngine.Transform hero;
 }
 public class InventoryPane : global::UnityEngine.MonoBehaviour { 
         public void PaneEnd() { }
@@ -759,6 +1036,12 @@ public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
         public void Stopped() { }
         public void StartMoveUp() { }
         public void StartMoveDown() { }
+        private global::UnityEngine.Coroutine moveRoutine;
+        private bool isInDelay;
+        public virtual void MoveRoutine() { }
+        private bool isOnRing;
+        private bool isRingActivated;
+        private global::UnityEngine.GameObject camLockOnRing;
 }
 public class GameCameras : global::UnityEngine.MonoBehaviour { 
         public void SetMainCameraActive(bool p0) { }
@@ -775,9 +1058,15 @@ public class GameCameras : global::UnityEngine.MonoBehaviour {
         public void HUDIn() { }
         public object worldRumbleManager;
         public global::tk2dCamera tk2dCam;
+        public virtual void OnDestroy() { }
+        private static global::GameCameras _instance;
 }
 public class BounceBalloon : global::UnityEngine.MonoBehaviour { 
         public void CancelBounce() { }
+        public virtual void Update() { }
+        private static global::BounceBalloon activeBalloon;
+        private bool bouncePullStarted;
+        private global::System.Action onBounceEnd;
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
@@ -785,14 +1074,25 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
         public void Close() { }
         public void StartConversation() { }
         public static void HideInstant() { }
+        private global::NPCControlBase instigator;
+        private static global::DialogueBox _instance;
+        private bool isDialogueRunning;
+        private bool isBoxOpen;
+        private bool conversationEnded;
 }
 public class NPCControlBase : InteractableBase { 
         public void EndDialogue() { }
         public void MovePlayer() { }
         public void StartDialogue() { }
+        private bool isWaitingToBegin;
+        public virtual void CancelHeroMove() { }
+        private global::UnityEngine.Coroutine moveHeroRoutine;
+        public virtual void CallEndAction() { }
+        private object EndedDialogue;
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
+        private global::UnityEngine.Color currentScreenOverlayColor;
 }
 public class PlayMakerNPC : NPCControlBase { 
         public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { }
@@ -800,6 +1100,9 @@ public class PlayMakerNPC : NPCControlBase {
         public bool IsRunningDialogue;
         public global::PlayMakerFSM CustomEventTarget;
         public void GetNewTemp() { }
+        private global::PlayMakerFSM dialogueFsm;
+        public virtual void OnStartDialogue() { }
+        public object IsTemporary { get; set; }
 }
 public class RunDialogueBase : global::UnityEngine.MonoBehaviour { 
         public void DoAction() { }
@@ -816,6 +1119,7 @@ public class TimeManager : global::UnityEngine.MonoBehaviour {
 public class FastTravelMap : global::FastTravelMapBase<global::GlobalEnums.FastTravelLocations> { }
 public class InspectDoor : InteractableBase { 
         public override void Interact() { }
+        private global::InteractableBase door;
 }
 public class ParticleDamageHero : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
@@ -831,16 +1135,41 @@ public interface ICancellable {
 }
 public class InventoryPaneStandalone : InventoryPaneBase { 
         public override void PaneEnd() { }
+        private object paneInput;
+        public virtual void StopOpenAnim() { }
+        public virtual void StopCloseAnim() { }
 }
-public class MaggotRegion : global::UnityEngine.MonoBehaviour { }
+public class MaggotRegion : global::UnityEngine.MonoBehaviour { 
+        private global::SurfaceWaterRegion surfaceWater;
+        public bool IsActive { get; set; }
+        public virtual void OnHeroEnteredWater() { }
+        public virtual void OnHeroExitedWater() { }
+        public virtual void OnDisable() { }
+        public static object IsInsideAny { get; set; }
+}
 public class FastTravelMapBase<T> : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action<T> LocationConfirmed;
         public event global::System.Action PaneClosed;
+        private global::InventoryPaneStandalone pane;
+        private global::UISelectionList list;
 }
-public class UnMaggotRegion : global::UnityEngine.MonoBehaviour { }
-public class QuestBoardInteractable : global::InteractableBase { }
+public class UnMaggotRegion : global::UnityEngine.MonoBehaviour { 
+        private global::SurfaceWaterRegion surfaceWater;
+        private global::MaggotRegion maggotRegion;
+        private global::AlertRange alertRange;
+        public virtual void OnHeroEnteredWater() { }
+        public virtual void OnHeroExitedWater() { }
+        public virtual void Entered() { }
+        public virtual void Exited() { }
+}
+public class QuestBoardInteractable : global::InteractableBase { 
+        private global::QuestItemBoard questBoard;
+        public virtual void OpenBoard() { }
+}
 public class QuestItemBoard : global::InventoryItemManager { 
         public event global::System.Action<global::System.Collections.Generic.List<global::BasicQuestBase>> BoardClosed;
+        private bool isPromptOverTop;
+        private global::InventoryPaneStandalone pane;
 }
 public class BasicQuestBase : global::UnityEngine.MonoBehaviour { }
 public class HeroPlatformStick : global::UnityEngine.MonoBehaviour { 
@@ -850,8 +1179,19 @@ public class HeroPlatformStick : global::UnityEngine.MonoBehaviour {
         public void OnDisable() { }
         public void OnCollisionEnter2D() { }
         public void OnCollisionExit2D() { }
+        private global::TrackTriggerObjects insideTracker;
+        private bool isInactive;
+        private bool isForcedTouching;
+        private bool wasInside;
 }
-public class YesNoBox : global::UnityEngine.Component { }
+public class YesNoBox : global::UnityEngine.Component { 
+        public virtual void InternalOpen() { }
+        public virtual void DoOpen() { }
+        public virtual void DoEnd() { }
+        private bool selectedState;
+        public virtual void Clear() { }
+        private object pane;
+}
 public class HeroItemsState { 
         public void Apply(global::HeroController p0) { }
         public bool IsRecorded;
@@ -864,29 +1204,64 @@ public class HeroItemsState {
 public class ManualLift : global::UnityEngine.MonoBehaviour { 
         public void Awake() { }
         public void SetStartPos() { }
+        public virtual void Start() { }
+        private global::SimpleButton buttonLeft;
+        private global::SimpleButton buttonRight;
 }
 public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
+        public virtual void OnOthersEnterDetectorEntered() { }
+        private global::UnityEngine.Collider2D othersPlatform;
 }
 public class FastTravelCutscene : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
+        public virtual void OnDisable() { }
+        public virtual void OnDestroy() { }
+        private bool hasStartedTransition;
 }
-public class UIMsgProxy : global::UnityEngine.MonoBehaviour { }
-public class ItemReceptacle : NPCControlBase { }
+public class UIMsgProxy : global::UnityEngine.MonoBehaviour { 
+        public virtual void SetIsInMsg() { }
+        private bool wasDisablePause;
+}
+public class ItemReceptacle : NPCControlBase { 
+        private bool yesNoOpened;
+        private bool skipInspectOnUse;
+        private global::CollectableItem requiredItem;
+        private int requiredItemCount;
+        private bool isActivated;
+}
 public class HeroTalkAnimation : global::UnityEngine.MonoBehaviour { 
         public static void ExitConversation(global::System.Action p0) { }
+        public static void SetTalking(bool p0, bool p1) { }
+        private global::NPCControlBase sourceAnimNpc;
+        private bool hasControl;
+        private static global::HeroTalkAnimation _instance;
+        private static global::RandomAudioClipTable overrideTalkAudioTable;
+        private static int talkOverrideID;
 }
-public class CollectableItemHeroReaction : global::UnityEngine.MonoBehaviour { }
+public class CollectableItemHeroReaction : global::UnityEngine.MonoBehaviour { 
+        private static global::CollectableItemHeroReaction _instance;
+        public static global::UnityEngine.Vector2 NextEffectOffset { get; set; }
+}
 public class ControlReminder : global::UnityEngine.MonoBehaviour { 
         public class ConfigBase { }
 }
-public class DarknessRegion : global::UnityEngine.MonoBehaviour { }
+public class DarknessRegion : global::UnityEngine.MonoBehaviour { 
+        private int darknessLevel;
+        private int priority;
+}
 public class HeroChargeEffects : global::UnityEngine.MonoBehaviour { }
 public class RandomAudioClipTable : global::UnityEngine.MonoBehaviour { }
 public class HeroLight : global::UnityEngine.MonoBehaviour {
         public void Reattach() { }
+        private global::UnityEngine.Transform vignette;
+        private global::UnityEngine.SpriteRenderer heroLightDonut;
+        private global::UnityEngine.SpriteRenderer spriteRenderer;
 }
-public class CharacterLightDust : global::UnityEngine.MonoBehaviour { }
+public class CharacterLightDust : global::UnityEngine.MonoBehaviour { 
+        private global::UnityEngine.SpriteRenderer fgSprite;
+        private global::UnityEngine.SpriteRenderer bgSprite;
+}
 public enum ToolsActiveStates { 
         Active,
 }
@@ -894,6 +1269,12 @@ public class HarpoonRingSlideLock : global::UnityEngine.MonoBehaviour {
         public void HeroOnRing() { }
         public void HeroOffRing() { }
         public void DropSequence() { }
+        private global::UnityEngine.Coroutine dropRoutine;
+        private bool isComplete;
+        private global::UnityEngine.Transform ring;
+        private global::UnityEngine.Vector3 initialRingPos;
+        private global::UnityEngine.Vector2 dropOffset;
+        private global::UnlockablePropBase[] unlockables;
 }
 public class LiftControl : global::UnityEngine.MonoBehaviour { 
         public void MoveRoutine() { }
@@ -902,27 +1283,50 @@ public class StatusVignette : global::UnityEngine.MonoBehaviour {
         public static void AddStatus(object p0) { }
         public static void RemoveStatus(object p0) { }
         public enum StatusTypes { Maggots }
+        public static global::StatusVignette GetInstance() { return default; }
+        private global::UnityEngine.Animator[] vignettes;
+        private global::UnityEngine.GameObject[] inkLevels;
 }
 public class EventRegister : global::UnityEngine.MonoBehaviour { 
         public static void SendEvent(object p0, global::UnityEngine.GameObject p1) { }
         public static void SendEvent(object p0) { }
         public string SubscribedEvent;
         public void ReceiveEvent() { }
+        private static global::System.Collections.Generic.Dictionary<int, global::System.Collections.Generic.List<global::EventRegister>> _eventRegister;
+        private global::PlayMakerFSM targetFsm;
+        public virtual void SendEvent(string p0, global::UnityEngine.GameObject p1) { }
 }
-public class MaskerBlackout : global::UnityEngine.MonoBehaviour { }
+public class MaskerBlackout : global::UnityEngine.MonoBehaviour { 
+        private static global::System.Collections.Generic.HashSet<global::MaskerBlackout> _activeBlackouts;
+        private global::UnityEngine.SpriteRenderer spriteRenderer;
+}
 public class CollectableItemPickup : global::UnityEngine.MonoBehaviour { 
         public void DoPickupInstant() { }
         public void Update() { }
         public global::CollectableItem Item;
+        public virtual void OnDisable() { }
+        private global::TrackTriggerObjects pickupTrigger;
+        private bool wasInsidePickupTrigger;
+        private bool activatedRead;
+        public static bool IsPickupPaused { get; set; }
 }
 public class AlertRange : global::UnityEngine.Component { 
         public void FixedUpdate() { }
         public void IsHeroInRange() { }
+        private global::HeroController hero;
+        private bool hasHero;
+        public virtual void UpdateLineOfSight() { }
 }
 public class MapMarkerMenu : global::UnityEngine.Component { 
         public void Close() { }
+        private global::PlayerData pd;
+        public virtual void Open() { }
 }
-public class QuestManager : global::UnityEngine.MonoBehaviour { }
+public class QuestManager : global::UnityEngine.MonoBehaviour { 
+        private global::EventRegister sequenceEndEvent;
+        public virtual void ShowQuestPromptInternal() { }
+        public static int Version { get; set; }
+}
 public class EventBase : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action ReceivedEvent;
 }
@@ -935,6 +1339,14 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public void ShouldDelay() { }
         public void ProcessList() { }
         public void Activate() { }
+        private object delayRoutine;
+        private object isDelayingProcessList;
+        public virtual void OnDisable() { }
+        public virtual void WaitForNotDelayed() { }
+        private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> enteredWhileInactive;
+        private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> exitedWhileDelayed;
+        private bool active;
+        private global::HeroController hc;
 }
 public class TubeTravelMap : global::FastTravelMapBase<global::GlobalEnums.TubeTravelLocations> { }
 public class StagTravel : FastTravelCutscene { }
@@ -947,6 +1359,7 @@ public class DamageEffectTicker : global::UnityEngine.MonoBehaviour {
 }
 public class SpellFluke : global::UnityEngine.MonoBehaviour { 
         public void DoDamage() { }
+        private object damage;
 }
 public class tk2dSpriteCollectionData : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteCollectionData inst;
@@ -968,8 +1381,14 @@ public class UIManager : global::UnityEngine.MonoBehaviour {
         public static global::UIManager instance;
         public global::MenuAudioController uiAudioPlayer;
         public global::InControl.HollowKnightInputModule inputModule;
+        private global::UnityEngine.CanvasGroup modalDimmer;
+        public virtual void OnApplicationFocus() { }
+        private static global::UIManager _instance;
+        private global::CinematicSkipPopup cinematicSkipPopup;
 }
-public class MaskerBase : global::UnityEngine.MonoBehaviour { }
+public class MaskerBase : global::UnityEngine.MonoBehaviour { 
+        private static global::System.Collections.Generic.List<global::MaskerBase> _maskerList;
+}
 public class HeroControllerStates : global::UnityEngine.MonoBehaviour { 
         public bool dead;
         public bool recoiling;
@@ -1013,11 +1432,23 @@ public class HazardRespawnMarker : global::UnityEngine.MonoBehaviour {
         None,
 }
 }
-public class SlideSurface : global::UnityEngine.MonoBehaviour { }
+public class SlideSurface : global::UnityEngine.MonoBehaviour { 
+        private global::HeroController hc;
+        private bool isHeroAttached;
+        private bool isHeroInside;
+        private float jumpGraceTimeLeft;
+        private static global::System.Collections.Generic.List<global::SlideSurface> _slideSurfaces;
+        public virtual void Cancel() { }
+        public virtual void HeroNotInside() { }
+}
 public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour { 
         public static bool IsActive;
         public void OkButtonClicked() { }
         public void Hide() { }
+        public virtual void ShowInternal() { }
+        public virtual void OnDestroy() { }
+        private global::System.Action okButtonCallback;
+        private bool isActive;
 }
 public class HeroLockState : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmState State;
@@ -1029,11 +1460,28 @@ public class CollectableItem : global::UnityEngine.MonoBehaviour {
 }
 public class SimpleShopMenu : global::UnityEngine.MonoBehaviour { 
         public void SetStock() { }
+        private int purchasedIndex;
+        private int state;
+        private int selectedIndex;
+        private global::System.Collections.Generic.List<global::ISimpleShopItem> shopItems;
+        private global::UISelectionList confirmList;
+        private global::UnityEngine.Coroutine transitionStateRoutine;
+        private object didPurchase;
+        private object owner;
+        public virtual void ConfirmNo() { }
 }
 public class ShopMenuStock : global::UnityEngine.MonoBehaviour { 
         public global::System.Action HideCurrencyCounters;
+        private global::System.Collections.Generic.List<global::ShopItemStats> availableStock;
+        public virtual void DisplayCurrencyCounters() { }
 }
-public class ShopSubItemSelection : global::UnityEngine.MonoBehaviour { }
+public class ShopSubItemSelection : global::UnityEngine.MonoBehaviour { 
+        private global::PlayMakerFSM itemListFsm;
+        private float endTimer;
+        public virtual void SetItem() { }
+        public virtual void Update() { }
+        public virtual void OnEnable() { }
+}
 public class ShopItemStats : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneBase : global::UnityEngine.Component { 
         public virtual void PaneEnd() { }
@@ -1050,12 +1498,18 @@ public class DeliveryQuestItem : global::CollectableItem {
         public int CurrentCount;
         public int MaxCount;
 }
+        public virtual void BreakTimedNoEffects() { }
+        public static void TakeHit(int p0) { }
+        public virtual float GetChunkDuration(int p0) { return default; }
+        public static void TakeHitForItem(global::DeliveryQuestItem.ActiveItem p0, bool p1, int p2) { }
 }
 public class CinematicSkipPopup : global::UnityEngine.MonoBehaviour { }
 public class UnlockablePropBase : global::UnityEngine.MonoBehaviour { 
         public void Opened() { }
 }
-public class Breakable : global::UnityEngine.MonoBehaviour { }
+public class Breakable : global::UnityEngine.MonoBehaviour { 
+        public virtual void Hit() { }
+}
 public interface IHitResponder { 
         global::IHitResponder.HitResponse Hit(global::HitInstance p0);
         public struct HitResponse { public global::IHitResponder.Response Response; public static implicit operator HitResponse(global::IHitResponder.Response response) => new HitResponse { Response = response }; public static explicit operator global::IHitResponder.Response(HitResponse response) => response.Response; }
@@ -1063,8 +1517,12 @@ public interface IHitResponder {
         None,
 }
 }
-public class RangeAttacker : global::UnityEngine.MonoBehaviour { }
-public class RangeAttackGroup : global::UnityEngine.MonoBehaviour { }
+public class RangeAttacker : global::UnityEngine.MonoBehaviour { 
+        private string customDamageEventRegister;
+}
+public class RangeAttackGroup : global::UnityEngine.MonoBehaviour { 
+        private string customDamageEventRegister;
+}
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
         public static bool IsPerforming;
         public void Start() { }
@@ -1076,6 +1534,22 @@ public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour {
         ActiveOuter,
         None,
 }
+        private static global::HeroPerformanceRegion _instance;
+        private bool isPerforming;
+        private static global::System.Action StartedPerforming;
+        private static global::System.Action StoppedPerforming;
+        public virtual global::HeroPerformanceRegion.AffectedState InternalGetAffectedRange(global::UnityEngine.Transform p0, bool p1) { return default; }
+        public virtual global::HeroPerformanceRegion.AffectedState InternalGetAffectedRangeWithRadius(global::UnityEngine.Transform p0, float p1) { return default; }
+        public virtual bool InternalIsInRange(global::UnityEngine.Vector2 p0, float p1) { return default; }
+        private global::UnityEngine.Coroutine amplifyAudioFadeRoutine;
+        private global::UnityEngine.Coroutine endAmplifyEffectRoutineA;
+        private global::UnityEngine.Coroutine endAmplifyEffectRoutineB;
+        private global::UnityEngine.AudioSource amplifyAudioSource;
+        private global::UnityEngine.AudioSource needolinAudioSource;
+        private global::UnityEngine.Animator amplifyEffect;
+        private global::UnityEngine.Animator amplifyEffectB;
+        public virtual void OnDestroy() { }
+        public virtual void SetIsPerforming() { }
 }
 public class SceneTeleportMap : global::UnityEngine.MonoBehaviour { 
         public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() { return default; }
@@ -1087,15 +1561,19 @@ public class SceneTeleportMap : global::UnityEngine.MonoBehaviour {
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
         public void SendEvent() { }
         public void OnDestroy() { }
+        public virtual void Start() { }
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour { 
         public bool IsAudioSnapshotsApplied;
         public int darknessLevel;
+        private global::UnityEngine.Audio.AudioMixerSnapshot actorSnapshot;
+        private global::UnityEngine.Audio.AudioMixerSnapshot enviroSnapshot;
 }
 public class FrostRegion : TrackTriggerObjects { 
         public static global::System.Collections.Generic.IEnumerable<global::FrostRegion> FrostRegions;
         public void OnInsideStateChanged() { }
         public void OnDisable() { }
+        private float addOnEnter;
 }
 public class TinkEffect : global::UnityEngine.MonoBehaviour { 
         public void Hit() { }
@@ -1104,47 +1582,68 @@ public class TinkEffect : global::UnityEngine.MonoBehaviour {
 }
 public class NailSlashRecoil : global::UnityEngine.MonoBehaviour { 
         public void HitResponse() { }
+        private global::HeroController heroCtrl;
 }
 public class CollisionEnterEvent : global::UnityEngine.MonoBehaviour { 
         public void OnCollisionEnter2D() { }
         public void OnCollisionStay2D() { }
         public void OnCollisionExit2D() { }
 }
-public class SendEventToRegisterOnTriggerEnter : global::UnityEngine.MonoBehaviour { }
-public class InventoryItemManager : global::UnityEngine.MonoBehaviour { }
+public class SendEventToRegisterOnTriggerEnter : global::UnityEngine.MonoBehaviour { 
+        private string sendEvent;
+        private global::UnityEngine.LayerMask allowLayers;
+        public virtual void OnTriggerEnter2D() { }
+}
+public class InventoryItemManager : global::UnityEngine.MonoBehaviour { 
+        public bool IsActionsBlocked { get; set; }
+}
 public class MusicCue : global::UnityEngine.MonoBehaviour { 
         public string OriginalMusicEventName;
 }
-public class CogMultiHitter : global::UnityEngine.MonoBehaviour { }
+public class CogMultiHitter : global::UnityEngine.MonoBehaviour { 
+        private double canDamageTime;
+        public virtual void DamageHeroDirectly(global::HeroController p0) { }
+        public virtual void OnTriggerEnter2D() { }
+}
 public class EnemyHitEffectsProfile : global::UnityEngine.MonoBehaviour { 
         public enum EffectsTypes { }
 }
-public class LineOfSightDetector : global::UnityEngine.Component { }
+public class LineOfSightDetector : global::UnityEngine.Component { 
+        public virtual void Update() { }
+}
 public class UISelectionList : global::UnityEngine.Component { 
         public void SetActive(bool p0) { }
+        private bool isActive;
+        private object listItems;
 }
 public class InvulnerablePulse : global::UnityEngine.MonoBehaviour { 
         public void StopInvulnerablePulse() { }
 }
 public class LoadingCanvas : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
+        private global::LoadingSpinner defaultLoadingSpinner;
 }
-public class LoadingSpinner : global::UnityEngine.MonoBehaviour { }
+public class LoadingSpinner : global::UnityEngine.MonoBehaviour { 
+        public object DisplayDelay { get; set; }
+}
 public class HeroDownAttack : global::UnityEngine.Component { 
         public void ContinueBounceTrigger() { }
         public void OnTriggerEnter2D() { }
         public void OnAttackStarting() { }
         public void OnHitResponded() { }
         public void OnEndedDamage() { }
+        private global::HeroController hc;
 }
 public class NailAttackBase : global::UnityEngine.MonoBehaviour { 
         public global::DamageEnemies EnemyDamager;
         public bool IsDamagerActive;
+        private global::HeroController hc;
 }
 public class Downspike : global::UnityEngine.MonoBehaviour { 
         public void QueueBounce() { }
         public void TryDownBounce() { }
         public void OnAnimationEventTriggered() { }
+        private global::HeroController heroCtrl;
 }
 public interface ISimpleShopItem { 
         int GetCost();
@@ -1158,6 +1657,12 @@ public class CurrencyManager : global::UnityEngine.MonoBehaviour {
         public void ProcessTakeCurrency() { }
         public void ProcessAddCurrency() { }
         public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
+        public static void ProcessCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        public virtual void ChangeCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        public static void ProcessTakeCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        public static void ProcessAddCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        private object currencyQueue;
+        public class CurrencyQueue { }
 }
 public class BossSequenceController : global::UnityEngine.MonoBehaviour { 
         public static bool BoundShell;
@@ -1178,12 +1683,17 @@ public class WorldRumbleManager : global::UnityEngine.MonoBehaviour {
         public void RemovePreventer(global::UIMsgProxy p0) { }
 }
 public class FastTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.FastTravelLocations> { }
-public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { }
+public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { 
+        private global::FastTravelMapBase<global::GlobalEnums.FastTravelLocations> parentMap;
+        private T targetLocation;
+}
 public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.TubeTravelLocations> { }
 public class ObjectPool : global::UnityEngine.MonoBehaviour { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public void Spawn() { }
         public void RecycleProcess() { }
+        public static void ActivateSpawningObject() { }
+        public virtual void Spawn(global::UnityEngine.GameObject p0, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { }
 }
 /// <summary>The hero's invincibility sources: invincible while any is held.</summary>
 public static class HeroInvincibilitySource {
@@ -1191,10 +1701,13 @@ public static class HeroInvincibilitySource {
         public static bool IsActive => sources.Count > 0;
         public static void Add(object source) { sources.Add(source); }
         public static void Remove(object source) { sources.Remove(source); }
+        private static global::System.Collections.Generic.HashSet<global::UnityEngine.Object> UNITY_SOURCES;
+        private static global::System.Collections.Generic.HashSet<object> MANAGED_SOURCES;
 }
 public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour { }
 public class ShopOwnerBase : global::UnityEngine.MonoBehaviour { 
         public void ShopObject() { }
+        private static global::ShopMenuStock _spawnedShop;
 }
 public class ToolPin : global::UnityEngine.MonoBehaviour { }
 public class ToolRing : global::UnityEngine.MonoBehaviour { }
@@ -1203,10 +1716,15 @@ public class ClockworkHatchlingDummy : global::UnityEngine.MonoBehaviour { }
 public class ClockworkHatchling : global::UnityEngine.MonoBehaviour { }
 public class SimpleProjectile : global::UnityEngine.MonoBehaviour { }
 public class PoisonPouchEventCaller : global::UnityEngine.MonoBehaviour { }
-public class PoisonTintBase : global::UnityEngine.MonoBehaviour { }
+public class PoisonTintBase : global::UnityEngine.MonoBehaviour { 
+        public virtual void UpdatePoison() { }
+}
 public class HeroNailImbuement : global::UnityEngine.Component { }
 public class ScreenFlashLifeblood : global::UnityEngine.MonoBehaviour { }
-public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { }
+public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { 
+        private object _instance;
+        public object InactiveYesText { get; set; }
+}
 public class InteractEvents : InteractableBase { 
         public void EndInteraction() { }
 }
@@ -1214,7 +1732,8 @@ public class FastTravelScenes : global::UnityEngine.MonoBehaviour {
         public static string GetSceneName(global::GlobalEnums.FastTravelLocations p0) { return default; }
 }
 public class ManagerSingleton<T> : global::UnityEngine.MonoBehaviour { 
-        public static T UnsafeInstance;
+        
+        public static T UnsafeInstance { get; set; }
 }
 public class CameraLockArea : global::UnityEngine.MonoBehaviour { 
         public void OnInsideStateChanged() { }
@@ -1231,18 +1750,23 @@ public static class FSMUtility {
 }
 public class AudioManager : global::UnityEngine.MonoBehaviour { 
         public void ApplyMusicCue() { }
+        private static bool waitingToUnpause;
+        public virtual void ApplyMusicCue(global::MusicCue p0, float p1, float p2, bool p3) { }
 }
 public class YesNoAction : global::HutongGames.PlayMaker.FsmStateAction { }
 public class QuestYesNoBox : global::UnityEngine.Component { }
 public static class HeroUtility { 
         public static void CancelCancellables() { }
+        private static global::UniqueList<global::ICancellable> cancellables;
 }
 public static class ObjectPoolExtensions { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public static T Spawn<T>(this T prefab) where T : global::UnityEngine.Component => global::UnityEngine.Object.Instantiate(prefab);
 }
 public class SilkChunk : global::UnityEngine.MonoBehaviour { }
-public class PlayParticleEffects : global::UnityEngine.MonoBehaviour { }
+public class PlayParticleEffects : global::UnityEngine.MonoBehaviour { 
+        private object particleEffects;
+}
 public class RadialHudIcon : global::UnityEngine.MonoBehaviour { }
 public class ToolHudIcon : global::UnityEngine.MonoBehaviour { }
 public class HudCanvas : global::UnityEngine.MonoBehaviour { 
@@ -1268,7 +1792,9 @@ public class HealthFlyer : global::UnityEngine.MonoBehaviour {
 public class SilkcatcherPlant : global::UnityEngine.MonoBehaviour { 
         public void Hit() { }
 }
-public class ThreadSpinner : global::UnityEngine.MonoBehaviour { }
+public class ThreadSpinner : global::UnityEngine.MonoBehaviour { 
+        public virtual void Hit() { }
+}
 public class GrassCut : global::UnityEngine.MonoBehaviour { 
         public void ShouldCut() { }
 }
@@ -1295,6 +1821,7 @@ public class NailSlash : global::UnityEngine.MonoBehaviour {
         public void QueueBounce() { }
         public void DownBounce() { }
         public void DoDownspikeBounce() { }
+        public virtual void OnTriggerEnter2D() { }
 }
 public class ConveyorSpeedZone : global::UnityEngine.MonoBehaviour { }
 public class EnemyUpdraftRegion : global::UnityEngine.MonoBehaviour { }
@@ -1315,7 +1842,11 @@ public class tk2dSpriteAnimationFrame : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteCollectionData spriteCollection;
         public int spriteId;
 }
-public class BounceShared : global::UnityEngine.MonoBehaviour { }
+public class BounceShared : global::UnityEngine.MonoBehaviour { 
+        private static int pullingCount;
+        private static int controlVersion;
+        private static int animationVersion;
+}
 public class BattleSceneEnemy : global::UnityEngine.MonoBehaviour { }
 public class NoWaterInteractionRegion : global::UnityEngine.MonoBehaviour { 
         public static bool HeroInside;
@@ -1344,8 +1875,12 @@ public class MenuAudioController : global::UnityEngine.MonoBehaviour {
         public void PlayPause() { }
         public void PlayUnpause() { }
 }
-public class ComponentSingleton<T> : global::UnityEngine.MonoBehaviour { }
-public class CollectableItemManager : global::UnityEngine.MonoBehaviour { }
+public class ComponentSingleton<T> : global::UnityEngine.MonoBehaviour { 
+        private static T s_Instance;
+}
+public class CollectableItemManager : global::UnityEngine.MonoBehaviour { 
+        public static int Version { get; set; }
+}
 public class OpeningSequence : global::UnityEngine.MonoBehaviour { 
         public void StartAsync() { }
         public void StartSync() { }
@@ -1368,13 +1903,18 @@ public class SerializableNamedList<TData, TNamed> {
         public global::System.Collections.Generic.IEnumerable<global::System.Collections.Generic.KeyValuePair<string, TData>> Enumerate() => items;
 }
 public class SimpleShopItemDisplay : global::UnityEngine.MonoBehaviour { }
-public class SimpleShopMenuOwner : global::UnityEngine.MonoBehaviour { }
+public class SimpleShopMenuOwner : global::UnityEngine.MonoBehaviour { 
+        public virtual void ClosedMenu(bool p0, int p1) { }
+}
 public class BreakableHolder : global::UnityEngine.MonoBehaviour { }
 public class ChainInteraction : global::UnityEngine.MonoBehaviour { }
 public class HitResponse : global::UnityEngine.MonoBehaviour { }
 public class HeroVibrationController : global::UnityEngine.MonoBehaviour { }
 public class VibrationPlayer : global::UnityEngine.MonoBehaviour { }
-public class Trigger2dEventV2 : global::UnityEngine.MonoBehaviour { }
+public class Trigger2dEventV2 : global::UnityEngine.MonoBehaviour { 
+        public virtual void TriggerEnter2D() { }
+        public virtual void TriggerStay2D() { }
+}
 public class FrostEffectFader : global::UnityEngine.MonoBehaviour { 
         public void OnEnable() { }
         public void OnDisable() { }

@@ -43,6 +43,7 @@ namespace InControl { public class PlayerAction {
 namespace InControl { public abstract class PlayerActionSet { 
         public void ClearInputState() { }
         public global::InControl.InputDevice Device;
+        public virtual void Update() { }
 } }
 namespace InControl { public class BindingSource { 
         public bool GetState(global::InControl.InputDevice p0) { return default; }
@@ -100,7 +101,13 @@ namespace InControl { public enum InputControlType {
         RightCommand,
         None,
 } }
-namespace InControl { public class UnityInputDeviceManager : global::UnityEngine.MonoBehaviour { } }
+namespace InControl { public class UnityInputDeviceManager : global::UnityEngine.MonoBehaviour { 
+        private string[] joystickNames;
+        private global::System.Collections.Generic.List<global::InControl.InputDevice> devices;
+        public virtual void DetachDevices() { }
+        public virtual void QueryJoystickInfo() { }
+        public virtual void DetectJoystickDevice() { }
+} }
 namespace InControl { public class InputControl { 
         public bool IsPressed;
         public global::InControl.InputControlType Target;
@@ -141,7 +148,9 @@ namespace InControl { public class PlayerTwoAxisAction : global::InControl.OneAx
         public global::UnityEngine.Vector2 Value;
         public static explicit operator global::UnityEngine.Vector2(global::InControl.PlayerTwoAxisAction action) => action.Value;
 } }
-namespace InControl { public class NewUnityInputDevice : global::InControl.InputDevice { } }
+namespace InControl { public class NewUnityInputDevice : global::InControl.InputDevice { 
+        private global::UnityEngine.InputSystem.Gamepad UnityGamepad;
+} }
 namespace InControl { public struct InputDeviceInfo { 
         public int vendorID;
         public int productID;

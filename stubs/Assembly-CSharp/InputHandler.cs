@@ -16,4 +16,14 @@ public class InputHandler : MonoBehaviour
         public global::InControl.InputDevice gameController;
         public bool ForceDreamNailRePress;
         public void ActionButtonToPlayerAction() { }
+        public virtual void UpdateButtonQueueing() { }
+        public virtual void PlayingInput() { }
+        private global::HeroController heroCtrl;
+        private global::PlayerData playerData;
+        private float[] buttonQueueTimers;
+        public bool PauseAllowed { get; set; }
+        public virtual void SetActiveGamepadType() { }
+        public virtual void MapControllerButtons() { }
+        private bool readyToSkipCutscene;
+        public global::GlobalEnums.SkipPromptMode SkipMode { get; set; }
 }

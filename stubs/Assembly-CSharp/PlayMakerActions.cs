@@ -1,7 +1,9 @@
 // Stand-in for the game's and PlayMaker's FSM actions (HutongGames.PlayMaker.Actions): only the members the plug-in calls; no game logic.
 #pragma warning disable
 namespace HutongGames.PlayMaker.Actions {
-public class TryReplenishTools : global::HutongGames.PlayMaker.FsmStateAction { }
+public class TryReplenishTools : global::HutongGames.PlayMaker.FsmStateAction { 
+        public object IsTrue { get; set; }
+}
 public class GetPlayerDataInt : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString intName;
         public global::UnityEngine.GameObject storeValue;
@@ -20,6 +22,8 @@ public class HeroControllerMethods : global::HutongGames.PlayMaker.FsmStateActio
         public override void OnUpdate() { }
         public void SendMethod() { }
         
+        private global::HeroController heroController;
+        private bool hasHero;
 }
 public class EndDialogue : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmBool ReturnControl;
@@ -36,6 +40,8 @@ public class OpenFastTravelUI : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmGameObject SpawnedUI;
         public global::HutongGames.PlayMaker.FsmEvent ClosedEvent;
         public global::HutongGames.PlayMaker.FsmObject StoreDestinationTune;
+        private global::FastTravelMap spawnedMap;
+        public virtual void OnLocationConfirmed() { }
 }
 public class FindGameObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public void Find() { }
@@ -45,12 +51,16 @@ public class FindGameObject : global::HutongGames.PlayMaker.FsmStateAction {
 }
 public class ActivateGameObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmBool activate;
+        public virtual void DoActivateGameObject() { }
 }
 public class OpenTubeTravelMap : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
+        private global::TubeTravelMap spawnedMap;
+        public virtual void OnLocationConfirmed() { }
 }
 public class WaitForHeroInPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
+        public virtual void OnExit() { }
 }
 public class WaitForSceneAudioSnapshotsApplied : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent SendEvent;
@@ -69,6 +79,7 @@ public class AddTempStatusVignette : global::HutongGames.PlayMaker.FsmStateActio
 public class SetPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmFloat x;
         public global::HutongGames.PlayMaker.FsmVector3 vector;
+        public virtual void DoSetPosition() { }
 }
 public class DamageHeroDirectly : global::HutongGames.PlayMaker.FsmStateAction { 
         public object damager;
@@ -127,10 +138,13 @@ public class CallMethodProper : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmString methodName;
         public object[] parameters;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        public virtual void DoMethodCall() { }
+        private object component;
 }
 public class SendMessage : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::FunctionCall functionCall;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        public virtual void DoSendMessage() { }
 }
 public class SetPlayerDataBool : global::HutongGames.PlayMaker.FsmStateAction { }
 public class CheckIfToolEquipped : global::HutongGames.PlayMaker.FsmStateAction { }
@@ -217,7 +231,9 @@ public class FloatCompare : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmFloat float2;
 }
 public class SendEventByScale : global::HutongGames.PlayMaker.FsmStateAction { }
-public class UmbrellaMotionX : global::HutongGames.PlayMaker.FsmStateAction { }
+public class UmbrellaMotionX : global::HutongGames.PlayMaker.FsmStateAction { 
+        private object windObject;
+}
 public class CheckIsCharacterGrounded : global::HutongGames.PlayMaker.FsmStateAction { }
 public class Tk2dPlayFrame : global::HutongGames.PlayMaker.FsmStateAction { }
 public class ListenForPromptContinue : global::HutongGames.PlayMaker.FsmStateAction { }
@@ -230,8 +246,14 @@ public class SetMeshRenderer : global::HutongGames.PlayMaker.FsmStateAction { }
 public class AccelerateToY : global::HutongGames.PlayMaker.FsmStateAction { 
         
         public global::HutongGames.PlayMaker.FsmFloat targetSpeed;
+        private global::UnityEngine.Rigidbody2D rb2d;
+        public virtual void DoAccelerate() { }
 }
-public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { }
+public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { 
+        private global::UnityEngine.GameObject self;
+        private global::HutongGames.PlayMaker.FsmGameObject target;
+        public virtual void DoBuzz() { }
+}
 public class Trigger2dEventLayer : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
         public global::PlayMakerUnity2d.Trigger2DType trigger;

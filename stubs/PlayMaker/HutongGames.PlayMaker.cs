@@ -19,6 +19,8 @@ namespace HutongGames.PlayMaker { public class FsmState {
         public void OnFixedUpdate() { }
         public void OnLateUpdate() { }
         public object IsSequence;
+        private global::HutongGames.PlayMaker.FsmStateAction[] actions;
+        private global::HutongGames.PlayMaker.Fsm fsm;
 } }
 namespace HutongGames.PlayMaker { public abstract class FsmStateAction { 
         public void Finish() { }
@@ -31,6 +33,7 @@ namespace HutongGames.PlayMaker { public abstract class FsmStateAction {
         public bool Finished;
         public virtual void OnUpdate() { }
         public void Awake() { }
+        private global::HutongGames.PlayMaker.Fsm fsm;
 } }
 namespace HutongGames.PlayMaker { public class FsmTransition { 
         public global::HutongGames.PlayMaker.FsmEvent FsmEvent;
@@ -49,6 +52,8 @@ namespace HutongGames.PlayMaker { public class FsmVar {
         public float floatValue;
         public object NamedVar;
         public global::HutongGames.PlayMaker.VariableType Type;
+        private bool useVariable;
+        private string variableName;
 } }
 namespace HutongGames.PlayMaker { public class FsmFloat : global::HutongGames.PlayMaker.NamedVariable { 
         public float Value;

@@ -45,5 +45,12 @@ namespace HutongGames.PlayMaker
         public object StartState;
         public object Events;
         public void SwitchState() { }
-    }
+    
+        public virtual void Event(global::HutongGames.PlayMaker.FsmEvent p0) { }
+        private global::System.Collections.Generic.List<global::HutongGames.PlayMaker.Fsm> subFsmList;
+        private global::HutongGames.PlayMaker.Fsm host;
+        private global::HutongGames.PlayMaker.FsmState switchToState;
+        public virtual global::UnityEngine.GameObject GetOwnerDefaultTarget(global::HutongGames.PlayMaker.FsmOwnerDefault p0) { return default; }
+        public virtual void OnTriggerStay2D(global::UnityEngine.Collider2D p0) { }
+}
 }

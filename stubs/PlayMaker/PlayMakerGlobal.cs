@@ -19,6 +19,9 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         public void OnCollisionExit2D() { }
         public int Length;
         public global::HutongGames.PlayMaker.FsmState[] FsmStates;
+        private global::HutongGames.PlayMaker.Fsm fsm;
+        private static global::System.Collections.Generic.List<global::PlayMakerFSM> fsmList;
+        public virtual void OnDisable() { }
 }
 public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour { }
 public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 
@@ -31,4 +34,6 @@ public class PlayMakerGlobals : global::UnityEngine.ScriptableObject {
         public static global::PlayMakerGlobals Instance;
         public global::HutongGames.PlayMaker.FsmVariables Variables;
 }
-public class PlayMakerTriggerStay2D : global::UnityEngine.MonoBehaviour { }
+public class PlayMakerTriggerStay2D : global::UnityEngine.MonoBehaviour { 
+        public virtual void OnTriggerStay2D() { }
+}

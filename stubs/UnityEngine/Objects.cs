@@ -283,7 +283,10 @@ namespace UnityEngine
         public void Invoke(string method, float delay) => Invoke(method);
         public void CancelInvoke() { }
         public static void print(object message) => Debug.Log(message);
-    }
+    
+        public virtual global::UnityEngine.Coroutine StartCoroutine(string p0, object p1) { return default; }
+        public virtual void StopCoroutine(string p0) { }
+}
 
     public class YieldInstruction { }
     public class CustomYieldInstruction : IEnumerator { public virtual bool keepWaiting => false; public object Current => null; public bool MoveNext() => keepWaiting; public void Reset() { } }

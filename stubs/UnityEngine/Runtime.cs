@@ -138,3 +138,15 @@ namespace UnityEngine
         JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9
     }
 }
+namespace UnityEngine
+{
+    /// <summary>Host side of the stand-in engine: runs one Unity callback on every live, enabled behaviour.</summary>
+    public static class HostLoop
+    {
+        public static void Call(string callback)
+        {
+            foreach (var behaviour in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<MonoBehaviour>(Object.Live())))
+                if (behaviour && behaviour.isActiveAndEnabled) behaviour.Invoke(callback);
+        }
+    }
+}

@@ -1,0 +1,117 @@
+/*
+ * Example host: does the mod loader's part on the stand-ins of stubs/. It creates the plug-in's
+ * GameObject, adds Plugin (which runs Awake and OnEnable), then runs a frame loop: Update,
+ * FixedUpdate, LateUpdate and the OnGUI layout and repaint passes on every live behaviour, with
+ * keys pressed on the frames the command line gives. It prints what the plug-in drew on each
+ * frame and what it logged.
+ *
+ *   dotnet run --project example -- --frames 10 --keys 3:F8
+ *   dotnet run --project example -- --behind-gate --frames 10 --keys 3:F8
+ *
+ * --behind-gate: after the real Awake refused the stand-in game, the host hands Plugin's private
+ * CreateSession the one profile ReviewedBuilds holds, read from it by reflection, so the session
+ * jobs can be tried behind the gate. Nothing is made up and nothing in the plug-in changes.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Cyrorix.Silksong;
+
+namespace Cyrorix.Silksong.Example
+{
+    internal static class Program
+    {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+        private static int logged;
+
+        /// <summary>Prints the lines the plug-in logged since the last call.</summary>
+        private static void PrintLog()
+        {
+            var lines = BepInEx.Logging.Logger.Lines;
+            for (; logged < lines.Count; logged++) Console.WriteLine("[log] " + lines[logged]);
+        }
+
+        private static int Main(string[] args)
+        {
+            int frames = 10;
+            bool behindGate = false;
+            var presses = new Dictionary<int, List<KeyCode>>();
+            for (int i = 0; i < args.Length; i++)
+            {
+                switch (args[i])
+                {
+                    case "--frames": frames = int.Parse(args[++i]); break;
+                    case "--behind-gate": behindGate = true; break;
+                    case "--keys":
+                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            string[] parts = entry.Split(':');
+                            var key = Enum.Parse<KeyCode>(parts[1], true);
+                            int frame = int.Parse(parts[0]);
+                            if (!presses.TryGetValue(frame, out var keys)) presses[frame] = keys = new List<KeyCode>();
+                            keys.Add(key);
+                        }
+                        break;
+                    default:
+                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--behind-gate]");
+                        return 2;
+                }
+            }
+
+            // The loader's part: one GameObject kept across scenes, with the plug-in on it.
+            var host = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            var plugin = host.AddComponent<Plugin>();
+            Console.WriteLine("[host] Plugin added; Awake and OnEnable ran.");
+            PrintLog();
+
+            if (behindGate && !EnterBehindGate(plugin)) { PrintLog(); return 1; }
+            PrintLog();
+
+            var released = new List<KeyCode>();
+            for (int frame = 1; frame <= frames; frame++)
+            {
+                Time.Advance(1f / 60f);
+                foreach (var key in released) Input.Release(key);
+                released.Clear();
+                if (presses.TryGetValue(frame, out var keys))
+                    foreach (var key in keys) { Input.Press(key); released.Add(key); Console.WriteLine($"[host] frame {frame}: {key} pressed"); }
+                GUI.Drawn.Clear();
+                HostLoop.Call("Update");
+                Coroutine.Tick();
+                HostLoop.Call("FixedUpdate");
+                HostLoop.Call("LateUpdate");
+                Event.current = new Event { type = EventType.Layout };
+                HostLoop.Call("OnGUI");
+                Event.current = new Event { type = EventType.Repaint };
+                HostLoop.Call("OnGUI");
+                Input.EndFrame();
+                PrintLog();
+                Console.WriteLine($"[host] frame {frame}: {GUI.Drawn.Count} drawn");
+                foreach (string line in GUI.Drawn.Distinct()) Console.WriteLine("    " + line);
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// Hands the refused plug-in the reviewed profile and calls its CreateSession; true when a
+        /// LocalSession was created.
+        /// </summary>
+        private static bool EnterBehindGate(Plugin plugin)
+        {
+            var type = typeof(Plugin);
+            var reviewed = type.Assembly.GetType("Cyrorix.Silksong.Core.ReviewedBuilds", true);
+            var profiles = (Array)reviewed.GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            type.GetField("gameBuild", Private).SetValue(plugin, profiles.GetValue(0));
+            type.GetField("buildNotice", Private).SetValue(plugin, null);
+            type.GetMethod("CreateSession", Private).Invoke(plugin, null);
+            object session = type.GetField("session", Private).GetValue(plugin);
+            Console.WriteLine(session == null
+                ? "[host] behind the gate: no LocalSession was created."
+                : "[host] behind the gate: " + session.GetType().Name + " created.");
+            return session != null;
+        }
+    }
+}
