@@ -22,9 +22,9 @@ internal sealed class CompatibilityGate
     {
         // Returns the type when the plugin is loaded and exposes it, and null only when the plugin
         // is absent. A loaded plugin without the type throws.
-        return Chainloader.PluginInfos.TryGetValue("com.example.architect", out var info) &&
+        return Chainloader.PluginInfos.TryGetValue("com.cometcake575.architect", out var info) &&
             info.Instance.GetType().Assembly.GetType("Architect.Editor.EditManager") is { } type ? type :
-            Chainloader.PluginInfos.ContainsKey("com.example.architect") ?
+            Chainloader.PluginInfos.ContainsKey("com.cometcake575.architect") ?
                 throw new NotSupportedException("Architect cambió su contrato de edición. Se requiere actualizar el adaptador Cyrorix.") : null;
     }
 

@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Cyrorix.Silksong.Core;
+using Cyrorix.Silksong.Diagnostics;
+using Cyrorix.Silksong.Native;
+using UnityEngine;
+using Xunit;
+
+namespace Cyrorix.Silksong.Tests;
+
+[BepInPlugin("com.cometcake575.architect", "Architect", "1.0.0")]
+public sealed class ArchitectWithoutEditor : BaseUnityPlugin { }
+
+[Collection("engine")]
+public class JobTests
+{
+    private static void Frame(KeyCode? press = null)
+    {
+        Time.Advance(1f / 60f);
+        if (press is { } key) Input.Press(key);
+        GUI.Drawn.Clear();
+        HostLoop.Call("Update");
+        Event.current = new Event { type = EventType.Repaint };
+        HostLoop.Call("OnGUI");
+        if (press is { } held) Input.Release(held);
+        Input.EndFrame();
+    }
+
+    [Fact]
+    public void ThePlainStartKeepsTheGateAndF8TogglesTheVersionNotice()
+    {
+        var host = new GameObject("loader");
+        try
+        {
+            host.AddComponent<Plugin>();
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.Contains("Compilación de Silksong sin verificar"));
+            Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg")));
+            Frame(KeyCode.F8);
+            Frame();
+            Assert.DoesNotContain(GUI.Drawn, line => line.Contains("Compilación de Silksong sin verificar"));
+        }
+        finally { UnityEngine.Object.DestroyImmediate(host); }
+    }
+
+    [Fact]
+    public void CompatibilityGateLooksForArchitectUnderTheNameThePluginDeclares()
+    {
+        Assert.Equal("Architect no está cargado.", new CompatibilityGate().Status);
+        var host = new GameObject("architect");
+        try
+        {
+            host.AddComponent<ArchitectWithoutEditor>();
+            // Loaded under the declared name without its editing contract: refused, not ignored.
+            Assert.Throws<NotSupportedException>(() => new CompatibilityGate());
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(host);
+            BepInEx.Bootstrap.Chainloader.PluginInfos.Remove("com.cometcake575.architect");
+        }
+    }
+
+    [Fact]
+    public void ReportCaptureWritesTheHerosReportAndHashesFiles()
+    {
+        string directory = Path.Combine(Path.GetTempPath(), "cyrorix-reports-" + Guid.NewGuid().ToString("N"));
+        var body = new GameObject("Hero_Hornet");
+        try
+        {
+            var hero = body.AddComponent<HeroController>();
+            var capture = new ReportCapture(hero, directory, "frames", null, new { failure = "" }, null, new[] { hero });
+            capture.Tick();
+            Assert.False(capture.Finished);
+            capture.Tick();
+            Assert.True(capture.Finished);
+            Assert.Null(capture.Failure);
+            Assert.Contains("Hero_Hornet", File.ReadAllText(Directory.GetFiles(directory).Single()));
+            string sample = Path.Combine(directory, "abc.txt");
+            File.WriteAllText(sample, "abc");
+            Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", ReportCapture.HashFile(sample));
+            Assert.Equal("<missing>", ReportCapture.HashFile(Path.Combine(directory, "none")));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(body);
+            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public void PartyPresenceLeashesMovesToTheCameraView()
+    {
+        Assert.Equal(20, PartyPresence.Leash(19, 3, 0, 20));
+        Assert.Equal(23, PartyPresence.Leash(25, -2, 0, 20));
+        Assert.Equal(25, PartyPresence.Leash(25, 2, 0, 20));
+        Assert.Equal(5, PartyPresence.Leash(5, 3, 0, 0));
+        Assert.Equal(5, PartyPresence.Leash(5, double.NaN, 0, 20));
+    }
+}
