@@ -7,6 +7,7 @@
  *
  *   dotnet run --project example -- --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 10 --keys 3:F8
+ *   dotnet run --project example -- --behind-gate --frames 8 --keys 2:F8 --clicks "4:Capturar diagnóstico"
  *
  * --behind-gate: after the real Awake refused the stand-in game, the host hands Plugin's private
  * CreateSession the one profile ReviewedBuilds holds, read from it by reflection, so the session
@@ -38,6 +39,7 @@ namespace Cyrorix.Silksong.Example
             int frames = 10;
             bool behindGate = false;
             var presses = new Dictionary<int, List<KeyCode>>();
+            var clicks = new Dictionary<int, List<string>>();
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -54,8 +56,17 @@ namespace Cyrorix.Silksong.Example
                             keys.Add(key);
                         }
                         break;
+                    case "--clicks":
+                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            int colon = entry.IndexOf(':');
+                            int frame = int.Parse(entry[..colon]);
+                            if (!clicks.TryGetValue(frame, out var labels)) clicks[frame] = labels = new List<string>();
+                            labels.Add(entry[(colon + 1)..]);
+                        }
+                        break;
                     default:
-                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--behind-gate]");
+                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--behind-gate]");
                         return 2;
                 }
             }
@@ -67,7 +78,7 @@ namespace Cyrorix.Silksong.Example
             Console.WriteLine("[host] Plugin added; Awake and OnEnable ran.");
             PrintLog();
 
-            if (behindGate && !EnterBehindGate(plugin)) { PrintLog(); return 1; }
+            if (behindGate) EnterBehindGate(plugin);
             PrintLog();
 
             var released = new List<KeyCode>();
@@ -78,6 +89,8 @@ namespace Cyrorix.Silksong.Example
                 released.Clear();
                 if (presses.TryGetValue(frame, out var keys))
                     foreach (var key in keys) { Input.Press(key); released.Add(key); Console.WriteLine($"[host] frame {frame}: {key} pressed"); }
+                if (clicks.TryGetValue(frame, out var labels))
+                    foreach (string label in labels) { GUI.Click(label); Console.WriteLine($"[host] frame {frame}: click \"{label}\""); }
                 GUI.Drawn.Clear();
                 HostLoop.Call("Update");
                 Coroutine.Tick();
@@ -97,7 +110,7 @@ namespace Cyrorix.Silksong.Example
 
         /// <summary>
         /// Hands the refused plug-in the reviewed profile and calls its CreateSession; true when a
-        /// LocalSession was created.
+        /// LocalSession was created. Without one the plug-in keeps its fallback menu.
         /// </summary>
         private static bool EnterBehindGate(Plugin plugin)
         {

@@ -245,6 +245,7 @@ public class SpriteFlash : global::UnityEngine.MonoBehaviour {
         private global::UnityEngine.Coroutine singleFlashRoutine;
         private global::System.Collections.Generic.List<global::SpriteFlash> children;
         public virtual void OnUpdate() { }
+        private global::System.Collections.IEnumerator FlashRoutine() { yield return this; }
 }
 public class WalkArea : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -414,7 +415,7 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater() { }
         public void OnHeroExitedWater() { }
-        public void EffectFollowHero() { }
+        public global::System.Collections.IEnumerator EffectFollowHero() { yield return this; }
         private object insideHero;
         private global::UnityEngine.GameObject effectPrefab;
         private global::SurfaceWaterRegion surfaceWater;
@@ -459,7 +460,7 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void CancelTransport() { }
         public void BeginTransport() { }
         public void Teleport() { }
-        public void TeleportRoutine() { }
+        public global::System.Collections.IEnumerator TeleportRoutine() { yield return this; }
         public void ChargeUp() { }
         private object _isTeleportingLift;
         private object teleportRoutine;
@@ -487,6 +488,7 @@ public class DamageHero : global::UnityEngine.MonoBehaviour {
         public object damagePropertyFlags;
         private global::UnityEngine.Coroutine nailClashRoutine;
         private bool cancelAttack;
+        private global::System.Collections.IEnumerator NailClash() { yield return this; }
 }
 public class InteractableBase : global::UnityEngine.MonoBehaviour { 
         public void CanInteract() { }
@@ -634,7 +636,7 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public void PreparePlayerDataForSave() { }
         public void FinishedEnteringScene() { }
         public void HazardRespawn() { }
-        public void PauseGameToggle() { }
+        public global::System.Collections.IEnumerator PauseGameToggle() { yield return this; }
         public void IncreaseGameTimer() { }
         public void FreezeMoment() { }
         public bool IsLoadingSceneTransition;
@@ -728,7 +730,7 @@ public class TransitionPoint : InteractableBase {
         public bool isADoor;
         public bool nonHazardGate;
         public global::HazardRespawnMarker respawnMarker;
-        public void EnterDoorSequence() { }
+        public global::System.Collections.IEnumerator EnterDoorSequence() { yield return this; }
         public override void OnDisable() { }
         public void DoSceneTransition() { }
         public static global::System.Collections.Generic.List<global::TransitionPoint> TransitionPoints;
@@ -829,6 +831,7 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         private global::HeroController hero_ctrl;
         private global::System.Action PositionedAtHero;
         public virtual void SetMode(global::CameraController.CameraMode p0) { }
+        private global::System.Collections.IEnumerator DoPositionToHero() { yield return this; }
 }
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
@@ -995,7 +998,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
-        public void DoStartBattle() { }
+        public global::System.Collections.IEnumerator DoStartBattle() { yield return this; }
         public void LockInBattle() { }
         private global::UnityEngine.BoxCollider2D boxCollider2D;
         private global::UnityEngine.PolygonCollider2D polygonCollider2D;
@@ -1024,6 +1027,7 @@ public class InventoryPaneList : global::UnityEngine.MonoBehaviour {
 public class WalkerV2 : global::UnityEngine.Component { 
         public void StartWalking() { }
         private global::UnityEngine.Transform hero;
+        private global::System.Collections.IEnumerator Walking() { yield return this; }
 }
 public class InventoryPane : global::UnityEngine.MonoBehaviour { 
         public void PaneEnd() { }
@@ -1038,7 +1042,7 @@ public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
         public void StartMoveDown() { }
         private global::UnityEngine.Coroutine moveRoutine;
         private bool isInDelay;
-        public virtual void MoveRoutine() { }
+        public virtual global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
         private bool isOnRing;
         private bool isRingActivated;
         private global::UnityEngine.GameObject camLockOnRing;
@@ -1070,7 +1074,7 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
-        public void CloseAndEnd() { }
+        public global::System.Collections.IEnumerator CloseAndEnd() { yield return this; }
         public void Close() { }
         public void StartConversation() { }
         public static void HideInstant() { }
@@ -1082,7 +1086,7 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
 }
 public class NPCControlBase : InteractableBase { 
         public void EndDialogue() { }
-        public void MovePlayer() { }
+        public global::System.Collections.IEnumerator MovePlayer() { yield return this; }
         public void StartDialogue() { }
         private bool isWaitingToBegin;
         public virtual void CancelHeroMove() { }
@@ -1204,7 +1208,7 @@ public class HeroItemsState {
 public class ManualLift : global::UnityEngine.MonoBehaviour { 
         public void Awake() { }
         public void SetStartPos() { }
-        public virtual void Start() { }
+        public virtual global::System.Collections.IEnumerator Start() { yield return this; }
         private global::SimpleButton buttonLeft;
         private global::SimpleButton buttonRight;
 }
@@ -1214,7 +1218,7 @@ public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour {
         private global::UnityEngine.Collider2D othersPlatform;
 }
 public class FastTravelCutscene : global::UnityEngine.MonoBehaviour { 
-        public void Start() { }
+        public global::System.Collections.IEnumerator Start() { yield return this; }
         public virtual void OnDisable() { }
         public virtual void OnDestroy() { }
         private bool hasStartedTransition;
@@ -1229,6 +1233,7 @@ public class ItemReceptacle : NPCControlBase {
         private global::CollectableItem requiredItem;
         private int requiredItemCount;
         private bool isActivated;
+        private global::System.Collections.IEnumerator UnlockSequence() { yield return this; }
 }
 public class HeroTalkAnimation : global::UnityEngine.MonoBehaviour { 
         public static void ExitConversation(global::System.Action p0) { }
@@ -1268,7 +1273,7 @@ public enum ToolsActiveStates {
 public class HarpoonRingSlideLock : global::UnityEngine.MonoBehaviour { 
         public void HeroOnRing() { }
         public void HeroOffRing() { }
-        public void DropSequence() { }
+        public global::System.Collections.IEnumerator DropSequence() { yield return this; }
         private global::UnityEngine.Coroutine dropRoutine;
         private bool isComplete;
         private global::UnityEngine.Transform ring;
@@ -1277,7 +1282,7 @@ public class HarpoonRingSlideLock : global::UnityEngine.MonoBehaviour {
         private global::UnlockablePropBase[] unlockables;
 }
 public class LiftControl : global::UnityEngine.MonoBehaviour { 
-        public void MoveRoutine() { }
+        public global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
 }
 public class StatusVignette : global::UnityEngine.MonoBehaviour { 
         public static void AddStatus(object p0) { }
@@ -1342,7 +1347,7 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         private object delayRoutine;
         private object isDelayingProcessList;
         public virtual void OnDisable() { }
-        public virtual void WaitForNotDelayed() { }
+        public virtual global::System.Collections.IEnumerator WaitForNotDelayed() { yield return this; }
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> enteredWhileInactive;
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> exitedWhileDelayed;
         private bool active;
@@ -1561,7 +1566,7 @@ public class SceneTeleportMap : global::UnityEngine.MonoBehaviour {
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
         public void SendEvent() { }
         public void OnDestroy() { }
-        public virtual void Start() { }
+        public virtual global::System.Collections.IEnumerator Start() { yield return this; }
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour { 
         public bool IsAudioSnapshotsApplied;
@@ -1704,7 +1709,9 @@ public static class HeroInvincibilitySource {
         private static global::System.Collections.Generic.HashSet<global::UnityEngine.Object> UNITY_SOURCES;
         private static global::System.Collections.Generic.HashSet<object> MANAGED_SOURCES;
 }
-public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour { }
+public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour {
+        private global::System.Collections.IEnumerator Start() { yield return this; }
+}
 public class ShopOwnerBase : global::UnityEngine.MonoBehaviour { 
         public void ShopObject() { }
         private static global::ShopMenuStock _spawnedShop;
@@ -1724,6 +1731,7 @@ public class ScreenFlashLifeblood : global::UnityEngine.MonoBehaviour { }
 public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { 
         private object _instance;
         public object InactiveYesText { get; set; }
+        private global::System.Collections.IEnumerator Open() { yield return this; }
 }
 public class InteractEvents : InteractableBase { 
         public void EndInteraction() { }
@@ -1866,7 +1874,9 @@ public class FunctionCall : global::UnityEngine.MonoBehaviour {
         public string FunctionName;
         public global::HutongGames.PlayMaker.FsmObject ObjectParameter;
 }
-public class MenuSelectable : global::UnityEngine.MonoBehaviour { }
+public class MenuSelectable : global::UnityEngine.MonoBehaviour {
+        private global::System.Collections.IEnumerator ValidateDeselect() { yield return this; }
+}
 public class MenuAudioController : global::UnityEngine.MonoBehaviour { 
         public void PlaySelect() { }
         public void PlaySubmit() { }
