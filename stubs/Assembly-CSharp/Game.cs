@@ -215,17 +215,17 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private global::PlayMakerFSM umbrellaFSM;
         private global::PlayMakerFSM mantleFSM;
         private global::PlayMakerFSM superJumpFSM;
-        public class DeathTypes { }
-        public virtual void Die() { }
+        private class DeathTypes { }
+        private void Die() { }
         private global::UnityEngine.Collider2D col2d;
-        public virtual void SendHeroInPosition() { }
-        public virtual void FinishedEnteringScene() { }
+        private void SendHeroInPosition() { }
+        private void FinishedEnteringScene() { }
         public virtual bool CheckTouchingGround(bool p0) { return default; }
         public virtual void BackOnGround(bool p0) { }
         public virtual void ResetMotion(bool p0) { }
         public virtual void SpawnDeliveryItemEffect(global::DeliveryQuestItem p0) { }
         public virtual void RemoveDeliveryItemEffect(global::DeliveryQuestItem p0) { }
-        public virtual void GetTotalFrostSpeed() { }
+        private void GetTotalFrostSpeed() { }
         private float FIND_GROUND_POINT_DISTANCE_EXT;
         private int jump_steps;
         private int jumped_steps;
@@ -415,8 +415,8 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater() { }
         public void OnHeroExitedWater() { }
-        public global::System.Collections.IEnumerator EffectFollowHero() { yield return this; }
-        private object insideHero;
+        public global::System.Collections.IEnumerator EffectFollowHero() { var water = this; var effect = gameObject; var start = transform.position; var elapsed = 0f; global::UnityEngine.Transform heroTrans = transform; yield return heroTrans; elapsed += global::UnityEngine.Time.deltaTime; yield return water ? effect : null; }
+        private global::HeroController insideHero;
         private global::UnityEngine.GameObject effectPrefab;
         private global::SurfaceWaterRegion surfaceWater;
 }
@@ -430,8 +430,8 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         private bool isHeroInside;
         private static global::UniqueList<global::SurfaceWaterRegion> _insideRegions;
         public virtual void DoTriggerEnterFinishedEnterScene(global::HeroController p0) { }
-        public virtual void DoSplashHeroOut() { }
-        public virtual void TryReentryInternal() { }
+        private void DoSplashHeroOut(global::HeroController hero) { }
+        private bool TryReentryInternal(global::HeroWaterController water, global::HeroController hero) { return false; }
         public virtual void SetSpawnedGameObjectColorsTemp(global::System.Collections.Generic.List<global::UnityEngine.GameObject> p0) { }
         public virtual void DoHeroExit() { }
         public virtual void DoSplashOut() { }
@@ -462,8 +462,8 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void Teleport() { }
         public global::System.Collections.IEnumerator TeleportRoutine() { yield return this; }
         public void ChargeUp() { }
-        private object _isTeleportingLift;
-        private object teleportRoutine;
+        private global::WeaverLift _isTeleportingLift;
+        private global::UnityEngine.Coroutine teleportRoutine;
         public virtual void ChargeUpStopped() { }
         private float teleportWait;
         private float teleportDuration;
@@ -509,7 +509,7 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         public bool IsBlocked;
         public global::GlobalEnums.InteractPriority Priority;
         public bool IsQueued { get; set; }
-        public virtual void DisableInteraction() { }
+        private void DisableInteraction() { }
         public virtual void ShowInteraction() { }
         private bool checkControlVersion;
         private int expectedControlVersion;
@@ -649,14 +649,14 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
 }
         public delegate void EnterSceneEvent();
         private global::System.Collections.Generic.List<global::GameManager.ISkippable> skippables;
-        public virtual void SetPausedState() { }
+        private void SetPausedState() { }
         public virtual void FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action p4) { }
         public static object instance { get; set; }
         public virtual void DoQueuedSaveGame() { }
         public global::HeroController hero_ctrl { get; set; }
         private int queuedBlueHealth;
         private static object _inventoryInputBlocker;
-        public virtual void EnterHero() { }
+        private void EnterHero() { }
         public static global::TransitionPoint FindTransitionPoint(string p0, global::UnityEngine.SceneManagement.Scene p1, bool p2) { return default; }
         public virtual void DeregisterSkippable(global::GameManager.ISkippable p0) { }
 }
@@ -684,7 +684,7 @@ public class DamageEnemies : global::UnityEngine.MonoBehaviour {
         public struct HitResponse { public global::UnityEngine.GameObject Target; }
         private global::System.Collections.Generic.List<global::IHitResponder> tempHitsResponded;
         private bool isNailAttack;
-        public virtual void ProcessDamageBuffer() { }
+        private void ProcessDamageBuffer() { }
         public virtual void DoEnemyDamageNailImbuement() { }
         private object onlyDamageEnemies;
 }
@@ -710,15 +710,15 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         private global::GameManager gm;
         private global::PlayerData pd;
         public virtual bool IsInGameVideo() { return default; }
-        public virtual global::System.Collections.IEnumerator FinishInGameVideo() { return default; }
-        public virtual void FinishVideo() { }
+        private global::System.Collections.IEnumerator FinishInGameVideo() { return default; }
+        private void FinishVideo() { }
         private global::Platform.ResolutionModes previousResMode;
         private bool appliedVsync;
         public virtual void TriggerStartVideo() { }
         public virtual void Update() { }
         public virtual void OnVideoBecameNull() { }
-        public virtual void TestFinish() { }
-        public virtual void OnDestroy() { }
+        private void TestFinish() { }
+        private void OnDestroy() { }
         private int playTrigger;
         public virtual void RestoreScreen() { }
         public virtual void RestoreVsync() { }
@@ -738,6 +738,7 @@ public class TransitionPoint : InteractableBase {
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
         public void TryDoTransition() { }
+        private void TryDoTransition(global::UnityEngine.Collider2D other) { }
         public static bool IsTransitionBlocked;
         public bool isInactive;
         private global::PlayMakerFSM customEntryFSM;
@@ -780,7 +781,7 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
         public void OnTriggerExited() { }
         public bool IsDepressed;
         public global::System.Action<bool> DepressedChange;
-        public virtual void SetDepressed() { }
+        private void SetDepressed() { }
         private global::TriggerEnterEvent trigger;
         private bool isDepressed;
         private bool isLocked;
@@ -841,13 +842,13 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public void insideGameObjects() { }
         private static global::UnityEngine.Collider2D[] _tempResults;
         public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
-        public virtual void GetOverlappedColliders() { }
+        private void GetOverlappedColliders() { }
         private int layerMask;
         private global::System.Collections.Generic.List<string> tagIncludeList;
         private global::System.Collections.Generic.List<string> tagExcludeList;
         public virtual bool IsIgnored(global::UnityEngine.GameObject p0) { return default; }
         public virtual bool IsCounted(global::UnityEngine.GameObject p0) { return default; }
-        public virtual void OnHeroInPosition() { }
+        private void OnHeroInPosition() { }
         public virtual void OnExit() { }
 }
 public class GamepadVibrationMixer : VibrationMixer { 
@@ -878,8 +879,14 @@ public class PlatformVibrationHelper : global::UnityEngine.MonoBehaviour {
         public virtual void UpdateVibration() { }
 }
 public class BindOrbHudFrame : global::UnityEngine.MonoBehaviour { 
-        private object warriorMeterAnims;
-        public class MeterAnims { }
+        private global::BindOrbHudFrame.MeterAnims[] warriorMeterAnims;
+        public class MeterAnims { public global::UnityEngine.GameObject[] IncreaseEffects; }
+        private global::UnityEngine.GameObject changeParticle;
+        private global::UnityEngine.GameObject hunterV2Bar;
+        private global::UnityEngine.GameObject hunterV3BarA;
+        private global::UnityEngine.GameObject hunterV3BarB;
+        private global::UnityEngine.GameObject hunterV3ExtraHitEffect;
+        private global::UnityEngine.GameObject reaperModeEffect;
 }
 public class CurrencyCounter : global::CurrencyCounterBase { 
         public static void RefreshStartCount(global::CurrencyType p0) { }
@@ -914,6 +921,10 @@ public class SilkSpool : global::UnityEngine.MonoBehaviour {
         private object cursedParent;
         private object hasDrawnSpool;
         private object silkChunks;
+        private global::UnityEngine.GameObject bindNotch;
+        private global::UnityEngine.GameObject silkFailedAnimator;
+        private global::UnityEngine.GameObject silkFinalCutsceneBurst;
+        private global::UnityEngine.GameObject act3EndingParent;
 }
 public class HeroWaterController : global::UnityEngine.MonoBehaviour { 
         public void ExitWaterRegion() { }
@@ -993,7 +1004,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         private global::ControlReminder.ConfigBase queuedReminder;
         public static bool IsCursed { get; set; }
         private static int _activeState;
-        public static void ClearToolCache() { }
+        private static void ClearToolCache() { }
         public virtual void AutoEquip(global::ToolItem p0) { }
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
@@ -1042,7 +1053,7 @@ public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
         public void StartMoveDown() { }
         private global::UnityEngine.Coroutine moveRoutine;
         private bool isInDelay;
-        public virtual global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
+        private global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
         private bool isOnRing;
         private bool isRingActivated;
         private global::UnityEngine.GameObject camLockOnRing;
@@ -1074,7 +1085,7 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
-        public global::System.Collections.IEnumerator CloseAndEnd() { yield return this; }
+        public global::System.Collections.IEnumerator CloseAndEnd(global::System.Action onBoxHidden) { yield return this; onBoxHidden?.Invoke(); }
         public void Close() { }
         public void StartConversation() { }
         public static void HideInstant() { }
@@ -1089,7 +1100,7 @@ public class NPCControlBase : InteractableBase {
         public global::System.Collections.IEnumerator MovePlayer() { yield return this; }
         public void StartDialogue() { }
         private bool isWaitingToBegin;
-        public virtual void CancelHeroMove() { }
+        private void CancelHeroMove() { }
         private global::UnityEngine.Coroutine moveHeroRoutine;
         public virtual void CallEndAction() { }
         private object EndedDialogue;
@@ -1105,7 +1116,7 @@ public class PlayMakerNPC : NPCControlBase {
         public global::PlayMakerFSM CustomEventTarget;
         public void GetNewTemp() { }
         private global::PlayMakerFSM dialogueFsm;
-        public virtual void OnStartDialogue() { }
+        private void OnStartDialogue() { }
         public object IsTemporary { get; set; }
 }
 public class RunDialogueBase : global::UnityEngine.MonoBehaviour { 
@@ -1139,7 +1150,7 @@ public interface ICancellable {
 }
 public class InventoryPaneStandalone : InventoryPaneBase { 
         public override void PaneEnd() { }
-        private object paneInput;
+        private global::InventoryPaneInput paneInput;
         public virtual void StopOpenAnim() { }
         public virtual void StopCloseAnim() { }
 }
@@ -1168,7 +1179,7 @@ public class UnMaggotRegion : global::UnityEngine.MonoBehaviour {
 }
 public class QuestBoardInteractable : global::InteractableBase { 
         private global::QuestItemBoard questBoard;
-        public virtual void OpenBoard() { }
+        private void OpenBoard() { }
 }
 public class QuestItemBoard : global::InventoryItemManager { 
         public event global::System.Action<global::System.Collections.Generic.List<global::BasicQuestBase>> BoardClosed;
@@ -1189,7 +1200,7 @@ public class HeroPlatformStick : global::UnityEngine.MonoBehaviour {
         private bool wasInside;
 }
 public class YesNoBox : global::UnityEngine.Component { 
-        public virtual void InternalOpen() { }
+        private void InternalOpen() { }
         public virtual void DoOpen() { }
         public virtual void DoEnd() { }
         private bool selectedState;
@@ -1208,7 +1219,7 @@ public class HeroItemsState {
 public class ManualLift : global::UnityEngine.MonoBehaviour { 
         public void Awake() { }
         public void SetStartPos() { }
-        public virtual global::System.Collections.IEnumerator Start() { yield return this; }
+        private global::System.Collections.IEnumerator Start() { yield return this; }
         private global::SimpleButton buttonLeft;
         private global::SimpleButton buttonRight;
 }
@@ -1219,8 +1230,8 @@ public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour {
 }
 public class FastTravelCutscene : global::UnityEngine.MonoBehaviour { 
         public global::System.Collections.IEnumerator Start() { yield return this; }
-        public virtual void OnDisable() { }
-        public virtual void OnDestroy() { }
+        private void OnDisable() { }
+        private void OnDestroy() { }
         private bool hasStartedTransition;
 }
 public class UIMsgProxy : global::UnityEngine.MonoBehaviour { 
@@ -1329,7 +1340,7 @@ public class MapMarkerMenu : global::UnityEngine.Component {
 }
 public class QuestManager : global::UnityEngine.MonoBehaviour { 
         private global::EventRegister sequenceEndEvent;
-        public virtual void ShowQuestPromptInternal() { }
+        private void ShowQuestPromptInternal() { }
         public static int Version { get; set; }
 }
 public class EventBase : global::UnityEngine.MonoBehaviour { 
@@ -1344,10 +1355,10 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public void ShouldDelay() { }
         public void ProcessList() { }
         public void Activate() { }
-        private object delayRoutine;
-        private object isDelayingProcessList;
+        private global::UnityEngine.Coroutine delayRoutine;
+        private bool isDelayingProcessList;
         public virtual void OnDisable() { }
-        public virtual global::System.Collections.IEnumerator WaitForNotDelayed() { yield return this; }
+        private global::System.Collections.IEnumerator WaitForNotDelayed() { yield return this; }
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> enteredWhileInactive;
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> exitedWhileDelayed;
         private bool active;
@@ -1495,7 +1506,7 @@ public class DeliveryQuestItem : global::CollectableItem {
         public void OnCollected() { }
         public void OnTaken() { }
         public void TakeHit() { }
-        public void GetActiveItems() { }
+        public static global::System.Collections.Generic.IEnumerable<global::DeliveryQuestItem.ActiveItem> GetActiveItems() { return default; }
         public void GetChunkDuration() { }
         public void TakeHitForItem() { }
         public class ActiveItem { 
@@ -1566,7 +1577,7 @@ public class SceneTeleportMap : global::UnityEngine.MonoBehaviour {
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
         public void SendEvent() { }
         public void OnDestroy() { }
-        public virtual global::System.Collections.IEnumerator Start() { yield return this; }
+        private global::System.Collections.IEnumerator Start() { yield return this; }
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour { 
         public bool IsAudioSnapshotsApplied;
@@ -1619,7 +1630,7 @@ public class LineOfSightDetector : global::UnityEngine.Component {
 public class UISelectionList : global::UnityEngine.Component { 
         public void SetActive(bool p0) { }
         private bool isActive;
-        private object listItems;
+        private global::System.Collections.Generic.List<global::UISelectionListItem> listItems;
 }
 public class InvulnerablePulse : global::UnityEngine.MonoBehaviour { 
         public void StopInvulnerablePulse() { }
@@ -1662,12 +1673,12 @@ public class CurrencyManager : global::UnityEngine.MonoBehaviour {
         public void ProcessTakeCurrency() { }
         public void ProcessAddCurrency() { }
         public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
-        public static void ProcessCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        private static void ProcessCurrency(int p0, global::CurrencyType p1, bool p2) { }
         public virtual void ChangeCurrency(int p0, global::CurrencyType p1, bool p2) { }
         public static void ProcessTakeCurrency(int p0, global::CurrencyType p1, bool p2) { }
         public static void ProcessAddCurrency(int p0, global::CurrencyType p1, bool p2) { }
         private object currencyQueue;
-        public class CurrencyQueue { }
+        private class CurrencyQueue { }
 }
 public class BossSequenceController : global::UnityEngine.MonoBehaviour { 
         public static bool BoundShell;
@@ -1689,7 +1700,7 @@ public class WorldRumbleManager : global::UnityEngine.MonoBehaviour {
 }
 public class FastTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.FastTravelLocations> { }
 public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { 
-        private global::FastTravelMapBase<global::GlobalEnums.FastTravelLocations> parentMap;
+        private global::FastTravelMapBase<global::GlobalEnums.TubeTravelLocations> parentMap;
         private T targetLocation;
 }
 public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.TubeTravelLocations> { }
@@ -1697,7 +1708,7 @@ public class ObjectPool : global::UnityEngine.MonoBehaviour {
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public void Spawn() { }
         public void RecycleProcess() { }
-        public static void ActivateSpawningObject() { }
+        private static void ActivateSpawningObject() { }
         public virtual void Spawn(global::UnityEngine.GameObject p0, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { }
 }
 /// <summary>The hero's invincibility sources: invincible while any is held.</summary>
@@ -1771,12 +1782,25 @@ public static class ObjectPoolExtensions {
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public static T Spawn<T>(this T prefab) where T : global::UnityEngine.Component => global::UnityEngine.Object.Instantiate(prefab);
 }
-public class SilkChunk : global::UnityEngine.MonoBehaviour { }
+public class SilkChunk : global::UnityEngine.MonoBehaviour {
+        private global::UnityEngine.GameObject acidUseEffect;
+        private global::UnityEngine.GameObject maggotUseEffect;
+        private global::UnityEngine.GameObject voidUseEffect;
+        private global::UnityEngine.GameObject cursedBurstEffect;
+        private global::UnityEngine.GameObject wispUseEffect;
+        private global::UnityEngine.GameObject drainEffect;
+}
 public class PlayParticleEffects : global::UnityEngine.MonoBehaviour { 
         private object particleEffects;
 }
-public class RadialHudIcon : global::UnityEngine.MonoBehaviour { }
-public class ToolHudIcon : global::UnityEngine.MonoBehaviour { }
+public class RadialHudIcon : global::UnityEngine.MonoBehaviour {
+        private global::UnityEngine.GameObject icon;
+        private global::UnityEngine.GameObject radialImage;
+        private global::UnityEngine.GameObject radialImageBg;
+}
+public class ToolHudIcon : global::UnityEngine.MonoBehaviour {
+        private global::UnityEngine.GameObject skillZapIcon;
+}
 public class HudCanvas : global::UnityEngine.MonoBehaviour { 
         public static bool IsVisible;
 }

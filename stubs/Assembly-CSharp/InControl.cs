@@ -25,7 +25,7 @@ namespace InControl
         public bool AnyButtonWasPressed;
     }
 }
-namespace InControl { public class PlayerAction { 
+namespace InControl { public class PlayerAction : global::InControl.OneAxisInputControl { 
         public void ListenForBindingReplacing(global::InControl.BindingSource p0) { }
         public void StopListeningForBinding() { }
         public void ClearBindings() { }
@@ -34,9 +34,7 @@ namespace InControl { public class PlayerAction {
         public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.BindingSource> UnfilteredBindings;
         public global::InControl.PlayerActionSet Owner;
         public global::InControl.InputDevice ActiveDevice;
-        public bool IsPressed;
         public object Name;
-        public bool WasPressed;
         public bool WasReleased;
         public void RemoveBinding(global::InControl.BindingSource p0) { }
 } }
@@ -104,15 +102,13 @@ namespace InControl { public enum InputControlType {
 namespace InControl { public class UnityInputDeviceManager : global::UnityEngine.MonoBehaviour { 
         private string[] joystickNames;
         private global::System.Collections.Generic.List<global::InControl.InputDevice> devices;
-        public virtual void DetachDevices() { }
+        private void DetachDevices() { }
         public virtual void QueryJoystickInfo() { }
         public virtual void DetectJoystickDevice() { }
 } }
-namespace InControl { public class InputControl { 
-        public bool IsPressed;
+namespace InControl { public class InputControl : global::InControl.OneAxisInputControl { 
         public global::InControl.InputControlType Target;
         public string Handle;
-        public bool WasPressed;
         public float Value;
 } }
 namespace InControl { public class TwoAxisInputControl {
@@ -200,7 +196,8 @@ namespace InControl { public class UnityInputDevice : global::InControl.InputDev
         public int JoystickId;
 } }
 namespace InControl { public class OneAxisInputControl { 
-        public void IsPressed() { }
+        public bool IsPressed { get; set; }
+        public bool WasPressed { get; set; }
 } }
 namespace InControl { public struct KeyCombo { 
         public global::InControl.Key GetInclude(int p0) { return default; }

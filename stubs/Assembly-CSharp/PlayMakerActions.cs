@@ -41,7 +41,7 @@ public class OpenFastTravelUI : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent ClosedEvent;
         public global::HutongGames.PlayMaker.FsmObject StoreDestinationTune;
         private global::FastTravelMap spawnedMap;
-        public virtual void OnLocationConfirmed() { }
+        private void OnLocationConfirmed() { }
 }
 public class FindGameObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public void Find() { }
@@ -56,7 +56,7 @@ public class ActivateGameObject : global::HutongGames.PlayMaker.FsmStateAction {
 public class OpenTubeTravelMap : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
         private global::TubeTravelMap spawnedMap;
-        public virtual void OnLocationConfirmed() { }
+        private void OnLocationConfirmed() { }
 }
 public class WaitForHeroInPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
@@ -247,7 +247,7 @@ public class AccelerateToY : global::HutongGames.PlayMaker.FsmStateAction {
         
         public global::HutongGames.PlayMaker.FsmFloat targetSpeed;
         private global::UnityEngine.Rigidbody2D rb2d;
-        public virtual void DoAccelerate() { }
+        private void DoAccelerate() { }
 }
 public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { 
         private global::UnityEngine.GameObject self;
