@@ -175,7 +175,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void GetDeliveryTimers() { }
         public void SpawnDeliveryItemEffect() { }
         public void RemoveDeliveryItemEffect() { }
-        public void currentTimedDeliveries() { }
+        public global::System.Collections.Generic.List<global::HeroController.DeliveryTimer> currentTimedDeliveries = new global::System.Collections.Generic.List<global::HeroController.DeliveryTimer>();
         public static global::HeroController SilentInstance;
         public delegate void HeroInPosition(bool forceDirect);
         public struct DeliveryTimer { 
@@ -462,15 +462,15 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void Teleport() { }
         public global::System.Collections.IEnumerator TeleportRoutine() { yield return this; }
         public void ChargeUp() { }
-        private global::WeaverLift _isTeleportingLift;
-        private global::UnityEngine.Coroutine teleportRoutine;
-        public virtual void ChargeUpStopped() { }
+        private void ChargeUpStopped() { }
         private float teleportWait;
         private float teleportDuration;
         private float arriveWait;
         private global::UnityEngine.GameObject heroTeleportObject;
         private global::UnityEngine.GameObject preTeleportActivate;
         private global::UnityEngine.GameObject chargeActivate;
+        private static global::WeaverLift _isTeleportingLift;
+        private global::UnityEngine.Coroutine teleportRoutine;
 }
 public enum ToolItemType { 
         Red,
@@ -839,7 +839,7 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
         public bool IsInside;
-        public void insideGameObjects() { }
+        public global::System.Collections.Generic.List<global::UnityEngine.GameObject> insideGameObjects = new global::System.Collections.Generic.List<global::UnityEngine.GameObject>();
         private static global::UnityEngine.Collider2D[] _tempResults;
         public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
         private void GetOverlappedColliders() { }
@@ -1471,7 +1471,7 @@ public class HeroLockState : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.Fsm Fsm;
 }
 public class CollectableItem : global::UnityEngine.MonoBehaviour { 
-        public int CollectedAmount;
+        public int CollectedAmount { get; set; }
         public bool CanGetMore() { return default; }
 }
 public class SimpleShopMenu : global::UnityEngine.MonoBehaviour { 
@@ -1487,7 +1487,7 @@ public class SimpleShopMenu : global::UnityEngine.MonoBehaviour {
         public virtual void ConfirmNo() { }
 }
 public class ShopMenuStock : global::UnityEngine.MonoBehaviour { 
-        public global::System.Action HideCurrencyCounters;
+        public void HideCurrencyCounters() { }
         private global::System.Collections.Generic.List<global::ShopItemStats> availableStock;
         public virtual void DisplayCurrencyCounters() { }
 }
@@ -1550,22 +1550,22 @@ public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour {
         ActiveOuter,
         None,
 }
-        private static global::HeroPerformanceRegion _instance;
-        private bool isPerforming;
-        private static global::System.Action StartedPerforming;
-        private static global::System.Action StoppedPerforming;
         public virtual global::HeroPerformanceRegion.AffectedState InternalGetAffectedRange(global::UnityEngine.Transform p0, bool p1) { return default; }
         public virtual global::HeroPerformanceRegion.AffectedState InternalGetAffectedRangeWithRadius(global::UnityEngine.Transform p0, float p1) { return default; }
         public virtual bool InternalIsInRange(global::UnityEngine.Vector2 p0, float p1) { return default; }
-        private global::UnityEngine.Coroutine amplifyAudioFadeRoutine;
-        private global::UnityEngine.Coroutine endAmplifyEffectRoutineA;
-        private global::UnityEngine.Coroutine endAmplifyEffectRoutineB;
+        public virtual void OnDestroy() { }
+        public virtual void SetIsPerforming() { }
+        private bool isPerforming;
         private global::UnityEngine.AudioSource amplifyAudioSource;
         private global::UnityEngine.AudioSource needolinAudioSource;
         private global::UnityEngine.Animator amplifyEffect;
         private global::UnityEngine.Animator amplifyEffectB;
-        public virtual void OnDestroy() { }
-        public virtual void SetIsPerforming() { }
+        private global::UnityEngine.Coroutine amplifyAudioFadeRoutine;
+        private global::UnityEngine.Coroutine endAmplifyEffectRoutineA;
+        private global::UnityEngine.Coroutine endAmplifyEffectRoutineB;
+        private static global::System.Action StartedPerforming;
+        private static global::System.Action StoppedPerforming;
+        private static global::HeroPerformanceRegion _instance;
 }
 public class SceneTeleportMap : global::UnityEngine.MonoBehaviour { 
         public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() { return default; }
@@ -1687,7 +1687,7 @@ public static class DirectionUtils {
         public static object GetCardinalDirection(float p0) { return default; }
 }
 public class ToolTutorialMsg : global::UnityEngine.MonoBehaviour { 
-        public static global::System.Action<global::ToolItem, global::System.Action> Spawn;
+        public static void Spawn(global::ToolItem tool, global::System.Action onComplete) { }
 }
 public class SkillGetMsg : global::UnityEngine.MonoBehaviour { }
 public class PowerUpGetMsg : global::UnityEngine.MonoBehaviour { }
@@ -1700,7 +1700,7 @@ public class WorldRumbleManager : global::UnityEngine.MonoBehaviour {
 }
 public class FastTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.FastTravelLocations> { }
 public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour { 
-        private global::FastTravelMapBase<global::GlobalEnums.TubeTravelLocations> parentMap;
+        private global::FastTravelMapBase<T> parentMap;
         private T targetLocation;
 }
 public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.TubeTravelLocations> { }
