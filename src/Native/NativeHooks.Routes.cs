@@ -40,6 +40,7 @@ internal sealed partial class NativeHooks
     /// </summary>
     private void InstallRescueTaunt()
     {
+        if (s is null) return;
         foreach (var p in s.Slots) if (!p.Requested) p.RescueTaunt.Cancel();
     }
 

@@ -1,5 +1,8 @@
 // Stand-in for the game (Assembly-CSharp): only the members the plug-in calls; no rendering, physics or game logic.
 #pragma warning disable
+// The plug-in is built against this stand-in as against a publicized game assembly: members the
+// game keeps non-public are internal here, visible to the plug-in by name and non-public to reflection.
+[assembly: global::System.Runtime.CompilerServices.InternalsVisibleTo("Cyrorix.Silksong")]
 public class PlayerData { 
         public global::ToolItemsData.Data GetToolData(string p0) { return default; }
         public void SetHazardRespawn(object p0) { }
@@ -13,8 +16,8 @@ public class PlayerData {
         public bool UnlockSilkFinalCutscene;
         public int maxHealth;
         public int silkMax;
-        public int CurrentMaxHealth;
-        public int CurrentSilkMax;
+        public int CurrentMaxHealth { get; set; }
+        public int CurrentSilkMax { get; set; }
         public int silk;
         public global::HeroItemsState PreMemoryState;
         public global::UnityEngine.Vector3 hazardRespawnLocation;
@@ -66,7 +69,7 @@ public class PlayerData {
         public void AddShards() { }
         public void TakeShards() { }
         public global::HazardRespawnMarker.FacingDirection hazardRespawnFacing;
-        public int CurrentSilkRegenMax;
+        public int CurrentSilkRegenMax { get; set; }
         public bool HasWhiteFlower;
         public bool hasNeedolinMemoryPowerup;
         public bool blackThreadWorld;
@@ -148,7 +151,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public bool IsStunned;
         public global::GlobalEnums.DamageMode damageMode;
         public bool HasAnimationControl;
-        public bool ForceWalkingSound;
+        public bool ForceWalkingSound { get; set; }
         public global::GlobalEnums.HeroLockStates HeroLockState;
         public global::PlayerData playerData;
         public bool isHeroInPosition;
@@ -166,7 +169,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void TakeQuickDamage() { }
         public bool IsGravityApplied;
         public global::UnityEngine.SpriteRenderer vignette;
-        public static global::HeroController instance;
+        public static global::HeroController instance { get; set; }
         public global::PlayMakerFSM spellControl;
         public global::HeroLight heroLight;
         public void CocoonBroken() { }
@@ -425,7 +428,7 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         public void OnTriggerExit2D() { }
         public void OnDisable() { }
         public void TryReentry() { }
-        public void InsideCount() { }
+        public object InsideCount { get; set; }
         private global::UnityEngine.Collider2D heroColliderInside;
         private bool isHeroInside;
         private static global::UniqueList<global::SurfaceWaterRegion> _insideRegions;
@@ -480,7 +483,7 @@ public enum ToolItemType {
 }
 public class DamageHero : global::UnityEngine.MonoBehaviour { 
         public void SetCooldown(float p0) { }
-        public bool CanCauseDamage;
+        public bool CanCauseDamage { get; set; }
         public global::GlobalEnums.HazardType hazardType;
         public bool InvertCollisionSide;
         public bool OverrideCollisionSide;
@@ -527,7 +530,7 @@ public class HeroBox : global::UnityEngine.MonoBehaviour {
 public class InteractManager : global::UnityEngine.MonoBehaviour { 
         public static void RemoveInteractible(global::InteractableBase p0) { }
         public static void SetEnabledDelay(float p0) { }
-        public static global::InteractableBase BlockingInteractable;
+        public static global::InteractableBase BlockingInteractable { get; set; }
         public static bool CanInteract;
         public static bool IsDisabled;
         public void OnHeroInterrupted() { }
@@ -680,7 +683,7 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
 public class DamageEnemies : global::UnityEngine.MonoBehaviour { 
         public float GetDirection() { return default; }
         public bool CircleDirection;
-        public void PoisonDamageTicks() { }
+        public object PoisonDamageTicks { get; set; }
         public struct HitResponse { public global::UnityEngine.GameObject Target; }
         private global::System.Collections.Generic.List<global::IHitResponder> tempHitsResponded;
         private bool isNailAttack;
@@ -737,8 +740,7 @@ public class TransitionPoint : InteractableBase {
         public string targetScene;
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
-        public void TryDoTransition() { }
-        private void TryDoTransition(global::UnityEngine.Collider2D other) { }
+        internal void TryDoTransition(global::UnityEngine.Collider2D other) { }
         public static bool IsTransitionBlocked;
         public bool isInactive;
         private global::PlayMakerFSM customEntryFSM;
@@ -772,7 +774,7 @@ public class ToolItemLiquidsData : global::SerializableNamedList<global::ToolIte
 public class PressurePlateBase : global::UnityEngine.MonoBehaviour { 
         public void OnCollisionEnter2D() { }
         public void OnCollisionExit2D() { }
-        public void OnTouchStart() { }
+        internal void OnTouchStart() { }
         public void OnTouchEnd() { }
         private global::UnityEngine.GameObject player;
 }
@@ -792,8 +794,8 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
 }
 public class BouncePod : global::UnityEngine.MonoBehaviour { 
         public void WillRespond() { }
-        public void CancelBouncePull() { }
-        public void LateUpdate() { }
+        internal void CancelBouncePull() { }
+        internal void LateUpdate() { }
         public void DoBounce() { }
         public virtual void OnDisable() { }
         private static int _lastAttackCount;
@@ -838,7 +840,7 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public global::UnityEngine.GameObject[] InsideGameObjects;
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
-        public bool IsInside;
+        public bool IsInside { get; set; }
         public global::System.Collections.Generic.List<global::UnityEngine.GameObject> insideGameObjects = new global::System.Collections.Generic.List<global::UnityEngine.GameObject>();
         private static global::UnityEngine.Collider2D[] _tempResults;
         public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
@@ -848,8 +850,8 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.Generic.List<string> tagExcludeList;
         public virtual bool IsIgnored(global::UnityEngine.GameObject p0) { return default; }
         public virtual bool IsCounted(global::UnityEngine.GameObject p0) { return default; }
-        private void OnHeroInPosition() { }
-        public virtual void OnExit() { }
+        private void OnHeroInPosition(bool forceDirect) { }
+        public virtual void OnExit(global::UnityEngine.GameObject p0) { }
 }
 public class GamepadVibrationMixer : VibrationMixer { 
         public GamepadVibrationMixer(object p0) { }
@@ -1048,7 +1050,7 @@ public class InventoryPane : global::UnityEngine.MonoBehaviour {
 public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour { 
         public void HeroOnRing() { }
         public void HeroOffRing() { }
-        public void Stopped() { }
+        internal void Stopped() { }
         public void StartMoveUp() { }
         public void StartMoveDown() { }
         private global::UnityEngine.Coroutine moveRoutine;
@@ -1064,7 +1066,7 @@ public class GameCameras : global::UnityEngine.MonoBehaviour {
         public void OnCinematicEnd() { }
         public static global::GameCameras SilentInstance;
         public global::SilkSpool silkSpool;
-        public bool IsInCinematic;
+        public bool IsInCinematic { get; set; }
         public global::CameraController cameraController;
         public global::UnityEngine.Camera hudCamera;
         public global::UnityEngine.Camera mainCamera;
@@ -1112,7 +1114,7 @@ public class CameraFade : global::UnityEngine.MonoBehaviour {
 public class PlayMakerNPC : NPCControlBase { 
         public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { }
         public void ForceEndDialogue() { }
-        public bool IsRunningDialogue;
+        public bool IsRunningDialogue { get; set; }
         public global::PlayMakerFSM CustomEventTarget;
         public void GetNewTemp() { }
         private global::PlayMakerFSM dialogueFsm;
@@ -1157,10 +1159,10 @@ public class InventoryPaneStandalone : InventoryPaneBase {
 public class MaggotRegion : global::UnityEngine.MonoBehaviour { 
         private global::SurfaceWaterRegion surfaceWater;
         public bool IsActive { get; set; }
-        public virtual void OnHeroEnteredWater() { }
-        public virtual void OnHeroExitedWater() { }
+        public virtual void OnHeroEnteredWater(global::HeroController p0) { }
+        public virtual void OnHeroExitedWater(global::HeroController p0) { }
         public virtual void OnDisable() { }
-        public static object IsInsideAny { get; set; }
+        public static bool IsInsideAny { get; set; }
 }
 public class FastTravelMapBase<T> : global::UnityEngine.MonoBehaviour { 
         public event global::System.Action<T> LocationConfirmed;
@@ -1172,8 +1174,8 @@ public class UnMaggotRegion : global::UnityEngine.MonoBehaviour {
         private global::SurfaceWaterRegion surfaceWater;
         private global::MaggotRegion maggotRegion;
         private global::AlertRange alertRange;
-        public virtual void OnHeroEnteredWater() { }
-        public virtual void OnHeroExitedWater() { }
+        public virtual void OnHeroEnteredWater(global::HeroController p0) { }
+        public virtual void OnHeroExitedWater(global::HeroController p0) { }
         public virtual void Entered() { }
         public virtual void Exited() { }
 }
@@ -1352,8 +1354,8 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
         public void CallOnTriggerStay2D() { }
-        public void ShouldDelay() { }
-        public void ProcessList() { }
+        internal bool ShouldDelay { get; set; }
+        internal void ProcessList() { }
         public void Activate() { }
         private global::UnityEngine.Coroutine delayRoutine;
         private bool isDelayingProcessList;
@@ -1540,7 +1542,7 @@ public class RangeAttackGroup : global::UnityEngine.MonoBehaviour {
         private string customDamageEventRegister;
 }
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
-        public static bool IsPerforming;
+        public static bool IsPerforming { get; set; }
         public void Start() { }
         public void GetAffectedState() { }
         public void GetAffectedStateWithRadius() { }
@@ -1669,7 +1671,7 @@ public class CurrencyManager : global::UnityEngine.MonoBehaviour {
         public static void AddGeo(int p0) { }
         public void ChangeCurrency() { }
         public void ToZero() { }
-        public void LateUpdate() { }
+        internal void LateUpdate() { }
         public void ProcessTakeCurrency() { }
         public void ProcessAddCurrency() { }
         public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
@@ -1724,16 +1726,32 @@ public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.IEnumerator Start() { yield return this; }
 }
 public class ShopOwnerBase : global::UnityEngine.MonoBehaviour { 
-        public void ShopObject() { }
+        public object ShopObject { get; set; }
         private static global::ShopMenuStock _spawnedShop;
 }
-public class ToolPin : global::UnityEngine.MonoBehaviour { }
-public class ToolRing : global::UnityEngine.MonoBehaviour { }
-public class ToolBoomerang : global::UnityEngine.MonoBehaviour { }
-public class ClockworkHatchlingDummy : global::UnityEngine.MonoBehaviour { }
-public class ClockworkHatchling : global::UnityEngine.MonoBehaviour { }
-public class SimpleProjectile : global::UnityEngine.MonoBehaviour { }
-public class PoisonPouchEventCaller : global::UnityEngine.MonoBehaviour { }
+public class ToolPin : global::UnityEngine.MonoBehaviour {
+        public void CheckPoison() { }
+}
+public class ToolRing : global::UnityEngine.MonoBehaviour {
+        public void CheckPoison() { }
+}
+public class ToolBoomerang : global::UnityEngine.MonoBehaviour {
+        public void CheckPoison() { }
+}
+public class ClockworkHatchlingDummy : global::UnityEngine.MonoBehaviour {
+        public void CheckPoison() { }
+}
+public class ClockworkHatchling : global::UnityEngine.MonoBehaviour {
+        public void RecordPoisonStatus() { }
+        public void CheckPoison() { }
+        public void OnEquippedStateChanged() { }
+}
+public class SimpleProjectile : global::UnityEngine.MonoBehaviour {
+        public void OnEnable() { }
+}
+public class PoisonPouchEventCaller : global::UnityEngine.MonoBehaviour {
+        public void OnEnable() { }
+}
 public class PoisonTintBase : global::UnityEngine.MonoBehaviour { 
         public virtual void UpdatePoison() { }
 }

@@ -62,7 +62,7 @@ namespace InControl { public class HollowKnightInputModule : global::UnityEngine
         public global::InControl.PlayerAction JumpAction;
         public global::InControl.PlayerAction CastAction;
         public global::InControl.PlayerAction AttackAction;
-        public global::InControl.PlayerTwoAxisAction MoveAction;
+        public global::InControl.PlayerTwoAxisAction MoveAction { get; set; }
 } }
 namespace InControl { public enum InputControlType { 
         DPadLeft,
@@ -104,7 +104,7 @@ namespace InControl { public class UnityInputDeviceManager : global::UnityEngine
         private global::System.Collections.Generic.List<global::InControl.InputDevice> devices;
         private void DetachDevices() { }
         public virtual void QueryJoystickInfo() { }
-        public virtual void DetectJoystickDevice() { }
+        public virtual void DetectJoystickDevice(string unityJoystickName) { }
 } }
 namespace InControl { public class InputControl : global::InControl.OneAxisInputControl { 
         public global::InControl.InputControlType Target;

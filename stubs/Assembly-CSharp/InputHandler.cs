@@ -22,8 +22,10 @@ public class InputHandler : MonoBehaviour
         private global::PlayerData playerData;
         private float[] buttonQueueTimers;
         public bool PauseAllowed { get; set; }
-        public virtual void SetActiveGamepadType() { }
+        public virtual void SetActiveGamepadType(global::InControl.InputDevice p0) { }
         public virtual void MapControllerButtons() { }
         private bool readyToSkipCutscene;
         public global::GlobalEnums.SkipPromptMode SkipMode { get; set; }
+        public void ControllerAttached(global::InControl.InputDevice inputDevice) { }
+        public void ControllerActivated(global::InControl.InputDevice inputDevice) { }
 }

@@ -42,7 +42,7 @@ namespace HutongGames.PlayMaker { public class FsmTransition {
 } }
 namespace HutongGames.PlayMaker { public class FsmEventData { } }
 namespace HutongGames.PlayMaker { public class FsmGameObject : global::HutongGames.PlayMaker.NamedVariable { 
-        public global::UnityEngine.GameObject Value;
+        public global::UnityEngine.GameObject Value { get; set; }
         public string Name;
         public bool UseVariable;
         public object CastVariable;
@@ -103,7 +103,7 @@ namespace HutongGames.PlayMaker { public class FsmColor : global::HutongGames.Pl
         public global::UnityEngine.Color Value;
 } }
 namespace HutongGames.PlayMaker { public class FsmObject : global::HutongGames.PlayMaker.NamedVariable { 
-        public global::UnityEngine.Object Value;
+        public global::UnityEngine.Object Value { get; set; }
 } }
 namespace HutongGames.PlayMaker { public class FsmEnum : global::HutongGames.PlayMaker.NamedVariable { 
         public global::System.Enum Value;

@@ -20,7 +20,7 @@ namespace HutongGames.PlayMaker
         public void OnTriggerStay2D(object p0) { }
         public global::UnityEngine.MonoBehaviour Owner;
         public global::UnityEngine.GameObject GameObject;
-        public global::HutongGames.PlayMaker.Fsm Host;
+        public global::HutongGames.PlayMaker.Fsm Host { get; set; }
         public string GameObjectName;
         public string ActiveStateName;
         public global::UnityEngine.Collider2D TriggerCollider2D;
@@ -44,7 +44,7 @@ namespace HutongGames.PlayMaker
         public bool RestartOnEnable;
         public object StartState;
         public object Events;
-        public void SwitchState() { }
+        public void SwitchState(global::HutongGames.PlayMaker.FsmState p0) { }
     
         public virtual void Event(global::HutongGames.PlayMaker.FsmEvent p0) { }
         private global::System.Collections.Generic.List<global::HutongGames.PlayMaker.Fsm> subFsmList;
@@ -52,5 +52,11 @@ namespace HutongGames.PlayMaker
         private global::HutongGames.PlayMaker.FsmState switchToState;
         public virtual global::UnityEngine.GameObject GetOwnerDefaultTarget(global::HutongGames.PlayMaker.FsmOwnerDefault p0) { return default; }
         public virtual void OnTriggerStay2D(global::UnityEngine.Collider2D p0) { }
+        public void StopAndReset() { }
+        public void OnControllerColliderHit() { }
+        public void OnJointBreak() { }
+        public void OnJointBreak2D() { }
+        public void OnAnimatorMove() { }
+        public void OnAnimatorIK() { }
 }
 }
