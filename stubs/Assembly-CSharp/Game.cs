@@ -53,8 +53,8 @@ public class PlayerData {
         public int TempShellShardStore;
         public global::ToolItemsData Tools;
         public global::ToolItemLiquidsData ToolLiquids;
-        public void AddHealth() { }
-        public void IntAdd() { }
+        public void AddHealth(int amount) { }
+        public void IntAdd(string intName, int amount) { }
         public bool IsCurrentCrestTemp;
         public global::ToolItemLiquidsData ToolLiquidsOverride;
         public byte[] HeroCorpseMarkerGuid;
@@ -234,6 +234,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private int jumped_steps;
         private int JUMP_STEPS;
         private int downspike_rebound_steps;
+        public void SetLockStates() { }
 }
 public class WitchBindEffects : global::UnityEngine.Component { 
         private global::HeroController heroController;
@@ -416,8 +417,8 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         public virtual void Unlock(global::System.Action p0, global::ToolItem.PopupFlags p1) { }
 }
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
-        public void OnHeroEnteredWater() { }
-        public void OnHeroExitedWater() { }
+        public void OnHeroEnteredWater(global::HeroController hc) { }
+        public void OnHeroExitedWater(global::HeroController hc) { }
         public global::System.Collections.IEnumerator EffectFollowHero() { var water = this; var effect = gameObject; var start = transform.position; var elapsed = 0f; global::UnityEngine.Transform heroTrans = transform; yield return heroTrans; elapsed += global::UnityEngine.Time.deltaTime; yield return water ? effect : null; }
         private global::HeroController insideHero;
         private global::UnityEngine.GameObject effectPrefab;
@@ -662,6 +663,10 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         private void EnterHero() { }
         public static global::TransitionPoint FindTransitionPoint(string p0, global::UnityEngine.SceneManagement.Scene p1, bool p2) { return default; }
         public virtual void DeregisterSkippable(global::GameManager.ISkippable p0) { }
+        public void EnteredNewMapZone() { }
+        public void LoadedFromMenu() { }
+        public global::System.Collections.IEnumerator PlayerDead() { return default; }
+        public global::System.Collections.IEnumerator PlayerDeadFromHazard() { return default; }
 }
 public class HealthManager : global::UnityEngine.MonoBehaviour { 
         public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
@@ -694,10 +699,25 @@ public class DamageEnemies : global::UnityEngine.MonoBehaviour {
 public class TagDamager : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
 }
-public class CinematicPlayer : global::UnityEngine.MonoBehaviour { 
+public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
+        // The game's compiler names the routines and local functions below by their positions among
+        // the members (67, 71, 77, 78), and the plug-in finds them by those names.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66;
+        public global::System.Collections.IEnumerator Skip() { yield return this; }
+        private byte _member67, _member68, _member69;
+        public global::System.Collections.IEnumerator StartVideo() {
+                global::UnityEngine.Video.VideoPlayer unityVideo = GetComponent<global::UnityEngine.Video.VideoPlayer>();
+                bool wasSendingEvent = unityVideo != null && unityVideo.sendFrameReadyEvents;
+                if (unityVideo != null) { unityVideo.sendFrameReadyEvents = true; unityVideo.frameReady += UnityVideoOnframeReady; }
+                yield return null;
+                void UnityVideoOnframeReady(global::UnityEngine.Video.VideoPlayer source, long frameIdx) { unityVideo.frameReady -= UnityVideoOnframeReady; unityVideo.sendFrameReadyEvents = wasSendingEvent; }
+        }
+        private byte _member70, _member71, _member72, _member73, _member74;
+        private void FinishVideo() { End(); void End() { enabled = false; } }
+        private global::System.Collections.IEnumerator FinishInGameVideo() { yield return this; }
+ 
         public global::CinematicPlayer.VideoType videoType;
         public float Duration;
-        public void StartVideo() { }
         public enum VideoType { 
         PureVideo,
         Credits,
@@ -713,8 +733,6 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         private global::GameManager gm;
         private global::PlayerData pd;
         public virtual bool IsInGameVideo() { return default; }
-        private global::System.Collections.IEnumerator FinishInGameVideo() { return default; }
-        private void FinishVideo() { }
         private global::Platform.ResolutionModes previousResMode;
         private bool appliedVsync;
         public virtual void TriggerStartVideo() { }
@@ -735,7 +753,7 @@ public class TransitionPoint : InteractableBase {
         public global::HazardRespawnMarker respawnMarker;
         public global::System.Collections.IEnumerator EnterDoorSequence() { yield return this; }
         public override void OnDisable() { }
-        public void DoSceneTransition() { }
+        public void DoSceneTransition(bool doFade) { }
         public static global::System.Collections.Generic.List<global::TransitionPoint> TransitionPoints;
         public string targetScene;
         public string entryPoint;
@@ -835,6 +853,8 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         private global::System.Action PositionedAtHero;
         public virtual void SetMode(global::CameraController.CameraMode p0) { }
         private global::System.Collections.IEnumerator DoPositionToHero() { yield return this; }
+        public void SnapTo() { }
+        public void SnapToY() { }
 }
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
@@ -852,6 +872,8 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public virtual bool IsCounted(global::UnityEngine.GameObject p0) { return default; }
         private void OnHeroInPosition(bool forceDirect) { }
         public virtual void OnExit(global::UnityEngine.GameObject p0) { }
+        private void OnEnable() { }
+        public void OnDisable() { }
 }
 public class GamepadVibrationMixer : VibrationMixer { 
         public GamepadVibrationMixer(object p0) { }
@@ -958,8 +980,8 @@ public class CameraTargetMethods : global::HutongGames.PlayMaker.FsmStateAction 
         public void SendMethod() { }
 }
 public class Remasker : MaskerBase { 
-        public virtual void OnTriggerEnter2D() { }
-        public virtual void OnTriggerExit2D() { }
+        public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
+        public virtual void OnTriggerExit2D(global::UnityEngine.Collider2D p0) { }
         private bool isInside;
         private bool hazardDisabled;
         private bool hazardEndIsInside;
@@ -968,13 +990,13 @@ public class Remasker : MaskerBase {
         public virtual void Exited(bool p0) { }
 }
 public class TransitionPointDoorAnim : global::UnityEngine.MonoBehaviour { 
-        public void DoorEnterAnimRoutine() { }
+        public global::System.Collections.IEnumerator DoorEnterAnimRoutine() { return default; }
         private global::TransitionPoint transitionPoint;
 }
 public class ToolItemManager : global::UnityEngine.MonoBehaviour { 
         public static global::ToolCrest GetCrestByName(string p0) { return default; }
         public static global::ToolItem GetToolByName(string p0) { return default; }
-        public static void AutoEquip(object p0) { }
+        public static void AutoEquip(global::ToolCrest crest, bool markTemp, bool removeTools) { }
         public static int GetToolStorageAmount(global::ToolItem p0) { return default; }
         public static void TryReplenishTools(bool p0, object p1) { }
         public static void SetEquippedCrest(string p0) { }
@@ -982,7 +1004,6 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static void SetEquippedTools(object p0, global::System.Collections.Generic.List<string> p1) { }
         public static global::ToolCrest[] GetAllCrests() { return default; }
         public static global::System.Collections.Generic.List<global::ToolItem> GetUnlockedTools() { return new global::System.Collections.Generic.List<global::ToolItem>(); }
-        public static void AutoEquip(global::ToolCrest p0, bool p1, bool p2) { }
         public static void IncrementVersion() { }
         public static void RefreshEquippedState() { }
         public void ReportBoundAttackToolUsed() { }
@@ -1007,7 +1028,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static bool IsCursed { get; set; }
         private static int _activeState;
         private static void ClearToolCache() { }
-        public virtual void AutoEquip(global::ToolItem p0) { }
+        public static void AutoEquip(global::ToolItem p0) { }
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
         public void OnTriggerEnter2D() { }
@@ -1028,6 +1049,7 @@ public class Walker : global::UnityEngine.Component {
         private bool waitForHeroX;
         private float waitHeroX;
         private global::HeroController hero;
+        public void Update() { }
 }
 public class BattleWave : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneList : global::UnityEngine.MonoBehaviour { 
@@ -1097,22 +1119,28 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
         private bool isBoxOpen;
         private bool conversationEnded;
 }
-public class NPCControlBase : InteractableBase { 
+public class NPCControlBase : InteractableBase {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66, _member67, _member68, _member69, _member70, _member71, _member72, _member73, _member74, _member75, _member76, _member77, _member78, _member79, _member80, _member81, _member82, _member83, _member84, _member85, _member86, _member87, _member88, _member89;
+        public void CallEndAction() { bool ended = false; global::System.Action callback = OnAnimEnded; callback(); void OnAnimEnded() { ended = true; enabled = !ended; } }
+ 
         public void EndDialogue() { }
         public global::System.Collections.IEnumerator MovePlayer() { yield return this; }
         public void StartDialogue() { }
         private bool isWaitingToBegin;
         private void CancelHeroMove() { }
         private global::UnityEngine.Coroutine moveHeroRoutine;
-        public virtual void CallEndAction() { }
         private object EndedDialogue;
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
         private global::UnityEngine.Color currentScreenOverlayColor;
 }
-public class PlayMakerNPC : NPCControlBase { 
-        public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { }
+public class PlayMakerNPC : NPCControlBase {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32;
+        public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { bool closed = false; global::System.Action hide = () => closed = true; global::System.Action end = () => { closed = !closed; p2?.Invoke(); }; hide(); end(); }
+ 
         public void ForceEndDialogue() { }
         public bool IsRunningDialogue { get; set; }
         public global::PlayMakerFSM CustomEventTarget;
@@ -1134,8 +1162,11 @@ public class TimeManager : global::UnityEngine.MonoBehaviour {
 }
 }
 public class FastTravelMap : global::FastTravelMapBase<global::GlobalEnums.FastTravelLocations> { }
-public class InspectDoor : InteractableBase { 
-        public override void Interact() { }
+public class InspectDoor : InteractableBase {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4;
+        public override void Interact() { global::System.Action open = () => enabled = true; open(); }
+ 
         private global::InteractableBase door;
 }
 public class ParticleDamageHero : global::UnityEngine.MonoBehaviour { 
@@ -1150,8 +1181,11 @@ public class UniqueList<T> {
 public interface ICancellable { 
         void DoCancellation();
 }
-public class InventoryPaneStandalone : InventoryPaneBase { 
-        public override void PaneEnd() { }
+public class InventoryPaneStandalone : InventoryPaneBase {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25;
+        public override void PaneEnd() { global::System.Action footer = () => name = name; footer(); }
+ 
         private global::InventoryPaneInput paneInput;
         public virtual void StopOpenAnim() { }
         public virtual void StopCloseAnim() { }
@@ -1201,7 +1235,11 @@ public class HeroPlatformStick : global::UnityEngine.MonoBehaviour {
         private bool isForcedTouching;
         private bool wasInside;
 }
-public class YesNoBox : global::UnityEngine.Component { 
+public class YesNoBox : global::UnityEngine.Component {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12;
+        private void Awake() { global::System.Action close = () => name = name; close(); }
+ 
         private void InternalOpen() { }
         public virtual void DoOpen() { }
         public virtual void DoEnd() { }
@@ -1304,6 +1342,8 @@ public class StatusVignette : global::UnityEngine.MonoBehaviour {
         public static global::StatusVignette GetInstance() { return default; }
         private global::UnityEngine.Animator[] vignettes;
         private global::UnityEngine.GameObject[] inkLevels;
+        public void AddTempStatus() { }
+        public void SetManualVignetteAmount() { }
 }
 public class EventRegister : global::UnityEngine.MonoBehaviour { 
         public static void SendEvent(object p0, global::UnityEngine.GameObject p1) { }
@@ -1456,8 +1496,23 @@ public class SlideSurface : global::UnityEngine.MonoBehaviour {
         private bool isHeroInside;
         private float jumpGraceTimeLeft;
         private static global::System.Collections.Generic.List<global::SlideSurface> _slideSurfaces;
-        public virtual void Cancel() { }
+        internal void Cancel() { }
         public virtual void HeroNotInside() { }
+        internal void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
+        internal void OnTriggerStay2D(global::UnityEngine.Collider2D collision) { }
+        internal void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
+        internal void Update() { }
+        internal void FixedUpdate() { }
+        internal void OnHeroInterrupted() { }
+        internal void OnAnimationCompleted() { }
+        internal void Detach() { }
+        internal void JumpOff() { }
+        internal void OnEnable() { }
+        internal void OnDisable() { }
+        internal void OnDestroy() { }
+        public static bool IsHeroInside { get; set; }
+        public static bool IsHeroSliding { get; set; }
+        public static bool IsInJumpGracePeriod { get; set; }
 }
 public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour { 
         public static bool IsActive;
@@ -1471,6 +1526,8 @@ public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour {
 public class HeroLockState : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmState State;
         public global::HutongGames.PlayMaker.Fsm Fsm;
+        public void Add() { }
+        public void Remove() { }
 }
 public class CollectableItem : global::UnityEngine.MonoBehaviour { 
         public int CollectedAmount { get; set; }
@@ -1581,7 +1638,11 @@ public class SpawnStagMenu : global::UnityEngine.MonoBehaviour {
         public void OnDestroy() { }
         private global::System.Collections.IEnumerator Start() { yield return this; }
 }
-public class CustomSceneManager : global::UnityEngine.MonoBehaviour { 
+public class CustomSceneManager : global::UnityEngine.MonoBehaviour {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66, _member67, _member68, _member69, _member70, _member71, _member72, _member73, _member74, _member75, _member76, _member77, _member78, _member79, _member80, _member81, _member82, _member83, _member84, _member85, _member86, _member87, _member88, _member89, _member90, _member91, _member92, _member93, _member94, _member95, _member96, _member97, _member98, _member99, _member100, _member101, _member102;
+        private void Start() { int pending = 0; global::System.Action position = () => { pending++; enabled = true; }; global::System.Action snapshot = () => { pending--; enabled = true; }; }
+ 
         public bool IsAudioSnapshotsApplied;
         public int darknessLevel;
         private global::UnityEngine.Audio.AudioMixerSnapshot actorSnapshot;
@@ -1695,7 +1756,11 @@ public class SkillGetMsg : global::UnityEngine.MonoBehaviour { }
 public class PowerUpGetMsg : global::UnityEngine.MonoBehaviour { }
 public class ToolCrestUIMsg : global::UnityEngine.MonoBehaviour { }
 public class ExtraToolSlotUIMsg : global::UnityEngine.MonoBehaviour { }
-public class UIMsgBase<T> : global::UnityEngine.MonoBehaviour { }
+public class UIMsgBase<T> : global::UnityEngine.MonoBehaviour {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9;
+        private global::System.Collections.IEnumerator DoMsg() { yield return this; }
+ }
 public class WorldRumbleManager : global::UnityEngine.MonoBehaviour { 
         public void AddPreventer(global::UIMsgProxy p0) { }
         public void RemovePreventer(global::UIMsgProxy p0) { }
@@ -1755,8 +1820,14 @@ public class PoisonPouchEventCaller : global::UnityEngine.MonoBehaviour {
 public class PoisonTintBase : global::UnityEngine.MonoBehaviour { 
         public virtual void UpdatePoison() { }
 }
-public class HeroNailImbuement : global::UnityEngine.Component { }
-public class ScreenFlashLifeblood : global::UnityEngine.MonoBehaviour { }
+public class HeroNailImbuement : global::UnityEngine.Component {
+        // The game's compiler names this method's generated types by its position among the members.
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10;
+        private void Awake() { global::System.Action refresh = () => name = name; refresh(); }
+        public void SetElement() { }
+        public void Update() { }
+}
+public class ScreenFlashLifeblood : global::HutongGames.PlayMaker.FsmStateAction { public override void OnEnter() { } }
 public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { 
         private object _instance;
         public object InactiveYesText { get; set; }
@@ -1825,7 +1896,11 @@ public class HudCanvas : global::UnityEngine.MonoBehaviour {
 public class HudGlobalHide : global::UnityEngine.MonoBehaviour { 
         public static bool IsHidden;
 }
-public class SaveGameData { }
+public class SaveGameData {
+        public global::PlayerData playerData;
+        public global::SceneData sceneData;
+        public SaveGameData(global::PlayerData playerData, global::SceneData sceneData) { this.playerData = playerData; this.sceneData = sceneData; }
+}
 public class SceneData { }
 public class InventoryItemToolManager : global::UnityEngine.MonoBehaviour { 
         public void CanChangeEquips() { }
@@ -1934,8 +2009,8 @@ public class CollectableItemManager : global::UnityEngine.MonoBehaviour {
         public static int Version { get; set; }
 }
 public class OpeningSequence : global::UnityEngine.MonoBehaviour { 
-        public void StartAsync() { }
-        public void StartSync() { }
+        public global::System.Collections.IEnumerator StartAsync() { yield return this; }
+        public global::System.Collections.IEnumerator StartSync() { yield return this; }
 }
 public class BounceShroom : global::UnityEngine.MonoBehaviour { }
 public class TrapPressurePlate : global::UnityEngine.MonoBehaviour { }

@@ -105,6 +105,8 @@ namespace InControl { public class UnityInputDeviceManager : global::UnityEngine
         private void DetachDevices() { }
         public virtual void QueryJoystickInfo() { }
         public virtual void DetectJoystickDevice(string unityJoystickName) { }
+        private void Update() { }
+        private void ReloadDevices() { }
 } }
 namespace InControl { public class InputControl : global::InControl.OneAxisInputControl { 
         public global::InControl.InputControlType Target;

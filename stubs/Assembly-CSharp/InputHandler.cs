@@ -28,4 +28,6 @@ public class InputHandler : MonoBehaviour
         public global::GlobalEnums.SkipPromptMode SkipMode { get; set; }
         public void ControllerAttached(global::InControl.InputDevice inputDevice) { }
         public void ControllerActivated(global::InControl.InputDevice inputDevice) { }
+        public void StartUIInput() { }
+        public void StopUIInput() { }
 }

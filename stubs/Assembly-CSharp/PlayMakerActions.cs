@@ -61,9 +61,11 @@ public class OpenTubeTravelMap : global::HutongGames.PlayMaker.FsmStateAction {
 public class WaitForHeroInPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
         public virtual void OnExit() { }
+        public void OnEnter() { }
 }
 public class WaitForSceneAudioSnapshotsApplied : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent SendEvent;
+        public void OnEnter() { }
 }
 public class SendEventToRegister : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
@@ -147,7 +149,9 @@ public class SendMessage : global::HutongGames.PlayMaker.FsmStateAction {
         public virtual void DoSendMessage() { }
 }
 public class SetPlayerDataBool : global::HutongGames.PlayMaker.FsmStateAction { }
-public class CheckIfToolEquipped : global::HutongGames.PlayMaker.FsmStateAction { }
+public class CheckIfToolEquipped : global::HutongGames.PlayMaker.FsmStateAction {
+        public bool IsTrue { get; set; }
+}
 public class Tk2dPlayAnimationWithEvents : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
@@ -166,6 +170,8 @@ public class BeginSceneTransition : global::HutongGames.PlayMaker.FsmStateAction
 }
 public class Trigger2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
+        public void TriggerEnter2D(global::UnityEngine.Collider2D other) { }
+        public void TriggerStay2D(global::UnityEngine.Collider2D other) { }
 }
 public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
@@ -248,6 +254,8 @@ public class AccelerateToY : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmFloat targetSpeed;
         private global::UnityEngine.Rigidbody2D rb2d;
         private void DoAccelerate() { }
+        public override void OnEnter() { }
+        public override void OnFixedUpdate() { }
 }
 public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { 
         private global::UnityEngine.GameObject self;
@@ -262,6 +270,8 @@ public class Trigger2dEventLayer : global::HutongGames.PlayMaker.FsmStateAction 
 }
 public class Collision2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
+        public void CollisionEnter2D() { }
+        public void CollisionStay2D() { }
 }
 public class StartCinematic : global::HutongGames.PlayMaker.FsmStateAction { }
 public class ListenForMenuActions : global::HutongGames.PlayMaker.FsmStateAction { }

@@ -23,10 +23,13 @@ namespace HutongGames.PlayMaker { public class FsmState {
         private global::HutongGames.PlayMaker.Fsm fsm;
 } }
 namespace HutongGames.PlayMaker { public abstract class FsmStateAction { 
-        public void Finish() { }
+        public void Finish() { Finished = true; }
         public virtual void OnEnter() { }
+        public virtual void OnExit() { }
+        public virtual void OnFixedUpdate() { }
+        public virtual void OnLateUpdate() { }
         public global::HutongGames.PlayMaker.FsmState State;
-        public global::HutongGames.PlayMaker.Fsm Fsm;
+        public global::HutongGames.PlayMaker.Fsm Fsm { get => fsm; set => fsm = value; }
         public bool Enabled;
         public bool Entered;
         public bool Active;

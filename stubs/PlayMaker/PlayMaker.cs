@@ -29,7 +29,7 @@ namespace HutongGames.PlayMaker
         public bool Finished;
         public bool Initialized;
         public global::HutongGames.PlayMaker.FsmState[] States;
-        public void ProcessEvent() { }
+        public void ProcessEvent(global::HutongGames.PlayMaker.FsmEvent fsmEvent, global::HutongGames.PlayMaker.FsmEventData eventData) { }
         public void EnterState() { }
         public void ChangeState() { }
         public void OnTriggerEnter() { }

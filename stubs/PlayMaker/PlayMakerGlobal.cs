@@ -23,7 +23,10 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         private static global::System.Collections.Generic.List<global::PlayMakerFSM> fsmList;
         public virtual void OnDisable() { }
 }
-public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour { }
+public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour {
+        public void OnTriggerEnter2D() { }
+        public void OnTriggerStay2D() { }
+}
 public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 
         public enum Trigger2DType { 
         OnTriggerEnter2D,
