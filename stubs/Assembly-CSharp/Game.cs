@@ -234,7 +234,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private int jumped_steps;
         private int JUMP_STEPS;
         private int downspike_rebound_steps;
-        public void SetLockStates() { }
+        public void SetLockStates(global::GlobalEnums.HeroLockStates p0) { }
 }
 public class WitchBindEffects : global::UnityEngine.Component { 
         private global::HeroController heroController;
@@ -464,8 +464,8 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void CancelTransport() { }
         public void BeginTransport() { }
         public void Teleport() { }
-        public global::System.Collections.IEnumerator TeleportRoutine() { yield return this; }
-        public void ChargeUp() { }
+        public global::System.Collections.IEnumerator TeleportRoutine(global::WeaverLift target, global::TeamCherry.NestedFadeGroup.NestedFadeGroupBase shaftGlows) { yield return this; }
+        public global::System.Collections.IEnumerator ChargeUp() { return default; }
         private void ChargeUpStopped() { }
         private float teleportWait;
         private float teleportDuration;
@@ -503,10 +503,10 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         
         public global::UnityEngine.Transform PromptMarker;
         public void Deactivate() { }
-        public void AddInside() { }
-        public void LocalAddInside() { }
-        public void RemoveInside() { }
-        public void LocalRemoveInside() { }
+        public void AddInside(global::UnityEngine.Collider2D col) { }
+        public void LocalAddInside(global::UnityEngine.Collider2D col) { }
+        public void RemoveInside(global::UnityEngine.Collider2D col) { }
+        public void LocalRemoveInside(global::UnityEngine.Collider2D col) { }
         public virtual void OnDisable() { }
         public void EnableInteraction() { }
         public bool EnterDetector;
@@ -550,7 +550,7 @@ public class PromptMarker : global::UnityEngine.MonoBehaviour {
         public void SetFollowing(global::UnityEngine.Transform p0, global::UnityEngine.Vector3 p1) { }
 }
 public class TagDamageTaker : global::UnityEngine.MonoBehaviour { 
-        public void AddDamageTagToStack(global::DamageTag p0, int p1) { }
+        public void AddDamageTagToStack(global::DamageTag damageTag, int p1) { }
         public global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> TaggedDamage;
         private object owner;
         public virtual void Tick() { }
@@ -617,7 +617,7 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public global::UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<global::UnityEngine.GameObject> LoadHeroPrefab() { return default; }
         public void SetTimeScale(float p0) { }
         public string GetEntryGateName() { return default; }
-        public void SetIsInventoryOpen(bool p0) { }
+        public void SetIsInventoryOpen(bool value) { }
         public void DeregisterSkippable(object p0) { }
         public bool isPaused;
         public static global::GameManager UnsafeInstance;
@@ -674,7 +674,7 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         public int hp;
         public void TakeDamage() { }
         public void ApplyTagDamage() { }
-        public void Hit() { }
+        public void Hit(global::HitInstance hitInstance) { }
         public virtual void ApplyExtraDamage(int p0) { }
         public virtual void ApplyExtraDamage(global::HitInstance p0) { }
         public virtual void TakeDamage(global::HitInstance p0) { }
@@ -753,12 +753,12 @@ public class TransitionPoint : InteractableBase {
         public global::HazardRespawnMarker respawnMarker;
         public global::System.Collections.IEnumerator EnterDoorSequence() { yield return this; }
         public override void OnDisable() { }
-        public void DoSceneTransition(bool doFade) { }
+        public void DoSceneTransition(bool doFade) { bool started = false; global::System.Action begin = () => started = doFade; global::System.Action complete = () => started = !started; begin(); complete(); }
         public static global::System.Collections.Generic.List<global::TransitionPoint> TransitionPoints;
         public string targetScene;
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
-        internal void TryDoTransition(global::UnityEngine.Collider2D other) { }
+        internal void TryDoTransition(global::UnityEngine.Collider2D other, global::UnityEngine.Collider2D heroCollider) { }
         public static bool IsTransitionBlocked;
         public bool isInactive;
         private global::PlayMakerFSM customEntryFSM;
@@ -790,15 +790,15 @@ public class ToolItemLiquidsData : global::SerializableNamedList<global::ToolIte
         public struct Data { public int RefillsLeft; }
 }
 public class PressurePlateBase : global::UnityEngine.MonoBehaviour { 
-        public void OnCollisionEnter2D() { }
-        public void OnCollisionExit2D() { }
-        internal void OnTouchStart() { }
-        public void OnTouchEnd() { }
+        public void OnCollisionEnter2D(global::UnityEngine.Collision2D collision) { }
+        public void OnCollisionExit2D(global::UnityEngine.Collision2D collision) { }
+        internal void OnTouchStart(global::UnityEngine.GameObject touchingPlayer) { }
+        public void OnTouchEnd(global::UnityEngine.GameObject touchingPlayer) { }
         private global::UnityEngine.GameObject player;
 }
 public class SimpleButton : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEntered() { }
-        public void OnTriggerExited() { }
+        public void OnTriggerEntered(global::UnityEngine.Collider2D other) { }
+        public void OnTriggerExited(global::UnityEngine.Collider2D other) { }
         public bool IsDepressed;
         public global::System.Action<bool> DepressedChange;
         private void SetDepressed() { }
@@ -811,7 +811,7 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
         private global::UnityEngine.Vector2 artOffset;
 }
 public class BouncePod : global::UnityEngine.MonoBehaviour { 
-        public void WillRespond() { }
+        public bool WillRespond(global::HitInstance damageInstance) { return default; }
         internal void CancelBouncePull() { }
         internal void LateUpdate() { }
         public void DoBounce() { }
@@ -822,6 +822,8 @@ public class BouncePod : global::UnityEngine.MonoBehaviour {
         private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedInertHits;
         private bool doingBouncePull;
         private global::System.Collections.Generic.Stack<global::UnityEngine.Coroutine> bouncePullRoutines;
+        public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
+        public void OnDestroy() { }
 }
 public class VibrationMixer : global::UnityEngine.MonoBehaviour { }
 public class CameraController : global::UnityEngine.MonoBehaviour { 
@@ -859,7 +861,7 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
         public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         public bool IsInside { get; set; }
         public global::System.Collections.Generic.List<global::UnityEngine.GameObject> insideGameObjects = new global::System.Collections.Generic.List<global::UnityEngine.GameObject>();
         private static global::UnityEngine.Collider2D[] _tempResults;
@@ -1031,7 +1033,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static void AutoEquip(global::ToolItem p0) { }
 }
 public class BattleScene : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
         public global::System.Collections.IEnumerator DoStartBattle() { yield return this; }
         public void LockInBattle() { }
         private global::UnityEngine.BoxCollider2D boxCollider2D;
@@ -1050,19 +1052,21 @@ public class Walker : global::UnityEngine.Component {
         private float waitHeroX;
         private global::HeroController hero;
         public void Update() { }
+        public void Start() { }
 }
 public class BattleWave : global::UnityEngine.MonoBehaviour { }
 public class InventoryPaneList : global::UnityEngine.MonoBehaviour { 
         public enum PaneTypes { None, Tools }
         public object GetPane(object p0) { return default; }
         public void OnClosingInventory() { }
-        public void BeginPane() { }
+        public global::InventoryPane BeginPane(global::InventoryPane pane) { return default; }
         private static global::InventoryPaneList _instance;
 }
 public class WalkerV2 : global::UnityEngine.Component { 
         public void StartWalking() { }
         private global::UnityEngine.Transform hero;
         private global::System.Collections.IEnumerator Walking() { yield return this; }
+        public void Start() { }
 }
 public class InventoryPane : global::UnityEngine.MonoBehaviour { 
         public void PaneEnd() { }
@@ -1077,7 +1081,7 @@ public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
         public void StartMoveDown() { }
         private global::UnityEngine.Coroutine moveRoutine;
         private bool isInDelay;
-        private global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
+        private global::System.Collections.IEnumerator MoveRoutine(global::System.Action onEnd) { yield return this; }
         private bool isOnRing;
         private bool isRingActivated;
         private global::UnityEngine.GameObject camLockOnRing;
@@ -1106,11 +1110,13 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
         private static global::BounceBalloon activeBalloon;
         private bool bouncePullStarted;
         private global::System.Action onBounceEnd;
+        public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
+        public void OnDestroy() { }
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
         public global::System.Collections.IEnumerator CloseAndEnd(global::System.Action onBoxHidden) { yield return this; onBoxHidden?.Invoke(); }
-        public void Close() { }
+        public global::System.Collections.IEnumerator Close() { return default; }
         public void StartConversation() { }
         public static void HideInstant() { }
         private global::NPCControlBase instigator;
@@ -1131,6 +1137,7 @@ public class NPCControlBase : InteractableBase {
         private void CancelHeroMove() { }
         private global::UnityEngine.Coroutine moveHeroRoutine;
         private object EndedDialogue;
+        public void OnDisable() { }
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
@@ -1144,10 +1151,11 @@ public class PlayMakerNPC : NPCControlBase {
         public void ForceEndDialogue() { }
         public bool IsRunningDialogue { get; set; }
         public global::PlayMakerFSM CustomEventTarget;
-        public void GetNewTemp() { }
+        public global::PlayMakerNPC GetNewTemp() { return default; }
         private global::PlayMakerFSM dialogueFsm;
         private void OnStartDialogue() { }
         public object IsTemporary { get; set; }
+        public void OnDisable() { }
 }
 public class RunDialogueBase : global::UnityEngine.MonoBehaviour { 
         public void DoAction() { }
@@ -1228,8 +1236,8 @@ public class HeroPlatformStick : global::UnityEngine.MonoBehaviour {
         public void OnEnable() { }
         public void Refresh() { }
         public void OnDisable() { }
-        public void OnCollisionEnter2D() { }
-        public void OnCollisionExit2D() { }
+        public void OnCollisionEnter2D(global::UnityEngine.Collision2D collision) { }
+        public void OnCollisionExit2D(global::UnityEngine.Collision2D collision) { }
         private global::TrackTriggerObjects insideTracker;
         private bool isInactive;
         private bool isForcedTouching;
@@ -1240,7 +1248,7 @@ public class YesNoBox : global::UnityEngine.Component {
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12;
         private void Awake() { global::System.Action close = () => name = name; close(); }
  
-        private void InternalOpen() { }
+        private void InternalOpen(global::System.Action yes, global::System.Action no) { }
         public virtual void DoOpen() { }
         public virtual void DoEnd() { }
         private bool selectedState;
@@ -1265,7 +1273,7 @@ public class ManualLift : global::UnityEngine.MonoBehaviour {
 }
 public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
-        public virtual void OnOthersEnterDetectorEntered() { }
+        public virtual void OnOthersEnterDetectorEntered(global::UnityEngine.Collider2D collider) { }
         private global::UnityEngine.Collider2D othersPlatform;
 }
 public class FastTravelCutscene : global::UnityEngine.MonoBehaviour { 
@@ -1275,7 +1283,7 @@ public class FastTravelCutscene : global::UnityEngine.MonoBehaviour {
         private bool hasStartedTransition;
 }
 public class UIMsgProxy : global::UnityEngine.MonoBehaviour { 
-        public virtual void SetIsInMsg() { }
+        public virtual void SetIsInMsg(bool value) { }
         private bool wasDisablePause;
 }
 public class ItemReceptacle : NPCControlBase { 
@@ -1285,6 +1293,7 @@ public class ItemReceptacle : NPCControlBase {
         private int requiredItemCount;
         private bool isActivated;
         private global::System.Collections.IEnumerator UnlockSequence() { yield return this; }
+        public void Interact() { }
 }
 public class HeroTalkAnimation : global::UnityEngine.MonoBehaviour { 
         public static void ExitConversation(global::System.Action p0) { }
@@ -1382,7 +1391,7 @@ public class MapMarkerMenu : global::UnityEngine.Component {
 }
 public class QuestManager : global::UnityEngine.MonoBehaviour { 
         private global::EventRegister sequenceEndEvent;
-        private void ShowQuestPromptInternal() { }
+        private void ShowQuestPromptInternal(global::UnityEngine.GameObject prompt, global::System.Action afterPrompt) { }
         public static int Version { get; set; }
 }
 public class EventBase : global::UnityEngine.MonoBehaviour { 
@@ -1393,9 +1402,9 @@ public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour {
         public bool DelayUpdateGrounded;
         public void OnTriggerEnter2D() { }
         public void OnTriggerExit2D() { }
-        public void CallOnTriggerStay2D() { }
+        public void CallOnTriggerStay2D(global::UnityEngine.Collider2D other) { }
         internal bool ShouldDelay { get; set; }
-        internal void ProcessList() { }
+        internal void ProcessList(global::System.Collections.Generic.List<global::UnityEngine.Collider2D> list, global::System.Action<global::UnityEngine.Collider2D> action) { }
         public void Activate() { }
         private global::UnityEngine.Coroutine delayRoutine;
         private bool isDelayingProcessList;
@@ -1518,7 +1527,7 @@ public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour {
         public static bool IsActive;
         public void OkButtonClicked() { }
         public void Hide() { }
-        public virtual void ShowInternal() { }
+        public virtual void ShowInternal(global::System.Action onOk) { }
         public virtual void OnDestroy() { }
         private global::System.Action okButtonCallback;
         private bool isActive;
@@ -1583,7 +1592,7 @@ public class UnlockablePropBase : global::UnityEngine.MonoBehaviour {
         public void Opened() { }
 }
 public class Breakable : global::UnityEngine.MonoBehaviour { 
-        public virtual void Hit() { }
+        public virtual void Hit(global::HitInstance damageInstance) { }
 }
 public interface IHitResponder { 
         global::IHitResponder.HitResponse Hit(global::HitInstance p0);
@@ -1601,9 +1610,9 @@ public class RangeAttackGroup : global::UnityEngine.MonoBehaviour {
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
         public static bool IsPerforming { get; set; }
         public void Start() { }
-        public void GetAffectedState() { }
-        public void GetAffectedStateWithRadius() { }
-        public void IsPlayingInRange() { }
+        public global::HeroPerformanceRegion.AffectedState GetAffectedState(global::UnityEngine.Transform transform, bool ignoreRange) { return default; }
+        public global::HeroPerformanceRegion.AffectedState GetAffectedStateWithRadius(global::UnityEngine.Transform transform, float radius) { return default; }
+        public bool IsPlayingInRange(global::UnityEngine.Vector2 position, float radius) { return default; }
         public enum AffectedState { 
         ActiveInner,
         ActiveOuter,
@@ -1655,12 +1664,12 @@ public class FrostRegion : TrackTriggerObjects {
         private float addOnEnter;
 }
 public class TinkEffect : global::UnityEngine.MonoBehaviour { 
-        public void Hit() { }
+        public void Hit(global::HitInstance damageInstance) { }
         public void TryDoTinkReaction() { }
-        public void TryDoTinkReactionNoDamager() { }
+        public bool TryDoTinkReactionNoDamager(global::UnityEngine.GameObject obj, bool isNailAttack, global::UnityEngine.Vector2 tinkPosition) { return default; }
 }
 public class NailSlashRecoil : global::UnityEngine.MonoBehaviour { 
-        public void HitResponse() { }
+        public void HitResponse(global::DamageEnemies.HitResponse response) { }
         private global::HeroController heroCtrl;
 }
 public class CollisionEnterEvent : global::UnityEngine.MonoBehaviour { 
@@ -1774,7 +1783,7 @@ public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::Globa
 public class ObjectPool : global::UnityEngine.MonoBehaviour { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
         public void Spawn() { }
-        public void RecycleProcess() { }
+        public void RecycleProcess(global::UnityEngine.GameObject obj) { }
         private static void ActivateSpawningObject() { }
         public virtual void Spawn(global::UnityEngine.GameObject p0, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { }
 }
@@ -1832,6 +1841,7 @@ public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour {
         private object _instance;
         public object InactiveYesText { get; set; }
         private global::System.Collections.IEnumerator Open() { yield return this; }
+        public void ForceClose() { }
 }
 public class InteractEvents : InteractableBase { 
         public void EndInteraction() { }
@@ -1861,8 +1871,13 @@ public class AudioManager : global::UnityEngine.MonoBehaviour {
         private static bool waitingToUnpause;
         public virtual void ApplyMusicCue(global::MusicCue p0, float p1, float p2, bool p3) { }
 }
-public class YesNoAction : global::HutongGames.PlayMaker.FsmStateAction { }
-public class QuestYesNoBox : global::UnityEngine.Component { }
+public class YesNoAction : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnEnter() { }
+}
+public class QuestYesNoBox : global::UnityEngine.Component {
+        public void Open() { }
+        public void ForceClose() { }
+}
 public static class HeroUtility { 
         public static void CancelCancellables() { }
         private static global::UniqueList<global::ICancellable> cancellables;
@@ -1903,25 +1918,25 @@ public class SaveGameData {
 }
 public class SceneData { }
 public class InventoryItemToolManager : global::UnityEngine.MonoBehaviour { 
-        public void CanChangeEquips() { }
+        public bool CanChangeEquips() { return default; }
 }
 public class CurrencyObjectBase : global::UnityEngine.MonoBehaviour { 
-        public void HandleHeroEnter() { }
+        public void HandleHeroEnter(global::UnityEngine.Collider2D collision) { }
 }
 public class HitTaker : global::UnityEngine.MonoBehaviour { 
-        public void Hit() { }
+        public void Hit(global::HitInstance damageInstance) { }
 }
 public class HealthFlyer : global::UnityEngine.MonoBehaviour { 
-        public void Hit() { }
+        public void Hit(global::HitInstance damageInstance) { }
 }
 public class SilkcatcherPlant : global::UnityEngine.MonoBehaviour { 
-        public void Hit() { }
+        public void Hit(global::HitInstance damageInstance) { }
 }
 public class ThreadSpinner : global::UnityEngine.MonoBehaviour { 
-        public virtual void Hit() { }
+        public virtual void Hit(global::HitInstance damageInstance) { }
 }
 public class GrassCut : global::UnityEngine.MonoBehaviour { 
-        public void ShouldCut() { }
+        public void ShouldCut(global::UnityEngine.Collider2D collision) { }
 }
 public class BellBench : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
@@ -1929,18 +1944,18 @@ public class BellBench : global::UnityEngine.MonoBehaviour {
 public class VibrationManager : global::UnityEngine.MonoBehaviour { 
         public static global::VibrationManager.VibrationSettings VibrationSetting;
         public enum VibrationSettings { NoVibration, Off }
-        public void GetMixer() { }
+        public global::VibrationMixer GetMixer() { return default; }
         public void StopAllVibration() { }
-        public void StopAllVibrationsWithTag() { }
+        public void StopAllVibrationsWithTag(string tag) { }
 }
 public class AnimatorStateVibration : global::UnityEngine.MonoBehaviour { 
-        public void OnStateEnter() { }
-        public void OnStateExit() { }
-        public void OnStateUpdate() { }
+        public void OnStateEnter(global::UnityEngine.Animator animator) { }
+        public void OnStateExit(global::UnityEngine.Animator animator) { }
+        public void OnStateUpdate(global::UnityEngine.Animator animator) { }
 }
 public class CameraOffsetArea : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
 }
 public class NailSlash : global::UnityEngine.MonoBehaviour { 
         public void QueueBounce() { }

@@ -57,11 +57,11 @@ namespace InControl { public enum InputDeviceStyle {
         AppleMFi,
 } }
 namespace InControl { public class HollowKnightInputModule : global::UnityEngine.EventSystems.StandaloneInputModule { 
-        public global::InControl.PlayerAction SubmitAction;
-        public global::InControl.PlayerAction CancelAction;
-        public global::InControl.PlayerAction JumpAction;
-        public global::InControl.PlayerAction CastAction;
-        public global::InControl.PlayerAction AttackAction;
+        public global::InControl.PlayerAction SubmitAction { get; set; }
+        public global::InControl.PlayerAction CancelAction { get; set; }
+        public global::InControl.PlayerAction JumpAction { get; set; }
+        public global::InControl.PlayerAction CastAction { get; set; }
+        public global::InControl.PlayerAction AttackAction { get; set; }
         public global::InControl.PlayerTwoAxisAction MoveAction { get; set; }
 } }
 namespace InControl { public enum InputControlType { 

@@ -15,7 +15,7 @@ public class InputHandler : MonoBehaviour
         public global::HeroActions inputActions;
         public global::InControl.InputDevice gameController;
         public bool ForceDreamNailRePress;
-        public void ActionButtonToPlayerAction() { }
+        public global::InControl.PlayerAction ActionButtonToPlayerAction(global::HeroActionButton actionButtonType) { return default; }
         public virtual void UpdateButtonQueueing() { }
         public virtual void PlayingInput() { }
         private global::HeroController heroCtrl;

@@ -200,8 +200,12 @@ public class ScreenFader : global::HutongGames.PlayMaker.FsmStateAction {
 public class QueueMemoryFullHeal : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
 }
-public class ListenForInventory : global::HutongGames.PlayMaker.FsmStateAction { }
-public class ListenForInventoryShortcut : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForInventory : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnUpdate() { }
+}
+public class ListenForInventoryShortcut : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnUpdate() { }
+}
 public class CreateObjectV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
 }
@@ -242,7 +246,9 @@ public class UmbrellaMotionX : global::HutongGames.PlayMaker.FsmStateAction {
 }
 public class CheckIsCharacterGrounded : global::HutongGames.PlayMaker.FsmStateAction { }
 public class Tk2dPlayFrame : global::HutongGames.PlayMaker.FsmStateAction { }
-public class ListenForPromptContinue : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForPromptContinue : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnUpdate() { }
+}
 public class CheckTrackTriggerCount : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmOwnerDefault target;
 }

@@ -38,7 +38,7 @@ namespace HutongGames.PlayMaker
         public void OnCollisionEnter() { }
         public void OnCollisionStay() { }
         public void OnCollisionExit() { }
-        public void DoTransition() { }
+        public bool DoTransition(global::HutongGames.PlayMaker.FsmTransition p0) { return default; }
         public global::HutongGames.PlayMaker.FsmVariables Variables;
         public bool ManualUpdate;
         public bool RestartOnEnable;
