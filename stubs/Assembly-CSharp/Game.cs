@@ -88,8 +88,8 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void TakeSilk(int p0) { }
         public bool IsInputBlocked() { return default; }
         public void AddHealth(int p0) { }
-        public void AddInputBlocker(object p0) { }
-        public void RemoveInputBlocker(object p0) { }
+        public void AddInputBlocker(object blocker) { }
+        public void RemoveInputBlocker(object blocker) { }
         public void StopAnimationControl() { }
         public void RegainControl(bool p0) { }
         public void AddFrost(float p0) { }
@@ -122,7 +122,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void SetDamageMode(object p0) { }
         public bool IsShamanCrestEquipped() { return default; }
         public void SetHeroParent(global::UnityEngine.Transform p0) { }
-        public void TakeDamage(global::UnityEngine.GameObject p0, global::GlobalEnums.CollisionSide p1, int p2, global::GlobalEnums.HazardType p3, object p4, bool p5) { }
+        public void TakeDamage(global::UnityEngine.GameObject go, global::GlobalEnums.CollisionSide p1, int damageAmount, global::GlobalEnums.HazardType hazardType, object p4, bool p5) { }
         public bool IsLavaBellActive() { return default; }
         public void UseLavaBell() { }
         public bool CanTakeDamage() { return default; }
@@ -175,7 +175,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void CocoonBroken() { }
         public void SetupDeliveryItems() { }
         public void TickDeliveryItems() { }
-        public void GetDeliveryTimers() { }
+        public global::System.Collections.Generic.IEnumerable<global::HeroController.DeliveryTimer> GetDeliveryTimers() { return default; }
         public void SpawnDeliveryItemEffect() { }
         public void RemoveDeliveryItemEffect() { }
         public global::System.Collections.Generic.List<global::HeroController.DeliveryTimer> currentTimedDeliveries = new global::System.Collections.Generic.List<global::HeroController.DeliveryTimer>();
@@ -206,7 +206,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private bool exitedSuperDashing;
         private bool exitedQuake;
         private bool enterWithoutInput;
-        public virtual void SetState(global::GlobalEnums.ActorStates p0) { }
+        public virtual void SetState(global::GlobalEnums.ActorStates newState) { }
         private global::GlobalEnums.HeroLockStates unlockRequests;
         private object hasSilkSpoolAppeared;
         private static global::HeroController _instance;
@@ -219,7 +219,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private global::PlayMakerFSM mantleFSM;
         private global::PlayMakerFSM superJumpFSM;
         private class DeathTypes { }
-        private void Die() { }
+        private global::System.Collections.IEnumerator Die() { return default; }
         private global::UnityEngine.Collider2D col2d;
         private void SendHeroInPosition() { }
         private void FinishedEnteringScene() { }
@@ -252,9 +252,9 @@ public class SpriteFlash : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.IEnumerator FlashRoutine() { yield return this; }
 }
 public class WalkArea : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerStay2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D otherCollider) { }
+        public void OnTriggerStay2D(global::UnityEngine.Collider2D otherCollider) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D otherCollider) { }
         public virtual void OnDisable() { }
         private bool activated;
 }
@@ -262,12 +262,12 @@ public class HazardRespawnTrigger : global::UnityEngine.MonoBehaviour {
         public static bool IsSuppressed;
         public bool respawnMarker;
         public bool fireOnce;
-        public void OnTriggerEnter2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D otherCollider) { }
         private bool inactive;
 }
 public class WaterfallRegion : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D other) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D other) { }
         public void FixedUpdate() { }
         private float downVelocity;
         private float heroDropletFlingDelay;
@@ -425,10 +425,10 @@ public class AbyssWater : global::UnityEngine.MonoBehaviour {
         private global::SurfaceWaterRegion surfaceWater;
 }
 public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         public void OnDisable() { }
-        public void TryReentry() { }
+        public void TryReentry(global::HeroWaterController waterControl, global::HeroController hero) { }
         public object InsideCount { get; set; }
         private global::UnityEngine.Collider2D heroColliderInside;
         private bool isHeroInside;
@@ -524,7 +524,7 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
 public class HeroBox : global::UnityEngine.MonoBehaviour { 
         public void CheckForDamage(global::UnityEngine.GameObject p0) { }
         public static bool Inactive;
-        public void TakeDamageFromDamager() { }
+        public void TakeDamageFromDamager(global::DamageHero damageHero, global::UnityEngine.GameObject damagingObject) { }
         public void ApplyBufferedHit() { }
         private global::HeroController heroCtrl;
 }
@@ -824,6 +824,7 @@ public class BouncePod : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.Generic.Stack<global::UnityEngine.Coroutine> bouncePullRoutines;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
         public void OnDestroy() { }
+        public void Hit() { }
 }
 public class VibrationMixer : global::UnityEngine.MonoBehaviour { }
 public class CameraController : global::UnityEngine.MonoBehaviour { 
@@ -957,8 +958,8 @@ public class HeroWaterController : global::UnityEngine.MonoBehaviour {
         public void CanDash() { }
 }
 public class ConveyorZone : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         public void OnDisable() { }
         public void SetSpeed() { }
         public bool vertical;
@@ -1002,7 +1003,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static int GetToolStorageAmount(global::ToolItem p0) { return default; }
         public static void TryReplenishTools(bool p0, object p1) { }
         public static void SetEquippedCrest(string p0) { }
-        public static void SendEquippedChangedEvent(bool p0) { }
+        public static void SendEquippedChangedEvent(bool force) { }
         public static void SetEquippedTools(object p0, global::System.Collections.Generic.List<string> p1) { }
         public static global::ToolCrest[] GetAllCrests() { return default; }
         public static global::System.Collections.Generic.List<global::ToolItem> GetUnlockedTools() { return new global::System.Collections.Generic.List<global::ToolItem>(); }
@@ -1112,6 +1113,7 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
         private global::System.Action onBounceEnd;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
         public void OnDestroy() { }
+        public void Hit() { }
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
@@ -1562,7 +1564,7 @@ public class ShopMenuStock : global::UnityEngine.MonoBehaviour {
 public class ShopSubItemSelection : global::UnityEngine.MonoBehaviour { 
         private global::PlayMakerFSM itemListFsm;
         private float endTimer;
-        public virtual void SetItem() { }
+        public virtual void SetItem(global::UnityEngine.GameObject itemObj) { }
         public virtual void Update() { }
         public virtual void OnEnable() { }
 }
@@ -1680,7 +1682,7 @@ public class CollisionEnterEvent : global::UnityEngine.MonoBehaviour {
 public class SendEventToRegisterOnTriggerEnter : global::UnityEngine.MonoBehaviour { 
         private string sendEvent;
         private global::UnityEngine.LayerMask allowLayers;
-        public virtual void OnTriggerEnter2D() { }
+        public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
 }
 public class InventoryItemManager : global::UnityEngine.MonoBehaviour { 
         public bool IsActionsBlocked { get; set; }
@@ -1691,7 +1693,7 @@ public class MusicCue : global::UnityEngine.MonoBehaviour {
 public class CogMultiHitter : global::UnityEngine.MonoBehaviour { 
         private double canDamageTime;
         public virtual void DamageHeroDirectly(global::HeroController p0) { }
-        public virtual void OnTriggerEnter2D() { }
+        public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
 }
 public class EnemyHitEffectsProfile : global::UnityEngine.MonoBehaviour { 
         public enum EffectsTypes { }
@@ -1789,12 +1791,13 @@ public class ObjectPool : global::UnityEngine.MonoBehaviour {
 }
 /// <summary>The hero's invincibility sources: invincible while any is held.</summary>
 public static class HeroInvincibilitySource {
-        static readonly global::System.Collections.Generic.HashSet<object> sources = new global::System.Collections.Generic.HashSet<object>();
-        public static bool IsActive => sources.Count > 0;
-        public static void Add(object source) { sources.Add(source); }
-        public static void Remove(object source) { sources.Remove(source); }
-        private static global::System.Collections.Generic.HashSet<global::UnityEngine.Object> UNITY_SOURCES;
-        private static global::System.Collections.Generic.HashSet<object> MANAGED_SOURCES;
+        private static global::System.Collections.Generic.HashSet<global::UnityEngine.Object> UNITY_SOURCES = new global::System.Collections.Generic.HashSet<global::UnityEngine.Object>();
+        private static global::System.Collections.Generic.HashSet<object> MANAGED_SOURCES = new global::System.Collections.Generic.HashSet<object>();
+        public static bool IsActive => UNITY_SOURCES.Count > 0 || MANAGED_SOURCES.Count > 0;
+        public static void Add(object source) { MANAGED_SOURCES.Add(source); }
+        public static void Add(global::UnityEngine.Object source) { UNITY_SOURCES.Add(source); }
+        public static bool Remove(object source) => MANAGED_SOURCES.Remove(source);
+        public static bool Remove(global::UnityEngine.Object source) => UNITY_SOURCES.Remove(source);
 }
 public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.IEnumerator Start() { yield return this; }

@@ -156,6 +156,7 @@ public class Tk2dPlayAnimationWithEvents : global::HutongGames.PlayMaker.FsmStat
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        private global::tk2dSpriteAnimator _sprite;
 }
 public class SetVelocity2d : global::HutongGames.PlayMaker.FsmStateAction { 
         public bool everyFrame;
@@ -177,15 +178,23 @@ public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmSt
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        private global::tk2dSpriteAnimator _sprite;
 }
 public class Tk2dPlayAnimationWithEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        private global::tk2dSpriteAnimator _sprite;
 }
-public class Tk2dWatchAnimationEvents : global::HutongGames.PlayMaker.FsmStateAction { }
-public class Tk2dWatchAnimationEventsV2 : global::HutongGames.PlayMaker.FsmStateAction { }
-public class Tk2dWatchAnimationEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { }
+public class Tk2dWatchAnimationEvents : global::HutongGames.PlayMaker.FsmStateAction {
+        private global::tk2dSpriteAnimator _sprite;
+}
+public class Tk2dWatchAnimationEventsV2 : global::HutongGames.PlayMaker.FsmStateAction {
+        private global::tk2dSpriteAnimator _sprite;
+}
+public class Tk2dWatchAnimationEventsV3 : global::HutongGames.PlayMaker.FsmStateAction {
+        private global::tk2dSpriteAnimator _sprite;
+}
 public class Tk2dPlayAnimationWait : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
         public global::HutongGames.PlayMaker.FsmEvent AnimationCompleteEvent;
@@ -220,8 +229,12 @@ public class SetHeroStunned : global::HutongGames.PlayMaker.FsmStateAction {
         public override void OnEnter() { }
         public void OnExit() { }
 }
-public class AddHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction { }
-public class RemoveHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction { }
+public class AddHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnEnter() { }
+}
+public class RemoveHeroInputBlocker : global::HutongGames.PlayMaker.FsmStateAction {
+        public void OnEnter() { }
+}
 public class DamageHeroDirectlyV2 : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmInt damageAmount;
         public global::HutongGames.PlayMaker.FsmEnum hazardType;
@@ -273,6 +286,7 @@ public class Trigger2dEventLayer : global::HutongGames.PlayMaker.FsmStateAction 
         public global::PlayMakerUnity2d.Trigger2DType trigger;
         public global::HutongGames.PlayMaker.FsmInt collideLayer;
         public global::HutongGames.PlayMaker.FsmString collideTag;
+        public void OnEnter() { }
 }
 public class Collision2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;

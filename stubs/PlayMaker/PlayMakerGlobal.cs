@@ -24,8 +24,8 @@ public class PlayMakerFSM : global::UnityEngine.MonoBehaviour {
         public virtual void OnDisable() { }
 }
 public class PlayMakerUnity2DProxy : global::UnityEngine.MonoBehaviour {
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerStay2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
+        public void OnTriggerStay2D(global::UnityEngine.Collider2D p0) { }
 }
 public class PlayMakerUnity2d : global::UnityEngine.MonoBehaviour { 
         public enum Trigger2DType { 
