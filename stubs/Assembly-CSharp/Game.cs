@@ -414,7 +414,7 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         [System.Flags] public enum PopupFlags { }
         public bool IsEquipped;
         public virtual void CanReload() { }
-        public virtual void Unlock(global::System.Action p0, global::ToolItem.PopupFlags p1) { }
+        public virtual void Unlock(global::System.Action afterTutorialMsg, global::ToolItem.PopupFlags p1) { }
 }
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater(global::HeroController hc) { }
@@ -582,7 +582,7 @@ public class Platform : global::UnityEngine.MonoBehaviour {
         public void RestoreFrameRate() { }
         public global::Platform.ResolutionModes ResolutionMode;
         public void RefreshGraphicsTier() { }
-        public virtual void GetMenuAction(global::HeroActions p0, bool p1, bool p2) { }
+        public virtual global::Platform.MenuActions GetMenuAction(global::HeroActions ia, bool ignoreAttack, bool isContinuous) { return default; }
 }
 public class InventoryPaneInput : global::UnityEngine.Component { 
         public static global::InventoryPaneList.PaneTypes GetInventoryInputPressed(global::HeroActions p0) { return default; }
@@ -654,7 +654,7 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public delegate void EnterSceneEvent();
         private global::System.Collections.Generic.List<global::GameManager.ISkippable> skippables;
         private void SetPausedState() { }
-        public virtual void FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action p4) { }
+        public virtual global::System.Collections.IEnumerator FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action onFinish) { return default; }
         public static object instance { get; set; }
         public virtual void DoQueuedSaveGame() { }
         public global::HeroController hero_ctrl { get; set; }
@@ -677,7 +677,7 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         public void Hit(global::HitInstance hitInstance) { }
         public virtual void ApplyExtraDamage(int p0) { }
         public virtual void ApplyExtraDamage(global::HitInstance p0) { }
-        public virtual void TakeDamage(global::HitInstance p0) { }
+        public virtual void TakeDamage(global::HitInstance hitInstance) { }
         private global::HealthManager sendDamageTo;
         private bool invincible;
         private bool isDead;
@@ -824,7 +824,6 @@ public class BouncePod : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.Generic.Stack<global::UnityEngine.Coroutine> bouncePullRoutines;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
         public void OnDestroy() { }
-        public void Hit() { }
 }
 public class VibrationMixer : global::UnityEngine.MonoBehaviour { }
 public class CameraController : global::UnityEngine.MonoBehaviour { 
@@ -861,12 +860,11 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
 }
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
-        public void OnTriggerEnter2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
         public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         public bool IsInside { get; set; }
         public global::System.Collections.Generic.List<global::UnityEngine.GameObject> insideGameObjects = new global::System.Collections.Generic.List<global::UnityEngine.GameObject>();
         private static global::UnityEngine.Collider2D[] _tempResults;
-        public virtual void OnTriggerEnter2D(global::UnityEngine.Collider2D p0) { }
         private void GetOverlappedColliders() { }
         private int layerMask;
         private global::System.Collections.Generic.List<string> tagIncludeList;
@@ -934,12 +932,12 @@ public class SilkSpool : global::UnityEngine.MonoBehaviour {
         public void ChangeSilk() { }
         public void SetRegen() { }
         public void SetMossState() { }
-        public void AddUsing() { }
-        public void RemoveUsing() { }
+        public bool AddUsing() { return default; }
+        public bool RemoveUsing() { return default; }
         public enum SilkAddSource { First }
         public enum SilkTakeSource { First }
-        public void AddUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
-        public void RemoveUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { }
+        public bool AddUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { return default; }
+        public bool RemoveUsing(global::SilkSpool.SilkUsingFlags p0, int p1) { return default; }
         public void RefreshSilk(global::SilkSpool.SilkAddSource p0, global::SilkSpool.SilkTakeSource p1) { }
         private object spoolParent;
         private object bindOrb;
@@ -1074,12 +1072,16 @@ public class InventoryPane : global::UnityEngine.MonoBehaviour {
         public object RootPane;
         public bool IsPaneActive;
 }
-public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour { 
+public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
+        // The game's compiler names the lambdas below by their methods' positions (22, 25).
+        private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21;
+        internal void StartMoveUp() { global::System.Action arrived = () => enabled = false; arrived(); }
+        private byte _member22, _member23;
+        internal void StartMoveDown() { global::System.Action arrived = () => enabled = false; arrived(); }
+ 
         public void HeroOnRing() { }
         public void HeroOffRing() { }
         internal void Stopped() { }
-        public void StartMoveUp() { }
-        public void StartMoveDown() { }
         private global::UnityEngine.Coroutine moveRoutine;
         private bool isInDelay;
         private global::System.Collections.IEnumerator MoveRoutine(global::System.Action onEnd) { yield return this; }
@@ -1112,8 +1114,6 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
         private bool bouncePullStarted;
         private global::System.Action onBounceEnd;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
-        public void OnDestroy() { }
-        public void Hit() { }
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
@@ -1139,7 +1139,7 @@ public class NPCControlBase : InteractableBase {
         private void CancelHeroMove() { }
         private global::UnityEngine.Coroutine moveHeroRoutine;
         private object EndedDialogue;
-        public void OnDisable() { }
+        internal void OnDisable() { }
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
@@ -1402,8 +1402,8 @@ public class EventBase : global::UnityEngine.MonoBehaviour {
 public enum HeroActionButton { MENU_SUBMIT, MENU_CANCEL, MENU_EXTRA, MENU_SUPER }
 public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour { 
         public bool DelayUpdateGrounded;
-        public void OnTriggerEnter2D() { }
-        public void OnTriggerExit2D() { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision, global::UnityEngine.Collider2D other) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision, global::UnityEngine.Collider2D other) { }
         public void CallOnTriggerStay2D(global::UnityEngine.Collider2D other) { }
         internal bool ShouldDelay { get; set; }
         internal void ProcessList(global::System.Collections.Generic.List<global::UnityEngine.Collider2D> list, global::System.Action<global::UnityEngine.Collider2D> action) { }
@@ -1585,7 +1585,7 @@ public class DeliveryQuestItem : global::CollectableItem {
         public int MaxCount;
 }
         public virtual void BreakTimedNoEffects() { }
-        public static void TakeHit(int p0) { }
+        public static void TakeHit(int hits) { }
         public virtual float GetChunkDuration(int p0) { return default; }
         public static void TakeHitForItem(global::DeliveryQuestItem.ActiveItem p0, bool p1, int p2) { }
 }
@@ -1605,9 +1605,11 @@ public interface IHitResponder {
 }
 public class RangeAttacker : global::UnityEngine.MonoBehaviour { 
         private string customDamageEventRegister;
+        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { }
 }
 public class RangeAttackGroup : global::UnityEngine.MonoBehaviour { 
         private string customDamageEventRegister;
+        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { }
 }
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
         public static bool IsPerforming { get; set; }
@@ -1742,13 +1744,13 @@ public enum AttackToolBinding { Neutral, Up, Down }
 public class CurrencyManager : global::UnityEngine.MonoBehaviour { 
         public static void AddGeo(int p0) { }
         public void ChangeCurrency() { }
-        public void ToZero() { }
+        public static void ToZero() { }
         internal void LateUpdate() { }
         public void ProcessTakeCurrency() { }
         public void ProcessAddCurrency() { }
         public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
         private static void ProcessCurrency(int p0, global::CurrencyType p1, bool p2) { }
-        public virtual void ChangeCurrency(int p0, global::CurrencyType p1, bool p2) { }
+        public virtual void ChangeCurrency(int amount, global::CurrencyType type, bool showCounter) { }
         public static void ProcessTakeCurrency(int p0, global::CurrencyType p1, bool p2) { }
         public static void ProcessAddCurrency(int p0, global::CurrencyType p1, bool p2) { }
         private object currencyQueue;
@@ -1787,7 +1789,7 @@ public class ObjectPool : global::UnityEngine.MonoBehaviour {
         public void Spawn() { }
         public void RecycleProcess(global::UnityEngine.GameObject obj) { }
         private static void ActivateSpawningObject() { }
-        public virtual void Spawn(global::UnityEngine.GameObject p0, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { }
+        public virtual global::UnityEngine.GameObject Spawn(global::UnityEngine.GameObject prefab, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { return default; }
 }
 /// <summary>The hero's invincibility sources: invincible while any is held.</summary>
 public static class HeroInvincibilitySource {

@@ -34,6 +34,7 @@ public class CreateObject : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmVector3 position;
         public global::HutongGames.PlayMaker.FsmVector3 rotation;
         public global::HutongGames.PlayMaker.FsmGameObject gameObject;
+        public override void OnEnter() { }
 }
 public class OpenFastTravelUI : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
@@ -42,6 +43,7 @@ public class OpenFastTravelUI : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmObject StoreDestinationTune;
         private global::FastTravelMap spawnedMap;
         private void OnLocationConfirmed() { }
+        public override void OnEnter() { }
 }
 public class FindGameObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public void Find() { }
@@ -57,6 +59,7 @@ public class OpenTubeTravelMap : global::HutongGames.PlayMaker.FsmStateAction {
         public global::HutongGames.PlayMaker.FsmEnum StoreLocation;
         private global::TubeTravelMap spawnedMap;
         private void OnLocationConfirmed() { }
+        public override void OnEnter() { }
 }
 public class WaitForHeroInPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmEvent sendEvent;
@@ -96,10 +99,12 @@ public class GetHero : global::HutongGames.PlayMaker.FsmStateAction {
 public class Tk2dPlayAnimation : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        private void _getSprite() { }
 }
 public class Tk2dPlayAnimationV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
+        private void _getSprite() { }
 }
 public class AudioPlayerOneShotSingle : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmObject audioClip;
@@ -157,6 +162,9 @@ public class Tk2dPlayAnimationWithEvents : global::HutongGames.PlayMaker.FsmStat
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
         private global::tk2dSpriteAnimator _sprite;
+        private void _getSprite() { }
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class SetVelocity2d : global::HutongGames.PlayMaker.FsmStateAction { 
         public bool everyFrame;
@@ -179,29 +187,43 @@ public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmSt
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
         private global::tk2dSpriteAnimator _sprite;
+        private void _getSprite() { }
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class Tk2dPlayAnimationWithEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
         private global::tk2dSpriteAnimator _sprite;
+        private void _getSprite() { }
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class Tk2dWatchAnimationEvents : global::HutongGames.PlayMaker.FsmStateAction {
         private global::tk2dSpriteAnimator _sprite;
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class Tk2dWatchAnimationEventsV2 : global::HutongGames.PlayMaker.FsmStateAction {
         private global::tk2dSpriteAnimator _sprite;
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class Tk2dWatchAnimationEventsV3 : global::HutongGames.PlayMaker.FsmStateAction {
         private global::tk2dSpriteAnimator _sprite;
+        public override void OnEnter() { }
+        public override void OnUpdate() { }
 }
 public class Tk2dPlayAnimationWait : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
         public global::HutongGames.PlayMaker.FsmEvent AnimationCompleteEvent;
+        private void GetSprite() { }
 }
 public class Tk2dPlayAnimationWaitV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
         public global::HutongGames.PlayMaker.FsmEvent AnimationCompleteEvent;
+        private void GetSprite() { }
 }
 public class ScreenFader : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmFloat duration;
@@ -218,8 +240,12 @@ public class ListenForInventoryShortcut : global::HutongGames.PlayMaker.FsmState
 public class CreateObjectV2 : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
 }
-public class RunFSM : global::HutongGames.PlayMaker.FsmStateAction { }
-public class ArrayForEach : global::HutongGames.PlayMaker.FsmStateAction { }
+public class RunFSM : global::HutongGames.PlayMaker.FsmStateAction {
+        public override void Awake() { }
+}
+public class ArrayForEach : global::HutongGames.PlayMaker.FsmStateAction {
+        public override void Awake() { }
+}
 public class HeroRelinquishControlDynamic : global::HutongGames.PlayMaker.FsmStateAction { 
         public override void OnEnter() { }
         public override void OnUpdate() { }
@@ -247,7 +273,9 @@ public class ListenForRight : global::HutongGames.PlayMaker.FsmStateAction {
         public object isPressed;
 }
 public class ListenForJump : global::HutongGames.PlayMaker.FsmStateAction { }
-public class ListenForAttack : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForAttack : global::HutongGames.PlayMaker.FsmStateAction {
+        public override void OnUpdate() { }
+}
 public class SetVelocityByScale : global::HutongGames.PlayMaker.FsmStateAction { }
 public class GetVelocity2d : global::HutongGames.PlayMaker.FsmStateAction { }
 public class FloatCompare : global::HutongGames.PlayMaker.FsmStateAction {
@@ -265,7 +293,9 @@ public class ListenForPromptContinue : global::HutongGames.PlayMaker.FsmStateAct
 public class CheckTrackTriggerCount : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmOwnerDefault target;
 }
-public class ListenForAttackV2 : global::HutongGames.PlayMaker.FsmStateAction { }
+public class ListenForAttackV2 : global::HutongGames.PlayMaker.FsmStateAction {
+        public override void OnUpdate() { }
+}
 public class CanHeroTakeDamage : global::HutongGames.PlayMaker.FsmStateAction { }
 public class SetMeshRenderer : global::HutongGames.PlayMaker.FsmStateAction { }
 public class AccelerateToY : global::HutongGames.PlayMaker.FsmStateAction { 

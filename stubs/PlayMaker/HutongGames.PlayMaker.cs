@@ -35,7 +35,7 @@ namespace HutongGames.PlayMaker { public abstract class FsmStateAction {
         public bool Active;
         public bool Finished;
         public virtual void OnUpdate() { }
-        public void Awake() { }
+        public virtual void Awake() { }
         private global::HutongGames.PlayMaker.Fsm fsm;
 } }
 namespace HutongGames.PlayMaker { public class FsmTransition { 
