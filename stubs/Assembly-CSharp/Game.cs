@@ -304,11 +304,11 @@ public class tk2dSpriteAnimator : global::UnityEngine.MonoBehaviour {
         public event global::System.Action<global::tk2dSpriteAnimator, global::tk2dSpriteAnimationClip> AnimationCompleted;
         public event global::System.Action<global::tk2dSpriteAnimator, global::tk2dSpriteAnimationClip, int> AnimationEventTriggered;
         public global::tk2dSpriteAnimationClip GetClipByName(string p0) { return default; }
-        public void Play(object p0) { }
+        public void Play(string name) { }
         public global::tk2dSpriteAnimationClip CurrentClip;
         public global::tk2dSpriteAnimation Library;
         public int CurrentFrame;
-        public virtual void Play(global::tk2dSpriteAnimationClip p0) { }
+        public virtual void Play(global::tk2dSpriteAnimationClip clip) { }
 }
 public class tk2dSpriteAnimationClip : global::UnityEngine.MonoBehaviour { 
         public enum WrapMode { Loop, LoopSection, Once }
@@ -429,7 +429,7 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         public void OnDisable() { }
         public void TryReentry(global::HeroWaterController waterControl, global::HeroController hero) { }
-        public object InsideCount { get; set; }
+        public int InsideCount { get; set; }
         private global::UnityEngine.Collider2D heroColliderInside;
         private bool isHeroInside;
         private static global::UniqueList<global::SurfaceWaterRegion> _insideRegions;
@@ -676,7 +676,7 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         public void ApplyTagDamage() { }
         public void Hit(global::HitInstance hitInstance) { }
         public virtual void ApplyExtraDamage(int p0) { }
-        public virtual void ApplyExtraDamage(global::HitInstance p0) { }
+        public virtual void ApplyExtraDamage(global::HitInstance hitInstance) { }
         public virtual void TakeDamage(global::HitInstance hitInstance) { }
         private global::HealthManager sendDamageTo;
         private bool invincible;
@@ -1114,6 +1114,7 @@ public class BounceBalloon : global::UnityEngine.MonoBehaviour {
         private bool bouncePullStarted;
         private global::System.Action onBounceEnd;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
+        private void OnDestroy() { }
 }
 public class DialogueBox : global::UnityEngine.MonoBehaviour { 
         public void Update() { }
@@ -1402,8 +1403,8 @@ public class EventBase : global::UnityEngine.MonoBehaviour {
 public enum HeroActionButton { MENU_SUBMIT, MENU_CANCEL, MENU_EXTRA, MENU_SUPER }
 public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour { 
         public bool DelayUpdateGrounded;
-        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision, global::UnityEngine.Collider2D other) { }
-        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision, global::UnityEngine.Collider2D other) { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D other) { }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D other) { }
         public void CallOnTriggerStay2D(global::UnityEngine.Collider2D other) { }
         internal bool ShouldDelay { get; set; }
         internal void ProcessList(global::System.Collections.Generic.List<global::UnityEngine.Collider2D> list, global::System.Action<global::UnityEngine.Collider2D> action) { }
@@ -1716,7 +1717,7 @@ public class LoadingCanvas : global::UnityEngine.MonoBehaviour {
         private global::LoadingSpinner defaultLoadingSpinner;
 }
 public class LoadingSpinner : global::UnityEngine.MonoBehaviour { 
-        public object DisplayDelay { get; set; }
+        public float DisplayDelay { get; set; }
 }
 public class HeroDownAttack : global::UnityEngine.Component { 
         public void ContinueBounceTrigger() { }
@@ -1805,7 +1806,7 @@ public class RequestFadeSceneIn : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.IEnumerator Start() { yield return this; }
 }
 public class ShopOwnerBase : global::UnityEngine.MonoBehaviour { 
-        public object ShopObject { get; set; }
+        public global::UnityEngine.GameObject ShopObject { get; set; }
         private static global::ShopMenuStock _spawnedShop;
 }
 public class ToolPin : global::UnityEngine.MonoBehaviour {
@@ -1858,7 +1859,7 @@ public class ManagerSingleton<T> : global::UnityEngine.MonoBehaviour {
         
         public static T UnsafeInstance { get; set; }
 }
-public class CameraLockArea : global::UnityEngine.MonoBehaviour { 
+public class CameraLockArea : global::TrackTriggerObjects { 
         public void OnInsideStateChanged() { }
 }
 public class Helper : global::UnityEngine.MonoBehaviour { 
@@ -1936,6 +1937,7 @@ public class HealthFlyer : global::UnityEngine.MonoBehaviour {
 }
 public class SilkcatcherPlant : global::UnityEngine.MonoBehaviour { 
         public void Hit(global::HitInstance damageInstance) { }
+        private void Destroy() { }
 }
 public class ThreadSpinner : global::UnityEngine.MonoBehaviour { 
         public virtual void Hit(global::HitInstance damageInstance) { }

@@ -27,6 +27,7 @@ public class HeroControllerMethods : global::HutongGames.PlayMaker.FsmStateActio
 }
 public class EndDialogue : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmBool ReturnControl;
+        public override void OnEnter() { }
 }
 public class CreateObject : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmGameObject storeObject;
@@ -80,6 +81,7 @@ public class GetShopObject : global::HutongGames.PlayMaker.FsmStateAction {
 }
 public class AutoEquipTool : global::HutongGames.PlayMaker.FsmStateAction { }
 public class AddTempStatusVignette : global::HutongGames.PlayMaker.FsmStateAction { 
+        public override void OnEnter() { }
 }
 public class SetPosition : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmFloat x;

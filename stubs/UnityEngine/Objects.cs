@@ -284,8 +284,8 @@ namespace UnityEngine
         public void CancelInvoke() { }
         public static void print(object message) => Debug.Log(message);
     
-        public virtual global::UnityEngine.Coroutine StartCoroutine(string p0, object p1) { return default; }
-        public virtual void StopCoroutine(string p0) { }
+        public Coroutine StartCoroutine(string methodName, object value = null) { var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic); return m?.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }) is IEnumerator routine ? StartCoroutine(routine) : null; }
+        public void StopCoroutine(string methodName) { foreach (var (owner, c) in Coroutine.Running) if (owner == this && c.Routine.GetType().Name.StartsWith("<" + methodName + ">")) c.Stopped = true; }
 }
 
     public class YieldInstruction { }
