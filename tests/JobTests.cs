@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using Cyrorix.Silksong.Core;
 using Cyrorix.Silksong.Diagnostics;
@@ -22,6 +23,8 @@ public class JobTests
         if (press is { } key) Input.Press(key);
         GUI.Drawn.Clear();
         HostLoop.Call("Update");
+        Event.current = new Event { type = EventType.Layout };
+        HostLoop.Call("OnGUI");
         Event.current = new Event { type = EventType.Repaint };
         HostLoop.Call("OnGUI");
         if (press is { } held) Input.Release(held);
@@ -41,6 +44,28 @@ public class JobTests
             Frame(KeyCode.F8);
             Frame();
             Assert.DoesNotContain(GUI.Drawn, line => line.Contains("Compilación de Silksong sin verificar"));
+        }
+        finally { UnityEngine.Object.DestroyImmediate(host); }
+    }
+
+    [Fact]
+    public void BehindTheGateTheSessionIsCreatedAndF8OpensThePartyPanel()
+    {
+        var host = new GameObject("loader");
+        try
+        {
+            var plugin = host.AddComponent<Plugin>();
+            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+            var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            typeof(Plugin).GetField("gameBuild", own).SetValue(plugin, profiles.GetValue(0));
+            typeof(Plugin).GetField("buildNotice", own).SetValue(plugin, null);
+            typeof(Plugin).GetMethod("CreateSession", own).Invoke(plugin, null);
+            Assert.NotNull(typeof(Plugin).GetField("session", own).GetValue(plugin));
+            Frame();
+            Assert.DoesNotContain(GUI.Drawn, line => line.Contains("Grupo preparado"));
+            Frame(KeyCode.F8);
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.Contains("Grupo preparado · 1 / 8"));
         }
         finally { UnityEngine.Object.DestroyImmediate(host); }
     }

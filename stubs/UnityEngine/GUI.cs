@@ -166,7 +166,7 @@ namespace UnityEngine
         public GUIStyle verticalScrollbarDownButton { get; set; } = new GUIStyle();
         public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle();
         public GUIStyle scrollView { get; set; } = new GUIStyle();
-            public global::UnityEngine.GUISettings settings;
+        public GUISettings settings { get; } = new GUISettings();
     }
 
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12, Ignore = 11 }

@@ -146,7 +146,13 @@ namespace UnityEngine
         public static void Call(string callback)
         {
             foreach (var behaviour in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<MonoBehaviour>(Object.Live())))
-                if (behaviour && behaviour.isActiveAndEnabled) behaviour.Invoke(callback);
+                if (behaviour && behaviour.isActiveAndEnabled)
+                {
+                    // As the engine does, GUI exits end the pass quietly and other exceptions are logged.
+                    try { behaviour.Invoke(callback); }
+                    catch (System.Reflection.TargetInvocationException e) when (e.InnerException is ExitGUIException) { }
+                    catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+                }
         }
     }
 }
