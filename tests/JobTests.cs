@@ -116,6 +116,19 @@ public class JobTests
     }
 
     [Fact]
+    public void Local8ApiAnswersWithoutASessionAndRefusesUnavailablePlayers()
+    {
+        Assert.Equal(8, Local8Api.Capacity);
+        Assert.Equal(Plugin.Build, Local8Api.Version);
+        Assert.Equal(0, Local8Api.PlayerCount);
+        Assert.Equal(1, Local8Api.CurrentPlayer);
+        Assert.False(Local8Api.TryGetHero(1, out _));
+        Assert.False(Local8Api.TryResolve(new GameObject("stranger"), out int player));
+        Assert.Equal(0, player);
+        Assert.Throws<InvalidOperationException>(() => Local8Api.EnterPlayer(1));
+    }
+
+    [Fact]
     public void PartyPresenceLeashesMovesToTheCameraView()
     {
         Assert.Equal(20, PartyPresence.Leash(19, 3, 0, 20));
