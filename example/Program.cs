@@ -8,6 +8,7 @@
  *   dotnet run --project example -- --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 8 --keys 2:F8 --clicks "4:Capturar diagnóstico"
+ *   dotnet run --project example -- --behind-gate --title --frames 4 --clicks "3:Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida."
  *
  * --behind-gate: after the real Awake refused the stand-in game, the host hands Plugin's private
  * CreateSession the one profile ReviewedBuilds holds, read from it by reflection, so the session
@@ -37,7 +38,7 @@ namespace Cyrorix.Silksong.Example
         private static int Main(string[] args)
         {
             int frames = 10;
-            bool behindGate = false;
+            bool behindGate = false, title = false;
             var presses = new Dictionary<int, List<KeyCode>>();
             var clicks = new Dictionary<int, List<string>>();
             for (int i = 0; i < args.Length; i++)
@@ -46,6 +47,7 @@ namespace Cyrorix.Silksong.Example
                 {
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--behind-gate": behindGate = true; break;
+                    case "--title": title = true; break;
                     case "--keys":
                         foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
                         {
@@ -57,7 +59,8 @@ namespace Cyrorix.Silksong.Example
                         }
                         break;
                     case "--clicks":
-                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
+                        // A label may hold commas, so entries are split only before "FRAME:".
+                        foreach (string entry in System.Text.RegularExpressions.Regex.Split(args[++i], @",(?=\d+:)"))
                         {
                             int colon = entry.IndexOf(':');
                             int frame = int.Parse(entry[..colon]);
@@ -70,6 +73,8 @@ namespace Cyrorix.Silksong.Example
                         return 2;
                 }
             }
+
+            if (title) ShowTitleMenu();
 
             // The loader's part: one GameObject kept across scenes, with the plug-in on it.
             var host = new GameObject("BepInEx_Manager");
@@ -106,6 +111,24 @@ namespace Cyrorix.Silksong.Example
                 foreach (string line in GUI.Drawn.Distinct()) Console.WriteLine("    " + line);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Stands for the game sitting on its title menu: its manager, input handler and UI
+        /// manager exist in their main-menu states and the input library is set up.
+        /// </summary>
+        private static void ShowTitleMenu()
+        {
+            var game = new GameObject("_GameManager").AddComponent<GameManager>();
+            GameManager.UnsafeInstance = game;
+            game.GameState = GlobalEnums.GameState.MAIN_MENU;
+            game.inputHandler = game.gameObject.AddComponent<InputHandler>();
+            var ui = new GameObject("_UIManager").AddComponent<UIManager>();
+            typeof(UIManager).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, ui);
+            ui.uiState = GlobalEnums.UIState.MAIN_MENU;
+            ui.menuState = GlobalEnums.MainMenuState.MAIN_MENU;
+            InControl.InputManager.IsSetup = true;
+            Console.WriteLine("[host] title menu shown.");
         }
 
         /// <summary>
