@@ -8,6 +8,7 @@
  *   dotnet run --project example -- --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 8 --keys 2:F8 --clicks "4:Capturar diagnóstico"
+ *   dotnet run --project example -- --behind-gate --frames 6 --keys 2:F8 --pads 4
  *   dotnet run --project example -- --behind-gate --title --frames 4 --clicks "3:Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida."
  *
  * --behind-gate: after the real Awake refused the stand-in game, the host hands Plugin's private
@@ -41,6 +42,7 @@ namespace Cyrorix.Silksong.Example
             bool behindGate = false, title = false;
             var presses = new Dictionary<int, List<KeyCode>>();
             var clicks = new Dictionary<int, List<string>>();
+            var pads = new List<int>();
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -48,6 +50,7 @@ namespace Cyrorix.Silksong.Example
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--behind-gate": behindGate = true; break;
                     case "--title": title = true; break;
+                    case "--pads": foreach (string frame in args[++i].Split(',')) pads.Add(int.Parse(frame)); break;
                     case "--keys":
                         foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
                         {
@@ -87,6 +90,7 @@ namespace Cyrorix.Silksong.Example
             PrintLog();
 
             var released = new List<KeyCode>();
+            var pressedStarts = new List<InControl.InputControl>();
             for (int frame = 1; frame <= frames; frame++)
             {
                 Time.Advance(1f / 60f);
@@ -94,6 +98,18 @@ namespace Cyrorix.Silksong.Example
                 released.Clear();
                 if (presses.TryGetValue(frame, out var keys))
                     foreach (var key in keys) { Input.Press(key); released.Add(key); Console.WriteLine($"[host] frame {frame}: {key} pressed"); }
+                foreach (var start in pressedStarts) start.WasPressed = start.IsPressed = false;
+                pressedStarts.Clear();
+                if (pads.Contains(frame))
+                {
+                    // A new controller is plugged in and its Start pressed on this frame.
+                    var pad = new InControl.InputDevice("Pad " + (InControl.InputManager.Devices.Count + 1));
+                    InControl.InputManager.AttachDevice(pad);
+                    var start = pad.GetControl(InControl.InputControlType.Start);
+                    start.WasPressed = start.IsPressed = true;
+                    pressedStarts.Add(start);
+                    Console.WriteLine($"[host] frame {frame}: {pad.Name} attached, Start pressed");
+                }
                 if (clicks.TryGetValue(frame, out var labels))
                     foreach (string label in labels) { GUI.Click(label); Console.WriteLine($"[host] frame {frame}: click \"{label}\""); }
                 GUI.Drawn.Clear();

@@ -49,7 +49,7 @@ public class JobTests
     }
 
     [Fact]
-    public void BehindTheGateTheSessionIsCreatedAndF8OpensThePartyPanel()
+    public void BehindTheGateF8OpensThePartyPanelAndAControllersStartTakesASeat()
     {
         var host = new GameObject("loader");
         try
@@ -66,6 +66,16 @@ public class JobTests
             Frame(KeyCode.F8);
             Frame();
             Assert.Contains(GUI.Drawn, line => line.Contains("Grupo preparado · 1 / 8"));
+            // Lobby: Start on a newly attached controller takes the next seat.
+            var pad = new InControl.InputDevice("Pad");
+            InControl.InputManager.AttachDevice(pad);
+            var start = pad.GetControl(InControl.InputControlType.Start);
+            start.WasPressed = start.IsPressed = true;
+            Frame();
+            start.WasPressed = start.IsPressed = false;
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.Contains("Grupo preparado · 2 / 8"));
+            InControl.InputManager.DetachDevice(pad);
         }
         finally { UnityEngine.Object.DestroyImmediate(host); }
     }

@@ -357,6 +357,13 @@ public class HeroActions : global::InControl.PlayerActionSet {
         public global::InControl.PlayerAction PaneLeft;
         public global::InControl.InputDevice ActiveDevice;
         public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.PlayerAction> Actions;
+        /// <summary>As the game's action set does, makes one action for each of its action fields, owned by this set.</summary>
+        public HeroActions() {
+                var made = new global::System.Collections.Generic.List<global::InControl.PlayerAction>();
+                foreach (var field in typeof(HeroActions).GetFields(global::System.Reflection.BindingFlags.Instance | global::System.Reflection.BindingFlags.Public))
+                        if (field.FieldType == typeof(global::InControl.PlayerAction)) { var action = new global::InControl.PlayerAction { Name = field.Name, Owner = this }; field.SetValue(this, action); made.Add(action); }
+                Actions = made.AsReadOnly();
+        }
         public global::InControl.PlayerAction RsLeft;
         public global::InControl.PlayerAction RsRight;
         public global::InControl.PlayerAction RsUp;

@@ -8,35 +8,43 @@ namespace InControl
         public InputDevice(string name) { Name = name; }
         public InputDevice() : this("") { }
         public string Name { get; protected set; }
-            public global::InControl.InputControl GetControl(object p0) { return default; }
+        readonly global::System.Collections.Generic.Dictionary<global::InControl.InputControlType, global::InControl.InputControl> controls = new global::System.Collections.Generic.Dictionary<global::InControl.InputControlType, global::InControl.InputControl>();
+        /// <summary>The device's control of that type, made when first asked for, as a host adds buttons to a pad.</summary>
+        public global::InControl.InputControl GetControl(global::InControl.InputControlType type) { if (!controls.TryGetValue(type, out var control)) controls[type] = control = new global::InControl.InputControl { Target = type }; return control; }
         public void StopVibration() { }
         public void Vibrate(object p0, object p1) { }
-        public bool HasControl(object p0) { return default; }
+        public bool HasControl(global::InControl.InputControlType type) => controls.ContainsKey(type);
         public bool IsAttached;
         public bool Passive;
         public bool AnyButtonIsPressed;
         public global::InControl.InputDeviceStyle DeviceStyle;
-        public global::UnityEngine.GameObject LeftStickX;
-        public global::UnityEngine.GameObject LeftStickY;
-        public global::InControl.InputControl RightStickDown;
-        public global::InControl.InputControl RightStickUp;
-        public global::InControl.TwoAxisInputControl LeftStick;
-        public global::InControl.TwoAxisInputControl RightStick;
+        public global::InControl.InputControl LeftStickX => GetControl(global::InControl.InputControlType.LeftStickX);
+        public global::InControl.InputControl LeftStickY => GetControl(global::InControl.InputControlType.LeftStickY);
+        public global::InControl.InputControl RightStickDown => GetControl(global::InControl.InputControlType.RightStickDown);
+        public global::InControl.InputControl RightStickUp => GetControl(global::InControl.InputControlType.RightStickUp);
+        public global::InControl.TwoAxisInputControl LeftStick { get; } = new global::InControl.TwoAxisInputControl();
+        public global::InControl.TwoAxisInputControl RightStick { get; } = new global::InControl.TwoAxisInputControl();
         public bool AnyButtonWasPressed;
     }
 }
 namespace InControl { public class PlayerAction : global::InControl.OneAxisInputControl { 
         public void ListenForBindingReplacing(global::InControl.BindingSource p0) { }
         public void StopListeningForBinding() { }
-        public void ClearBindings() { }
-        public void AddBinding(object p0) { }
-        public void AddDefaultBinding(object p0) { }
-        public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.BindingSource> UnfilteredBindings;
+        readonly global::System.Collections.Generic.List<global::InControl.BindingSource> bindings = new global::System.Collections.Generic.List<global::InControl.BindingSource>();
+        public void ClearBindings() { bindings.Clear(); }
+        public void AddBinding(object source) { if (Source(source) is { } binding && !bindings.Contains(binding)) bindings.Add(binding); }
+        public void AddDefaultBinding(object source) => AddBinding(source);
+        static global::InControl.BindingSource Source(object source) => source switch {
+                global::InControl.InputControlType control => new global::InControl.DeviceBindingSource(control),
+                global::InControl.Key key => new global::InControl.KeyBindingSource(key),
+                global::InControl.Mouse mouse => new global::InControl.MouseBindingSource(mouse),
+                _ => source as global::InControl.BindingSource };
+        public global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.BindingSource> UnfilteredBindings => bindings.AsReadOnly();
         public global::InControl.PlayerActionSet Owner;
         public global::InControl.InputDevice ActiveDevice;
         public object Name;
         public bool WasReleased;
-        public void RemoveBinding(global::InControl.BindingSource p0) { }
+        public void RemoveBinding(global::InControl.BindingSource binding) { bindings.Remove(binding); }
 } }
 namespace InControl { public abstract class PlayerActionSet { 
         public void ClearInputState() { }
@@ -84,6 +92,8 @@ namespace InControl { public enum InputControlType {
         LeftStickButton,
         RightStickButton,
         RightStickUp,
+        LeftStickX,
+        LeftStickY,
         RightStickDown,
         RightStickLeft,
         RightStickRight,
@@ -157,8 +167,10 @@ namespace InControl { public struct InputDeviceInfo {
         public object name;
 } }
 namespace InControl { public class InputManager { 
-        public static void DetachDevice(global::InControl.InputDevice p0) { }
-        public static global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.InputDevice> Devices;
+        static readonly global::System.Collections.Generic.List<global::InControl.InputDevice> devices = new global::System.Collections.Generic.List<global::InControl.InputDevice>();
+        public static void AttachDevice(global::InControl.InputDevice device) { if (!devices.Contains(device)) { devices.Add(device); device.IsAttached = true; } }
+        public static void DetachDevice(global::InControl.InputDevice device) { if (devices.Remove(device)) device.IsAttached = false; }
+        public static global::System.Collections.ObjectModel.ReadOnlyCollection<global::InControl.InputDevice> Devices => devices.AsReadOnly();
         public static bool IsSetup;
 } }
 namespace InControl { public class KeyBindingSource : global::InControl.BindingSource { 
@@ -180,7 +192,7 @@ namespace InControl { public class BindingListenOptions {
         public global::System.Action<global::InControl.PlayerAction, global::InControl.BindingSource, global::InControl.BindingSourceRejectionType> OnBindingRejected;
 } }
 namespace InControl { public class DeviceBindingSource : global::InControl.BindingSource { 
-        public DeviceBindingSource(object p0) { }
+        public DeviceBindingSource(object control) { if (control is global::InControl.InputControlType type) Control = type; }
         public global::InControl.InputControlType Control;
 } }
 namespace InControl { public class MouseBindingSource : global::InControl.BindingSource { 
