@@ -103,8 +103,11 @@ method.DeclaringType==typeof(SimpleShopItemDisplay)&&method.Name=="RefreshCostOp
 /// 120 queued and 80 in flight gives 300; with 600 pending it gives 0. The result never exceeds
 /// geo, so the int cast cannot overflow.
 /// </summary>
-static int ShopAvailableGeo(PlayerData data){
-int native=data.geo;
+static int ShopAvailableGeo(PlayerData data)=>AvailableRosaries(data.geo);
+/// <summary>
+/// A rosary amount less what the party still has queued or in flight, never below zero.
+/// </summary>
+static int AvailableRosaries(int native){
 if(!CoopCurrencyDrain())return native;
 long pending=ShopRosaryQueue.Pending()+InFlightRosaryDebit(LocalSession.Active.Primary.Data);
 return pending==0?native:(int)Math.Max(0L,native-pending);

@@ -243,9 +243,7 @@ internal sealed partial class NativeHooks
     private static int SpendAvailableCurrency(CurrencyType type)
     {
         int native = CurrencyManager.GetCurrencyAmount(type);
-        if (type != CurrencyType.Money || !CoopCurrencyDrain()) return native;
-        long pending = ShopRosaryQueue.Pending() + InFlightRosaryDebit(LocalSession.Active.Primary.Data);
-        return pending == 0 ? native : (int)Math.Max(0L, native - pending);
+        return type == CurrencyType.Money ? AvailableRosaries(native) : native;
     }
 }
 
