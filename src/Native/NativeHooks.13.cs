@@ -22,7 +22,7 @@ internal sealed partial class NativeHooks:IDisposable{
 /// <summary>
 /// Targets the HP subtraction fed by SpellFluke.damage. The dup and HP load before it become
 /// no-ops, a dup is inserted ahead of the damage load, the subtraction becomes a call to
-/// DamageFlukeHit, and the HP store becomes a brfalse to the label on the matched write. Any
+/// DamageFlukeHit, and the HP store becomes a pop of its result. Any
 /// mismatch in the surrounding instructions throws instead of patching unknown IL.
 /// </summary>
 private static IEnumerable<CodeInstruction>DamageFlukeTranspiler(IEnumerable<CodeInstruction>instructions){
@@ -39,13 +39,12 @@ int load=source-1;
 // An optional castclass to SpellFluke may sit between ldarg.0 and the damage load. Stepping back
 // over it lets the same shape check apply with or without the cast.
 if(load>=0&&rows[load].opcode==OpCodes.Castclass&&Equals(rows[load].operand,typeof(SpellFluke)))load--;
-// The expected order is dup, ldfld hp, ldarg.0, an optional cast, ldfld damage, sub, stfld hp. The
-// write must carry a label because the new branch needs a target.
-if(load<2||source+2>=write||rows[load].opcode!=OpCodes.Ldarg_0
+// The expected order is dup, ldfld hp, ldarg.0, an optional cast, ldfld damage, sub, stfld hp, so
+// the one write is the subtraction right after the damage load.
+if(load<2||source+1!=write||rows[load].opcode!=OpCodes.Ldarg_0
 ||rows[load-1].opcode!=OpCodes.Ldfld||!Equals(rows[load-1].operand,hp)
 ||rows[load-2].opcode!=OpCodes.Dup||rows[source+1].opcode!=OpCodes.Sub
-||rows[source+2].opcode!=OpCodes.Stfld||!Equals(rows[source+2].operand,hp)
-||rows[write].labels.Count==0)throw new InvalidOperationException("Native projectile HP write changed");
+||rows[source+2].opcode!=OpCodes.Stfld||!Equals(rows[source+2].operand,hp))throw new InvalidOperationException("Native projectile HP write changed");
 // Takes the slice from the dup through the HP store. For example, with load at 5 and source at 6
 // it takes rows 3 to 8.
 CodeInstruction[]sequence=rows.Skip(load-2).Take(source+3-(load-2)).ToArray();
@@ -63,9 +62,9 @@ rows[load-2]=new(OpCodes.Nop);rows[load-1]=new(OpCodes.Nop);
 // has an operand. Every index after the insertion point moves up by one.
 rows.Insert(source,new(OpCodes.Dup));source++;write++;
 rows[source+1]=new(OpCodes.Call,Callback(nameof(DamageFlukeHit)));
-// A false result from the callback jumps to the labelled write. A true result falls through past
-// the old store.
-rows[source+2]=new(OpCodes.Brfalse,rows[write].labels[0]);
+// The callback has already written HP when it applies the hit, and a false result means no hit,
+// so either way its result is dropped in place of the old store.
+rows[source+2]=new(OpCodes.Pop);
 return rows;
 }
 /// <summary>

@@ -179,7 +179,7 @@ namespace Cyrorix.Silksong.Native
                 sites++;
                 // The copy keeps the original instruction's labels, so jumps to the add call now
                 // land on a load of argument slot 2, which supplies the popup.
-                var clone = new CodeInstruction(instruction) {opcode = OpCodes.Ldarg_2, operand = null};
+                var clone = new CodeInstruction(instruction) {opcode = OpCodes.Ldarg_1, operand = null};
                 clone.blocks.Clear();
                 var subscribe = new CodeInstruction(OpCodes.Call, Callback(nameof(SubscribeQuestPrompt)));
                 // Block-begin markers stay on the first new instruction and block-end markers move

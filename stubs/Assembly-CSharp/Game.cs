@@ -64,10 +64,10 @@ public class PlayerData {
         public object HeroCorpseType;
         public object HeroCorpseMoneyPool;
         public bool understoreLiftBroke;
-        public void AddGeo() { }
-        public void TakeGeo() { }
-        public void AddShards() { }
-        public void TakeShards() { }
+        public void AddGeo(int amount) { geo += amount; }
+        public void TakeGeo(int amount) { geo -= amount; }
+        public void AddShards(int amount) { ShellShards += amount; }
+        public void TakeShards(int amount) { ShellShards -= amount; }
         public global::HazardRespawnMarker.FacingDirection hazardRespawnFacing;
         public int CurrentSilkRegenMax { get; set; }
         public bool HasWhiteFlower;
@@ -228,7 +228,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public virtual void ResetMotion(bool p0) { }
         public virtual void SpawnDeliveryItemEffect(global::DeliveryQuestItem p0) { }
         public virtual void RemoveDeliveryItemEffect(global::DeliveryQuestItem p0) { }
-        private void GetTotalFrostSpeed() { }
+        private float GetTotalFrostSpeed() { float total = 0f; foreach (var region in global::FrostRegion.FrostRegions) if (region.IsInside) total += 1f; return total; }
         private float FIND_GROUND_POINT_DISTANCE_EXT;
         private int jump_steps;
         private int jumped_steps;
@@ -426,7 +426,7 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater(global::HeroController hc) { }
         public void OnHeroExitedWater(global::HeroController hc) { }
-        public global::System.Collections.IEnumerator EffectFollowHero() { var water = this; var effect = gameObject; var start = transform.position; var elapsed = 0f; global::UnityEngine.Transform heroTrans = transform; yield return heroTrans; elapsed += global::UnityEngine.Time.deltaTime; yield return water ? effect : null; }
+        public global::System.Collections.IEnumerator EffectFollowHero() { var water = this; var effect = gameObject; var elapsed = 0f; global::UnityEngine.Transform heroTrans = transform; yield return heroTrans; elapsed += global::UnityEngine.Time.deltaTime; yield return water ? effect : null; while (insideHero != null && elapsed >= 0f) { effect.transform.position = heroTrans.position; yield return insideHero; } }
         private global::HeroController insideHero;
         private global::UnityEngine.GameObject effectPrefab;
         private global::SurfaceWaterRegion surfaceWater;
@@ -490,7 +490,9 @@ public enum ToolItemType {
         Yellow,
 }
 public class DamageHero : global::UnityEngine.MonoBehaviour { 
-        public void SetCooldown(float p0) { }
+        public void SetCooldown(float p0) { cooldownUntil = global::UnityEngine.Time.timeAsDouble + p0; }
+        public int damageDealt = 1;
+        private double cooldownUntil;
         public bool CanCauseDamage { get; set; }
         public global::GlobalEnums.HazardType hazardType;
         public bool InvertCollisionSide;
@@ -515,12 +517,12 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         public void RemoveInside(global::UnityEngine.Collider2D col) { }
         public void LocalRemoveInside(global::UnityEngine.Collider2D col) { }
         public virtual void OnDisable() { }
-        public void EnableInteraction() { }
+        public void EnableInteraction() { var hero = global::HeroController.instance; if (hero != null) hero.RegainControl(false); checkControlVersion = false; ShowInteraction(); }
         public bool EnterDetector;
         public bool IsBlocked;
         public global::GlobalEnums.InteractPriority Priority;
         public bool IsQueued { get; set; }
-        private void DisableInteraction() { }
+        protected void DisableInteraction() { }
         public virtual void ShowInteraction() { }
         private bool checkControlVersion;
         private int expectedControlVersion;
@@ -531,7 +533,7 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
 public class HeroBox : global::UnityEngine.MonoBehaviour { 
         public void CheckForDamage(global::UnityEngine.GameObject p0) { }
         public static bool Inactive;
-        public void TakeDamageFromDamager(global::DamageHero damageHero, global::UnityEngine.GameObject damagingObject) { }
+        public void TakeDamageFromDamager(global::DamageHero damageHero, global::UnityEngine.GameObject damagingObject) { if (!damageHero.CanCauseDamage) return; heroCtrl.TakeDamage(damagingObject, damageHero.CollisionSide, damageHero.damageDealt, damageHero.hazardType, damageHero.damagePropertyFlags, false); }
         public void ApplyBufferedHit() { }
         private global::HeroController heroCtrl;
 }
@@ -557,23 +559,25 @@ public class PromptMarker : global::UnityEngine.MonoBehaviour {
         public void SetFollowing(global::UnityEngine.Transform p0, global::UnityEngine.Vector3 p1) { }
 }
 public class TagDamageTaker : global::UnityEngine.MonoBehaviour { 
-        public void AddDamageTagToStack(global::DamageTag damageTag, int p1) { }
+        public void AddDamageTagToStack(global::DamageTag damageTag, int hitAmount) { if (!taggedDamage.TryGetValue(damageTag, out var info)) { info = new global::DamageTagInfo(); taggedDamage.Add(damageTag, info); } damageTag.OnHit(owner); info.hitsLeft += hitAmount; }
         public global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> TaggedDamage;
-        private object owner;
-        public virtual void Tick() { }
+        private global::ITagDamageTakerOwner owner;
+        public virtual void Tick() { bool hit = false; foreach (var pair in taggedDamage) { pair.Key.OnHit(owner); hit = true; } if (hit) taggedDamageRemove.Clear(); }
         public virtual void ClearTagDamage() { }
         private global::System.Collections.Generic.Dictionary<global::DamageTag, global::DamageTagInfo> taggedDamage;
         private global::System.Collections.Generic.Queue<global::DamageTag> taggedDamageRemove;
 }
 public class DamageTag : global::UnityEngine.MonoBehaviour { 
-        public void OnHit(global::ITagDamageTakerOwner p0) { }
-        public class DamageTagInstance { }
+        public void OnHit(global::ITagDamageTakerOwner owner) { if (owner != null) owner.ApplyTagDamage(new DamageTagInstance { amount = damageAmount }); }
+        public int damageAmount = 1;
+        public class DamageTagInstance { public int amount; }
 }
 public interface ITagDamageTakerOwner { 
-        bool ApplyTagDamage(object p0);
+        bool ApplyTagDamage(global::DamageTag.DamageTagInstance damageTagInstance);
 }
 public class DamageTagInfo : global::UnityEngine.MonoBehaviour { 
         public void StopLoopEffect() { }
+        public int hitsLeft;
 }
 public class Platform : global::UnityEngine.MonoBehaviour { 
         public static global::Platform Current;
@@ -662,7 +666,7 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         private global::System.Collections.Generic.List<global::GameManager.ISkippable> skippables;
         private void SetPausedState() { }
         public virtual global::System.Collections.IEnumerator FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action onFinish) { return default; }
-        public static object instance { get; set; }
+        public static global::GameManager instance { get; set; }
         public virtual void DoQueuedSaveGame() { }
         public global::HeroController hero_ctrl { get; set; }
         private int queuedBlueHealth;
@@ -680,11 +684,13 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         public void ApplyExtraDamage(object p0) { }
         public int hp;
         public void TakeDamage() { }
-        public void ApplyTagDamage() { }
+        public void ApplyTagDamage() { var hit = new global::HitInstance { DamageDealt = 1, Multiplier = 1f }; ApplyExtraDamage(hit); }
         public void Hit(global::HitInstance hitInstance) { }
         public virtual void ApplyExtraDamage(int p0) { }
-        public virtual void ApplyExtraDamage(global::HitInstance hitInstance) { }
-        public virtual void TakeDamage(global::HitInstance hitInstance) { }
+        public virtual void ApplyExtraDamage(global::HitInstance hitInstance) { hp -= hitInstance.DamageDealt; }
+        public virtual void TakeDamage(global::HitInstance hitInstance) { int damage = global::UnityEngine.Mathf.RoundToInt((float)hitInstance.DamageDealt * hitInstance.Multiplier); hp -= damage; var taker = tagDamageTaker; if (taker != null) { if (hitTag != null) taker.AddDamageTagToStack(hitTag, 1); if (hitInstance.NonLethal) taker.AddDamageTagToStack(lethalTag, 1); } }
+        private global::DamageTag hitTag;
+        private global::DamageTag lethalTag;
         private global::HealthManager sendDamageTo;
         private bool invincible;
         private bool isDead;
@@ -699,12 +705,16 @@ public class DamageEnemies : global::UnityEngine.MonoBehaviour {
         public struct HitResponse { public global::UnityEngine.GameObject Target; }
         private global::System.Collections.Generic.List<global::IHitResponder> tempHitsResponded;
         private bool isNailAttack;
-        private void ProcessDamageBuffer() { }
-        public virtual void DoEnemyDamageNailImbuement() { }
+        private void ProcessDamageBuffer() { foreach (var (responder, hit) in damageBuffer) responder.Hit(hit); damageBuffer.Clear(); }
+        private readonly global::System.Collections.Generic.List<(global::IHitResponder, global::HitInstance)> damageBuffer = new global::System.Collections.Generic.List<(global::IHitResponder, global::HitInstance)>();
+        public virtual void DoEnemyDamageNailImbuement(global::HealthManager healthManager, global::HitInstance hitInstance) { if (healthManager != null && imbuementTag != null) healthManager.AddDamageTagToStack(imbuementTag, 1); }
+        private global::DamageTag imbuementTag;
         private object onlyDamageEnemies;
 }
 public class TagDamager : global::UnityEngine.MonoBehaviour { 
-        public void OnTriggerEnter2D() { }
+        public global::DamageTag damageTag;
+        public int hitAmount = 1;
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { var taker = collision.GetComponent<global::TagDamageTaker>(); if (taker != null) taker.AddDamageTagToStack(damageTag, hitAmount); }
 }
 public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         // The game's compiler names the routines and local functions below by their positions among
@@ -712,16 +722,10 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66;
         public global::System.Collections.IEnumerator Skip() { yield return this; }
         private byte _member67, _member68, _member69;
-        public global::System.Collections.IEnumerator StartVideo() {
-                global::UnityEngine.Video.VideoPlayer unityVideo = GetComponent<global::UnityEngine.Video.VideoPlayer>();
-                bool wasSendingEvent = unityVideo != null && unityVideo.sendFrameReadyEvents;
-                if (unityVideo != null) { unityVideo.sendFrameReadyEvents = true; unityVideo.frameReady += UnityVideoOnframeReady; }
-                yield return null;
-                void UnityVideoOnframeReady(global::UnityEngine.Video.VideoPlayer source, long frameIdx) { unityVideo.frameReady -= UnityVideoOnframeReady; unityVideo.sendFrameReadyEvents = wasSendingEvent; }
-        }
+        public global::System.Collections.IEnumerator StartVideo() { global::UnityEngine.Video.VideoPlayer unityVideo = GetComponent<global::UnityEngine.Video.VideoPlayer>(); bool wasSendingEvent = unityVideo != null && unityVideo.sendFrameReadyEvents; if (unityVideo != null) { unityVideo.sendFrameReadyEvents = true; unityVideo.frameReady += UnityVideoOnframeReady; } global::GameCameras.SilentInstance.OnCinematicBegin(); gm.SetState(global::GlobalEnums.GameState.CUTSCENE); yield return null; global::GameCameras.SilentInstance.OnCinematicBegin(); void UnityVideoOnframeReady(global::UnityEngine.Video.VideoPlayer source, long frameIdx) { unityVideo.frameReady -= UnityVideoOnframeReady; unityVideo.sendFrameReadyEvents = wasSendingEvent; } }
         private byte _member70, _member71, _member72, _member73, _member74;
-        private void FinishVideo() { End(); void End() { enabled = false; } }
-        private global::System.Collections.IEnumerator FinishInGameVideo() { yield return this; }
+        private void FinishVideo() { global::GameCameras.SilentInstance.OnCinematicEnd(); if (loadingLevel) { global::System.Action end = End; global::UIManager.instance.HideCutscenePrompt(false, end); } else End(); void End() { enabled = false; } }
+        private global::System.Collections.IEnumerator FinishInGameVideo() { gm.SetState(global::GlobalEnums.GameState.PLAYING); gm.inputHandler.StartAcceptingInput(); global::EventRegister.SendEvent(0, null); RestoreScreen(); global::UIManager.instance.HideCutscenePrompt(true, null); gm.inputHandler.SetSkipMode(global::GlobalEnums.SkipPromptMode.NOT_SKIPPABLE); global::GameCameras.SilentInstance.SetMainCameraActive(true); masterSnapshot.TransitionTo(0f); yield return null; gm.SetState(global::GlobalEnums.GameState.PLAYING); global::GameCameras.SilentInstance.OnCinematicEnd(); }
  
         public global::CinematicPlayer.VideoType videoType;
         public float Duration;
@@ -745,11 +749,12 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         public virtual void TriggerStartVideo() { }
         public virtual void Update() { }
         public virtual void OnVideoBecameNull() { }
-        private void TestFinish() { }
-        private void OnDestroy() { }
+        private void TestFinish() { StartCoroutine(FinishInGameVideo()); }
+        private void OnDestroy() { if (appliedVsync) RestoreVsync(); }
         private int playTrigger;
         public virtual void RestoreScreen() { }
         public virtual void RestoreVsync() { }
+        private global::UnityEngine.Audio.AudioMixerSnapshot masterSnapshot;
 }
 public class TransitionPoint : InteractableBase { 
         public global::GlobalEnums.GatePosition GetGatePosition() { return default; }
@@ -820,8 +825,9 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
 public class BouncePod : global::UnityEngine.MonoBehaviour { 
         public bool WillRespond(global::HitInstance damageInstance) { return default; }
         internal void CancelBouncePull() { }
-        internal void LateUpdate() { }
-        public void DoBounce() { }
+        internal void LateUpdate() { _queuedBounceHits.Clear(); _queuedInertHits.Clear(); }
+        public void DoBounce() { if (damager != null) damager.SetCooldown(0.25f); }
+        private global::DamageHero damager;
         public virtual void OnDisable() { }
         private static int _lastAttackCount;
         private static global::BouncePod _currentBouncer;
@@ -861,18 +867,18 @@ public class CameraController : global::UnityEngine.MonoBehaviour {
         private global::HeroController hero_ctrl;
         private global::System.Action PositionedAtHero;
         public virtual void SetMode(global::CameraController.CameraMode p0) { }
-        private global::System.Collections.IEnumerator DoPositionToHero() { yield return this; }
+        private global::System.Collections.IEnumerator DoPositionToHero() { IsPositioningCamera = true; SetMode(CameraMode.FOLLOWING); SetMode(CameraMode.LOCKED); yield return null; SetMode(CameraMode.FOLLOWING); SetMode(CameraMode.INACTIVE); SetMode(mode); positionToHeroCoroutine = null; }
         public void SnapTo() { }
         public void SnapToY() { }
 }
 public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour { 
         public global::UnityEngine.GameObject[] InsideGameObjects;
-        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
-        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { var go = collision.gameObject; if (IsIgnored(go) || insideGameObjects.Contains(go)) return; insideGameObjects.Add(go); IsInside = true; }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { insideGameObjects.Remove(collision.gameObject); IsInside = insideGameObjects.Count > 0; }
         public bool IsInside { get; set; }
         public global::System.Collections.Generic.List<global::UnityEngine.GameObject> insideGameObjects = new global::System.Collections.Generic.List<global::UnityEngine.GameObject>();
         private static global::UnityEngine.Collider2D[] _tempResults;
-        private void GetOverlappedColliders() { }
+        private void GetOverlappedColliders() { if (_tempResults == null) _tempResults = new global::UnityEngine.Collider2D[10]; insideGameObjects.Clear(); foreach (var found in _tempResults) if (found != null) insideGameObjects.Add(found.gameObject); }
         private int layerMask;
         private global::System.Collections.Generic.List<string> tagIncludeList;
         private global::System.Collections.Generic.List<string> tagExcludeList;
@@ -1129,6 +1135,7 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
         public global::System.Collections.IEnumerator Close() { return default; }
         public void StartConversation() { }
         public static void HideInstant() { }
+        public static void EndConversation(bool returnHud, global::System.Action onEnd) { onEnd?.Invoke(); }
         private global::NPCControlBase instigator;
         private static global::DialogueBox _instance;
         private bool isDialogueRunning;
@@ -1138,16 +1145,19 @@ public class DialogueBox : global::UnityEngine.MonoBehaviour {
 public class NPCControlBase : InteractableBase {
         // The game's compiler names this method's generated types by its position among the members.
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66, _member67, _member68, _member69, _member70, _member71, _member72, _member73, _member74, _member75, _member76, _member77, _member78, _member79, _member80, _member81, _member82, _member83, _member84, _member85, _member86, _member87, _member88, _member89;
-        public void CallEndAction() { bool ended = false; global::System.Action callback = OnAnimEnded; callback(); void OnAnimEnded() { ended = true; enabled = !ended; } }
+        public void CallEndAction(global::System.Action onEnd) { global::HeroTalkAnimation.ExitConversation(OnAnimEnded); void OnAnimEnded() { onEnd?.Invoke(); EndedDialogue?.Invoke(); global::GameManager.instance.DoQueuedSaveGame(); } }
  
-        public void EndDialogue() { }
+        public void EndDialogue() { CancelHeroMove(); global::HeroTalkAnimation.SetTalking(false, false); EndingDialogue?.Invoke(); if (AutoCallEndAction) { CallEndAction(OnEndDialogue); return; } OnEndDialogue(); }
         public global::System.Collections.IEnumerator MovePlayer() { yield return this; }
         public void StartDialogue() { }
         private bool isWaitingToBegin;
         private void CancelHeroMove() { }
         private global::UnityEngine.Coroutine moveHeroRoutine;
-        private object EndedDialogue;
+        private global::System.Action EndedDialogue;
         internal void OnDisable() { }
+        public global::System.Action EndingDialogue;
+        protected bool AutoCallEndAction { get; set; }
+        protected virtual void OnEndDialogue() { }
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
         public void DrawGUI() { }
@@ -1156,7 +1166,7 @@ public class CameraFade : global::UnityEngine.MonoBehaviour {
 public class PlayMakerNPC : NPCControlBase {
         // The game's compiler names this method's generated types by its position among the members.
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32;
-        public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { bool closed = false; global::System.Action hide = () => closed = true; global::System.Action end = () => { closed = !closed; p2?.Invoke(); }; hide(); end(); }
+        public void CloseDialogueBox(bool p0, bool p1, global::System.Action p2) { bool closed = false; global::System.Action hide = () => closed = true; global::System.Action end = () => { p2?.Invoke(); IsRunningDialogue = false; EnableInteraction(); if (IsTemporary) closed = !closed; }; hide(); end(); }
  
         public void ForceEndDialogue() { }
         public bool IsRunningDialogue { get; set; }
@@ -1164,7 +1174,7 @@ public class PlayMakerNPC : NPCControlBase {
         public global::PlayMakerNPC GetNewTemp() { return default; }
         private global::PlayMakerFSM dialogueFsm;
         private void OnStartDialogue() { }
-        public object IsTemporary { get; set; }
+        public bool IsTemporary { get; set; }
         public void OnDisable() { }
 }
 public class RunDialogueBase : global::UnityEngine.MonoBehaviour { 
@@ -1183,7 +1193,7 @@ public class FastTravelMap : global::FastTravelMapBase<global::GlobalEnums.FastT
 public class InspectDoor : InteractableBase {
         // The game's compiler names this method's generated types by its position among the members.
         private byte _member0, _member1, _member2, _member3, _member4;
-        public override void Interact() { global::System.Action open = () => enabled = true; open(); }
+        public override void Interact() { DisableInteraction(); door.Interact(); global::System.Action open = () => { door.Interact(); enabled = true; }; open(); }
  
         private global::InteractableBase door;
 }
@@ -1233,7 +1243,8 @@ public class UnMaggotRegion : global::UnityEngine.MonoBehaviour {
 }
 public class QuestBoardInteractable : global::InteractableBase { 
         private global::QuestItemBoard questBoard;
-        private void OpenBoard() { }
+        private void OpenBoard() { questBoard.BoardClosed += OnBoardClosed; questBoard.gameObject.SetActive(true); }
+        private void OnBoardClosed(global::System.Collections.Generic.List<global::BasicQuestBase> quests) { questBoard.BoardClosed -= OnBoardClosed; }
 }
 public class QuestItemBoard : global::InventoryItemManager { 
         public event global::System.Action<global::System.Collections.Generic.List<global::BasicQuestBase>> BoardClosed;
@@ -1258,7 +1269,7 @@ public class YesNoBox : global::UnityEngine.Component {
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12;
         private void Awake() { global::System.Action close = () => name = name; close(); }
  
-        private void InternalOpen(global::System.Action yes, global::System.Action no) { }
+        private void InternalOpen(global::System.Action yes, global::System.Action no) { global::DialogueBox.EndConversation(false, DoOpen); }
         public virtual void DoOpen() { }
         public virtual void DoEnd() { }
         private bool selectedState;
@@ -1277,19 +1288,20 @@ public class HeroItemsState {
 public class ManualLift : global::UnityEngine.MonoBehaviour { 
         public void Awake() { }
         public void SetStartPos() { }
-        private global::System.Collections.IEnumerator Start() { yield return this; }
+        private global::System.Collections.IEnumerator Start() { yield return null; global::HeroController.instance.heroInPosition += OnHeroInPosition; }
         private global::SimpleButton buttonLeft;
         private global::SimpleButton buttonRight;
+        private void OnHeroInPosition(bool forceDirect) { global::HeroController.instance.heroInPosition -= OnHeroInPosition; }
 }
 public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
         public virtual void OnOthersEnterDetectorEntered(global::UnityEngine.Collider2D collider) { }
         private global::UnityEngine.Collider2D othersPlatform;
 }
-public class FastTravelCutscene : global::UnityEngine.MonoBehaviour { 
-        public global::System.Collections.IEnumerator Start() { yield return this; }
-        private void OnDisable() { }
-        private void OnDestroy() { }
+public class FastTravelCutscene : global::UnityEngine.MonoBehaviour, global::GameManager.ISkippable { 
+        public global::System.Collections.IEnumerator Start() { global::HeroController.instance.AddInputBlocker(this); yield return null; hasStartedTransition = true; }
+        private void OnDisable() { global::HeroController.instance.RemoveInputBlocker(this); }
+        private void OnDestroy() { global::GameManager.instance.DeregisterSkippable(this); }
         private bool hasStartedTransition;
 }
 public class UIMsgProxy : global::UnityEngine.MonoBehaviour { 
@@ -1343,7 +1355,7 @@ public enum ToolsActiveStates {
 public class HarpoonRingSlideLock : global::UnityEngine.MonoBehaviour { 
         public void HeroOnRing() { }
         public void HeroOffRing() { }
-        public global::System.Collections.IEnumerator DropSequence() { yield return this; }
+        public global::System.Collections.IEnumerator DropSequence() { isComplete = false; yield return null; global::FSMUtility.SendEventToGameObject(global::HeroController.instance.gameObject, "RING DROP IMPACT", false); isComplete = true; }
         private global::UnityEngine.Coroutine dropRoutine;
         private bool isComplete;
         private global::UnityEngine.Transform ring;
@@ -1371,7 +1383,8 @@ public class EventRegister : global::UnityEngine.MonoBehaviour {
         public void ReceiveEvent() { }
         private static global::System.Collections.Generic.Dictionary<int, global::System.Collections.Generic.List<global::EventRegister>> _eventRegister;
         private global::PlayMakerFSM targetFsm;
-        public virtual void SendEvent(string p0, global::UnityEngine.GameObject p1) { }
+        public static void SendEvent(string p0, global::UnityEngine.GameObject p1) { }
+        public static void SendEvent(int p0, global::UnityEngine.GameObject p1) { }
 }
 public class MaskerBlackout : global::UnityEngine.MonoBehaviour { 
         private static global::System.Collections.Generic.HashSet<global::MaskerBlackout> _activeBlackouts;
@@ -1395,13 +1408,14 @@ public class AlertRange : global::UnityEngine.Component {
         public virtual void UpdateLineOfSight() { }
 }
 public class MapMarkerMenu : global::UnityEngine.Component { 
-        public void Close() { }
+        private global::TeamCherry.NestedFadeGroup.NestedFadeGroupBase fadeGroup;
+        public void Close() { fadeGroup.FadeTo(0f, 0.2f, null, true, finished => gameObject.SetActive(false)); }
         private global::PlayerData pd;
         public virtual void Open() { }
 }
 public class QuestManager : global::UnityEngine.MonoBehaviour { 
         private global::EventRegister sequenceEndEvent;
-        private void ShowQuestPromptInternal(global::UnityEngine.GameObject prompt, global::System.Action afterPrompt) { }
+        private void ShowQuestPromptInternal(global::UnityEngine.GameObject prompt, global::System.Action afterPrompt) { var signal = prompt.GetComponent<global::EventBase>(); signal.ReceivedEvent += afterPrompt; prompt.SetActive(true); }
         public static int Version { get; set; }
 }
 public class EventBase : global::UnityEngine.MonoBehaviour { 
@@ -1410,16 +1424,16 @@ public class EventBase : global::UnityEngine.MonoBehaviour {
 public enum HeroActionButton { MENU_SUBMIT, MENU_CANCEL, MENU_EXTRA, MENU_SUPER }
 public class TriggerEnterEvent : global::UnityEngine.MonoBehaviour { 
         public bool DelayUpdateGrounded;
-        public void OnTriggerEnter2D(global::UnityEngine.Collider2D other) { }
-        public void OnTriggerExit2D(global::UnityEngine.Collider2D other) { }
+        public void OnTriggerEnter2D(global::UnityEngine.Collider2D other) { if (ShouldDelay) { enteredWhileInactive.Add(other); if (delayRoutine == null) delayRoutine = StartCoroutine(WaitForNotDelayed()); return; } CallOnTriggerStay2D(other); }
+        public void OnTriggerExit2D(global::UnityEngine.Collider2D other) { if (ShouldDelay) { exitedWhileDelayed.Add(other); if (delayRoutine == null) delayRoutine = StartCoroutine(WaitForNotDelayed()); return; } active = false; }
         public void CallOnTriggerStay2D(global::UnityEngine.Collider2D other) { }
         internal bool ShouldDelay { get; set; }
-        internal void ProcessList(global::System.Collections.Generic.List<global::UnityEngine.Collider2D> list, global::System.Action<global::UnityEngine.Collider2D> action) { }
-        public void Activate() { }
+        internal static void ProcessList(global::System.Collections.Generic.List<global::UnityEngine.Collider2D> list, global::System.Action<global::UnityEngine.Collider2D> action) { foreach (var item in list) action(item); list.Clear(); }
+        public void Activate() { ProcessList(enteredWhileInactive, OnTriggerEnter2D); isDelayingProcessList = false; ProcessList(exitedWhileDelayed, OnTriggerExit2D); }
         private global::UnityEngine.Coroutine delayRoutine;
         private bool isDelayingProcessList;
         public virtual void OnDisable() { }
-        private global::System.Collections.IEnumerator WaitForNotDelayed() { yield return this; }
+        private global::System.Collections.IEnumerator WaitForNotDelayed() { if (!gameObject.activeInHierarchy) yield break; while (ShouldDelay) yield return null; ProcessList(enteredWhileInactive, OnTriggerEnter2D); ProcessList(exitedWhileDelayed, OnTriggerExit2D); delayRoutine = null; }
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> enteredWhileInactive;
         private global::System.Collections.Generic.List<global::UnityEngine.Collider2D> exitedWhileDelayed;
         private bool active;
@@ -1432,11 +1446,14 @@ public class tk2dCamera : global::UnityEngine.MonoBehaviour {
         public float ZoomFactor;
 }
 public class DamageEffectTicker : global::UnityEngine.MonoBehaviour { 
-        public void Update() { }
+        public int damageAmount = 1;
+        private global::HealthManager target;
+        public void Update() { if (target != null) target.ApplyExtraDamage(damageAmount); }
 }
 public class SpellFluke : global::UnityEngine.MonoBehaviour { 
-        public void DoDamage() { }
-        private object damage;
+        public void DoDamage() { var hm = target; if (hm == null) return; hm.hp -= damage; }
+        private int damage;
+        private global::HealthManager target;
 }
 public class tk2dSpriteCollectionData : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteCollectionData inst;
@@ -1602,7 +1619,8 @@ public class UnlockablePropBase : global::UnityEngine.MonoBehaviour {
         public void Opened() { }
 }
 public class Breakable : global::UnityEngine.MonoBehaviour { 
-        public virtual void Hit(global::HitInstance damageInstance) { }
+        private global::TrackTriggerObjects silkRange;
+        public virtual void Hit(global::HitInstance damageInstance) { if (silkRange != null && !silkRange.IsInside) return; global::HeroController.instance.AddSilk(1, true); }
 }
 public interface IHitResponder { 
         global::IHitResponder.HitResponse Hit(global::HitInstance p0);
@@ -1613,11 +1631,11 @@ public interface IHitResponder {
 }
 public class RangeAttacker : global::UnityEngine.MonoBehaviour { 
         private string customDamageEventRegister;
-        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { }
+        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { global::EventRegister.SendEvent(customDamageEventRegister, gameObject); }
 }
 public class RangeAttackGroup : global::UnityEngine.MonoBehaviour { 
         private string customDamageEventRegister;
-        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { }
+        internal void OnCustomDamageTriggerEntered(global::UnityEngine.Collider2D collider) { global::EventRegister.SendEvent(customDamageEventRegister, gameObject); }
 }
 public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour { 
         public static bool IsPerforming { get; set; }
@@ -1657,7 +1675,8 @@ public class SceneTeleportMap : global::UnityEngine.MonoBehaviour {
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
         public void SendEvent() { }
         public void OnDestroy() { }
-        private global::System.Collections.IEnumerator Start() { yield return this; }
+        private global::System.Collections.IEnumerator Start() { yield return null; global::HeroController.instance.heroInPosition += OnHeroInPosition; }
+        private void OnHeroInPosition(bool forceDirect) { global::HeroController.instance.heroInPosition -= OnHeroInPosition; }
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour {
         // The game's compiler names this method's generated types by its position among the members.
@@ -1727,7 +1746,8 @@ public class LoadingSpinner : global::UnityEngine.MonoBehaviour {
         public float DisplayDelay { get; set; }
 }
 public class HeroDownAttack : global::UnityEngine.Component { 
-        public void ContinueBounceTrigger() { }
+        public void ContinueBounceTrigger() { if (bounceDamager != null) bounceDamager.SetCooldown(0.25f); }
+        private global::DamageHero bounceDamager;
         public void OnTriggerEnter2D() { }
         public void OnAttackStarting() { }
         public void OnHitResponded() { }
@@ -1751,18 +1771,15 @@ public interface ISimpleShopItem {
 public enum AttackToolBinding { Neutral, Up, Down }
 public class CurrencyManager : global::UnityEngine.MonoBehaviour { 
         public static void AddGeo(int p0) { }
-        public void ChangeCurrency() { }
-        public static void ToZero() { }
-        internal void LateUpdate() { }
-        public void ProcessTakeCurrency() { }
-        public void ProcessAddCurrency() { }
-        public static int GetCurrencyAmount(global::CurrencyType p0) { return default; }
-        private static void ProcessCurrency(int p0, global::CurrencyType p1, bool p2) { }
-        public virtual void ChangeCurrency(int amount, global::CurrencyType type, bool showCounter) { }
-        public static void ProcessTakeCurrency(int p0, global::CurrencyType p1, bool p2) { }
-        public static void ProcessAddCurrency(int p0, global::CurrencyType p1, bool p2) { }
-        private object currencyQueue;
-        private class CurrencyQueue { }
+        public static void ToZero() { for (int i = 0; i < currencyQueue.Length; i++) currencyQueue[i].Reset(); }
+        internal void LateUpdate() { for (int i = 0; i < currencyQueue.Length; i++) { var queue = currencyQueue[i]; if (queue.amount == 0) continue; ProcessCurrency(queue.amount, (global::CurrencyType)i, queue.showCounter); queue.Reset(); } }
+        public static int GetCurrencyAmount(global::CurrencyType p0) { var data = global::PlayerData.instance; return p0 == global::CurrencyType.Money ? data.geo : data.ShellShards; }
+        private static void ProcessCurrency(int amount, global::CurrencyType type, bool showCounter) { if (amount > 0) ProcessAddCurrency(amount, type, showCounter); else ProcessTakeCurrency(-amount, type, showCounter); }
+        public static void ChangeCurrency(int amount, global::CurrencyType type, bool showCounter) { var queue = currencyQueue[(int)type]; queue.amount += amount; queue.showCounter |= showCounter; }
+        public static void ProcessTakeCurrency(int amount, global::CurrencyType type, bool showCounter) { global::CurrencyCounter.RefreshStartCount(type); var data = global::PlayerData.instance; if (type == global::CurrencyType.Money) data.TakeGeo(amount); else data.TakeShards(amount); }
+        public static void ProcessAddCurrency(int amount, global::CurrencyType type, bool showCounter) { global::CurrencyCounter.RefreshStartCount(type); var data = global::PlayerData.instance; if (type == global::CurrencyType.Money) data.AddGeo(amount); else data.AddShards(amount); }
+        private static CurrencyQueue[] currencyQueue = { new CurrencyQueue(), new CurrencyQueue() };
+        private class CurrencyQueue { public int amount; public bool showCounter; public void Reset() { amount = 0; showCounter = false; } }
 }
 public class BossSequenceController : global::UnityEngine.MonoBehaviour { 
         public static bool BoundShell;
@@ -1943,11 +1960,13 @@ public class HealthFlyer : global::UnityEngine.MonoBehaviour {
         public void Hit(global::HitInstance damageInstance) { }
 }
 public class SilkcatcherPlant : global::UnityEngine.MonoBehaviour { 
-        public void Hit(global::HitInstance damageInstance) { }
-        private void Destroy() { }
+        public void Hit(global::HitInstance damageInstance) { Destroy(); }
+        public int silkAmount = 1;
+        private void Destroy() { global::HeroController.instance.AddSilk(silkAmount, true); gameObject.SetActive(false); }
 }
 public class ThreadSpinner : global::UnityEngine.MonoBehaviour { 
-        public virtual void Hit(global::HitInstance damageInstance) { }
+        public virtual void Hit(global::HitInstance damageInstance) { StartCoroutine(Spin()); }
+        private global::System.Collections.IEnumerator Spin() { yield return null; global::HeroController.instance.AddSilk(1, false); }
 }
 public class GrassCut : global::UnityEngine.MonoBehaviour { 
         public void ShouldCut(global::UnityEngine.Collider2D collision) { }
@@ -2038,8 +2057,8 @@ public class CollectableItemManager : global::UnityEngine.MonoBehaviour {
         public static int Version { get; set; }
 }
 public class OpeningSequence : global::UnityEngine.MonoBehaviour { 
-        public global::System.Collections.IEnumerator StartAsync() { yield return this; }
-        public global::System.Collections.IEnumerator StartSync() { yield return this; }
+        public global::System.Collections.IEnumerator StartAsync() { var cameras = global::GameCameras.SilentInstance; cameras.OnCinematicBegin(); yield return null; cameras.OnCinematicEnd(); }
+        public global::System.Collections.IEnumerator StartSync() { var cameras = global::GameCameras.SilentInstance; cameras.OnCinematicBegin(); yield return null; cameras.OnCinematicEnd(); }
 }
 public class BounceShroom : global::UnityEngine.MonoBehaviour { }
 public class TrapPressurePlate : global::UnityEngine.MonoBehaviour { }
@@ -2068,8 +2087,10 @@ public class HitResponse : global::UnityEngine.MonoBehaviour { }
 public class HeroVibrationController : global::UnityEngine.MonoBehaviour { }
 public class VibrationPlayer : global::UnityEngine.MonoBehaviour { }
 public class Trigger2dEventV2 : global::UnityEngine.MonoBehaviour { 
-        public virtual void TriggerEnter2D() { }
-        public virtual void TriggerStay2D() { }
+        public global::HutongGames.PlayMaker.Fsm fsm;
+        public global::HutongGames.PlayMaker.FsmEvent sendEvent;
+        public virtual void TriggerEnter2D(global::UnityEngine.Collider2D other) { if (other != null) fsm.Event(sendEvent); }
+        public virtual void TriggerStay2D(global::UnityEngine.Collider2D other) { if (other != null) fsm.Event(sendEvent); }
 }
 public class FrostEffectFader : global::UnityEngine.MonoBehaviour { 
         public void OnEnable() { }

@@ -10,7 +10,7 @@ public class InputHandler : MonoBehaviour
         Cursor.lockState = isEnabled ? CursorLockMode.None : CursorLockMode.Locked;
     }
         public void StartAcceptingInput() { }
-        public void SetSkipMode(object p0) { }
+        public void SetSkipMode(global::GlobalEnums.SkipPromptMode p0) { }
         public bool acceptingInput;
         public global::HeroActions inputActions;
         public global::InControl.InputDevice gameController;

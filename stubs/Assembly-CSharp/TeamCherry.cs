@@ -2,7 +2,7 @@
 #pragma warning disable
 namespace TeamCherry.NestedFadeGroup {
 public class NestedFadeGroupBase : global::UnityEngine.MonoBehaviour { 
-        public void FadeTo(float p0, float p1, object p2, bool p3, object p4) { }
+        public void FadeTo(float p0, float p1, object p2, bool p3, global::System.Action<bool> p4) { p4?.Invoke(true); }
         public float AlphaSelf;
 }
 public class NestedFadeGroup : NestedFadeGroupBase { }

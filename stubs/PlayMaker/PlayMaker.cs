@@ -10,7 +10,7 @@ namespace HutongGames.PlayMaker
         public void SetState(string p0) { }
         public global::HutongGames.PlayMaker.FsmState GetState(string p0) { return default; }
         public global::UnityEngine.GameObject GetOwnerDefaultTarget(object p0) { return default; }
-        public global::HutongGames.PlayMaker.Fsm CreateSubFsm(object p0) { return default; }
+        public global::HutongGames.PlayMaker.Fsm CreateSubFsm(global::HutongGames.PlayMaker.FsmTemplateControl template) { var fsm = new global::HutongGames.PlayMaker.Fsm(); fsm.Host = this; (subFsmList ??= new global::System.Collections.Generic.List<global::HutongGames.PlayMaker.Fsm>()).Add(fsm); return fsm; }
         public void Init(object p0) { }
         public void Start() { }
         public void Update() { }

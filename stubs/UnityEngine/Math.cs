@@ -3,6 +3,7 @@ using System;
 
 namespace UnityEngine
 {
+    public enum Space { World, Self }
     public static class Mathf
     {
         public const float Epsilon = float.Epsilon;
