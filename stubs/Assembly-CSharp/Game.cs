@@ -221,8 +221,9 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private class DeathTypes { }
         private global::System.Collections.IEnumerator Die() { return default; }
         private global::UnityEngine.Collider2D col2d;
-        private void SendHeroInPosition() { }
-        private void FinishedEnteringScene() { }
+        private void SendHeroInPosition() { global::GameCameras.SilentInstance.cameraController.ResetStartTimer(); heroInPosition?.Invoke(false); }
+        private void FinishedEnteringScene() { global::InteractManager.SetEnabledDelay(0.5f); if (sceneEntryGate != null && sceneEntryGate.respawnMarker != null) playerData.SetHazardRespawn(sceneEntryGate.respawnMarker); else playerData.SetHazardRespawn(transform.position, true); }
+
         public virtual bool CheckTouchingGround(bool p0) { return default; }
         public virtual void BackOnGround(bool p0) { }
         public virtual void ResetMotion(bool p0) { }
@@ -420,8 +421,10 @@ public class ToolItem : global::UnityEngine.MonoBehaviour {
         public object DisplayName;
         [System.Flags] public enum PopupFlags { }
         public bool IsEquipped;
-        public virtual void CanReload() { }
-        public virtual void Unlock(global::System.Action afterTutorialMsg, global::ToolItem.PopupFlags p1) { }
+        public virtual void CanReload() { canReload = global::CurrencyManager.GetCurrencyAmount(global::CurrencyType.Shard) >= reloadCost; }
+        private bool canReload;
+        private int reloadCost;
+        public virtual void Unlock(global::System.Action afterTutorialMsg, global::ToolItem.PopupFlags p1) { global::ToolTutorialMsg.Spawn(this, afterTutorialMsg); }
 }
 public class AbyssWater : global::UnityEngine.MonoBehaviour { 
         public void OnHeroEnteredWater(global::HeroController hc) { }
@@ -441,11 +444,10 @@ public class SurfaceWaterRegion : global::UnityEngine.MonoBehaviour {
         private bool isHeroInside;
         private static global::UniqueList<global::SurfaceWaterRegion> _insideRegions;
         public virtual void DoTriggerEnterFinishedEnterScene(global::HeroController p0) { }
-        private void DoSplashHeroOut(global::HeroController hero) { }
+        private void DoSplashHeroOut(global::HeroController hero) { DoSplashOut(hero.transform, global::UnityEngine.Vector2.zero, true); }
         private bool TryReentryInternal(global::HeroWaterController water, global::HeroController hero) { return false; }
         public virtual void SetSpawnedGameObjectColorsTemp(global::System.Collections.Generic.List<global::UnityEngine.GameObject> p0) { }
-        public virtual void DoHeroExit() { }
-        public virtual void DoSplashOut() { }
+        public virtual void DoHeroExit() { var water = global::HeroController.instance.GetComponent<global::HeroWaterController>(); water.ExitWaterRegion(); isHeroInside = false; }
         public virtual void DoSplashOut(global::UnityEngine.Transform p0, global::UnityEngine.Vector2 p1, bool p2) { }
 }
 public class SetParticleScale : global::UnityEngine.MonoBehaviour { 
@@ -471,7 +473,7 @@ public class WeaverLift : global::UnityEngine.MonoBehaviour {
         public void CancelTransport() { }
         public void BeginTransport() { }
         public void Teleport() { }
-        public global::System.Collections.IEnumerator TeleportRoutine(global::WeaverLift target, global::TeamCherry.NestedFadeGroup.NestedFadeGroupBase shaftGlows) { yield return this; }
+        public global::System.Collections.IEnumerator TeleportRoutine(global::WeaverLift target, global::TeamCherry.NestedFadeGroup.NestedFadeGroupBase shaftGlows) { var camera = global::GameCameras.SilentInstance.cameraController; camera.SetMode(global::CameraController.CameraMode.LOCKED); yield return null; camera.SetMode(global::CameraController.CameraMode.FOLLOWING); teleportRoutine = null; }
         public global::System.Collections.IEnumerator ChargeUp() { return default; }
         private void ChargeUpStopped() { }
         private float teleportWait;
@@ -511,7 +513,6 @@ public class InteractableBase : global::UnityEngine.MonoBehaviour {
         
         
         public global::UnityEngine.Transform PromptMarker;
-        public void Deactivate() { }
         public void AddInside(global::UnityEngine.Collider2D col) { }
         public void LocalAddInside(global::UnityEngine.Collider2D col) { }
         public void RemoveInside(global::UnityEngine.Collider2D col) { }
@@ -651,7 +652,7 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public void PreparePlayerDataForSave() { }
         public void FinishedEnteringScene() { }
         public void HazardRespawn() { }
-        public global::System.Collections.IEnumerator PauseGameToggle() { yield return this; }
+        public global::System.Collections.IEnumerator PauseGameToggle() { yield return null; global::UIManager.instance.SetState(global::GlobalEnums.UIState.PLAYING); }
         public void IncreaseGameTimer() { }
         public void FreezeMoment() { }
         public bool IsLoadingSceneTransition;
@@ -664,14 +665,17 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
 }
         public delegate void EnterSceneEvent();
         private global::System.Collections.Generic.List<global::GameManager.ISkippable> skippables;
-        private void SetPausedState() { }
+        private void SetPausedState() { if (isPausedState) SetTimeScale(0f); else SetTimeScale(1f); }
+        private bool isPausedState;
         public virtual global::System.Collections.IEnumerator FreezeMoment(float p0, float p1, float p2, float p3, global::System.Action onFinish) { return default; }
         public static global::GameManager instance { get; set; }
         public virtual void DoQueuedSaveGame() { }
         public global::HeroController hero_ctrl { get; set; }
         private int queuedBlueHealth;
         private static object _inventoryInputBlocker;
-        private void EnterHero() { }
+        private void EnterHero() { var hero = global::HeroController.instance; var gate = entryGate; if (gate == null) { StartCoroutine(hero.EnterScene(null, 0f, false, null, false)); return; } StartCoroutine(hero.EnterScene(gate, entryDelay, gate.customFade, null, true)); }
+        private global::TransitionPoint entryGate;
+        private float entryDelay;
         public static global::TransitionPoint FindTransitionPoint(string p0, global::UnityEngine.SceneManagement.Scene p1, bool p2) { return default; }
         public virtual void DeregisterSkippable(global::GameManager.ISkippable p0) { }
         public void EnteredNewMapZone() { }
@@ -763,14 +767,18 @@ public class TransitionPoint : InteractableBase {
         public bool isADoor;
         public bool nonHazardGate;
         public global::HazardRespawnMarker respawnMarker;
-        public global::System.Collections.IEnumerator EnterDoorSequence() { yield return this; }
-        public override void OnDisable() { }
-        public void DoSceneTransition(bool doFade) { bool started = false; global::System.Action begin = () => started = doFade; global::System.Action complete = () => started = !started; begin(); complete(); }
+        public global::System.Collections.IEnumerator EnterDoorSequence() { var hero = global::HeroController.instance; var data = global::PlayerData.instance; DisableInteraction(); hero.RelinquishControl(); hero.IgnoreInput(); hero.StopAnimationControl(); hero.ForceWalkingSound = true; data.disablePause = true; data.isInvincible = true; enterEvent.Invoke(); doorFsm.SendEvent("DOOR ENTER"); Deactivate(false); yield return null; hero.StartAnimationControl(); hero.ForceWalkingSound = false; }
+        public override void OnDisable() { var hero = global::HeroController.instance; if (hero != null) hero.RemoveInputBlocker(this); }
+        public void DoSceneTransition(bool doFade) { bool started = false; global::System.Action begin = () => started = doFade; global::System.Action complete = () => { started = !started; global::HeroController.instance.ResetSceneExitedStates(); }; var signal = GetComponent<global::EventBase>(); if (signal != null) signal.ReceivedEvent += complete; loadInfo = new LoadInfo { CanActivateFunc = () => started }; global::FSMUtility.SendEventToGameObject(gameObject, "DOOR", false); begin(); }
         public static global::System.Collections.Generic.List<global::TransitionPoint> TransitionPoints;
         public string targetScene;
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
         internal void TryDoTransition(global::UnityEngine.Collider2D other, global::UnityEngine.Collider2D heroCollider) { }
+        public global::UnityEngine.Events.UnityEvent enterEvent = new global::UnityEngine.Events.UnityEvent();
+        private global::PlayMakerFSM doorFsm;
+        private LoadInfo loadInfo;
+        public class LoadInfo { public global::System.Func<bool> CanActivateFunc; }
         public static bool IsTransitionBlocked;
         public bool isInactive;
         private global::PlayMakerFSM customEntryFSM;
@@ -886,8 +894,8 @@ public class TrackTriggerObjects : global::UnityEngine.MonoBehaviour {
         public virtual bool IsCounted(global::UnityEngine.GameObject p0) { return default; }
         private void OnHeroInPosition(bool forceDirect) { }
         public virtual void OnExit(global::UnityEngine.GameObject p0) { }
-        private void OnEnable() { }
-        public void OnDisable() { }
+        private void OnEnable() { global::HeroController.instance.heroInPosition += OnHeroInPosition; }
+        public void OnDisable() { global::HeroController.instance.heroInPosition -= OnHeroInPosition; }
 }
 public class GamepadVibrationMixer : VibrationMixer { 
         public GamepadVibrationMixer(object p0) { }
@@ -1088,19 +1096,21 @@ public class InventoryPane : global::UnityEngine.MonoBehaviour {
 public class HarpoonRingSlider : global::UnityEngine.MonoBehaviour {
         // The game's compiler names the lambdas below by their methods' positions (22, 25).
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21;
-        internal void StartMoveUp() { global::System.Action arrived = () => enabled = false; arrived(); }
+        internal void StartMoveUp() { ringTop.SetActive(true); ringBottom.SetActive(false); moveRoutine = StartCoroutine(MoveRoutine(() => { global::FSMUtility.SendEventToGameObject(global::HeroController.instance.gameObject, "RING DROP IMPACT", false); Stopped(); isOnRing = false; })); }
         private byte _member22, _member23;
-        internal void StartMoveDown() { global::System.Action arrived = () => enabled = false; arrived(); }
+        internal void StartMoveDown() { ringTop.SetActive(false); ringBottom.SetActive(true); moveRoutine = StartCoroutine(MoveRoutine(() => { Stopped(); isOnRing = false; })); }
  
-        public void HeroOnRing() { }
-        public void HeroOffRing() { }
-        internal void Stopped() { }
+        public void HeroOnRing() { camLockOnRing.SetActive(true); if (moveRoutine != null) { StopCoroutine(moveRoutine); moveRoutine = null; } isOnRing = true; }
+        public void HeroOffRing() { camLockOnRing.SetActive(false); if (moveRoutine != null) { StopCoroutine(moveRoutine); moveRoutine = null; } isOnRing = false; }
+        internal void Stopped() { camLockOnRing.SetActive(false); gameObject.SetActive(true); }
         private global::UnityEngine.Coroutine moveRoutine;
         private bool isInDelay;
-        private global::System.Collections.IEnumerator MoveRoutine(global::System.Action onEnd) { yield return this; }
+        private global::System.Collections.IEnumerator MoveRoutine(global::System.Action onEnd) { yield return null; onEnd(); moveRoutine = null; }
         private bool isOnRing;
         private bool isRingActivated;
         private global::UnityEngine.GameObject camLockOnRing;
+        private global::UnityEngine.GameObject ringTop;
+        private global::UnityEngine.GameObject ringBottom;
 }
 public class GameCameras : global::UnityEngine.MonoBehaviour { 
         public void SetMainCameraActive(bool p0) { }
@@ -1160,8 +1170,9 @@ public class NPCControlBase : InteractableBase {
         protected virtual void OnEndDialogue() { }
 }
 public class CameraFade : global::UnityEngine.MonoBehaviour { 
-        public void DrawGUI() { }
+        public void DrawGUI() { if (currentScreenOverlayColor.a > 0f) global::UnityEngine.GUI.Label(new global::UnityEngine.Rect(0f, 0f, global::UnityEngine.Screen.width, global::UnityEngine.Screen.height), fadeTexture, global::UnityEngine.GUIStyle.none); }
         private global::UnityEngine.Color currentScreenOverlayColor;
+        private global::UnityEngine.Texture fadeTexture;
 }
 public class PlayMakerNPC : NPCControlBase {
         // The game's compiler names this method's generated types by its position among the members.
@@ -1288,10 +1299,9 @@ public class HeroItemsState {
 public class ManualLift : global::UnityEngine.MonoBehaviour { 
         public void Awake() { }
         public void SetStartPos() { }
-        private global::System.Collections.IEnumerator Start() { yield return null; global::HeroController.instance.heroInPosition += OnHeroInPosition; }
+        private global::System.Collections.IEnumerator Start() { global::HeroController.HeroInPosition handler = null; handler = forceDirect => { global::HeroController.instance.heroInPosition -= handler; SetStartPos(); }; global::HeroController.instance.heroInPosition += handler; return null; }
         private global::SimpleButton buttonLeft;
         private global::SimpleButton buttonRight;
-        private void OnHeroInPosition(bool forceDirect) { global::HeroController.instance.heroInPosition -= OnHeroInPosition; }
 }
 public class HeroPlatformCollisionSplit : global::UnityEngine.MonoBehaviour { 
         public void Start() { }
@@ -1364,7 +1374,7 @@ public class HarpoonRingSlideLock : global::UnityEngine.MonoBehaviour {
         private global::UnlockablePropBase[] unlockables;
 }
 public class LiftControl : global::UnityEngine.MonoBehaviour { 
-        public global::System.Collections.IEnumerator MoveRoutine() { yield return this; }
+        public global::System.Collections.IEnumerator MoveRoutine() { var camera = global::GameCameras.SilentInstance.cameraController; camera.SetMode(global::CameraController.CameraMode.LOCKED); yield return null; camera.SetMode(global::CameraController.CameraMode.FOLLOWING); enabled = true; }
 }
 public class StatusVignette : global::UnityEngine.MonoBehaviour { 
         public static void AddStatus(object p0) { }
@@ -1532,17 +1542,18 @@ public class SlideSurface : global::UnityEngine.MonoBehaviour {
         private bool isHeroInside;
         private float jumpGraceTimeLeft;
         private static global::System.Collections.Generic.List<global::SlideSurface> _slideSurfaces;
-        internal void Cancel() { }
+        internal void Cancel() { hc.RegainControl(); hc.StartAnimationControl(); hc.AffectedByGravity(true); slideCollider.enabled = true; isHeroAttached = false; }
+        private global::UnityEngine.Behaviour slideCollider;
         public virtual void HeroNotInside() { }
         internal void OnTriggerEnter2D(global::UnityEngine.Collider2D collision) { }
-        internal void OnTriggerStay2D(global::UnityEngine.Collider2D collision) { }
+        internal void OnTriggerStay2D(global::UnityEngine.Collider2D collision) { if (isHeroAttached) return; hc.RelinquishControl(); hc.StopAnimationControl(); isHeroAttached = true; }
         internal void OnTriggerExit2D(global::UnityEngine.Collider2D collision) { }
         internal void Update() { }
         internal void FixedUpdate() { }
         internal void OnHeroInterrupted() { }
         internal void OnAnimationCompleted() { }
         internal void Detach() { }
-        internal void JumpOff() { }
+        internal void JumpOff() { hc.RelinquishControl(); hc.StopAnimationControl(); isHeroAttached = false; }
         internal void OnEnable() { }
         internal void OnDisable() { }
         internal void OnDestroy() { }
@@ -1554,7 +1565,7 @@ public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour {
         public static bool IsActive;
         public void OkButtonClicked() { }
         public void Hide() { }
-        public virtual void ShowInternal(global::System.Action onOk) { }
+        public virtual void ShowInternal(global::System.Action onOk) { global::HeroController.instance.AddInputBlocker(this); okButtonCallback = () => { onOk?.Invoke(); Hide(); }; isActive = true; }
         public virtual void OnDestroy() { }
         private global::System.Action okButtonCallback;
         private bool isActive;
@@ -1562,8 +1573,10 @@ public class GenericMessageCanvas : global::UnityEngine.MonoBehaviour {
 public class HeroLockState : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmState State;
         public global::HutongGames.PlayMaker.Fsm Fsm;
-        public void Add() { }
-        public void Remove() { }
+        public global::GlobalEnums.HeroLockStates lockStates;
+        public bool keepLocked;
+        public void Add() { var hero = global::HeroController.instance; hero.RemoveLockStates(lockStates); hero.AddLockStates(lockStates); }
+        public void Remove() { var hero = global::HeroController.instance; hero.RemoveLockStates(lockStates); if (keepLocked) hero.AddLockStates(lockStates); }
 }
 public class CollectableItem : global::UnityEngine.MonoBehaviour { 
         public int CollectedAmount { get; set; }
@@ -1675,8 +1688,7 @@ public class SceneTeleportMap : global::UnityEngine.MonoBehaviour {
 public class SpawnStagMenu : global::UnityEngine.MonoBehaviour { 
         public void SendEvent() { }
         public void OnDestroy() { }
-        private global::System.Collections.IEnumerator Start() { yield return null; global::HeroController.instance.heroInPosition += OnHeroInPosition; }
-        private void OnHeroInPosition(bool forceDirect) { global::HeroController.instance.heroInPosition -= OnHeroInPosition; }
+        private global::System.Collections.IEnumerator Start() { global::HeroController.HeroInPosition handler = null; handler = forceDirect => { global::HeroController.instance.heroInPosition -= handler; SendEvent(); }; global::HeroController.instance.heroInPosition += handler; return null; }
 }
 public class CustomSceneManager : global::UnityEngine.MonoBehaviour {
         // The game's compiler names this method's generated types by its position among the members.
@@ -1811,10 +1823,10 @@ public class FastTravelMapButtonBase<T> : global::UnityEngine.MonoBehaviour {
 public class TubeTravelMapButton : global::FastTravelMapButtonBase<global::GlobalEnums.TubeTravelLocations> { }
 public class ObjectPool : global::UnityEngine.MonoBehaviour { 
         public static void Recycle(global::UnityEngine.GameObject p0) { }
-        public void Spawn() { }
-        public void RecycleProcess(global::UnityEngine.GameObject obj) { }
-        private static void ActivateSpawningObject() { }
-        public virtual global::UnityEngine.GameObject Spawn(global::UnityEngine.GameObject prefab, global::UnityEngine.Transform p1, global::UnityEngine.Vector3 p2, global::UnityEngine.Quaternion p3, bool p4) { return default; }
+        public void RecycleProcess(global::UnityEngine.GameObject obj) { obj.SetActive(false); }
+        private static void ActivateSpawningObject(global::UnityEngine.GameObject obj, bool activeRecycler) { obj.SetActive(true); }
+        public static global::UnityEngine.GameObject Spawn(global::UnityEngine.GameObject prefab, global::UnityEngine.Transform parent, global::UnityEngine.Vector3 position, global::UnityEngine.Quaternion rotation, bool stealActiveSpawned) { global::UnityEngine.GameObject result; if (pooled.TryGetValue(prefab, out var stack) && stack.Count > 0) { result = stack.Pop(); ActivateSpawningObject(result, true); } else { result = global::UnityEngine.Object.Instantiate(prefab, position, rotation, parent); ActivateSpawningObject(result, false); } return result; }
+        private static readonly global::System.Collections.Generic.Dictionary<global::UnityEngine.GameObject, global::System.Collections.Generic.Stack<global::UnityEngine.GameObject>> pooled = new global::System.Collections.Generic.Dictionary<global::UnityEngine.GameObject, global::System.Collections.Generic.Stack<global::UnityEngine.GameObject>>();
 }
 /// <summary>The hero's invincibility sources: invincible while any is held.</summary>
 public static class HeroInvincibilitySource {
@@ -1869,7 +1881,9 @@ public class HeroNailImbuement : global::UnityEngine.Component {
 public class ScreenFlashLifeblood : global::HutongGames.PlayMaker.FsmStateAction { public override void OnEnter() { } }
 public class DialogueYesNoBox : global::UnityEngine.MonoBehaviour { 
         private object _instance;
-        public object InactiveYesText { get; set; }
+        public object InactiveYesText { get => global::CurrencyManager.GetCurrencyAmount(global::CurrencyType.Money) < cost ? inactiveYesText : null; set => inactiveYesText = value; }
+        private object inactiveYesText;
+        private int cost;
         private global::System.Collections.IEnumerator Open() { yield return this; }
         public void ForceClose() { }
 }

@@ -78,6 +78,8 @@ namespace GlobalEnums { public enum InteractPriority {
 namespace GlobalEnums { public enum AttackTypes { } }
 namespace GlobalEnums { public enum UIState { 
         MAIN_MENU,
+        LOADING,
+        CUTSCENE,
         PAUSED,
         PLAYING,
 } }

@@ -115,8 +115,8 @@ namespace InControl { public class UnityInputDeviceManager : global::UnityEngine
         private void DetachDevices() { }
         public virtual void QueryJoystickInfo() { }
         public virtual void DetectJoystickDevice(string unityJoystickName) { }
-        private void Update() { }
-        private void ReloadDevices() { }
+        private void Update() { if (joystickNames != null && devices != null && joystickNames.Length != devices.Count) DetachDevices(); }
+        private void ReloadDevices() { DetachDevices(); QueryJoystickInfo(); }
 } }
 namespace InControl { public class InputControl : global::InControl.OneAxisInputControl { 
         public global::InControl.InputControlType Target;

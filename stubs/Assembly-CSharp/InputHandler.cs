@@ -28,6 +28,6 @@ public class InputHandler : MonoBehaviour
         public global::GlobalEnums.SkipPromptMode SkipMode { get; set; }
         public void ControllerAttached(global::InControl.InputDevice inputDevice) { }
         public void ControllerActivated(global::InControl.InputDevice inputDevice) { }
-        public void StartUIInput() { }
-        public void StopUIInput() { }
+        public void StartUIInput() { var ui = global::UIManager.instance; global::UnityEngine.EventSystems.EventSystem.current.sendNavigationEvents = true; ui.inputModule.allowMouseInput = true; }
+        public void StopUIInput() { var ui = global::UIManager.instance; global::UnityEngine.EventSystems.EventSystem.current.sendNavigationEvents = false; ui.inputModule.allowMouseInput = false; }
 }

@@ -357,9 +357,9 @@ public class AccelerateToY : global::HutongGames.PlayMaker.FsmStateAction {
         
         public global::HutongGames.PlayMaker.FsmFloat targetSpeed;
         private global::UnityEngine.Rigidbody2D rb2d;
-        private void DoAccelerate() { }
-        public override void OnEnter() { }
-        public override void OnFixedUpdate() { }
+        private void DoAccelerate() { if (rb2d != null) rb2d.linearVelocity = new global::UnityEngine.Vector2(rb2d.linearVelocity.x, targetSpeed.Value); }
+        public override void OnEnter() { rb2d = Fsm.GameObject.GetComponent<global::UnityEngine.Rigidbody2D>(); DoAccelerate(); }
+        public override void OnFixedUpdate() { DoAccelerate(); }
 }
 public class DistanceFly : global::HutongGames.PlayMaker.FsmStateAction { 
         private global::UnityEngine.GameObject self;

@@ -38,5 +38,6 @@ public class PlayMakerGlobals : global::UnityEngine.ScriptableObject {
         public global::HutongGames.PlayMaker.FsmVariables Variables;
 }
 public class PlayMakerTriggerStay2D : global::UnityEngine.MonoBehaviour { 
-        public virtual void OnTriggerStay2D() { }
+        public global::HutongGames.PlayMaker.Fsm fsm;
+        public virtual void OnTriggerStay2D(global::UnityEngine.Collider2D other) { if (fsm != null) fsm.OnTriggerStay2D(other); }
 }

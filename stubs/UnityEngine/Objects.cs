@@ -41,6 +41,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { T copy = (T)Clone(original, null); Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform; if (t) { t.position = position; t.rotation = rotation; } return copy; }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object { T copy = Instantiate(original, position, rotation); if (parent != null) ((copy as GameObject)?.transform ?? (copy as Component)?.transform)?.SetParent(parent); return copy; }
         public static Object Instantiate(Object original) => Clone(original, null);
         static Object Clone(Object original, Transform parent)
         {
@@ -69,7 +70,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         static bool Active(Object o) => o is GameObject g ? g.activeInHierarchy : o is Component c ? c.gameObject.activeInHierarchy : true;
-            public static global::UnityEngine.GameObject Instantiate(global::UnityEngine.GameObject p0, global::UnityEngine.Vector3 p1, global::UnityEngine.Quaternion p2, global::UnityEngine.Transform p3) { return default; }
     }
 
     public class GameObject : Object
