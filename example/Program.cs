@@ -39,7 +39,7 @@ namespace Cyrorix.Silksong.Example
         private static int Main(string[] args)
         {
             int frames = 10;
-            bool behindGate = false, title = false;
+            bool behindGate = false, title = false, gameplay = false;
             var presses = new Dictionary<int, List<KeyCode>>();
             var clicks = new Dictionary<int, List<string>>();
             var pads = new List<int>();
@@ -50,6 +50,7 @@ namespace Cyrorix.Silksong.Example
                     case "--frames": frames = int.Parse(args[++i]); break;
                     case "--behind-gate": behindGate = true; break;
                     case "--title": title = true; break;
+                    case "--gameplay": gameplay = true; break;
                     case "--pads": foreach (string frame in args[++i].Split(',')) pads.Add(int.Parse(frame)); break;
                     case "--keys":
                         foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -72,12 +73,13 @@ namespace Cyrorix.Silksong.Example
                         }
                         break;
                     default:
-                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--behind-gate]");
+                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--pads FRAME,...] [--behind-gate] [--title] [--gameplay]");
                         return 2;
                 }
             }
 
             if (title) ShowTitleMenu();
+            if (gameplay) EnterGameplay();
 
             // The loader's part: one GameObject kept across scenes, with the plug-in on it.
             var host = new GameObject("BepInEx_Manager");
@@ -145,6 +147,28 @@ namespace Cyrorix.Silksong.Example
             ui.menuState = GlobalEnums.MainMenuState.MAIN_MENU;
             InControl.InputManager.IsSetup = true;
             Console.WriteLine("[host] title menu shown.");
+        }
+
+        /// <summary>
+        /// Stands for the game playing a room: a gameplay scene is loaded and active, the manager
+        /// has finished entering it, and the hero, its player data, the input handler and the tool
+        /// manager exist, as the plug-in's lobby needs before it binds a campaign.
+        /// </summary>
+        private static void EnterGameplay()
+        {
+            UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+            var game = new GameObject("_GameManager").AddComponent<GameManager>();
+            GameManager.UnsafeInstance = GameManager.instance = game;
+            game.GameState = GlobalEnums.GameState.PLAYING;
+            game.HasFinishedEnteringScene = true;
+            game.inputHandler = game.gameObject.AddComponent<InputHandler>();
+            game.inputHandler.inputActions = new HeroActions();
+            var hero = new GameObject("Hero_Hornet").AddComponent<HeroController>();
+            HeroController.UnsafeInstance = HeroController.instance = hero;
+            hero.playerData = game.playerData = PlayerData.instance = new PlayerData();
+            ManagerSingleton<ToolItemManager>.UnsafeInstance = new GameObject("ToolItemManager").AddComponent<ToolItemManager>();
+            InControl.InputManager.IsSetup = true;
+            Console.WriteLine("[host] gameplay room Tut_01 entered.");
         }
 
         /// <summary>

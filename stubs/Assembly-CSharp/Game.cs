@@ -91,7 +91,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void AddInputBlocker(object blocker) { }
         public void RemoveInputBlocker(object blocker) { }
         public void StopAnimationControl() { }
-        public void RegainControl(bool p0) { }
+        public void RegainControl(bool p0) { global::InteractManager.BlockingInteractable = null; acceptingInput = true; }
         public void AddFrost(float p0) { }
         public void SetWalkZone(bool p0) { }
         public void RecoilDown() { }
@@ -122,10 +122,10 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void SetDamageMode(object p0) { }
         public bool IsShamanCrestEquipped() { return default; }
         public void SetHeroParent(global::UnityEngine.Transform p0) { }
-        public void TakeDamage(global::UnityEngine.GameObject go, global::GlobalEnums.CollisionSide p1, int damageAmount, global::GlobalEnums.HazardType hazardType, object p4, bool p5) { }
+        public void TakeDamage(global::UnityEngine.GameObject go, global::GlobalEnums.CollisionSide p1, int damageAmount, global::GlobalEnums.HazardType hazardType, object p4, bool p5) { if (!CanTakeDamage() || global::HeroInvincibilitySource.IsActive) return; playerData.health -= damageAmount; }
         public bool IsLavaBellActive() { return default; }
         public void UseLavaBell() { }
-        public bool CanTakeDamage() { return default; }
+        public bool CanTakeDamage() { return playerData != null && playerData.health > 0; }
         public void IgnoreInput() { }
         public void ExitUpdraft() { }
         public void EnterUpdraft(float p0) { }
@@ -144,7 +144,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public bool controlReqlinquished;
         
         public int AnimationControlVersion;
-        public global::HeroControllerStates cState;
+        public global::HeroControllerStates cState = new global::HeroControllerStates();
         public global::UnityEngine.Rigidbody2D Body;
         public global::GlobalEnums.ActorStates hero_state;
         public bool acceptingInput;
@@ -218,8 +218,9 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         private global::PlayMakerFSM umbrellaFSM;
         private global::PlayMakerFSM mantleFSM;
         private global::PlayMakerFSM superJumpFSM;
-        private class DeathTypes { }
-        private global::System.Collections.IEnumerator Die() { return default; }
+        private enum DeathTypes { Normal, Frost }
+        private global::UnityEngine.GameObject heroDeathPrefab, heroDeathCursedPrefab, heroDeathNonLethalPrefab, heroDeathMemoryPrefab, heroDeathFrostPrefab, spikeDeathPrefab, acidDeathPrefab, lavaDeathPrefab, coalDeathPrefab, zapDeathPrefab, sinkDeathPrefab, steamDeathPrefab, coalSpikeDeathPrefab;
+        private global::System.Collections.IEnumerator Die(bool nonLethal, DeathTypes deathType) { playerData.health = 0; yield return null; }
         private global::UnityEngine.Collider2D col2d;
         private void SendHeroInPosition() { global::GameCameras.SilentInstance.cameraController.ResetStartTimer(); heroInPosition?.Invoke(false); }
         private void FinishedEnteringScene() { global::InteractManager.SetEnabledDelay(0.5f); if (sceneEntryGate != null && sceneEntryGate.respawnMarker != null) playerData.SetHazardRespawn(sceneEntryGate.respawnMarker); else playerData.SetHazardRespawn(transform.position, true); }
@@ -369,7 +370,7 @@ public class HeroActions : global::InControl.PlayerActionSet {
         public global::InControl.PlayerAction RsRight;
         public global::InControl.PlayerAction RsUp;
         public global::InControl.PlayerAction RsDown;
-        public global::System.Collections.Generic.List<global::InControl.InputDevice> ExcludeDevices;
+        public global::System.Collections.Generic.List<global::InControl.InputDevice> ExcludeDevices = new global::System.Collections.Generic.List<global::InControl.InputDevice>();
         public global::InControl.PlayerAction MenuSubmit;
         public global::InControl.PlayerAction MenuCancel;
         public global::InControl.PlayerAction MenuSuper;
@@ -622,7 +623,8 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public event global::GameManager.EnterSceneEvent OnFinishedEnteringScene;
         public float GetImplicitCinematicVolume() { return default; }
         public void BeginSceneTransition(object p0) { }
-        public bool IsGameplayScene() { return default; }
+        // A gameplay scene is any loaded scene the manager plays or pauses in; menus and cutscenes are not.
+        public bool IsGameplayScene() { return GameState == global::GlobalEnums.GameState.PLAYING || GameState == global::GlobalEnums.GameState.PAUSED; }
         public void SetState(global::GlobalEnums.GameState p0) { }
         public void FadeSceneIn() { }
         public static string GetFormattedMapZoneStringV2(object p0) { return default; }
@@ -701,6 +703,7 @@ public class HealthManager : global::UnityEngine.MonoBehaviour {
         private bool damageOverride;
         private float evasionByHitRemaining;
         private global::TagDamageTaker tagDamageTaker;
+        private bool immuneToNailAttacks, immuneToExplosions, immuneToBeams, immuneToHunterWeapon, immuneToCoal, immuneToTraps, immuneToWater, immuneToSpikes, immuneToLava;
 }
 public class DamageEnemies : global::UnityEngine.MonoBehaviour { 
         public float GetDirection() { return default; }
@@ -726,7 +729,7 @@ public class CinematicPlayer : global::UnityEngine.MonoBehaviour {
         private byte _member0, _member1, _member2, _member3, _member4, _member5, _member6, _member7, _member8, _member9, _member10, _member11, _member12, _member13, _member14, _member15, _member16, _member17, _member18, _member19, _member20, _member21, _member22, _member23, _member24, _member25, _member26, _member27, _member28, _member29, _member30, _member31, _member32, _member33, _member34, _member35, _member36, _member37, _member38, _member39, _member40, _member41, _member42, _member43, _member44, _member45, _member46, _member47, _member48, _member49, _member50, _member51, _member52, _member53, _member54, _member55, _member56, _member57, _member58, _member59, _member60, _member61, _member62, _member63, _member64, _member65, _member66;
         public global::System.Collections.IEnumerator Skip() { yield return this; }
         private byte _member67, _member68, _member69;
-        public global::System.Collections.IEnumerator StartVideo() { global::UnityEngine.Video.VideoPlayer unityVideo = GetComponent<global::UnityEngine.Video.VideoPlayer>(); bool wasSendingEvent = unityVideo != null && unityVideo.sendFrameReadyEvents; if (unityVideo != null) { unityVideo.sendFrameReadyEvents = true; unityVideo.frameReady += UnityVideoOnframeReady; } global::GameCameras.SilentInstance.OnCinematicBegin(); gm.SetState(global::GlobalEnums.GameState.CUTSCENE); yield return null; global::GameCameras.SilentInstance.OnCinematicBegin(); void UnityVideoOnframeReady(global::UnityEngine.Video.VideoPlayer source, long frameIdx) { unityVideo.frameReady -= UnityVideoOnframeReady; unityVideo.sendFrameReadyEvents = wasSendingEvent; } }
+        public global::System.Collections.IEnumerator StartVideo() { global::UnityEngine.Video.VideoPlayer unityVideo = GetComponent<global::UnityEngine.Video.VideoPlayer>(); bool wasSendingEvent = unityVideo != null && unityVideo.sendFrameReadyEvents; if (unityVideo != null) { unityVideo.sendFrameReadyEvents = true; unityVideo.frameReady += UnityVideoOnframeReady; } global::GameCameras.SilentInstance.OnCinematicBegin(); gm.SetState(global::GlobalEnums.GameState.CUTSCENE); yield return null; global::GameCameras.SilentInstance.OnCinematicBegin(); if (unityVideo != null && !wasSendingEvent) unityVideo.sendFrameReadyEvents = false; void UnityVideoOnframeReady(global::UnityEngine.Video.VideoPlayer source, long frameIdx) { unityVideo.frameReady -= UnityVideoOnframeReady; unityVideo.sendFrameReadyEvents = wasSendingEvent; } }
         private byte _member70, _member71, _member72, _member73, _member74;
         private void FinishVideo() { global::GameCameras.SilentInstance.OnCinematicEnd(); if (loadingLevel) { global::System.Action end = End; global::UIManager.instance.HideCutscenePrompt(false, end); } else End(); void End() { enabled = false; } }
         private global::System.Collections.IEnumerator FinishInGameVideo() { gm.SetState(global::GlobalEnums.GameState.PLAYING); gm.inputHandler.StartAcceptingInput(); global::EventRegister.SendEvent(0, null); RestoreScreen(); global::UIManager.instance.HideCutscenePrompt(true, null); gm.inputHandler.SetSkipMode(global::GlobalEnums.SkipPromptMode.NOT_SKIPPABLE); global::GameCameras.SilentInstance.SetMainCameraActive(true); masterSnapshot.TransitionTo(0f); yield return null; gm.SetState(global::GlobalEnums.GameState.PLAYING); global::GameCameras.SilentInstance.OnCinematicEnd(); }
@@ -774,7 +777,7 @@ public class TransitionPoint : InteractableBase {
         public string targetScene;
         public string entryPoint;
         public global::UnityEngine.Vector2 entryOffset;
-        internal void TryDoTransition(global::UnityEngine.Collider2D other, global::UnityEngine.Collider2D heroCollider) { }
+        internal void TryDoTransition(global::UnityEngine.Collider2D heroCollider) { }
         public global::UnityEngine.Events.UnityEvent enterEvent = new global::UnityEngine.Events.UnityEvent();
         private global::PlayMakerFSM doorFsm;
         private LoadInfo loadInfo;
@@ -821,7 +824,7 @@ public class SimpleButton : global::UnityEngine.MonoBehaviour {
         public void OnTriggerExited(global::UnityEngine.Collider2D other) { }
         public bool IsDepressed;
         public global::System.Action<bool> DepressedChange;
-        private void SetDepressed() { }
+        private void SetDepressed(bool value) { isDepressed = IsDepressed = value; DepressedChange?.Invoke(value); }
         private global::TriggerEnterEvent trigger;
         private bool isDepressed;
         private bool isLocked;
@@ -839,8 +842,8 @@ public class BouncePod : global::UnityEngine.MonoBehaviour {
         public virtual void OnDisable() { }
         private static int _lastAttackCount;
         private static global::BouncePod _currentBouncer;
-        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedBounceHits;
-        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedInertHits;
+        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedBounceHits = new global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)>();
+        private static global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)> _queuedInertHits = new global::System.Collections.Generic.List<(global::BouncePod, global::HitInstance)>();
         private bool doingBouncePull;
         private global::System.Collections.Generic.Stack<global::UnityEngine.Coroutine> bouncePullRoutines;
         public global::IHitResponder.HitResponse Hit(global::HitInstance damageInstance) { return default; }
