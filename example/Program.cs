@@ -128,6 +128,14 @@ namespace Cyrorix.Silksong.Example
                 Console.WriteLine($"[host] frame {frame}: {GUI.Drawn.Count} drawn");
                 foreach (string line in GUI.Drawn.Distinct()) Console.WriteLine("    " + line);
             }
+            // The hooks the bound campaign installed, as the plug-in listed them.
+            string manifest = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Cyrorix-Reports", "Cyrorix-native-hooks.txt");
+            if (System.IO.File.Exists(manifest))
+            {
+                string[] hooks = System.IO.File.ReadAllLines(manifest);
+                Console.WriteLine($"[host] {manifest}: {hooks.Length - 2} hooks installed");
+                foreach (string line in hooks.Take(4)) Console.WriteLine("    " + line);
+            }
             return 0;
         }
 
@@ -165,8 +173,15 @@ namespace Cyrorix.Silksong.Example
             game.inputHandler.inputActions = new HeroActions();
             var hero = new GameObject("Hero_Hornet").AddComponent<HeroController>();
             HeroController.UnsafeInstance = HeroController.instance = hero;
-            hero.playerData = game.playerData = PlayerData.instance = new PlayerData();
+            hero.playerData = game.playerData = PlayerData.instance = new PlayerData { CurrentMaxHealth = 5, health = 5 };
+            hero.isHeroInPosition = true;
+            hero.Body = hero.gameObject.AddComponent<Rigidbody2D>();
+            hero.Body.simulated = hero.cState.onGround = true;
             ManagerSingleton<ToolItemManager>.UnsafeInstance = new GameObject("ToolItemManager").AddComponent<ToolItemManager>();
+            var cameras = new GameObject("_GameCameras").AddComponent<GameCameras>();
+            GameCameras.SilentInstance = cameras;
+            cameras.cameraController = cameras.gameObject.AddComponent<CameraController>();
+            HudCanvas.IsVisible = true;
             InControl.InputManager.IsSetup = true;
             Console.WriteLine("[host] gameplay room Tut_01 entered.");
         }

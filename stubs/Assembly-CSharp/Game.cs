@@ -1544,7 +1544,7 @@ public class SlideSurface : global::UnityEngine.MonoBehaviour {
         private bool isHeroAttached;
         private bool isHeroInside;
         private float jumpGraceTimeLeft;
-        private static global::System.Collections.Generic.List<global::SlideSurface> _slideSurfaces;
+        private static global::System.Collections.Generic.List<global::SlideSurface> _slideSurfaces = new global::System.Collections.Generic.List<global::SlideSurface>();
         internal void Cancel() { hc.RegainControl(); hc.StartAnimationControl(); hc.AffectedByGravity(true); slideCollider.enabled = true; isHeroAttached = false; }
         private global::UnityEngine.Behaviour slideCollider;
         public virtual void HeroNotInside() { }
