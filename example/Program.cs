@@ -128,6 +128,10 @@ namespace Cyrorix.Silksong.Example
                 Console.WriteLine($"[host] frame {frame}: {GUI.Drawn.Count} drawn");
                 foreach (string line in GUI.Drawn.Distinct()) Console.WriteLine("    " + line);
             }
+            var patched = HarmonyLib.Harmony.GetAllPatchedMethods().ToList();
+            Console.WriteLine($"[host] methods patched by the plug-in: {patched.Count}");
+            foreach (var method in patched.Where(m => m.DeclaringType?.DeclaringType == typeof(MenuSelectable) || m.Name == "Process"))
+                Console.WriteLine($"    {method.DeclaringType.FullName} :: {method.Name}");
             // The hooks the bound campaign installed, as the plug-in listed them.
             string manifest = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Cyrorix-Reports", "Cyrorix-native-hooks.txt");
             if (System.IO.File.Exists(manifest))
@@ -154,7 +158,18 @@ namespace Cyrorix.Silksong.Example
             ui.uiState = GlobalEnums.UIState.MAIN_MENU;
             ui.menuState = GlobalEnums.MainMenuState.MAIN_MENU;
             InControl.InputManager.IsSetup = true;
+            AddEventSystem();
             Console.WriteLine("[host] title menu shown.");
+        }
+
+        /// <summary>The game's event system with its input module, which the menus read.</summary>
+        private static void AddEventSystem()
+        {
+            if (UnityEngine.EventSystems.EventSystem.current) return;
+            var events = new GameObject("EventSystem");
+            UnityEngine.Object.DontDestroyOnLoad(events);
+            events.AddComponent<UnityEngine.EventSystems.StandaloneInputModule>();
+            events.AddComponent<UnityEngine.EventSystems.EventSystem>();
         }
 
         /// <summary>
@@ -182,6 +197,7 @@ namespace Cyrorix.Silksong.Example
             GameCameras.SilentInstance = cameras;
             cameras.cameraController = cameras.gameObject.AddComponent<CameraController>();
             HudCanvas.IsVisible = true;
+            AddEventSystem();
             InControl.InputManager.IsSetup = true;
             Console.WriteLine("[host] gameplay room Tut_01 entered.");
         }
@@ -197,6 +213,9 @@ namespace Cyrorix.Silksong.Example
             var profiles = (Array)reviewed.GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             type.GetField("gameBuild", Private).SetValue(plugin, profiles.GetValue(0));
             type.GetField("buildNotice", Private).SetValue(plugin, null);
+            // The loader enables an accepted plug-in: OnEnable now guards the title menu.
+            plugin.enabled = false;
+            plugin.enabled = true;
             type.GetMethod("CreateSession", Private).Invoke(plugin, null);
             object session = type.GetField("session", Private).GetValue(plugin);
             Console.WriteLine(session == null

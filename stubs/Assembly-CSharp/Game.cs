@@ -2057,7 +2057,8 @@ public class FunctionCall : global::UnityEngine.MonoBehaviour {
         public global::HutongGames.PlayMaker.FsmObject ObjectParameter;
 }
 public class MenuSelectable : global::UnityEngine.MonoBehaviour {
-        private global::System.Collections.IEnumerator ValidateDeselect() { yield return this; }
+        private global::System.Collections.IEnumerator ValidateDeselect() { var input = global::GameManager.instance.inputHandler; yield return null; while (!input.acceptingInput) yield return null; if (input.acceptingInput && global::UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject == gameObject) deselected = true; }
+        private bool deselected;
 }
 public class MenuAudioController : global::UnityEngine.MonoBehaviour { 
         public void PlaySelect() { }
