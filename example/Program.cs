@@ -40,6 +40,7 @@ namespace Cyrorix.Silksong.Example
         {
             int frames = 10;
             bool behindGate = false, title = false, gameplay = false;
+            string experimental = null;
             var presses = new Dictionary<int, List<KeyCode>>();
             var clicks = new Dictionary<int, List<string>>();
             var pads = new List<int>();
@@ -51,6 +52,7 @@ namespace Cyrorix.Silksong.Example
                     case "--behind-gate": behindGate = true; break;
                     case "--title": title = true; break;
                     case "--gameplay": gameplay = true; break;
+                    case "--experimental": experimental = args[++i]; break;
                     case "--pads": foreach (string frame in args[++i].Split(',')) pads.Add(int.Parse(frame)); break;
                     case "--keys":
                         foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -73,7 +75,7 @@ namespace Cyrorix.Silksong.Example
                         }
                         break;
                     default:
-                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--pads FRAME,...] [--behind-gate] [--title] [--gameplay]");
+                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--pads FRAME,...] [--behind-gate [--experimental VERSION]] [--title] [--gameplay]");
                         return 2;
                 }
             }
@@ -88,7 +90,7 @@ namespace Cyrorix.Silksong.Example
             Console.WriteLine("[host] Plugin added; Awake and OnEnable ran.");
             PrintLog();
 
-            if (behindGate) EnterBehindGate(plugin);
+            if (behindGate) EnterBehindGate(plugin, experimental);
             PrintLog();
 
             var released = new List<KeyCode>();
@@ -132,6 +134,10 @@ namespace Cyrorix.Silksong.Example
             Console.WriteLine($"[host] methods patched by the plug-in: {patched.Count}");
             foreach (var method in patched.Where(m => m.DeclaringType?.DeclaringType == typeof(MenuSelectable) || m.Name == "Process"))
                 Console.WriteLine($"    {method.DeclaringType.FullName} :: {method.Name}");
+            if (title) Console.WriteLine($"[host] title menu screen: {UIManager.instance.menuState}");
+            string reports = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Cyrorix-Reports");
+            if (System.IO.Directory.Exists(reports))
+                Console.WriteLine("[host] Cyrorix-Reports: " + string.Join(", ", System.IO.Directory.GetFiles(reports).Select(System.IO.Path.GetFileName).OrderBy(n => n)));
             // The hooks the bound campaign installed, as the plug-in listed them.
             string manifest = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Cyrorix-Reports", "Cyrorix-native-hooks.txt");
             if (System.IO.File.Exists(manifest))
@@ -206,13 +212,21 @@ namespace Cyrorix.Silksong.Example
         /// Hands the refused plug-in the reviewed profile and calls its CreateSession; true when a
         /// LocalSession was created. Without one the plug-in keeps its fallback menu.
         /// </summary>
-        private static bool EnterBehindGate(Plugin plugin)
+        private static bool EnterBehindGate(Plugin plugin, string experimental)
         {
             var type = typeof(Plugin);
             var reviewed = type.Assembly.GetType("Cyrorix.Silksong.Core.ReviewedBuilds", true);
             var profiles = (Array)reviewed.GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             type.GetField("gameBuild", Private).SetValue(plugin, profiles.GetValue(0));
             type.GetField("buildNotice", Private).SetValue(plugin, null);
+            if (experimental != null)
+            {
+                // As Awake does when the content hashes show an equivalent build: the detected
+                // version runs on the reviewed profile, with the advisory on the title menu.
+                string reviewedVersion = (string)profiles.GetValue(0).GetType().GetField("Version", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).GetValue(profiles.GetValue(0));
+                type.GetField("experimentalVersion", Private).SetValue(plugin, experimental);
+                type.GetField("experimentalNotice", Private).SetValue(plugin, new UI.GameVersionNotice(experimental, reviewedVersion));
+            }
             // The loader enables an accepted plug-in: OnEnable now guards the title menu.
             plugin.enabled = false;
             plugin.enabled = true;

@@ -175,7 +175,7 @@ public class HeroController : global::UnityEngine.MonoBehaviour {
         public void CocoonBroken() { }
         public void SetupDeliveryItems() { }
         public void TickDeliveryItems() { }
-        public global::System.Collections.Generic.IEnumerable<global::HeroController.DeliveryTimer> GetDeliveryTimers() { return default; }
+        public global::System.Collections.Generic.IEnumerable<global::HeroController.DeliveryTimer> GetDeliveryTimers() { return global::System.Linq.Enumerable.Empty<global::HeroController.DeliveryTimer>(); }
         public void SpawnDeliveryItemEffect() { }
         public void RemoveDeliveryItemEffect() { }
         public global::System.Collections.Generic.List<global::HeroController.DeliveryTimer> currentTimedDeliveries = new global::System.Collections.Generic.List<global::HeroController.DeliveryTimer>();
@@ -1027,7 +1027,7 @@ public class ToolItemManager : global::UnityEngine.MonoBehaviour {
         public static void SetEquippedCrest(string p0) { }
         public static void SendEquippedChangedEvent(bool force) { }
         public static void SetEquippedTools(object p0, global::System.Collections.Generic.List<string> p1) { }
-        public static global::ToolCrest[] GetAllCrests() { return default; }
+        public static global::ToolCrest[] GetAllCrests() { return global::System.Array.Empty<global::ToolCrest>(); }
         public static global::System.Collections.Generic.List<global::ToolItem> GetUnlockedTools() { return new global::System.Collections.Generic.List<global::ToolItem>(); }
         public static void IncrementVersion() { }
         public static void RefreshEquippedState() { }
@@ -1478,14 +1478,14 @@ public class tk2dBaseSprite : global::UnityEngine.MonoBehaviour {
         public global::tk2dSpriteCollectionData Collection;
 }
 public class UIManager : global::UnityEngine.MonoBehaviour { 
-        public void UIGoToControllerMenu() { }
-        public void UIGoToKeyboardMenu() { }
+        public void UIGoToControllerMenu() { menuState = global::GlobalEnums.MainMenuState.CONTROLLER_MENU; }
+        public void UIGoToKeyboardMenu() { menuState = global::GlobalEnums.MainMenuState.KEYBOARD_MENU; }
         public void HideCutscenePrompt(bool p0, global::System.Action p1) { }
         public void SetState(global::GlobalEnums.UIState p0) { }
         public global::GlobalEnums.UIState uiState;
         public global::GlobalEnums.MainMenuState menuState;
         public bool IsFadingMenu;
-        public static global::UIManager instance;
+        public static global::UIManager instance { get => _instance; set => _instance = value; }
         public global::MenuAudioController uiAudioPlayer;
         public global::InControl.HollowKnightInputModule inputModule;
         private global::UnityEngine.CanvasGroup modalDimmer;
@@ -1617,7 +1617,7 @@ public class DeliveryQuestItem : global::CollectableItem {
         public void OnCollected() { }
         public void OnTaken() { }
         public void TakeHit() { }
-        public static global::System.Collections.Generic.IEnumerable<global::DeliveryQuestItem.ActiveItem> GetActiveItems() { return default; }
+        public static global::System.Collections.Generic.IEnumerable<global::DeliveryQuestItem.ActiveItem> GetActiveItems() { return global::System.Linq.Enumerable.Empty<global::DeliveryQuestItem.ActiveItem>(); }
         public void GetChunkDuration() { }
         public void TakeHitForItem() { }
         public class ActiveItem { 

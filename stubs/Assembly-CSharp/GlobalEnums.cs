@@ -98,6 +98,8 @@ namespace GlobalEnums { public enum MapZone { } }
 namespace GlobalEnums { public enum MainMenuState { 
         MAIN_MENU,
         PAUSE_MENU,
+        KEYBOARD_MENU,
+        CONTROLLER_MENU,
 } }
 namespace GlobalEnums { public enum SkipPromptMode { 
         SKIP_PROMPT,

@@ -37,9 +37,9 @@ namespace UnityEngine
         public void Apply(bool mips, bool noLongerReadable = false) { }
         public bool LoadImage(byte[] data) => data != null && data.Length > 0;
             public Texture2D(int p0, int p1, object p2, bool p3, bool p4) { }
-        public global::UnityEngine.Color[] GetPixels(int p0, int p1, int p2, int p3) { return default; }
+        public global::UnityEngine.Color[] GetPixels(int x, int y, int blockWidth, int blockHeight) { var block = new global::UnityEngine.Color[blockWidth * blockHeight]; for (int j = 0; j < blockHeight; j++) for (int i = 0; i < blockWidth; i++) block[j * blockWidth + i] = GetPixel(x + i, y + j); return block; }
         public void ReadPixels(global::UnityEngine.Rect p0, int p1, int p2, bool p3) { }
-        public global::UnityEngine.Color32[] GetPixels32() { return default; }
+        public global::UnityEngine.Color32[] GetPixels32() { return global::System.Array.Empty<global::UnityEngine.Color32>(); }
         public void LoadRawTextureData(byte[] p0) { }
     }
 
@@ -235,7 +235,7 @@ namespace UnityEngine
         {
             Record("button", content);
             if (!enabled || Event.current == null || Event.current.type == EventType.Layout) return false;
-            int i = clicks.FindIndex(c => c.Length > 0 && (c == content?.text || c == content?.tooltip));
+            int i = clicks.FindIndex(c => c.Length > 0 && (c == content?.text || c == content?.tooltip || (content?.text?.Split((char)10).Contains(c) ?? false)));
             if (i < 0) return false;
             clicks.RemoveAt(i); changed = true;
             return true;

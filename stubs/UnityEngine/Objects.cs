@@ -239,7 +239,7 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null); }
-            public global::UnityEngine.Component[] GetComponents(global::System.Type p0) { return default; }
+            public global::UnityEngine.Component[] GetComponents(global::System.Type p0) { return global::System.Array.Empty<global::UnityEngine.Component>(); }
         public void GetComponentsInChildren(bool p0, object p1) { }
             public global::UnityEngine.Vector3 forward;
         public global::UnityEngine.Matrix4x4 localToWorldMatrix;

@@ -174,7 +174,7 @@ namespace UnityEngine { public class BoxCollider2D : global::UnityEngine.Collide
 namespace UnityEngine { public class PolygonCollider2D : global::UnityEngine.Collider2D { 
         public global::UnityEngine.ColliderDistance2D Distance(object p0) { return default; }
         public int GetTotalPointCount() { return default; }
-        public global::UnityEngine.Vector2[] GetPath(int p0) { return default; }
+        public global::UnityEngine.Vector2[] GetPath(int p0) { return global::System.Array.Empty<global::UnityEngine.Vector2>(); }
         public int GetPath(int p0, global::System.Collections.Generic.List<global::UnityEngine.Vector2> p1) { return default; }
         public bool enabled;
         public global::System.Func<global::UnityEngine.Vector2, bool> OverlapPoint;
@@ -232,7 +232,7 @@ namespace UnityEngine { public class Resources {
         public static T[] FindObjectsOfTypeAll<T>() where T : global::UnityEngine.Object => global::UnityEngine.Object.FindObjectsByType<T>(global::UnityEngine.FindObjectsInactive.Include, global::UnityEngine.FindObjectsSortMode.None);
 } }
 namespace UnityEngine { public class ImageConversion { 
-        public static bool LoadImage(global::UnityEngine.Texture2D p0, byte[] p1, bool p2) { return default; }
+        public static bool LoadImage(global::UnityEngine.Texture2D p0, byte[] p1, bool p2) { return p0 != null && p0.LoadImage(p1); }
 } }
 namespace UnityEngine { public struct Plane { 
         public Plane(global::UnityEngine.Vector3 p0, global::UnityEngine.Vector3 p1) { }
