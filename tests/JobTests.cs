@@ -81,66 +81,6 @@ public class JobTests
     }
 
     [Fact]
-    public void ABoundCampaignInstallsTheNativeHooksAndThePatchedMaskCapacityRunsTheTestTools()
-    {
-        // A gameplay room on the stand-in game, as the example's --gameplay sets it up.
-        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
-        var game = new GameObject("_GameManager").AddComponent<GameManager>();
-        GameManager.UnsafeInstance = GameManager.instance = game;
-        game.GameState = GlobalEnums.GameState.PLAYING;
-        game.HasFinishedEnteringScene = true;
-        game.inputHandler = game.gameObject.AddComponent<InputHandler>();
-        game.inputHandler.inputActions = new HeroActions();
-        var hero = new GameObject("Hero_Hornet").AddComponent<HeroController>();
-        HeroController.UnsafeInstance = HeroController.instance = hero;
-        hero.playerData = game.playerData = PlayerData.instance = new PlayerData { CurrentMaxHealth = 5, health = 5 };
-        hero.isHeroInPosition = true;
-        hero.Body = hero.gameObject.AddComponent<Rigidbody2D>();
-        hero.Body.simulated = hero.cState.onGround = true;
-        ManagerSingleton<ToolItemManager>.UnsafeInstance = new GameObject("ToolItemManager").AddComponent<ToolItemManager>();
-        GameCameras.SilentInstance = new GameObject("_GameCameras").AddComponent<GameCameras>();
-        GameCameras.SilentInstance.cameraController = GameCameras.SilentInstance.gameObject.AddComponent<CameraController>();
-        var host = new GameObject("loader");
-        var pad = new InControl.InputDevice("Pad");
-        try
-        {
-            var plugin = host.AddComponent<Plugin>();
-            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
-            var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            typeof(Plugin).GetField("gameBuild", own).SetValue(plugin, profiles.GetValue(0));
-            typeof(Plugin).GetField("buildNotice", own).SetValue(plugin, null);
-            typeof(Plugin).GetMethod("CreateSession", own).Invoke(plugin, null);
-            // A guest's Start makes the lobby bind the campaign, which installs the hooks.
-            InControl.InputManager.AttachDevice(pad);
-            var start = pad.GetControl(InControl.InputControlType.Start);
-            start.WasPressed = start.IsPressed = true;
-            Frame();
-            start.WasPressed = start.IsPressed = false;
-            Frame();
-            var session = LocalSession.Active;
-            Assert.True(session?.Bound);
-            string manifest = File.ReadAllText(Path.Combine(Paths.BepInExRootPath, "Cyrorix-Reports", "Cyrorix-native-hooks.txt"));
-            Assert.Contains("PlayerData :: Int32 get_CurrentMaxHealth()", manifest);
-            // The game's own getter keeps 5 masks; its patch adds the debug mode's trial mask.
-            session.TestTools.SetEnabled(true);
-            session.TestTools.ChangeCapacity(true, 1);
-            Assert.Equal(6, hero.playerData.CurrentMaxHealth);
-        }
-        finally
-        {
-            InControl.InputManager.DetachDevice(pad);
-            UnityEngine.Object.DestroyImmediate(host);
-            GameManager.UnsafeInstance = GameManager.instance = null;
-            HeroController.UnsafeInstance = HeroController.instance = null;
-            PlayerData.instance = null;
-            ManagerSingleton<ToolItemManager>.UnsafeInstance = null;
-            GameCameras.SilentInstance = null;
-            // The lobby keeps the guest's seat in the config; the next start begins without it.
-            File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
-        }
-    }
-
-    [Fact]
     public void CompatibilityGateLooksForArchitectUnderTheNameThePluginDeclares()
     {
         Assert.Equal("Architect no está cargado.", new CompatibilityGate().Status);

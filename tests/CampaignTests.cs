@@ -1,0 +1,121 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using Cyrorix.Silksong.Core;
+using Cyrorix.Silksong.Diagnostics;
+using Cyrorix.Silksong.Native;
+using UnityEngine;
+using Xunit;
+
+namespace Cyrorix.Silksong.Tests;
+
+/// <summary>
+/// The jobs of a bound campaign, run as the example host runs them: a gameplay room on the
+/// stand-in game, the plug-in behind the gate, a guest's Start binding the campaign.
+/// </summary>
+[Collection("engine")]
+public sealed class CampaignTests : IDisposable
+{
+    private const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
+    private readonly GameObject host = new GameObject("loader");
+    private readonly InControl.InputDevice pad = new InControl.InputDevice("Pad " + Guid.NewGuid().ToString("N"));
+    private readonly Plugin plugin;
+    private readonly HeroController hero;
+
+    public CampaignTests()
+    {
+        UnityEngine.SceneManagement.SceneManager.LoadScene("Tut_01");
+        var game = new GameObject("_GameManager").AddComponent<GameManager>();
+        GameManager.UnsafeInstance = GameManager.instance = game;
+        game.GameState = GlobalEnums.GameState.PLAYING;
+        game.HasFinishedEnteringScene = true;
+        game.inputHandler = game.gameObject.AddComponent<InputHandler>();
+        game.inputHandler.inputActions = new HeroActions();
+        hero = new GameObject("Hero_Hornet").AddComponent<HeroController>();
+        HeroController.UnsafeInstance = HeroController.instance = hero;
+        hero.playerData = game.playerData = PlayerData.instance = new PlayerData { CurrentMaxHealth = 5, health = 5 };
+        hero.isHeroInPosition = true;
+        hero.Body = hero.gameObject.AddComponent<Rigidbody2D>();
+        hero.Body.simulated = hero.cState.onGround = true;
+        ManagerSingleton<ToolItemManager>.UnsafeInstance = new GameObject("ToolItemManager").AddComponent<ToolItemManager>();
+        GameCameras.SilentInstance = new GameObject("_GameCameras").AddComponent<GameCameras>();
+        GameCameras.SilentInstance.cameraController = GameCameras.SilentInstance.gameObject.AddComponent<CameraController>();
+        HudCanvas.IsVisible = true;
+        plugin = host.AddComponent<Plugin>();
+        var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        typeof(Plugin).GetField("gameBuild", Own).SetValue(plugin, profiles.GetValue(0));
+        typeof(Plugin).GetField("buildNotice", Own).SetValue(plugin, null);
+        typeof(Plugin).GetMethod("CreateSession", Own).Invoke(plugin, null);
+        // A guest's Start makes the lobby bind the campaign, which installs the hooks.
+        InControl.InputManager.AttachDevice(pad);
+        var start = pad.GetControl(InControl.InputControlType.Start);
+        start.WasPressed = start.IsPressed = true;
+        Frame();
+        start.WasPressed = start.IsPressed = false;
+        Frame();
+    }
+
+    public void Dispose()
+    {
+        InControl.InputManager.DetachDevice(pad);
+        UnityEngine.Object.DestroyImmediate(host);
+        GameManager.UnsafeInstance = GameManager.instance = null;
+        HeroController.UnsafeInstance = HeroController.instance = null;
+        PlayerData.instance = null;
+        ManagerSingleton<ToolItemManager>.UnsafeInstance = null;
+        GameCameras.SilentInstance = null;
+        HudCanvas.IsVisible = false;
+        // The lobby keeps the guest's seat in the config; the next start begins without it.
+        File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
+    }
+
+    private static void Frame(KeyCode? press = null, params string[] clicks)
+    {
+        Time.Advance(1f / 60f);
+        if (press is { } key) Input.Press(key);
+        foreach (string click in clicks) GUI.Click(click);
+        GUI.Drawn.Clear();
+        HostLoop.Call("Update");
+        Event.current = new Event { type = EventType.Layout };
+        HostLoop.Call("OnGUI");
+        Event.current = new Event { type = EventType.Repaint };
+        HostLoop.Call("OnGUI");
+        if (press is { } held) Input.Release(held);
+        Input.EndFrame();
+    }
+
+    private static string Reports(string file) => Path.Combine(Paths.BepInExRootPath, "Cyrorix-Reports", file);
+
+    [Fact]
+    public void ABoundCampaignRunsItsHooksHudAndDebugTools()
+    {
+        var session = LocalSession.Active;
+        Assert.True(session?.Bound);
+        Assert.Contains("PlayerData :: Int32 get_CurrentMaxHealth()", File.ReadAllText(Reports("Cyrorix-native-hooks.txt")));
+        // HUD: P1 and the guest being prepared.
+        Frame();
+        Assert.Contains("label: P2", GUI.Drawn);
+        Assert.Contains("label: Preparando", GUI.Drawn);
+        Frame(KeyCode.F8);
+        // Debug mode: the patched mask getter adds the trial mask; history and probe reports.
+        Frame(null, "Informes");
+        Frame(null, "Muestra el cursor durante la partida. F9 lleva a todo el grupo al puntero y F10 abre el selector de salas.");
+        Frame(null, "Activar modo de depuración");
+        Frame(null, "Herramientas de prueba");
+        Frame(null, "Añadir 1 máscara");
+        Assert.Equal(6, hero.playerData.CurrentMaxHealth);
+        Frame(null, "Registra acciones y cambios del juego en un historial limitado para investigar errores.");
+        Frame();
+        Assert.Contains(GUI.Drawn, line => line.StartsWith("label: Historial activo"));
+        Frame(null, "Probar cooperativo en esta sala");
+        Assert.True(session.TestTools.Probe.Active);
+        session.TestTools.CancelProbe();
+        // F9 with the panel closed: the stand-in room has no floor under the pointer.
+        Frame(KeyCode.F9);
+        Assert.Contains("label: No hay suelo seguro bajo el puntero.", GUI.Drawn);
+        string[] files = Directory.GetFiles(Path.GetDirectoryName(Reports("x"))).Select(Path.GetFileName).ToArray();
+        Assert.Contains(files, name => name.StartsWith("Cyrorix-probe-"));
+    }
+}
