@@ -130,6 +130,11 @@ namespace Cyrorix.Silksong.Example
                 Console.WriteLine($"[host] frame {frame}: {GUI.Drawn.Count} drawn");
                 foreach (string line in GUI.Drawn.Distinct()) Console.WriteLine("    " + line);
             }
+            // The public API answers a mod calling it from the running session.
+            bool ownHero = Local8Api.TryGetHero(1, out HeroController first);
+            bool resolved = ownHero && Local8Api.TryResolve(first.gameObject, out int owner) ? owner > 0 : false;
+            Console.WriteLine($"[host] Local8Api: Capacity={Local8Api.Capacity} Version={Local8Api.Version} PlayerCount={Local8Api.PlayerCount} CurrentPlayer={Local8Api.CurrentPlayer} TryGetHero(1)={(ownHero ? first.name : "no")} TryResolve(P1 body)={resolved}");
+            if (ownHero) using (Local8Api.EnterPlayer(1)) Console.WriteLine($"[host] Local8Api.EnterPlayer(1): CurrentPlayer={Local8Api.CurrentPlayer}");
             var patched = HarmonyLib.Harmony.GetAllPatchedMethods().ToList();
             Console.WriteLine($"[host] methods patched by the plug-in: {patched.Count}");
             foreach (var method in patched.Where(m => m.DeclaringType?.DeclaringType == typeof(MenuSelectable) || m.Name == "Process"))
