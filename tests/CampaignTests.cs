@@ -89,7 +89,7 @@ public sealed class CampaignTests : IDisposable
     private static string Reports(string file) => Path.Combine(Paths.BepInExRootPath, "Cyrorix-Reports", file);
 
     [Fact]
-    public void ABoundCampaignRunsItsHooksHudAndDebugTools()
+    public void ABoundCampaignRunsItsHooksHudBoardAndDebugTools()
     {
         var session = LocalSession.Active;
         Assert.True(session?.Bound);
@@ -98,7 +98,14 @@ public sealed class CampaignTests : IDisposable
         Frame();
         Assert.Contains("label: P2", GUI.Drawn);
         Assert.Contains("label: Preparando", GUI.Drawn);
+        // Equipment board from the panel, and back.
         Frame(KeyCode.F8);
+        Frame(null, "Equipo del grupo");
+        Frame();
+        Assert.Contains("label: Blasones y herramientas · 2 / 8 jugadores", GUI.Drawn);
+        Frame(null, "Volver · Esc");
+        Frame();
+        Frame();
         // Debug mode: the patched mask getter adds the trial mask; history and probe reports.
         Frame(null, "Informes");
         Frame(null, "Muestra el cursor durante la partida. F9 lleva a todo el grupo al puntero y F10 abre el selector de salas.");
