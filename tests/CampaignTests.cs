@@ -126,3 +126,67 @@ public sealed class CampaignTests : IDisposable
         Assert.Contains(files, name => name.StartsWith("Cyrorix-probe-"));
     }
 }
+
+/// <summary>The title menu jobs: the version advisory and P1's native control screens.</summary>
+[Collection("engine")]
+public sealed class TitleMenuTests
+{
+    private static void Frame(string click = null)
+    {
+        Time.Advance(1f / 60f);
+        if (click != null) GUI.Click(click);
+        GUI.Drawn.Clear();
+        HostLoop.Call("Update");
+        Event.current = new Event { type = EventType.Layout };
+        HostLoop.Call("OnGUI");
+        Event.current = new Event { type = EventType.Repaint };
+        HostLoop.Call("OnGUI");
+        Input.EndFrame();
+    }
+
+    [Fact]
+    public void TheAdvisoryOpensItsGuideAndP1sKeyboardButtonOpensTheGamesKeyboardMenu()
+    {
+        const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
+        var game = new GameObject("_GameManager").AddComponent<GameManager>();
+        GameManager.UnsafeInstance = game;
+        game.GameState = GlobalEnums.GameState.MAIN_MENU;
+        game.inputHandler = game.gameObject.AddComponent<InputHandler>();
+        var ui = new GameObject("_UIManager").AddComponent<UIManager>();
+        UIManager.instance = ui;
+        ui.uiState = GlobalEnums.UIState.MAIN_MENU;
+        ui.menuState = GlobalEnums.MainMenuState.MAIN_MENU;
+        InControl.InputManager.IsSetup = true;
+        var host = new GameObject("loader");
+        try
+        {
+            var plugin = host.AddComponent<Plugin>();
+            var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            typeof(Plugin).GetField("gameBuild", own).SetValue(plugin, profiles.GetValue(0));
+            typeof(Plugin).GetField("buildNotice", own).SetValue(plugin, null);
+            // As Awake sets them for an equivalent build.
+            typeof(Plugin).GetField("experimentalVersion", own).SetValue(plugin, "1.1.33340");
+            typeof(Plugin).GetField("experimentalNotice", own).SetValue(plugin, new UI.GameVersionNotice("1.1.33340", "1.1.33339"));
+            typeof(Plugin).GetMethod("CreateSession", own).Invoke(plugin, null);
+            Frame();
+            Frame("Guía de versión");
+            Frame();
+            Assert.Contains("label: Silksong instalado 1.1.33340 · Versiones compatibles 1.1.33339", GUI.Drawn);
+            Frame("Close");
+            Frame("Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida.");
+            Frame("Selecciona esta Hornet para editar su dispositivo, sus controles, su aspecto o su equipo.");
+            Frame("Controles");
+            Frame("Abrir teclado de P1");
+            Frame();
+            Frame();
+            Assert.Equal(GlobalEnums.MainMenuState.KEYBOARD_MENU, ui.menuState);
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(host);
+            GameManager.UnsafeInstance = null;
+            UIManager.instance = null;
+            InControl.InputManager.IsSetup = false;
+        }
+    }
+}
