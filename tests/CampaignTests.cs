@@ -8,6 +8,7 @@ using Cyrorix.Silksong.Diagnostics;
 using Cyrorix.Silksong.Native;
 using UnityEngine;
 using Xunit;
+using static Cyrorix.Silksong.Tests.HostSteps;
 
 namespace Cyrorix.Silksong.Tests;
 
@@ -18,7 +19,6 @@ namespace Cyrorix.Silksong.Tests;
 [Collection("engine")]
 public sealed class CampaignTests : IDisposable
 {
-    private const BindingFlags Own = BindingFlags.Instance | BindingFlags.NonPublic;
     private readonly GameObject host = new GameObject("loader");
     private readonly InControl.InputDevice pad = new InControl.InputDevice("Pad " + Guid.NewGuid().ToString("N"));
     private readonly Plugin plugin;
@@ -44,10 +44,7 @@ public sealed class CampaignTests : IDisposable
         GameCameras.SilentInstance.cameraController = GameCameras.SilentInstance.gameObject.AddComponent<CameraController>();
         HudCanvas.IsVisible = true;
         plugin = host.AddComponent<Plugin>();
-        var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        typeof(Plugin).GetField("gameBuild", Own).SetValue(plugin, profiles.GetValue(0));
-        typeof(Plugin).GetField("buildNotice", Own).SetValue(plugin, null);
-        typeof(Plugin).GetMethod("CreateSession", Own).Invoke(plugin, null);
+        BehindGate(plugin);
         // A guest's Start makes the lobby bind the campaign, which installs the hooks.
         InControl.InputManager.AttachDevice(pad);
         var start = pad.GetControl(InControl.InputControlType.Start);
@@ -69,21 +66,6 @@ public sealed class CampaignTests : IDisposable
         HudCanvas.IsVisible = false;
         // The lobby keeps the guest's seat in the config; the next start begins without it.
         File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
-    }
-
-    private static void Frame(KeyCode? press = null, params string[] clicks)
-    {
-        Time.Advance(1f / 60f);
-        if (press is { } key) Input.Press(key);
-        foreach (string click in clicks) GUI.Click(click);
-        GUI.Drawn.Clear();
-        HostLoop.Call("Update");
-        Event.current = new Event { type = EventType.Layout };
-        HostLoop.Call("OnGUI");
-        Event.current = new Event { type = EventType.Repaint };
-        HostLoop.Call("OnGUI");
-        if (press is { } held) Input.Release(held);
-        Input.EndFrame();
     }
 
     private static string Reports(string file) => Path.Combine(Paths.BepInExRootPath, "Cyrorix-Reports", file);
@@ -131,23 +113,9 @@ public sealed class CampaignTests : IDisposable
 [Collection("engine")]
 public sealed class TitleMenuTests
 {
-    private static void Frame(string click = null)
-    {
-        Time.Advance(1f / 60f);
-        if (click != null) GUI.Click(click);
-        GUI.Drawn.Clear();
-        HostLoop.Call("Update");
-        Event.current = new Event { type = EventType.Layout };
-        HostLoop.Call("OnGUI");
-        Event.current = new Event { type = EventType.Repaint };
-        HostLoop.Call("OnGUI");
-        Input.EndFrame();
-    }
-
     [Fact]
     public void TheAdvisoryOpensItsGuideAndP1sKeyboardButtonOpensTheGamesKeyboardMenu()
     {
-        const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
         var game = new GameObject("_GameManager").AddComponent<GameManager>();
         GameManager.UnsafeInstance = game;
         game.GameState = GlobalEnums.GameState.MAIN_MENU;
@@ -161,22 +129,19 @@ public sealed class TitleMenuTests
         try
         {
             var plugin = host.AddComponent<Plugin>();
-            var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            typeof(Plugin).GetField("gameBuild", own).SetValue(plugin, profiles.GetValue(0));
-            typeof(Plugin).GetField("buildNotice", own).SetValue(plugin, null);
+            BehindGate(plugin);
             // As Awake sets them for an equivalent build.
-            typeof(Plugin).GetField("experimentalVersion", own).SetValue(plugin, "1.1.33340");
-            typeof(Plugin).GetField("experimentalNotice", own).SetValue(plugin, new UI.GameVersionNotice("1.1.33340", "1.1.33339"));
-            typeof(Plugin).GetMethod("CreateSession", own).Invoke(plugin, null);
+            typeof(Plugin).GetField("experimentalVersion", Own).SetValue(plugin, "1.1.33340");
+            typeof(Plugin).GetField("experimentalNotice", Own).SetValue(plugin, new UI.GameVersionNotice("1.1.33340", "1.1.33339"));
             Frame();
-            Frame("Guía de versión");
+            Frame(null, "Guía de versión");
             Frame();
             Assert.Contains("label: Silksong instalado 1.1.33340 · Versiones compatibles 1.1.33339", GUI.Drawn);
-            Frame("Close");
-            Frame("Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida.");
-            Frame("Selecciona esta Hornet para editar su dispositivo, sus controles, su aspecto o su equipo.");
-            Frame("Controles");
-            Frame("Abrir teclado de P1");
+            Frame(null, "Close");
+            Frame(null, "Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida.");
+            Frame(null, "Selecciona esta Hornet para editar su dispositivo, sus controles, su aspecto o su equipo.");
+            Frame(null, "Controles");
+            Frame(null, "Abrir teclado de P1");
             Frame();
             Frame();
             Assert.Equal(GlobalEnums.MainMenuState.KEYBOARD_MENU, ui.menuState);

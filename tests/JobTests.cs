@@ -8,6 +8,7 @@ using Cyrorix.Silksong.Diagnostics;
 using Cyrorix.Silksong.Native;
 using UnityEngine;
 using Xunit;
+using static Cyrorix.Silksong.Tests.HostSteps;
 
 namespace Cyrorix.Silksong.Tests;
 
@@ -17,20 +18,6 @@ public sealed class ArchitectWithoutEditor : BaseUnityPlugin { }
 [Collection("engine")]
 public class JobTests
 {
-    private static void Frame(KeyCode? press = null)
-    {
-        Time.Advance(1f / 60f);
-        if (press is { } key) Input.Press(key);
-        GUI.Drawn.Clear();
-        HostLoop.Call("Update");
-        Event.current = new Event { type = EventType.Layout };
-        HostLoop.Call("OnGUI");
-        Event.current = new Event { type = EventType.Repaint };
-        HostLoop.Call("OnGUI");
-        if (press is { } held) Input.Release(held);
-        Input.EndFrame();
-    }
-
     [Fact]
     public void ThePlainStartKeepsTheGateAndF8TogglesTheVersionNotice()
     {
@@ -55,12 +42,8 @@ public class JobTests
         try
         {
             var plugin = host.AddComponent<Plugin>();
-            const BindingFlags own = BindingFlags.Instance | BindingFlags.NonPublic;
-            var profiles = (Array)typeof(ReviewedBuilds).GetField("Profiles", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            typeof(Plugin).GetField("gameBuild", own).SetValue(plugin, profiles.GetValue(0));
-            typeof(Plugin).GetField("buildNotice", own).SetValue(plugin, null);
-            typeof(Plugin).GetMethod("CreateSession", own).Invoke(plugin, null);
-            Assert.NotNull(typeof(Plugin).GetField("session", own).GetValue(plugin));
+            BehindGate(plugin);
+            Assert.NotNull(typeof(Plugin).GetField("session", Own).GetValue(plugin));
             Frame();
             Assert.DoesNotContain(GUI.Drawn, line => line.Contains("Grupo preparado"));
             Frame(KeyCode.F8);

@@ -172,7 +172,13 @@ public class SetPlayerDataBool : global::HutongGames.PlayMaker.FsmStateAction { 
 public class CheckIfToolEquipped : global::HutongGames.PlayMaker.FsmStateAction {
         public bool IsTrue { get; set; }
 }
-public class Tk2dPlayAnimationWithEvents : global::HutongGames.PlayMaker.FsmStateAction { 
+/// <summary>The animation-event actions' callbacks, which each action registers on its sprite in OnEnter.</summary>
+public abstract class Tk2dAnimationEventsAction : global::HutongGames.PlayMaker.FsmStateAction {
+        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
+        protected void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
+        protected void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
+}
+public class Tk2dPlayAnimationWithEvents : Tk2dAnimationEventsAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
@@ -180,9 +186,6 @@ public class Tk2dPlayAnimationWithEvents : global::HutongGames.PlayMaker.FsmStat
         private void _getSprite() { var go = Fsm.GetOwnerDefaultTarget(gameObject); if (go != null) _sprite = go.GetComponent<global::tk2dSpriteAnimator>(); }
         public override void OnEnter() { _getSprite(); if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; _sprite.Play(clipName.Value); }
         public override void OnUpdate() { }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
 }
 public class SetVelocity2d : global::HutongGames.PlayMaker.FsmStateAction { 
         public bool everyFrame;
@@ -200,7 +203,7 @@ public class Trigger2dEvent : global::HutongGames.PlayMaker.FsmStateAction {
         public void TriggerEnter2D(global::UnityEngine.Collider2D other) { }
         public void TriggerStay2D(global::UnityEngine.Collider2D other) { }
 }
-public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmStateAction { 
+public class Tk2dPlayAnimationWithEventsV2 : Tk2dAnimationEventsAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
@@ -208,11 +211,8 @@ public class Tk2dPlayAnimationWithEventsV2 : global::HutongGames.PlayMaker.FsmSt
         private void _getSprite() { var go = Fsm.GetOwnerDefaultTarget(gameObject); if (go != null) _sprite = go.GetComponent<global::tk2dSpriteAnimator>(); }
         public override void OnEnter() { _getSprite(); if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; _sprite.Play(clipName.Value); }
         public override void OnUpdate() { }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
 }
-public class Tk2dPlayAnimationWithEventsV3 : global::HutongGames.PlayMaker.FsmStateAction { 
+public class Tk2dPlayAnimationWithEventsV3 : Tk2dAnimationEventsAction { 
         public global::HutongGames.PlayMaker.FsmString clipName;
         public global::HutongGames.PlayMaker.FsmEvent animationCompleteEvent;
         public global::HutongGames.PlayMaker.FsmOwnerDefault gameObject;
@@ -220,34 +220,22 @@ public class Tk2dPlayAnimationWithEventsV3 : global::HutongGames.PlayMaker.FsmSt
         private void _getSprite() { var go = Fsm.GetOwnerDefaultTarget(gameObject); if (go != null) _sprite = go.GetComponent<global::tk2dSpriteAnimator>(); }
         public override void OnEnter() { _getSprite(); if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; _sprite.Play(clipName.Value); }
         public override void OnUpdate() { if (_sprite != null && _sprite.CurrentClip != null && replayClip) _sprite.Play(_sprite.CurrentClip); }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
         public bool replayClip;
 }
-public class Tk2dWatchAnimationEvents : global::HutongGames.PlayMaker.FsmStateAction {
+public class Tk2dWatchAnimationEvents : Tk2dAnimationEventsAction {
         private global::tk2dSpriteAnimator _sprite;
         public override void OnEnter() { _sprite = Fsm.GameObject != null ? Fsm.GameObject.GetComponent<global::tk2dSpriteAnimator>() : null; if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; }
         public override void OnUpdate() { }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
 }
-public class Tk2dWatchAnimationEventsV2 : global::HutongGames.PlayMaker.FsmStateAction {
+public class Tk2dWatchAnimationEventsV2 : Tk2dAnimationEventsAction {
         private global::tk2dSpriteAnimator _sprite;
         public override void OnEnter() { _sprite = Fsm.GameObject != null ? Fsm.GameObject.GetComponent<global::tk2dSpriteAnimator>() : null; if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; }
         public override void OnUpdate() { }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
 }
-public class Tk2dWatchAnimationEventsV3 : global::HutongGames.PlayMaker.FsmStateAction {
+public class Tk2dWatchAnimationEventsV3 : Tk2dAnimationEventsAction {
         private global::tk2dSpriteAnimator _sprite;
         public override void OnEnter() { _sprite = Fsm.GameObject != null ? Fsm.GameObject.GetComponent<global::tk2dSpriteAnimator>() : null; if (_sprite == null) { Finish(); return; } _sprite.AnimationEventTriggered += AnimationEventDelegate; _sprite.AnimationCompleted += AnimationCompleteDelegate; }
         public override void OnUpdate() { }
-        public global::HutongGames.PlayMaker.FsmEvent animationTriggerEvent;
-        private void AnimationEventDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip, int frame) { Fsm.Event(animationTriggerEvent); }
-        private void AnimationCompleteDelegate(global::tk2dSpriteAnimator sprite, global::tk2dSpriteAnimationClip clip) { Finish(); }
 }
 public class Tk2dPlayAnimationWait : global::HutongGames.PlayMaker.FsmStateAction { 
         public global::HutongGames.PlayMaker.FsmString ClipName;
