@@ -7,9 +7,12 @@
  *
  *   dotnet run --project example -- --frames 10 --keys 3:F8
  *   dotnet run --project example -- --behind-gate --frames 10 --keys 3:F8
- *   dotnet run --project example -- --behind-gate --frames 8 --keys 2:F8 --clicks "4:Capturar diagnóstico"
+ *   dotnet run --project example -- --behind-gate --frames 6 --keys 2:F8 --clicks "3:Unirse con teclado y ratón,5:Aplicar cambios"
  *   dotnet run --project example -- --behind-gate --frames 6 --keys 2:F8 --pads 4
  *   dotnet run --project example -- --behind-gate --title --frames 4 --clicks "3:Prepara jugadores, mandos y controles antes de entrar. También puedes abrir este menú con F8 durante la partida."
+ *
+ * --buttons FRAME:CONTROL presses a control of the newest controller; --root DIR keeps the BepInEx
+ * folders (config included) in DIR, so a later run reads what an earlier one saved.
  *
  * --behind-gate: after the real Awake refused the stand-in game, the host hands Plugin's private
  * CreateSession the one profile ReviewedBuilds holds, read from it by reflection, so the session
@@ -44,6 +47,7 @@ namespace Cyrorix.Silksong.Example
             var presses = new Dictionary<int, List<KeyCode>>();
             var clicks = new Dictionary<int, List<string>>();
             var pads = new List<int>();
+            var buttons = new Dictionary<int, List<InControl.InputControlType>>();
             for (int i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -53,6 +57,16 @@ namespace Cyrorix.Silksong.Example
                     case "--title": title = true; break;
                     case "--gameplay": gameplay = true; break;
                     case "--experimental": experimental = args[++i]; break;
+                    case "--root": BepInEx.Paths.SetRoot(args[++i]); break;
+                    case "--buttons":
+                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
+                        {
+                            string[] parts = entry.Split(':');
+                            int frame = int.Parse(parts[0]);
+                            if (!buttons.TryGetValue(frame, out var controls)) buttons[frame] = controls = new List<InControl.InputControlType>();
+                            controls.Add(Enum.Parse<InControl.InputControlType>(parts[1], true));
+                        }
+                        break;
                     case "--pads": foreach (string frame in args[++i].Split(',')) pads.Add(int.Parse(frame)); break;
                     case "--keys":
                         foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
@@ -75,7 +89,7 @@ namespace Cyrorix.Silksong.Example
                         }
                         break;
                     default:
-                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--pads FRAME,...] [--behind-gate [--experimental VERSION]] [--title] [--gameplay]");
+                        Console.Error.WriteLine("usage: [--frames N] [--keys FRAME:KEY,...] [--clicks FRAME:LABEL,...] [--pads FRAME,...] [--buttons FRAME:CONTROL,...] [--behind-gate [--experimental VERSION]] [--title] [--gameplay] [--root DIR]");
                         return 2;
                 }
             }
@@ -94,7 +108,7 @@ namespace Cyrorix.Silksong.Example
             PrintLog();
 
             var released = new List<KeyCode>();
-            var pressedStarts = new List<InControl.InputControl>();
+            var pressedControls = new List<InControl.InputControl>();
             for (int frame = 1; frame <= frames; frame++)
             {
                 Time.Advance(1f / 60f);
@@ -102,8 +116,8 @@ namespace Cyrorix.Silksong.Example
                 released.Clear();
                 if (presses.TryGetValue(frame, out var keys))
                     foreach (var key in keys) { Input.Press(key); released.Add(key); Console.WriteLine($"[host] frame {frame}: {key} pressed"); }
-                foreach (var start in pressedStarts) start.WasPressed = start.IsPressed = false;
-                pressedStarts.Clear();
+                foreach (var control in pressedControls) control.WasPressed = control.IsPressed = false;
+                pressedControls.Clear();
                 if (pads.Contains(frame))
                 {
                     // A new controller is plugged in and its Start pressed on this frame.
@@ -111,9 +125,19 @@ namespace Cyrorix.Silksong.Example
                     InControl.InputManager.AttachDevice(pad);
                     var start = pad.GetControl(InControl.InputControlType.Start);
                     start.WasPressed = start.IsPressed = true;
-                    pressedStarts.Add(start);
+                    pressedControls.Add(start);
                     Console.WriteLine($"[host] frame {frame}: {pad.Name} attached, Start pressed");
                 }
+                // A control of the newest controller is pressed on this frame.
+                if (buttons.TryGetValue(frame, out var pressed))
+                    foreach (var type in pressed)
+                    {
+                        var pad = InControl.InputManager.Devices[^1];
+                        var control = pad.GetControl(type);
+                        control.WasPressed = control.IsPressed = true;
+                        pressedControls.Add(control);
+                        Console.WriteLine($"[host] frame {frame}: {type} pressed on {pad.Name}");
+                    }
                 if (clicks.TryGetValue(frame, out var labels))
                     foreach (string label in labels) { GUI.Click(label); Console.WriteLine($"[host] frame {frame}: click \"{label}\""); }
                 GUI.Drawn.Clear();

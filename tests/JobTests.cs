@@ -64,6 +64,44 @@ public class JobTests
     }
 
     [Fact]
+    public void AKeyboardJoinSavesP2sCapturedKeyAndTheNextSessionLoadsIt()
+    {
+        string config = Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg");
+        var host = new GameObject("loader");
+        try
+        {
+            BehindGate(host.AddComponent<Plugin>());
+            Frame(KeyCode.F8);
+            Frame(null, "Unirse con teclado y ratón");
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.Contains("Grupo preparado · 2 / 8"));
+            // P2's Up cell (Y) listens once no key is held: F6, P1's rescue key, is refused; T is taken.
+            Frame(null, "Y");
+            for (int i = 0; i < 10; i++) Frame();
+            Frame(KeyCode.F6);
+            Assert.Contains(GUI.Drawn, line => line.Contains("Tecla reservada para el menú o el rescate de P1."));
+            Frame(KeyCode.T);
+            Frame(null, "Aplicar cambios");
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.Contains("Controles de P2 guardados."));
+            UnityEngine.Object.DestroyImmediate(host);
+            // A new session reads the saved profile from the config file.
+            host = new GameObject("loader");
+            BehindGate(host.AddComponent<Plugin>());
+            Frame(KeyCode.F8);
+            Frame(null, "Controles");
+            Frame();
+            Assert.Contains(GUI.Drawn, line => line.EndsWith(": T"));
+            Assert.DoesNotContain(GUI.Drawn, line => line.EndsWith(": Y"));
+        }
+        finally
+        {
+            UnityEngine.Object.DestroyImmediate(host);
+            File.Delete(config);
+        }
+    }
+
+    [Fact]
     public void CompatibilityGateLooksForArchitectUnderTheNameThePluginDeclares()
     {
         Assert.Equal("Architect no está cargado.", new CompatibilityGate().Status);

@@ -334,12 +334,23 @@ public class tk2dSprite : tk2dBaseSprite {
         private global::System.Collections.Generic.List<string> materialKeywords;
 }
 public class HeroActions : global::InControl.PlayerActionSet { 
-        public string Save() { return default; }
-        public void Load(string p0) { }
+        /// <summary>Every action's bindings on one line: "Name=Kind:Control,…" per action, separated by ';'.</summary>
+        public string Save() => string.Join(";", global::System.Linq.Enumerable.Select(Actions, action =>
+                action.Name + "=" + string.Join(",", global::System.Linq.Enumerable.Select(action.UnfilteredBindings, binding => binding.Saved))));
+        /// <summary>Replaces every action's bindings with those of a string <see cref="Save"/> wrote; a malformed one throws.</summary>
+        public void Load(string saved) {
+                foreach (var action in Actions) action.ClearBindings();
+                foreach (string entry in saved.Split(';', global::System.StringSplitOptions.RemoveEmptyEntries)) {
+                        int equals = entry.IndexOf('=');
+                        if (equals < 0) throw new global::System.FormatException("Not a saved action: " + entry);
+                        var action = global::System.Linq.Enumerable.FirstOrDefault(Actions, a => (string)a.Name == entry.Substring(0, equals));
+                        foreach (string binding in entry.Substring(equals + 1).Split(',', global::System.StringSplitOptions.RemoveEmptyEntries))
+                                action?.AddBinding(global::InControl.BindingSource.Parse(binding));
+                }
+        }
         public void Destroy() { }
         public global::InControl.PlayerAction Jump;
         public global::InControl.PlayerAction Attack;
-        public global::InControl.BindingListenOptions ListenOptions;
         public bool Enabled;
         public global::InControl.PlayerAction Left;
         public global::InControl.PlayerAction Right;
