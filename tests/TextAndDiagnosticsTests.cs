@@ -41,6 +41,10 @@ public class LocalTextTests
         Assert.Equal("Entra primero en una partida.", LocalText.UserError("Entra primero en una partida."));
         Assert.Equal("Cargando mundo", LocalText.UserError("Cargando mundo"));
         Assert.Equal("fallback", LocalText.UserError("System.NullReferenceException at X", "fallback"));
+        // A message the plug-in throws, and one built from a fragment row and a label.
+        Assert.Equal("Entra en una partida y espera a poder mover a Hornet.", LocalText.UserError("Entra en una partida y espera a poder mover a Hornet."));
+        Assert.Equal("Asigna un control a Arriba / interactuar.", LocalText.UserError("Asigna un control a Arriba / interactuar."));
+        Assert.Equal("No se pudo guardar el perfil de P3. La retirada se ha cancelado; corrige el problema y vuelve a intentarlo.", LocalText.UserError("No se pudo guardar el perfil de P3. La retirada se ha cancelado; corrige el problema y vuelve a intentarlo."));
     }
 }
 
