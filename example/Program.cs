@@ -164,6 +164,7 @@ namespace Cyrorix.Silksong.Example
             foreach (var method in patched.Where(m => m.DeclaringType?.DeclaringType == typeof(MenuSelectable) || m.Name == "Process"))
                 Console.WriteLine($"    {method.DeclaringType.FullName} :: {method.Name}");
             if (title) Console.WriteLine($"[host] title menu screen: {UIManager.instance.menuState}");
+            if (gameplay) Console.WriteLine($"[host] active scene: {UnityEngine.SceneManagement.SceneManager.GetActiveScene().name}");
             string reports = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "Cyrorix-Reports");
             if (System.IO.Directory.Exists(reports))
                 Console.WriteLine("[host] Cyrorix-Reports: " + string.Join(", ", System.IO.Directory.GetFiles(reports).Select(System.IO.Path.GetFileName).OrderBy(n => n)));
@@ -231,6 +232,15 @@ namespace Cyrorix.Silksong.Example
             var cameras = new GameObject("_GameCameras").AddComponent<GameCameras>();
             GameCameras.SilentInstance = cameras;
             cameras.cameraController = cameras.gameObject.AddComponent<CameraController>();
+            // As in the game, these live across scene loads.
+            foreach (Component kept in new Component[] { game, hero, ManagerSingleton<ToolItemManager>.UnsafeInstance, cameras })
+                UnityEngine.Object.DontDestroyOnLoad(kept.gameObject);
+            // The rooms the debug room selector offers: this one and one more, with zones and gates.
+            SceneTeleportMap.Map = new Dictionary<string, SceneTeleportMap.SceneInfo>
+            {
+                ["Tut_01"] = new SceneTeleportMap.SceneInfo { MapZone = GlobalEnums.MapZone.TUTORIAL, TransitionGates = new List<string> { "right1", "left1" } },
+                ["Standin_02"] = new SceneTeleportMap.SceneInfo { MapZone = GlobalEnums.MapZone.STAND_IN, TransitionGates = new List<string> { "left1", "door1" } },
+            };
             HudCanvas.IsVisible = true;
             AddEventSystem();
             InControl.InputManager.IsSetup = true;

@@ -43,6 +43,7 @@ public sealed class CampaignTests : IDisposable
         GameCameras.SilentInstance = new GameObject("_GameCameras").AddComponent<GameCameras>();
         GameCameras.SilentInstance.cameraController = GameCameras.SilentInstance.gameObject.AddComponent<CameraController>();
         HudCanvas.IsVisible = true;
+        SceneTeleportMap.Map = new() { ["Standin_02"] = new SceneTeleportMap.SceneInfo { MapZone = GlobalEnums.MapZone.STAND_IN, TransitionGates = new() { "door1" } } };
         plugin = host.AddComponent<Plugin>();
         BehindGate(plugin);
         // A guest's Start makes the lobby bind the campaign, which installs the hooks.
@@ -64,6 +65,7 @@ public sealed class CampaignTests : IDisposable
         ManagerSingleton<ToolItemManager>.UnsafeInstance = null;
         GameCameras.SilentInstance = null;
         HudCanvas.IsVisible = false;
+        SceneTeleportMap.Map = null;
         // The lobby keeps the guest's seat in the config; the next start begins without it.
         File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
     }
@@ -106,6 +108,13 @@ public sealed class CampaignTests : IDisposable
         Assert.Contains("label: No hay suelo seguro bajo el puntero.", GUI.Drawn);
         string[] files = Directory.GetFiles(Path.GetDirectoryName(Reports("x"))).Select(Path.GetFileName).ToArray();
         Assert.Contains(files, name => name.StartsWith("Cyrorix-probe-"));
+        // F10: the room selector lists the map's zones; the room and gate picked are travelled to.
+        Frame(KeyCode.F10);
+        Frame(null, "Stand In");
+        Frame(null, "Standin_02");
+        Frame(null, "door1");
+        Frame();
+        Assert.Equal("Standin_02", UnityEngine.SceneManagement.SceneManager.GetActiveScene().name);
     }
 }
 

@@ -633,7 +633,8 @@ public class GameManager : global::UnityEngine.MonoBehaviour {
         public event global::System.Action<global::GlobalEnums.GameState> GameStateChange;
         public event global::GameManager.EnterSceneEvent OnFinishedEnteringScene;
         public float GetImplicitCinematicVolume() { return default; }
-        public void BeginSceneTransition(object p0) { }
+        /// <summary>Loads the requested scene through the scene manager.</summary>
+        public void BeginSceneTransition(global::GameManager.SceneLoadInfo info) { global::UnityEngine.SceneManagement.SceneManager.LoadScene(info.SceneName); }
         // A gameplay scene is any loaded scene the manager plays or pauses in; menus and cutscenes are not.
         public bool IsGameplayScene() { return GameState == global::GlobalEnums.GameState.PLAYING || GameState == global::GlobalEnums.GameState.PAUSED; }
         public void SetState(global::GlobalEnums.GameState p0) { }
@@ -1693,7 +1694,9 @@ public class HeroPerformanceRegion : global::UnityEngine.MonoBehaviour {
         private static global::HeroPerformanceRegion _instance;
 }
 public class SceneTeleportMap : global::UnityEngine.MonoBehaviour { 
-        public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() { return default; }
+        /// <summary>The rooms a host stands for, by scene name; null until a host sets it.</summary>
+        public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> Map;
+        public static global::System.Collections.Generic.Dictionary<string, global::SceneTeleportMap.SceneInfo> GetTeleportMap() => Map;
         public class SceneInfo { 
         public global::System.Collections.Generic.List<string> TransitionGates;
         public global::GlobalEnums.MapZone MapZone;

@@ -94,7 +94,8 @@ namespace GlobalEnums { public enum CollisionSide {
 namespace GlobalEnums { [System.Flags] public enum DamagePropertyFlags { 
         None,
 } }
-namespace GlobalEnums { public enum MapZone { } }
+// The zones the debug room list leaves out, and the two a host's rooms stand in.
+namespace GlobalEnums { public enum MapZone { NONE, UNKNOWN, TEST_AREA, MENU, TUTORIAL, STAND_IN } }
 namespace GlobalEnums { public enum MainMenuState { 
         MAIN_MENU,
         PAUSE_MENU,
