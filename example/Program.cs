@@ -39,6 +39,18 @@ namespace Cyrorix.Silksong.Example
             for (; logged < lines.Count; logged++) Console.WriteLine("[log] " + lines[logged]);
         }
 
+        /// <summary>Reads "FRAME:NAME,..." into the names of an enum, listed by frame.</summary>
+        private static void AddByFrame<T>(Dictionary<int, List<T>> byFrame, string list) where T : struct, Enum
+        {
+            foreach (string entry in list.Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = entry.Split(':');
+                int frame = int.Parse(parts[0]);
+                if (!byFrame.TryGetValue(frame, out var values)) byFrame[frame] = values = new List<T>();
+                values.Add(Enum.Parse<T>(parts[1], true));
+            }
+        }
+
         private static int Main(string[] args)
         {
             int frames = 10;
@@ -58,26 +70,9 @@ namespace Cyrorix.Silksong.Example
                     case "--gameplay": gameplay = true; break;
                     case "--experimental": experimental = args[++i]; break;
                     case "--root": BepInEx.Paths.SetRoot(args[++i]); break;
-                    case "--buttons":
-                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
-                        {
-                            string[] parts = entry.Split(':');
-                            int frame = int.Parse(parts[0]);
-                            if (!buttons.TryGetValue(frame, out var controls)) buttons[frame] = controls = new List<InControl.InputControlType>();
-                            controls.Add(Enum.Parse<InControl.InputControlType>(parts[1], true));
-                        }
-                        break;
+                    case "--buttons": AddByFrame(buttons, args[++i]); break;
                     case "--pads": foreach (string frame in args[++i].Split(',')) pads.Add(int.Parse(frame)); break;
-                    case "--keys":
-                        foreach (string entry in args[++i].Split(',', StringSplitOptions.RemoveEmptyEntries))
-                        {
-                            string[] parts = entry.Split(':');
-                            var key = Enum.Parse<KeyCode>(parts[1], true);
-                            int frame = int.Parse(parts[0]);
-                            if (!presses.TryGetValue(frame, out var keys)) presses[frame] = keys = new List<KeyCode>();
-                            keys.Add(key);
-                        }
-                        break;
+                    case "--keys": AddByFrame(presses, args[++i]); break;
                     case "--clicks":
                         // A label may hold commas, so entries are split only before "FRAME:".
                         foreach (string entry in System.Text.RegularExpressions.Regex.Split(args[++i], @",(?=\d+:)"))
