@@ -252,7 +252,7 @@ internal sealed class FieldReader
         foreach (Delegate subscriber in callback.GetInvocationList())
         {
             // Caps at 64 subscribers, and each subscriber spends one unit of the budget.
-            if (count++ >= 64 || remainingValues-- <= 0) { w.WriteStartObject(); Property(w, "subscribersTruncated", true); w.WriteEndObject(); LimitedRecord(); break; }
+            if (count++ >= 64 || remainingValues-- <= 0) { w.WriteStartObject(); Property(w, "subscribersTruncated", true); w.WriteEndObject(); TruncatedValues++; if (remainingValues < 0) BudgetLimitedRecords++; break; }
             w.WriteStartObject();
             Property(w, "method", subscriber.Method.DeclaringType?.FullName + "." + subscriber.Method.Name);
             Property(w, "targetType", subscriber.Target?.GetType().FullName);
