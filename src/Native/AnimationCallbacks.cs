@@ -226,6 +226,7 @@ internal static class AnimationCallbacks {
         // starts a new chain.
         object entry = !newEntry && previous != null ? previous.Entry : new();
         previous?.Retire();
+        runs.Remove(action);
         if (!session.Bound || action.Fsm == null || action.State == null ||
             !fields.TryGetValue(action.GetType(), out var fieldSet)) return null;
         PlayerSlot? player;
