@@ -96,6 +96,7 @@ internal static class BellwayMapOpening {
             graph.name != "Bone_05_bellway")) return true;
 
         ActorPreparation actor = new ActorPreparation(s, rider);
+        bool closed = false;
         // Re-run before each side effect, because Instantiate or a reported flow can change the
         // session, the scene or the graph's state. Comparing the ticket by reference makes a later
         // request by the same rider fail this check.
@@ -103,7 +104,7 @@ internal static class BellwayMapOpening {
             actor.Current && ReferenceEquals(LocalSession.Active, s) &&
             s.AcceptsNewWork && !s.Manager.IsInSceneTransition &&
             room.handle == SceneManager.GetActiveScene().handle &&
-            machine.ActiveState == state &&
+            (closed || machine.ActiveState == state) &&
             s.InteractionRouting.TryBellwayOpening(machine, out PlayerSlot owner, out object live) &&
             ReferenceEquals(owner, rider) && ReferenceEquals(live, ticket);
 
@@ -162,6 +163,7 @@ internal static class BellwayMapOpening {
                 // destination.
                 open.StoreLocation.Value = FastTravelLocations.None;
                 SceneEntryWaits.SendLocal(machine, open.ClosedEvent);
+                closed = true;
             }
         // The ticket is cancelled only if it is still the live one, which leaves a newer request
         // alone.
