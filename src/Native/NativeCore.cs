@@ -103,7 +103,7 @@ namespace Cyrorix.Silksong.Native
             internal override PlayerSlot Owner(SlideSurface surface)
             { return s.Resolve(Hero.Get(surface)); }
             internal override bool Retired(SlideSurface surface)
-            { var hero = Hero.Get(surface); return hero != null && (!hero || s.RetiredSource(hero.gameObject)); }
+            { var hero = Hero.Get(surface); return !ReferenceEquals(hero, null) && (!hero || s.RetiredSource(hero.gameObject)); }
             internal override bool Exists(SlideSurface surface)
             { return surface; }
             internal override void Cancel(SlideSurface surface)
