@@ -470,7 +470,7 @@ sealed class PartyRecovery {
       backend.Restore(p,landing,e.Hazard);if(!Continue(e))return false;
       p.Data.health=p.Data.prevHealth=1;p.Data.healthBlue=0;s.Checkpoints?.Forget(p);
       p.SafePoint=landing;p.HasSafePoint=true;
-      s.Protection.Grant(p,s.Settings.RecoveryProtection.Value);if(!Continue(e))return false;
+      s.Protection.Grant(p,s.Settings?.RecoveryProtection.Value??1);if(!Continue(e))return false;
       Finish(e,true);
     }
     return Current(e)&&!p.Down&&p.Data.health==1;}
