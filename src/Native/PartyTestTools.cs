@@ -195,7 +195,7 @@ internal sealed class PartyTestTools
             // leaves saving off.
             debugCampaign = campaign;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or InvalidDataException)
         {
             s.TryReportFlow("test", "saved abilities could not be loaded: " + e.Message);
         }
