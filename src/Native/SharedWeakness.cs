@@ -404,7 +404,7 @@ namespace Cyrorix.Silksong.Native {
                 // The clock moves only on finite positive deltas, at most 0.1 s per tick, so a
                 // long stall cannot fire many phases at once.
                 if (advancing && delta > 0.0 && !double.IsNaN(delta) && !double.IsInfinity(delta)) clock += Math.Min(delta, 0.1);
-                if (advancing) foreach (Member m in members) {
+                if (advancing) foreach (Member m in members.ToArray()) {
                     // Play and walker creation run native code that may close the run, so the
                     // check repeats for each member.
                     if (!Current) return;
