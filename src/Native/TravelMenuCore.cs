@@ -301,6 +301,7 @@ namespace Cyrorix.Silksong.Native
             private bool OwnsSource =>
                 Sources.TryGetValue(Source, out var active) && active == this;
             internal bool Live => !closed && BodyCurrent && OwnsSource;
+            internal bool Closed => closed;
             private bool ActorAvailable =>
                 Live && Player.Requested && Player.Ready && Player.Connected && !Player.Down &&
                 !Player.Suspended && Player.Error.Length == 0;
@@ -558,7 +559,7 @@ namespace Cyrorix.Silksong.Native
             var player = s.Context.Current ?? s.Primary;
             if (!player.Requested || !player.Ready || !s.IsCurrent(player)) return false;
             // A proxy shown again cancels its previous run before the new one is registered.
-            if (Sources.TryGetValue(source, out var old)) old.Close(true, "source reused");
+            if (Sources.TryGetValue(source, out var old) && Sources.Remove(source)) old.Close(true, "source reused");
             var world = Get(s);
             var run = Run.Create(s, player, source, world);
             // ConditionalWeakTable.Add throws on an existing key, so the old entry is removed
@@ -591,7 +592,7 @@ namespace Cyrorix.Silksong.Native
         /// </summary>
         internal static bool State(UIMsgProxy source, bool value)
         {
-            if (!Sources.TryGetValue(source, out var run)) return true;
+            if (!Sources.TryGetValue(source, out var run) || run.Closed) return true;
             run.State(value);
             return false;
         }
