@@ -132,7 +132,7 @@ internal static class UnderworksLift
                 // The critical hit runs native code that may change room or clear the ride, so
                 // each iteration checks again and stops.
                 if (!ride.Current(s) || !Rides.TryGetValue(s, out var current) || !ReferenceEquals(current, ride)) break;
-                if (passenger is { Actor.Current: true } && passenger.Player.Alive && !s.Recovery.Active(passenger.Player)) CriticalDamage(s, passenger);
+                if (passenger is { Finished: false, Actor.Current: true } && passenger.Player.Alive && !s.Recovery.Active(passenger.Player)) CriticalDamage(s, passenger);
             }
         }
         // From here Present moves passengers to a standing spot beside the primary, and "End"
