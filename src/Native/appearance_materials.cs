@@ -77,7 +77,7 @@ internal sealed class AppearanceMaterials<T> where T : class {
                 // Going through committed leases first means retinting starts from the source: a
                 // slot showing tinted X that a lease made from A is tinted again from A, not from
                 // X.
-                T source = Original(observed[i], committed), tinted = backend.Tint(i, source);
+                T source = Original(observed[i], committed), tinted = backend.Tint(i, source) ?? source;
                 desired.Add(tinted);
                 planned.Add(source != null && tinted != null && !ReferenceEquals(source, tinted) ? new Lease { Source = source, Applied = tinted } : default(Lease));
                 if (!backend.Current) { Restore(); return false; }
