@@ -239,6 +239,7 @@ namespace Cyrorix.Silksong
             }
             catch (Exception e)
             {
+                ReleaseSession();
                 unavailable = true;
                 nativeFailure = e.GetBaseException().Message;
                 nativeDetail = e.ToString();
