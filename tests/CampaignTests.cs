@@ -31,6 +31,7 @@ public sealed class CampaignTests : IDisposable
         GameManager.UnsafeInstance = GameManager.instance = game;
         game.GameState = GlobalEnums.GameState.PLAYING;
         game.HasFinishedEnteringScene = true;
+        game.profileID = 1;
         game.inputHandler = game.gameObject.AddComponent<InputHandler>();
         game.inputHandler.inputActions = new HeroActions();
         hero = new GameObject("Hero_Hornet").AddComponent<HeroController>();
@@ -66,6 +67,7 @@ public sealed class CampaignTests : IDisposable
         GameCameras.SilentInstance = null;
         HudCanvas.IsVisible = false;
         SceneTeleportMap.Map = null;
+        Directory.Delete(Path.Combine(Paths.ConfigPath, "SilksongCyrorix"), true);
         // The lobby keeps the guest's seat in the config; the next start begins without it.
         File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
     }
@@ -91,6 +93,10 @@ public sealed class CampaignTests : IDisposable
         Frame();
         Frame();
         // Debug mode: the patched mask getter adds the trial mask; history and probe reports.
+        // Saved test abilities over the size limit are reported, and the tools still open.
+        string abilities = Path.Combine(session.Profiles.CurrentCampaign.DirectoryPath, "DebugAbilities.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(abilities));
+        File.WriteAllText(abilities, "{}" + new string(' ', 17 * 1024));
         Frame(null, "Informes");
         Frame(null, "Muestra el cursor durante la partida. F9 lleva a todo el grupo al puntero y F10 abre el selector de salas.");
         Frame(null, "Activar modo de depuración");
