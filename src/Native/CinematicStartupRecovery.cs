@@ -16,11 +16,10 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Cyrorix.Silksong.Core;
 using HutongGames.PlayMaker;
+using TeamCherry.Cinematics;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Video;
-using ActiveScene = UnityEngine.SceneManagement.SceneManager;
-using Media = TeamCherry.Cinematics.CinematicVideoPlayer;
 
 namespace Cyrorix.Silksong.Native;
 
@@ -70,8 +69,8 @@ internal static class CinematicStartupRecovery
     /// Private CinematicPlayer state read and written by reflection; Waiting and NativePlaying are
     /// cleared before a finish, and a non-null Finishing marks a finish already under way.
     /// </summary>
-    private static readonly FieldAccess.InstanceField<CinematicPlayer, Media> Media =
-        FieldAccess.Instance<CinematicPlayer, Media>("cinematicVideoPlayer");
+    private static readonly FieldAccess.InstanceField<CinematicPlayer, CinematicVideoPlayer> Media =
+        FieldAccess.Instance<CinematicPlayer, CinematicVideoPlayer>("cinematicVideoPlayer");
     private static readonly FieldAccess.InstanceField<CinematicPlayer, bool> Triggered =
         FieldAccess.Instance<CinematicPlayer, bool>("videoTriggered");
     private static readonly FieldAccess.InstanceField<CinematicPlayer, bool> Skipped =
@@ -138,7 +137,7 @@ internal static class CinematicStartupRecovery
         Scene scene = source.gameObject.scene;
         GameManager? manager = session.Manager;
         PlayerData? campaign = MovieCampaign.Get(source);
-        return scene == ActiveScene.GetActiveScene() &&
+        return scene == SceneManager.GetActiveScene() &&
                (!IsInGameVideo(source) || scene.handle == session.RoomHandle) &&
                ReferenceEquals(manager, MovieManager.Get(source)) &&
                ReferenceEquals(manager, GameManager.UnsafeInstance) &&
@@ -211,7 +210,7 @@ internal static class CinematicStartupRecovery
 
         // The wait applies while there is no media, or while the media is still loading in
         // Preparing or not yet playing in Starting.
-        Media? video = Media.Get(source);
+        CinematicVideoPlayer? video = Media.Get(source);
         bool initialPlayback = video is null ||
             (phase == Preparing ? video.IsLoading : !video.IsPlaying);
         bool ready = wildEnding ? EndingReady(entry, source) : Eligible(ownerSession, source);
@@ -279,7 +278,7 @@ internal static class CinematicStartupRecovery
     private static bool TryFinishEndingStartup(IEnumerator routine, int phase, CinematicRestoration.Entry entry,
         CinematicPlayer source)
     {
-        Media? video = Media.Get(source);
+        CinematicVideoPlayer? video = Media.Get(source);
         bool initialPlayback = video is null ||
             (phase == PreparingStandalone ? video.IsLoading : !video.IsPlaying);
         bool live = EndingReady(entry, source);
@@ -322,7 +321,7 @@ internal static class CinematicStartupRecovery
     /// </summary>
     private static bool StableWorld(LocalSession session, CinematicPlayer source) =>
         session.AcceptsNewWork && session.Context.Current is null && session.NativeIdentityCurrent &&
-        session.RoomHandle == ActiveScene.GetActiveScene().handle && source.isActiveAndEnabled &&
+        session.RoomHandle == SceneManager.GetActiveScene().handle && source.isActiveAndEnabled &&
         !session.Manager.IsInSceneTransition && !session.Manager.isPaused && !session.PanelOpen &&
         !session.Inventory.Active && UnityEngine.Application.isFocused;
 
@@ -331,7 +330,7 @@ internal static class CinematicStartupRecovery
     /// the end is reached when a finite position reaches a positive duration (12.0 s of 12.0 s), or
     /// when the decoder reaches its last frame (frame 299 of 300).
     /// </summary>
-    private static bool AtPlaybackEnd(Media video, CinematicPlayer source)
+    private static bool AtPlaybackEnd(CinematicVideoPlayer video, CinematicPlayer source)
     {
         if (video.IsLoading || video.IsLooping)
             return false;
@@ -448,7 +447,7 @@ internal static class CinematicStartupRecovery
         if (entry is null || entry.Completed || !entry.SourceCurrent ||
             (!wildEnding && session.Registry.Count < 2))
             return;
-        Media? video = Media.Get(source);
+        CinematicVideoPlayer? video = Media.Get(source);
         if (standalone)
         {
             bool mediaReady = EndingReady(entry, source);

@@ -18,8 +18,6 @@ using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
 using UnityEngine.UI;
-using InputLib = UnityEngine.InputSystem.InputSystem;
-using PD = PlayerData;
 using Cyrorix.Silksong.Diagnostics;
 
 namespace Cyrorix.Silksong.Native;

@@ -20,7 +20,6 @@ using GlobalEnums;
 using HarmonyLib;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
-using RuntimeMachine = HutongGames.PlayMaker.Fsm;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -69,7 +68,7 @@ namespace Cyrorix.Silksong.Native
 		[ThreadStatic] private static TrapWitness trapWitness;
 		[ThreadStatic] private static ClashContact clashContact;
 		[ThreadStatic] private static PollenContact pollenContact;
-		[ThreadStatic] private static RuntimeMachine currentPulse;
+		[ThreadStatic] private static Fsm currentPulse;
 		[ThreadStatic] private static SteamContact steamContact;
 		[ThreadStatic] private static SteamDamageGate steamDamageGate;
 		[ThreadStatic] private static FsmStateAction coalAction;
@@ -139,7 +138,7 @@ namespace Cyrorix.Silksong.Native
                 AbyssTendrilHitEvent, "Abyss Tendril Hero Damager", true);
             DamageHeroDirectly harm = damage ? CentipedeHitAction(damage.Fsm) :
                 null;
-            RuntimeMachine fsm = harm?.Fsm;
+            Fsm fsm = harm?.Fsm;
             if (fsm == null)
             {
                 active.TryReportFlow("trap",
@@ -312,7 +311,7 @@ namespace Cyrorix.Silksong.Native
                     try
                     {
                         LocalSession active = LocalSession.Active;
-                        RuntimeMachine machine = FsmOrigins.Action?.Fsm ??
+                        Fsm machine = FsmOrigins.Action?.Fsm ??
                             FsmOrigins.State?.Fsm;
                         SharedWeakness.Failed(active, machine);
                     }
@@ -521,7 +520,7 @@ namespace Cyrorix.Silksong.Native
 		private static void PrepareAuthoredBattleGate(SendEventByName __instance)
 		{
 			LocalSession active = NativeSession();
-			RuntimeMachine machine = __instance.Fsm;
+			Fsm machine = __instance.Fsm;
 			if (active?.Bound != true || active.Count < 2 ||
 				machine?.GameObject == null || __instance.sendEvent?.Value !=
 					"BG CLOSE" && __instance.sendEvent?.Value != "CLOSE" ||
@@ -558,7 +557,7 @@ namespace Cyrorix.Silksong.Native
         /// Observes scripted arena signals only after the original ran and the transition
         /// succeeded.
         /// </summary>
-        private static void BossTransitionPostfix(RuntimeMachine __instance,
+        private static void BossTransitionPostfix(Fsm __instance,
 		    FsmTransition __0, bool __result, bool __runOriginal)
 	    {
 		    if (!__runOriginal || !__result ||
@@ -583,7 +582,7 @@ namespace Cyrorix.Silksong.Native
         /// context; skipped while targets are being chosen or when the destination state belongs to
         /// another machine.
         /// </summary>
-        private static void BossGatePrefix(RuntimeMachine __instance,
+        private static void BossGatePrefix(Fsm __instance,
 			FsmTransition __0)
 		{
 			string signal = __0?.FsmEvent?.Name;
@@ -839,7 +838,7 @@ namespace Cyrorix.Silksong.Native
 		/// Runs the native lookup and then the same redirection chain explicitly, so callers
 		/// receive the redirected target.
 		/// </summary>
-		private static GameObject BenchLookup(RuntimeMachine machine,
+		private static GameObject BenchLookup(Fsm machine,
 			FsmOwnerDefault target)
 		{
 			GameObject result = machine.GetOwnerDefaultTarget(target);

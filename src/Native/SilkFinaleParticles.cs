@@ -10,7 +10,6 @@ using GlobalEnums;
 using HutongGames.PlayMaker;
 using Cyrorix.Silksong.Core;
 using UnityEngine;
-using ParticleMains = UnityEngine.ParticleSystem.MainModule;
 
 namespace Cyrorix.Silksong.Native
 {
@@ -38,7 +37,7 @@ namespace Cyrorix.Silksong.Native
                 // Clears any particles copied from the prefab and resets scale under the new
                 // parent.
                 effect.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear); effect.transform.localScale = Vector3.one;
-                ParticleMains main = effect.main; main.simulationSpace = ParticleSystemSimulationSpace.World; main.simulationSpeed = 1;
+                ParticleSystem.MainModule main = effect.main; main.simulationSpace = ParticleSystemSimulationSpace.World; main.simulationSpeed = 1;
                 main.gravityModifier = 0; main.loop = true; main.maxParticles = particles.Length;
                 // With emission and these modules off, only Follow's velocities move particles.
                 ParticleSystem.EmissionModule emission = effect.emission; emission.enabled = false;

@@ -6,26 +6,25 @@
  */
 using System;
 using System.Collections.Generic;
-using Obj = System.Object;
 
 namespace Cyrorix.Silksong.Native
 {
     // Abstract switch operations.
     internal abstract class SwitchBackend
     {
-        internal abstract bool Alive(Obj target);
-        internal abstract bool ContactAlive(Obj contact);
-        internal virtual bool Enabled(Obj target) => true;
-        internal abstract PlayerSlot Owner(Obj source);
-        internal abstract bool Rejected(Obj source);
-        internal abstract Obj Player(Obj target);
-        internal abstract void Player(Obj target, Obj source);
-        internal abstract void Press(Obj target, Obj source);
-        internal abstract void Release(Obj target);
-        internal virtual IEnumerable<(Obj Target, Obj Contact)> Existing(Obj target)
-            => Array.Empty<(Obj Target, Obj Contact)>();
+        internal abstract bool Alive(object target);
+        internal abstract bool ContactAlive(object contact);
+        internal virtual bool Enabled(object target) => true;
+        internal abstract PlayerSlot Owner(object source);
+        internal abstract bool Rejected(object source);
+        internal abstract object Player(object target);
+        internal abstract void Player(object target, object source);
+        internal abstract void Press(object target, object source);
+        internal abstract void Release(object target);
+        internal virtual IEnumerable<(object Target, object Contact)> Existing(object target)
+            => Array.Empty<(object Target, object Contact)>();
         // Proven physical separation only.
-        internal virtual bool DefinitelySeparated(Obj target, Obj contact) => false;
-        internal virtual void Disable(Obj target) => Release(target);
+        internal virtual bool DefinitelySeparated(object target, object contact) => false;
+        internal virtual void Disable(object target) => Release(target);
     }
 }

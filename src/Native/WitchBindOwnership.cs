@@ -4,7 +4,6 @@
  * is current. The effect must also sit under an ActorMarker matching that slot and handle. Assign
  * then writes both private fields by reflection.
  */
-using FieldAccess = Cyrorix.Silksong.Native.FieldAccess;
 
 namespace Cyrorix.Silksong.Native;
 

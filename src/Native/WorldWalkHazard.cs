@@ -5,7 +5,6 @@
  * coroutine under the primary player's context and wraps nested enumerators the same way. If it is
  * disposed in the middle of a step, its cleanup waits until the step unwinds.
  */
-using FieldAccess = Cyrorix.Silksong.Native.FieldAccess;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
