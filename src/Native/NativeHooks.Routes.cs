@@ -1,7 +1,7 @@
 /*
  * The NativeHooks members that the installers and the other hooks name but no piece declared:
  * the NPC, pogo, pollen, loading-spinner, replenish and currency routes, the installers that
- * NativeHooks.4 calls, the frame record ActionFrameCurrent reads, and the row lookup of the
+ * NativeHooks.Registration calls, the frame record ActionFrameCurrent reads, and the row lookup of the
  * tag-tick transpiler. Prefixes enter the owning player's context the way ScopePrefix does and
  * finalizers hand back through ScopeFinalizer. The rewrites of native bodies whose IL this
  * project does not describe pass the instructions through unchanged.

@@ -11,7 +11,7 @@
 using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using System.Reflection.Emit;using HarmonyLib;using HutongGames.PlayMaker;using HutongGames.PlayMaker.Actions;using UnityEngine;using static Cyrorix.Silksong.Native.FieldAccess;
 namespace Cyrorix.Silksong.Native;
 sealed partial class NativeHooks:IDisposable{
-#if REPEATED_IN_NATIVEHOOKS // these repeat NativeHooks.cs (s) and NativeHooks.26.cs (the shop fields), which are built
+#if REPEATED_IN_NATIVEHOOKS // these repeat NativeHooks.cs (s) and NativeHooks.Reflection.cs (the shop fields), which are built
 readonly LocalSession s;
 /// <summary>
 /// Reflection accessors for private game fields, found by name; the generic arguments give owner
