@@ -25,8 +25,8 @@ internal static class EquipmentBoardLayout
         if (count < 1 || count > 8 || position < 0 || position >= count) return default(MenuBounds);
         int columns = count == 1 ? 1 : count <= 4 ? 2 : 4;
         int rows = (count + columns - 1) / columns;
-        double cardWidth = Math.Min(760d, (Width - 56 - (double)(columns - 1) * 12d) / columns);
-        double cardHeight = (790d - (double)(rows - 1) * 12d) / rows;
+        double cardWidth = Math.Min(760d, (Width - 56 - (columns - 1) * 12d) / columns);
+        double cardHeight = (790d - (rows - 1) * 12d) / rows;
         int row = position / columns, column = position % columns;
         int rowItems = Math.Min(columns, count - row * columns);
         double rowStart = (Width - 56 - (rowItems * cardWidth + (rowItems - 1) * 12d)) * 0.5d;

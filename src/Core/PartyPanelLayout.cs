@@ -241,9 +241,9 @@ namespace Cyrorix.Silksong.Core
             {
                 var actor = actors[i];
                 if ((uint)actor.Slot >= 8u || actor.Generation == 0u
-                    || actor.Session != session || (seen & (byte)(1 << (int)actor.Slot)) != 0) { return false; }
+                    || actor.Session != session || (seen & (byte)(1 << actor.Slot)) != 0) { return false; }
                 // Slots 0 and 3 give seen = 0b1001 = 9, which becomes expected.
-                seen |= (byte)(1 << (int)actor.Slot);
+                seen |= (byte)(1 << actor.Slot);
             }
             // Written only after the whole list passes, so a rejected call leaves participants
             // untouched.
@@ -266,14 +266,14 @@ namespace Cyrorix.Silksong.Core
         {
             if (!Matches(ticket) || Phase != TransitionPhase.Arriving || !IsParticipant(actor)) { return false; }
             // A second arrival from the same slot returns false.
-            byte bit = (byte)(1 << (int)actor.Slot); if ((arrived & bit) != 0) { return false; }
+            byte bit = (byte)(1 << actor.Slot); if ((arrived & bit) != 0) { return false; }
             arrived |= bit; return true;
         }
 
         internal bool Depart(TransitionTicket ticket, ActorHandle actor)
         {
             if (!Matches(ticket) || !IsParticipant(actor)) { return false; }
-            byte bit = (byte)(1 << (int)actor.Slot);
+            byte bit = (byte)(1 << actor.Slot);
             // Removing the slot from both masks lets TryComplete succeed without it; this works in
             // any non-idle phase.
             expected &= (byte)~bit; arrived &= (byte)~bit; participants[actor.Slot] = default(ActorHandle);
@@ -295,7 +295,7 @@ namespace Cyrorix.Silksong.Core
 
         bool IsParticipant(ActorHandle actor)
         {
-            return (uint)actor.Slot < 8u && (expected & (1 << (int)actor.Slot)) != 0
+            return (uint)actor.Slot < 8u && (expected & (1 << actor.Slot)) != 0
                 && participants[actor.Slot] == actor;
         }
 

@@ -385,7 +385,7 @@ internal static class NativeCinematics
             if (!beginning && Session?.Manager != null)
             {
                 journals.TryGetValue(Session.Manager, out var journal);
-                var key = Run?.Key(camera) ?? (object)camera;
+                var key = Run?.Key(camera) ?? camera;
                 // An end is refused when the run is no longer valid for restoration, unless its
                 // session is resetting. It is also refused when a run from another manager has no
                 // lease here.
@@ -500,7 +500,7 @@ internal static class NativeCinematics
                 journal.Active[baseline] = new Lease(camera, null);
             }
             var run = scope.Run;
-            var key = run == null ? (object)camera : run.Key(camera);
+            var key = run == null ? camera : run.Key(camera);
             journal.Active[key] = new Lease(camera, scope.Owner, run);
             if (run != null)
             {

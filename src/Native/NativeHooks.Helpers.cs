@@ -48,7 +48,7 @@ namespace Cyrorix.Silksong.Native {
             }
         }
         internal sealed class SteamDamageGate {
-            private readonly HashSet<FsmStateAction> running=new HashSet<FsmStateAction>((IEqualityComparer<FsmStateAction>)ReferenceComparer<FsmStateAction>.Instance);
+            private readonly HashSet<FsmStateAction> running=new HashSet<FsmStateAction>(ReferenceComparer<FsmStateAction>.Instance);
             /// <summary>
             /// HashSet.Add returns false when the action is already running, so a nested entry for
             /// the same action is refused; each true result must be matched by Exit.
@@ -291,7 +291,7 @@ namespace Cyrorix.Silksong.Native {
             /// Volumes are keyed by Fsm with ReferenceComparer; Actors has one entry per player
             /// slot, eight in all.
             /// </summary>
-            internal readonly Dictionary<Fsm,WindVolume> Volumes=new Dictionary<Fsm,WindVolume>((IEqualityComparer<Fsm>)ReferenceComparer<Fsm>.Instance);
+            internal readonly Dictionary<Fsm,WindVolume> Volumes=new Dictionary<Fsm,WindVolume>(ReferenceComparer<Fsm>.Instance);
             internal readonly WindActor[] Actors=new WindActor[8];
         }
         /// <summary>

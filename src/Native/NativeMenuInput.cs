@@ -49,9 +49,9 @@ namespace Cyrorix.Silksong.Native {
             Func<bool> externalBlocked = null,
             Action<InventoryPaneInput, string> send = null) {
             s = session;
-            this.focused = focused ?? (Func<bool>)delegate { return Application.isFocused; };
-            this.externalBlocked = externalBlocked ?? (Func<bool>)delegate { return s.Compatibility.BlocksInput; };
-            this.send = send ?? (Action<InventoryPaneInput, string>)delegate(InventoryPaneInput target, string name) {
+            this.focused = focused ?? delegate { return Application.isFocused; };
+            this.externalBlocked = externalBlocked ?? delegate { return s.Compatibility.BlocksInput; };
+            this.send = send ?? delegate(InventoryPaneInput target, string name) {
                 FSMUtility.SendEventToGameObject(target.gameObject, name, false);
             };
         }

@@ -962,7 +962,7 @@ internal sealed class PartyArenas {
             point=landing;
             return true;
         }
-        return live() ? (bool?)null : false;
+        return live() ? null : false;
     }
     /// <summary>
     /// Anonymous diagnostics object: pending starts, locked count and last-pass results.

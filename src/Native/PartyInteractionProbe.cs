@@ -172,7 +172,7 @@ internal sealed class PartyInteractionProbe
         // Each member's blocker set is captured before the token is added; if any set is null, the
         // check is skipped.
         var retained = party.Select(p => Blockers.Get(p.Player.Hero)).ToArray();
-        if (retained.Any(set => set == null)) { Result("input-blocker", (bool?)null, target, "native blocker list unavailable"); return; }
+        if (retained.Any(set => set == null)) { Result("input-blocker", null, target, "native blocker list unavailable"); return; }
         bool whileHeld = false, crossed = false, released = false;
         try
         {
@@ -194,7 +194,7 @@ internal sealed class PartyInteractionProbe
         int index = Array.FindIndex(party, member => member.Player == target);
         // Skips when the target is already protected or fewer than two members are unprotected,
         // since a change on a peer could not be seen.
-        if (before[index] || before.Count(value => !value) < 2) { Result("protection", (bool?)null, target, "native protection already active"); return; }
+        if (before[index] || before.Count(value => !value) < 2) { Result("protection", null, target, "native protection already active"); return; }
         bool[] during;
         using (s.Protection.Acquire(target)) during = party.Select(member => NativeHooks.HasProtection(s, member.Player)).ToArray();
         var after = party.Select(member => NativeHooks.HasProtection(s, member.Player)).ToArray();
@@ -209,7 +209,7 @@ internal sealed class PartyInteractionProbe
     private void CheckPosition(PlayerSlot target)
     {
         // ProbeStep supplies a nearby destination; without one the check is skipped.
-        if (!s.Landing.ProbeStep(target, out var destination)) { Result("position", (bool?)null, target, "no clear step on the same floor"); return; }
+        if (!s.Landing.ProbeStep(target, out var destination)) { Result("position", null, target, "no clear step on the same floor"); return; }
         var hero = target.Hero; var body = hero.Body;
         var oldTransform = hero.transform.position; var oldBody = (Vector2)body.position; var oldVelocity = body.linearVelocity;
         var before = party.Select(member => member.Player.Hero.transform.position).ToArray();
@@ -217,13 +217,13 @@ internal sealed class PartyInteractionProbe
         try
         {
             body.position = destination; hero.transform.position = destination;
-            reached = At((Vector2)(Vector3)hero.transform.position, destination) && At(body.position, destination);
-            crossed = party.Select((member, i) => (member, i)).Any(pair => pair.member.Player != target && !At((Vector2)(Vector3)pair.member.Player.Hero.transform.position, (Vector2)(Vector3)before[pair.i]));
+            reached = At((Vector2)hero.transform.position, destination) && At(body.position, destination);
+            crossed = party.Select((member, i) => (member, i)).Any(pair => pair.member.Player != target && !At((Vector2)pair.member.Player.Hero.transform.position, (Vector2)before[pair.i]));
         }
         finally { body.position = oldBody; hero.transform.position = oldTransform; body.linearVelocity = oldVelocity; }
         // Passes only when the target reached the point, no peer moved, and the restore brought
         // the target back within tolerance.
-        Result("position", reached && !crossed && At((Vector2)(Vector3)hero.transform.position, oldTransform) && At(body.position, oldBody),
+        Result("position", reached && !crossed && At((Vector2)hero.transform.position, oldTransform) && At(body.position, oldBody),
             target, $"deltaX={destination.x - oldTransform.x:F2} reached={reached} crossed={crossed}");
     }
 

@@ -30,7 +30,7 @@ namespace Cyrorix.Silksong.Native {
         /// teardown.
         /// </summary>
         private bool clearing;
-        internal PartySwitches(LocalSession s) : this(s, (SwitchBackend)new PartySwitches.NativeBackend(s)) { }
+        internal PartySwitches(LocalSession s) : this(s, new PartySwitches.NativeBackend(s)) { }
         internal PartySwitches(LocalSession s, SwitchBackend backend) {
             this.s = s;
             this.backend = backend;
@@ -39,7 +39,7 @@ namespace Cyrorix.Silksong.Native {
         /// Keyed by reference identity, so each game object gets its own row whatever its own
         /// equality does.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<object, PartySwitches.Row> rows = new System.Collections.Generic.Dictionary<object, PartySwitches.Row>((System.Collections.Generic.IEqualityComparer<object>)Cyrorix.Silksong.Core.ReferenceComparer<object>.Instance);
+        private readonly System.Collections.Generic.Dictionary<object, PartySwitches.Row> rows = new System.Collections.Generic.Dictionary<object, PartySwitches.Row>(Cyrorix.Silksong.Core.ReferenceComparer<object>.Instance);
         /// <summary>
         /// Exception text from the last failure that was caught, shown by Snapshot.
         /// </summary>
@@ -294,7 +294,7 @@ namespace Cyrorix.Silksong.Native {
         /// PressPending is running.
         /// </summary>
         private sealed class Row {
-            internal readonly System.Collections.Generic.Dictionary<object, PartySwitches.Cell> Contacts = new System.Collections.Generic.Dictionary<object, PartySwitches.Cell>((System.Collections.Generic.IEqualityComparer<object>)Cyrorix.Silksong.Core.ReferenceComparer<object>.Instance);
+            internal readonly System.Collections.Generic.Dictionary<object, PartySwitches.Cell> Contacts = new System.Collections.Generic.Dictionary<object, PartySwitches.Cell>(Cyrorix.Silksong.Core.ReferenceComparer<object>.Instance);
             internal bool Removed;
             internal bool Engaged;
             internal bool Acquiring;

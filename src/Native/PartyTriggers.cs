@@ -268,7 +268,7 @@ internal sealed class PartyTriggers {
     object contact = batch[index];
     // Epochs are captured before the list is cleared, preferring the recorded handle over the live
     // owner.
-    if (contact != null) epochs[index] = row.Owners.TryGetValue(contact, out ActorHandle recorded) ? (ActorHandle?)recorded : backend.Owner(contact)?.Handle;
+    if (contact != null) epochs[index] = row.Owners.TryGetValue(contact, out ActorHandle recorded) ? recorded : backend.Owner(contact)?.Handle;
    }
    list.Clear();
    HashSet<object> seen = new HashSet<object>(ReferenceComparer<object>.Instance);

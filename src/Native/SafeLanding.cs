@@ -564,7 +564,7 @@ namespace Cyrorix.Silksong.Native
             if (!Helper.IsRayHittingNoTriggers(marker, Vector2.down, distance, GroundMask, ref hit) || !Ground(hit))
                 return false;
             var size = Vector2.zero; var capsule = Vector2.zero; Shape(actor, out size, out capsule);
-            var floor = (Vector2)hit.point;
+            var floor = hit.point;
             point = HazardPoint(floor, size.y, capsule.y, actor.Hero.transform.position.z);
             return Clear(point, actor, true, 0, false) && Foot(point.x + capsule.x, point.y + capsule.y - size.y * .5f);
         }

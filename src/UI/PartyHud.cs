@@ -113,7 +113,7 @@ sealed class PartyHud {
         // Flashes trigger only when the same actor generation was seen before. Example: health 5
         // to 4 sets HurtUntil to now + 0.4; a new generation resets the timers instead, so a fresh
         // actor never flashes. A drop in either value wins over a rise in the other.
-        if (v.Generation == (long)p.Handle.Generation && p.Ready) {
+        if (v.Generation == p.Handle.Generation && p.Ready) {
             if (v.Current < oldCurrent || v.Blue < oldBlue) v.HurtUntil = Time.unscaledTime + .4f;
             else if (v.Current > oldCurrent || v.Blue > oldBlue) v.HealUntil = Time.unscaledTime + .35f;
         } else {
