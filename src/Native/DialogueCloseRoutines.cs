@@ -244,8 +244,7 @@ namespace Cyrorix.Silksong.Native {
             // Only a routine started during an admitted step of this manager's Close for the same
             // box is taken over; any other passes through.
             if (running == null || running.manager != this || !ReferenceEquals(running.box, box) || !running.Admitted) return native;
-            IEnumerator owned = new OwnedRoutine(s, running.player, native);
-            return owned;
+            return new OwnedRoutine(s, running.player, native);
         }
         /// <summary>
         /// Disposing the OwnedRoutine disposes the Close, and the finally then drops the map entry
