@@ -241,8 +241,7 @@ internal static class AnimationCallbacks {
         if (player == null) return null;
         bool roomOutro = session.InteractionRouting?.IsRoomDialogueOutro(action) ?? false;
         Run run = new(session, player, action, fieldSet, entry, roomOutro);
-        // Remove comes before Add because ConditionalWeakTable.Add throws on an existing key, and
-        // Retire leaves the old run in this table.
+        // Remove comes before Add because ConditionalWeakTable.Add throws on an existing key.
         runs.Remove(action);
         runs.Add(action, run);
         sessions.GetOrCreateValue(session).Add(run);
