@@ -67,7 +67,8 @@ public sealed class CampaignTests : IDisposable
         GameCameras.SilentInstance = null;
         HudCanvas.IsVisible = false;
         SceneTeleportMap.Map = null;
-        Directory.Delete(Path.Combine(Paths.ConfigPath, "SilksongCyrorix"), true);
+        string saves = Path.Combine(Paths.ConfigPath, "SilksongCyrorix");
+        if (Directory.Exists(saves)) Directory.Delete(saves, true);
         // The lobby keeps the guest's seat in the config; the next start begins without it.
         File.Delete(Path.Combine(Paths.ConfigPath, "io.github.dalrerix-code.silksonglocal8.cfg"));
     }
