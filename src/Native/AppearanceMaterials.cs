@@ -79,7 +79,7 @@ internal sealed class AppearanceMaterials<T> where T : class {
                 // X.
                 T source = Original(observed[i], committed), tinted = backend.Tint(i, source) ?? source;
                 desired.Add(tinted);
-                planned.Add(source != null && tinted != null && !ReferenceEquals(source, tinted) ? new Lease { Source = source, Applied = tinted } : default(Lease));
+                planned.Add(source != null && !ReferenceEquals(source, tinted) ? new Lease { Source = source, Applied = tinted } : default(Lease));
                 if (!backend.Current) { Restore(); return false; }
             }
             if (!Same(observed, desired)) {
