@@ -53,17 +53,16 @@ ApplyHeroLockAction(hero,flags,action,true);
 static void HeroLockActionRemove(HeroController hero,GlobalEnums.HeroLockStates flags,HeroLockState action)=>
 ApplyHeroLockAction(hero,flags,action,false);
 /// <summary>
-/// Replaces the removed native call inside HeroLockState, so it must perform the write itself after
-/// recording it. The FsmOrigins scope makes the action's state the executing origin while
-/// recording. If MemoryWake maps the action's FSM to another hero, that hero is written instead,
-/// inside a context scope entered for the primary player.
+/// Replaces the removed native call inside HeroLockState, so it must perform the write itself; the
+/// prefix on the native writer records it. The FsmOrigins scope makes the action's state the
+/// executing origin while recording. If MemoryWake maps the action's FSM to another hero, that hero
+/// is written instead, inside a context scope entered for the primary player.
 /// </summary>
 static void ApplyHeroLockAction(HeroController hero,GlobalEnums.HeroLockStates flags,HeroLockState action,bool add){
 var s=LocalSession.Active;
 using(var origin=FsmOrigins.Enter(action.State,action,add?"AddLockStates":"RemoveLockStates")){
 var slot=s?.MemoryWake?.WakeHero(action.Fsm);using var c=slot is null?default:s!.Context.Enter(s.Primary,false);
 if(slot is not null)hero=slot;
-RecordSequenceLock(hero,flags,add?SequenceNativeLocks.Write.Add:SequenceNativeLocks.Write.Remove);
 if(add)hero.AddLockStates(flags);else hero.RemoveLockStates(flags);
 }
 }
